@@ -1,0 +1,24 @@
+using System.Text;
+using Tools;
+using Tools.ConvertObjects;
+using Tools.Exception;
+using Tools.Diagnostics;
+using Tools.Text;
+using Sarah.Models.Devices.Cash;
+using Galviren.Devices.Aegas.Properties;
+using Sarah.Models.Devices.Info;
+using Sarah.Models;
+using Newtonsoft.Json;
+
+namespace Galviren.Devices.Aegas
+{
+  public partial class Aegas
+  {
+    /// <summary>
+    /// Code page 1250 is used for every text field encoded in Data.ToData, so ids and values must
+    /// be representable in it. On .NET Core this code page needs the code-pages encoding provider
+    /// registered, otherwise GetEncoding throws.
+    /// </summary>
+    internal static System.Text.Encoding encoding = System.Text.Encoding.GetEncoding(1250);
+  }
+}
