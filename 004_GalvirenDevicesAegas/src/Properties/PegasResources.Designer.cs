@@ -85,6 +85,15 @@ namespace Galviren.Devices.Aegas.Properties {
         }
         
         /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Print.
+        /// </summary>
+        internal static string Aegas_PrintCategory {
+            get {
+                return ResourceManager.GetString("Aegas_PrintCategory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Printer type\Display SDK.
         /// </summary>
         internal static string Aegas_PrinterType {
@@ -283,6 +292,42 @@ namespace Galviren.Devices.Aegas.Properties {
         }
         
         /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný External drawer codes.
+        /// </summary>
+        internal static string CashPrinter_ExternalDrawerCodes {
+            get {
+                return ResourceManager.GetString("CashPrinter_ExternalDrawerCodes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Codes of the external devices that open the cash drawer..
+        /// </summary>
+        internal static string CashPrinter_ExternalDrawerCodesDesc {
+            get {
+                return ResourceManager.GetString("CashPrinter_ExternalDrawerCodesDesc", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Print.
+        /// </summary>
+        internal static string CashPrinter_PrintCategory {
+            get {
+                return ResourceManager.GetString("CashPrinter_PrintCategory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Android service.
+        /// </summary>
+        internal static string CashPrinterCommTypeAndroidUSB {
+            get {
+                return ResourceManager.GetString("CashPrinterCommTypeAndroidUSB", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Document was not sent. Do you really want to leave the operation?.
         /// </summary>
         internal static string EKasa_DocumentNotSent {
@@ -306,6 +351,51 @@ namespace Galviren.Devices.Aegas.Properties {
         internal static string FPro_BasicCategory {
             get {
                 return ResourceManager.GetString("FPro_BasicCategory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Communication type.
+        /// </summary>
+        internal static string FPro_PortType {
+            get {
+                return ResourceManager.GetString("FPro_PortType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Type of communication with the device..
+        /// </summary>
+        internal static string FPro_PortTypeDesc {
+            get {
+                return ResourceManager.GetString("FPro_PortTypeDesc", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Wait for answer (ms).
+        /// </summary>
+        internal static string FPro_TimeWaitAnsw {
+            get {
+                return ResourceManager.GetString("FPro_TimeWaitAnsw", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Time to wait for the answer. If no answer comes in this time, it is an error..
+        /// </summary>
+        internal static string FPro_TimeWaitAnswDesc {
+            get {
+                return ResourceManager.GetString("FPro_TimeWaitAnswDesc", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Vyhľadá zlokalizovaný reťazec, ktorý je podobný Print.
+        /// </summary>
+        internal static string PayTermCategoryPrint {
+            get {
+                return ResourceManager.GetString("PayTermCategoryPrint", resourceCulture);
             }
         }
         
