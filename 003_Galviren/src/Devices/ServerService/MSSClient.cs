@@ -131,7 +131,7 @@ namespace Galviren.Devices.ServerService
         dupFactory.Opened += dupFactory_Opened;
         dupFactory.Faulted += dupFactory_Faulted;
 
-        ConnectionState = ConnectionStateType.Connecting;
+        ConnectionState = clientProxyInitialized ? ConnectionStateType.Reconnecting : ConnectionStateType.Connecting;
         dupFactory.Open();
 
         clientProxy = dupFactory.CreateChannel();
@@ -158,8 +158,7 @@ namespace Galviren.Devices.ServerService
       {
         ConnectionState = ConnectionStateType.Disconnected;
 
-        String.Format(Resources.MSS_ConnectionFailed2, urlAddress);
-        GlobalGalviren.HandleException(ex, false, ex.Message, TraceEventType.Error, null, null, DeviceCode);
+        GlobalGalviren.HandleException(ex, false, String.Format(Resources.MSS_ConnectionFailed2, urlAddress), TraceEventType.Error, null, null, DeviceCode);
         GlobalGalviren.RefreshFunction(false);
       }
     }
@@ -168,6 +167,7 @@ namespace Galviren.Devices.ServerService
     {
       if (dupFactory != null)
       {
+        dupFactory.Closed -= dupFactory_Closed;
         bool closedWell = false;
         try
         {
@@ -307,7 +307,7 @@ namespace Galviren.Devices.ServerService
               // Ukonči spojenie
               try
               {
-                Close();
+                ForceCloseProxy();
               }
               catch (Exception ex)
               {
@@ -316,6 +316,7 @@ namespace Galviren.Devices.ServerService
 
               // Vytvorí sa nové spojenie k serveru (s tým, že dochádza aj k prihláseniu k serveru)
               InitializeAndConnect(serverUrl);
+              controlConnectionArs.Reset();
 
               initConnection = false;
 
@@ -605,7 +606,7 @@ namespace Galviren.Devices.ServerService
       {
         try
         {
-          return dupFactory != null && dupFactory.State == CommunicationState.Opened;
+          return clientProxy is ICommunicationObject channel && channel.State == CommunicationState.Opened;
         }
         catch (Exception ex)
         {

@@ -361,7 +361,7 @@ namespace Galviren.Devices.ServerService
                     return;
                 }
 
-                MessagingSystemException mssException = packet.Data["mss-exception"] as MessagingSystemException;
+                MessagingSystemException mssException = packet.Data.GetValueOrDefault("mss-exception") as MessagingSystemException;
 
                 SarahJob job = SarahJob.DeserializeFromBase64(packet.Data["job"].ToStringOrDefault(), UTF8Encoding.Default);
 
@@ -588,7 +588,7 @@ namespace Galviren.Devices.ServerService
             var packet = NewPacket(destinationClientKey);
             packet.CommandText = "sarah-exception";
             packet.Data.Add("job", job.SerializeToBase64(UTF8Encoding.Default));
-            packet.Data.Add("exception", ex.SerializeToBase64(UTF8Encoding.Default));
+            packet.Data.Add("sarah-exception", ex.SerializeToBase64(UTF8Encoding.Default));
             InvokeSendPacket(packet);
         }
 
