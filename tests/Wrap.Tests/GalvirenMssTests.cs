@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text;
 using Galviren;
 using Galviren.Devices.ServerService;
-using Galviren.Models.Devices;
 using Sarah;
 using DeviceType = Sarah.DeviceType;
 using Command = Galviren.Command;

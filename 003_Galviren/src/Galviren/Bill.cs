@@ -9,7 +9,7 @@ namespace Galviren
     {
         public ItemType ItemType { get; set; }
         public string Name { get; set; }
-        public bool NameRight { get; set; }
+        public string NameRight { get; set; }
         public bool NameCenter { get; set; }
         public FontAttribute FontAtt { get; set; }
         public string Code { get; set; }
@@ -172,7 +172,10 @@ namespace Galviren
                                 Amount(-Math.Abs(discount.discountCash.Value)), item.DiscountItemFontAtt ?? item.FontAtt, settings, raw);
                         break;
                     default:
-                        AddText(lines, item.Name, item.FontAtt, settings, raw, item.NameCenter, item.NameRight);
+                        if (string.IsNullOrEmpty(item.NameRight))
+                            AddText(lines, item.Name, item.FontAtt, settings, raw, item.NameCenter, false);
+                        else
+                            AddPair(lines, item.Name, item.NameRight, item.FontAtt, settings, raw);
                         break;
                 }
                 AddText(lines, item.TextUnderItem, item.TextUnderItemFontAtt ?? item.FontAtt, settings, raw, false, false);

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Galviren.Models.Devices;
+using Galviren;
 using Newtonsoft.Json;
 
 namespace Sarah

@@ -1,6 +1,5 @@
 using System;
 using Galviren;
-using Galviren.Models.Devices;
 
 namespace Sarah
 {

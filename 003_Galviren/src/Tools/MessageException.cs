@@ -25,6 +25,15 @@ namespace Tools
         public TraceEventType EventTypeApp { get; set; }
         public string OriginalXml { get; set; }
         public int? CodeNumber { get; set; }
+
+        /// <summary>
+        /// CodeNumber under its other name.
+        /// </summary>
+        public int ErrorCode
+        {
+            get { return CodeNumber ?? 0; }
+            set { CodeNumber = value; }
+        }
     }
 
     /// <summary>
