@@ -4032,5 +4032,23 @@ namespace Wrap.Properties {
                 return ResourceManager.GetString("SarahConfigRecoveredFromBackup", resourceCulture);
             }
         }
+        
+        internal static string NoLogsAvailable {
+            get {
+                return ResourceManager.GetString("NoLogsAvailable", resourceCulture);
+            }
+        }
+        
+        internal static string RefreshBrowser {
+            get {
+                return ResourceManager.GetString("RefreshBrowser", resourceCulture);
+            }
+        }
+        
+        internal static string Service {
+            get {
+                return ResourceManager.GetString("Service", resourceCulture);
+            }
+        }
     }
 }

@@ -1,5 +1,3 @@
-using Callisto.Api.Data;
-
 using SQLite;
 
 namespace Wrap.Maui.Data;
