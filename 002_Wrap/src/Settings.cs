@@ -216,10 +216,8 @@ public static partial class Settings
     /// <summary>The global settings as a JSON object { "global.key": value }.</summary>
     public static string ExportGlobalBackupJson()
     {
-        var json = new JsonObject();
-        foreach (var (key, get, _) in GlobalBackupSettings)
-            json[key] = JsonValue.Create(get());
-        return json.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+        var values = GlobalBackupSettings.ToDictionary(s => s.Key, s => s.Get());
+        return JsonSerializer.Serialize(values, new JsonSerializerOptions { WriteIndented = true });
     }
 
     /// <summary>Sets the global settings present in the JSON; unknown keys and values of another type are skipped.</summary>

@@ -211,7 +211,7 @@ internal class ServiceState : IServiceState
 
 	public void SetLoggingMinimumLevel(LogLevel logLevel)
 	{
-
+		LogTools.SetLoggingMinimumLevel(logLevel);
 	}
 
 	public void SetPermissionRequestAnswer(PermissionRequestAnswer permissionRequestAnswer)
