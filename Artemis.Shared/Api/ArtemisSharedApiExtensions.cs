@@ -9,7 +9,7 @@ public static class ArtemisSharedApiExtensions
     /// Registers the cloud API clients as typed HttpClients (so the app's HttpClientFactory options, e.g. its
     /// User-Agent, apply). Their base URL comes from <see cref="IApiConfigBaseProvider"/>, which the app registers;
     /// the Drive client also needs the app's <see cref="IGoogleOAuthTokenProvider"/>. The actions, when given,
-    /// configure each client's builder.
+    /// configure each client's builder. The configuration holds nothing these clients read.
     /// </summary>
     public static IServiceCollection AddArtemisSharedApi(this IServiceCollection services, IConfiguration configuration,
         Action<IHttpClientBuilder>? configureAuth = null, Action<IHttpClientBuilder>? configureBackup = null,
