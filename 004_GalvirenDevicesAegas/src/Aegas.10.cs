@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Sarah.Models.Devices.Cash;
 using Tools;
 using Tools.Text;
 

@@ -1,10 +1,6 @@
 using Tools;
-using Tools.Diagnostics;
 using Tools.Text;
-using Tools.Devices;
 using Galviren.Devices.Aegas.Properties;
-using Sarah.Models;
-using Sarah.Models.Devices.Cash;
 
 namespace Galviren.Devices.Aegas
 {

@@ -1,11 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using Sarah.Device;
-using Sarah.Models.Devices;
 using Tools.ComponentModel;
-using Tools.ConvertObjects;
-using Tools.Exception;
 using Tools.Text;
 
 namespace Galviren.Devices.Aegas {
@@ -107,7 +103,19 @@ namespace Galviren.Devices.Aegas {
             cardPrintReportX = 0x66,
             cardPrintReportZ = 0x67,
             cardGetReportX = 0x68,
-            cardGetReportZ = 0x69
+            cardGetReportZ = 0x69,
+            setFiscalReceiptSC = paragonBegin,
+            closeFiskalReceipt = paragonEnd,
+            setCustomerID = setClientID,
+            setOriginalFiscalReceiptNumberAndDateTimeForCopy = 0xcd,
+            printTextInFiscalReceipt = printAnnouncement,
+            printText = printAnnouncementNF,
+            receiptPercentDiscount = itemDiscount2,
+            subTotalPercentDiscount = subTotalDiscount2,
+            returnableContainerReturn = itemReturn,
+            cashInOut = depositeInDrawer,
+            printSumReport = printReport,
+            printRecordedReport = 0x51
         }
 
         /// <summary>
@@ -139,7 +147,9 @@ namespace Galviren.Devices.Aegas {
         /// </summary>
         [ComVisible(false)]private enum PegasAdjustmentType {
             DiscountValue,
-            ChargeValue
+            ChargeValue,
+            DiscountPercent,
+            SurchargeValue
         }
         /// <summary>
         /// This is public while the sibling enums are private, so other code can hold a width

@@ -1,11 +1,8 @@
 using System;
 using System.Reflection;
 using Tools;
-using Tools.ConvertObjects;
-using Sarah.Models.Devices.Cash;
 using Galviren.Devices.Aegas.Properties;
 using Sarah;
-using Sarah.Models;
 
 namespace Galviren.Devices.Aegas
 {

@@ -1,4 +1,3 @@
-using Galviren.Models;
 using System;
 using System.Linq;
 using System.Xml.Serialization;
@@ -6,9 +5,7 @@ using Tools;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Galviren.Models.Devices;
-using Galviren.Tools;
 using Tools.ComponentModel;
-using Tools.OtherWin32API;
 
 namespace Galviren.Devices.Aegas
 {

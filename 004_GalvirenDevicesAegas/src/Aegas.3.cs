@@ -168,7 +168,7 @@ namespace Galviren.Devices.Aegas
                     {
                         var newBillItems = bill.ToStringList(new PegasEKasaBillFormatSettings(this, false, bill.TotalInfo));
 
-                        LowBeginReceipt(FiscalReceiptType.NonFiscalEmptySmart);
+                        LowBeginReceipt(FiscalReceiptType.NonFiscalEmptySmart, 0);
                         ShowProgressMethod(progress: 11);
                         int countOfBillItems = 0;
 
@@ -247,7 +247,7 @@ namespace Galviren.Devices.Aegas
                         SentAdditionalText(CommandCode.setAdditionalFooter, bill.FooterLines);
                     }
                     #endregion
-                    LowBeginReceipt((bill.BillType == BillType.Invoice ? FiscalReceiptType.TaxInvoice : FiscalReceiptType.Fiscal), config.HeaderBitmapId, bill.Guid, bill);
+                    LowBeginReceipt((bill.BillType == BillType.Invoice ? FiscalReceiptType.Invoice : FiscalReceiptType.Normal), config.HeaderBitmapId, bill.Guid, bill);
 
                     ShowProgressMethod(progress: 11);
 
@@ -360,12 +360,12 @@ namespace Galviren.Devices.Aegas
                             // LowPrintRecItem, not through adjustments.
                             if ((billItem.ItemIsDiscount || billItem.ItemIsSurcharge) && !billItem.ItemIsCoupon)
                             {
-                                LowPrintRecItemAdjustment(billItem.ItemIsSurcharge ? PegasAdjustmentType.SurchargeValue : PegasAdjustmentType.DiscountValue, nameItem, unitPrice, vatId.Ident, fontAtt: billItem.FontAtt, isVoid: needCashComplete);
+                                LowPrintRecItemAdjustment(billItem.ItemIsSurcharge ? PegasAdjustmentType.SurchargeValue : PegasAdjustmentType.DiscountValue, nameItem, unitPrice, vatId.Ident, fontAtt: billItem.FontAtt, isRefund: needCashComplete);
                             }
                             else
                             {
                                 LowPrintRecItem(needCashComplete, nameItem, amount, billItem.Quantity.GetValueOrDefault(), vatId.Ident, unitPrice, billItem.UnitText, fontAtt: billItem.FontAtt, billItem: billItem,
-                                    bill.BillType == BillType.Invoice ? FiscalReceiptType.TaxInvoice : FiscalReceiptType.Fiscal);
+                                    bill.BillType == BillType.Invoice ? FiscalReceiptType.Invoice : FiscalReceiptType.Normal);
 
                                 if (itemDiscountMountSum > 0)
                                 {
@@ -391,7 +391,7 @@ namespace Galviren.Devices.Aegas
                                                 itemDiscountMountSum,
                                                 GetVatId(billItem.DiscountItem.dph.Value.GetValueOrDefault()).Ident,
                                                 fontAtt: billItem.DiscountItemFontAtt,
-                                                isVoid: needCashComplete
+                                                isRefund: needCashComplete
                                             );
                                         }
                                         else
@@ -465,7 +465,7 @@ namespace Galviren.Devices.Aegas
                                 string itemDiscountText = $"   Zľava  " +
                                     $"{(Config.DiscountShowPercentage ? $" {_discountPr.ToString("0.00")}%" : "")}";
 
-                                LowPrintRecItemAdjustment(PegasAdjustmentType.DiscountValue, itemDiscountText, discountFee.DiscountCash, discountFee.DiscountDph.Ident, fontAtt: bill.EndDiscountFontAtt, isVoid: needCashComplete);
+                                LowPrintRecItemAdjustment(PegasAdjustmentType.DiscountValue, itemDiscountText, discountFee.DiscountCash, discountFee.DiscountDph.Ident, fontAtt: bill.EndDiscountFontAtt, isRefund: needCashComplete);
                             }
                             else
                             {
@@ -786,7 +786,7 @@ namespace Galviren.Devices.Aegas
             try
             {
                 LowClearSendPacket();
-                LowBeginReceipt(FiscalReceiptType.NonFiscalEmptySmart);
+                LowBeginReceipt(FiscalReceiptType.NonFiscalEmptySmart, 0);
                 ResetFontAttribute();
 
 

@@ -1,5 +1,4 @@
 using Sarah;
-using Tools.Exceptions;
 
 namespace Galviren.Devices.Aegas
 {

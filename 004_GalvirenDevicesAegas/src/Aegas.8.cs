@@ -1,6 +1,4 @@
 using Tools;
-using Tools.ConvertObjects;
-using Sarah.Models.Devices.Info;
 using Galviren.Devices.Aegas.Properties;
 
  
@@ -60,6 +58,11 @@ namespace Galviren.Devices.Aegas
       public bool TestModeOn { get; set; }
 
       public string FirmwareVersion { get; set; }
+
+      public override string ToString()
+      {
+        return $"Stav zariadenia: {(StatusS == 1 ? "prihlásený do servisu" : StatusS.ToString())}{(TestModeOn ? ", testovací mód" : "")}";
+      }
     }
   }
 }

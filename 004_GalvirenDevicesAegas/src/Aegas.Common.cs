@@ -1,13 +1,7 @@
 using System.Text;
 using Tools;
-using Tools.ConvertObjects;
-using Tools.Exception;
-using Tools.Diagnostics;
 using Tools.Text;
-using Sarah.Models.Devices.Cash;
 using Galviren.Devices.Aegas.Properties;
-using Sarah.Models.Devices.Info;
-using Sarah.Models;
 using Newtonsoft.Json;
 
 namespace Galviren.Devices.Aegas

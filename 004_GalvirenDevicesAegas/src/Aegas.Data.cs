@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Tools;
-using Tools.ConvertObjects;
 
 namespace Galviren.Devices.Aegas
 {

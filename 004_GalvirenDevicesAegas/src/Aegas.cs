@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Serialization;
 using Tools;
-using Tools.ConvertObjects;
 using Tools.Text;
 
 namespace Galviren.Devices.Aegas
@@ -140,7 +139,7 @@ namespace Galviren.Devices.Aegas
         /// </summary>
         public PayData PayExecute(PayData payData)
         {
-            bool isCancel = false;
+            bool isCancel = payData.PayMode == PayMode.Cancel;
             try
             {
                 if (payData.PayMode == PayMode.Reservation)
@@ -271,7 +270,7 @@ namespace Galviren.Devices.Aegas
                             {
                                 if (GlobalGalviren.IsDebugMode)
                                 {
-                                    GlobalGalviren.ServerManager.LogAction(string.Format(Properties.PegasResources.PayTeyaTransactionState, o_transData.ToString()));
+                                    GlobalGalviren.ServerManager.LogAction(string.Format(Properties.PegasResources.PayTeyaTransactionState, o_transData.GetStatusText(), null, o_transData.GetDataValue<string>("C"), transactionId, o_transData.GetDataValue<string>("A"), o_transData.GetDataValue<string>("RC"), o_transData.GetStatusReasonText(), o_transData.GetDataValue<string>("t"), null, o_transData.GetDataValue<string>("TID")));
                                 }
                                 if (o_transData != null)
                                 {
@@ -379,7 +378,7 @@ namespace Galviren.Devices.Aegas
                 // the terminal tip taken off. Example: suma 12.00 and tip 2.00 sent, terminal C
                 // 13.00 and TIP 3.00, gives 10.00 against 10.00, so there is no warning.
                 decimal payDataAmount = payData.suma - payData.tip;
-                payData.tip = transData.GetDataValue<decimal>("TIP");
+                payData.tip = transData.GetDataValue<decimal>("Tip");
                 payData.tip_zariadenie = payData.tip > 0;
                 decimal responseAmount = transData.GetDataValue<decimal>("C") - payData.tip;
                 if (payData.odpoved == PayResult.Succ
@@ -601,7 +600,7 @@ namespace Galviren.Devices.Aegas
             {
                 // The headline is added only when there is status text. Its prefix depends on
                 // isCancel.
-                str = (isCancel ? Galviren.Devices.Aegas.Properties.PegasResources.PayTeyaPrintStorno : Galviren.Devices.Aegas.Properties.PegasResources.PayTeyaPrintPayment) + " " + str;
+                str = string.Format(isCancel ? Galviren.Devices.Aegas.Properties.PegasResources.PayTeyaPrintStorno : Galviren.Devices.Aegas.Properties.PegasResources.PayTeyaPrintPayment, str);
                 printPaper.BillItems.Add(new BillItem() { ItemType = ItemType.NormalText, NameCenter = true, Name = str, FontAtt = biiger_font });
             }
             str = paymentData.GetStatusReasonText();

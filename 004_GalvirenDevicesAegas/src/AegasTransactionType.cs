@@ -1,4 +1,3 @@
-using LocalizedAttributes;
 using System.ComponentModel;
 
 namespace Galviren.Devices.Aegas

@@ -1,8 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Sarah.Exceptions;
-using Sarah.Models;
 
 namespace Galviren.Devices.Aegas
 {
@@ -971,10 +969,10 @@ namespace Galviren.Devices.Aegas
         /// <summary>
         /// Kontrolný riadok (typ + riadok kde je skupina).
         /// </summary>
-        [LocalizedDisplayName("PayTermConfigTestLink", typeof(Galviren.Devices.Aegas.Properties.PegasResources))]
+        [LocalizedDisplayName("PayTermConfigCheckLine", typeof(Galviren.Devices.Aegas.Properties.PegasResources))]
         [Tools.ComponentModel.Design.OrderProperty(405)]
         [LocalizedCategory("5. ", "PayTermConfigBasicCategory", typeof(Galviren.Devices.Aegas.Properties.PegasResources))]
-        [LocalizedDescription("PayTermConfigTestLinkDesc", typeof(Galviren.Devices.Aegas.Properties.PegasResources))]
+        [LocalizedDescription("PayTermConfigCheckLineDesc", typeof(Galviren.Devices.Aegas.Properties.PegasResources))]
         [System.ComponentModel.Browsable(true)]
         public int CheckLine
         {

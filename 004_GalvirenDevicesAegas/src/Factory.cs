@@ -1,7 +1,5 @@
 using Galviren.Devices;
 using Tools.ComponentModel;
-using Tools.Connections;
-using Sarah.DataAdapter;
 
 
 namespace Galviren.Devices.Aegas

@@ -94,7 +94,7 @@ namespace Galviren.Devices.Aegas
         int statusCode = this.GetDataValue<int>("TR");
         if (statusCode == 0)
         {
-          return PegasResources.PayTeyaApproved;
+          return string.Format(PegasResources.PayTeyaApproved, this.GetDataValue<string>("A"));
         }
         return PegasResources.PayTeyaDecline;
       }

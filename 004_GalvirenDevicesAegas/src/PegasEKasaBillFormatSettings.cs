@@ -1,5 +1,3 @@
-using Sarah.Tools.Ext;
-using Tools.Connections;
 
 namespace Galviren.Devices.Aegas
 {

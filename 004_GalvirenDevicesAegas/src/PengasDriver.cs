@@ -1,4 +1,3 @@
-using LocalizedAttributes;
 using Newtonsoft.Json;
 using System;
 
