@@ -21,7 +21,7 @@ namespace Galviren.Devices.Aegas
         // Only a positive width overrides the line length; null or 0 keeps the attribute's value.
         if (normalFontLineLength != null && normalFontLineLength.Value > 0)
         {
-          this.Props = this.Props;
+          this.Props = GlobalSarah.GetAtt<CashPrinterTypeAttribute>(this.Type, this.defPrinter);
           this.Props.FontALineLength = normalFontLineLength.Value;
         }
       }

@@ -85,7 +85,7 @@ public class AegasTests
     [Fact]
     public void NonFiscalSlipIsPrintedWithItsCopies()
     {
-        var (driver, pegas) = CreateDevice();
+        var (driver, pegas) = CreateDevice(c => c.NormalLineLength = 24);
         var bill = new Bill
         {
             NonFiscal = true,
@@ -101,7 +101,7 @@ public class AegasTests
         Assert.Empty(pegas.Documents);
         Assert.Equal(2, pegas.Slips.Count);
         Assert.All(pegas.Slips, s => Assert.Contains("Objednávka", s));
-        Assert.Matches(@"Stôl 4 +2 x polievka", pegas.Slips[0]);
+        Assert.Contains("\nStôl 4      2 x polievka\n", pegas.Slips[0]); // on the configured 24 characters
     }
 
     [Theory]
