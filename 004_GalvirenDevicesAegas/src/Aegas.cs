@@ -376,7 +376,7 @@ namespace Galviren.Devices.Aegas
                 payData.referencia = transData.GetDataValue<string>("S");
                 // The expected amount excludes the tip the caller sent. The response amount has
                 // the terminal tip taken off. Example: suma 12.00 and tip 2.00 sent, terminal C
-                // 13.00 and TIP 3.00, gives 10.00 against 10.00, so there is no warning.
+                // 13.00 and Tip 3.00, gives 10.00 against 10.00, so there is no warning.
                 decimal payDataAmount = payData.suma - payData.tip;
                 payData.tip = transData.GetDataValue<decimal>("Tip");
                 payData.tip_zariadenie = payData.tip > 0;
