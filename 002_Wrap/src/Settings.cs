@@ -27,6 +27,8 @@ public static partial class Settings
     public static string WebBasicCoreDomain { get => GetString("webBasicCoreDomain", "lorvito.com"); set => SetOrRemove("webBasicCoreDomain", value); }
     // API host name: ServiceURL = protocol + WebApiUrl + "." + WebBasicCoreDomain (SignInPageViewModel).
     public static string WebApiUrl { get => GetString("webApiUrl", "app-api"); set => SetOrRemove("webApiUrl", value); }
+    // Base URL of the cloud API the Artemis clients call (DeviceSettings); by default the API host the sign-in names.
+    public static string ArtemisApiUrl { get => GetString("artemisApiUrl", WebCoreProtocol + WebApiUrl + "." + WebBasicCoreDomain); set => SetOrRemove("artemisApiUrl", value); }
     public static string SupportEmail { get => GetString("supportEmail"); set => SetOrRemove("supportEmail", value); }
     public static bool AlwaysLogin { get => Preferences.Get("alwaysLogin", false); set => Preferences.Set("alwaysLogin", value); }
     public static string AlwaysLoginUserGuid { get => GetString("alwaysLoginUserGuid"); set => SetOrRemove("alwaysLoginUserGuid", value); }

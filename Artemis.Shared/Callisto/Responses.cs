@@ -21,4 +21,6 @@ public class ApiTokenResponse
 public class ApiRegisterDeviceResponse
 {
     public string Message { get; set; }
+    /// <summary>The device's token (Guid = the device id), as the sign-in service issues it.</summary>
+    public Artemis.Shared.Data.CredentialsTokenBase DeviceCredentials { get; set; }
 }

@@ -40,7 +40,7 @@ public static class OldApiRoutes
             if (state.Caller(request, "user") is not { } t) return Results.Unauthorized();
             if (deviceId.Length == 0) return Results.BadRequest(new { message = "No device id" });
             state.Device(t.AppIdent, deviceId);
-            return Results.Ok(new { message = "Device registered" });
+            return Results.Ok(new { message = "Device registered", deviceCredentials = state.Issue("device", deviceId, t.AppIdent) });
         });
 
         api.MapPut("/device/name", (NameBody body, HttpRequest request) => DeviceCall(request, d => d.Name = body.Name ?? d.Name));

@@ -11,14 +11,7 @@ using Newtonsoft.Json;
 using Callisto.Api.Core;
 using Callisto.Api.Data.Response;
 using Artemis.Shared.Api;
-using Artemis.Shared.Api.Client;
-using Artemis.Shared.Models;
-using Artemis.Shared.Models.Auth;
-using Artemis.Shared.Models.Devices;
-using Artemis.Shared.Helpers;
 using Sarah;
-using Sarah.Models;
-using Sarah.Models.Device;
 using Wrap.Models;
 using Wrap.Properties;
 using Wrap.Services;
@@ -636,6 +629,21 @@ public class ApiServices
             return ret;
         }
 
+        // The user token comes with the device token; the device token alone. The refresh token is sent when there is one.
+        var credentials = deviceToken == null ? _apiConfig?.Credentials : _personService.UserCredentials;
+        var refreshed = await _localAuthService.RefreshAccessToken(string.IsNullOrEmpty(credentials?.RefreshToken) ? token : credentials.RefreshToken, DeviceID, Settings.AppIdent);
+        if (refreshed == null)
+        {
+            ret.ErrorType = TraceEventType.Error;
+            ret.Message = "Can´t refresh token";
+            ret.ErrorNo = 1;
+            return ret;
+        }
+
+        if (deviceToken == null) _apiConfig.UpdateCredentials(refreshed);
+        else _personService.SetUser(_personService.User, refreshed);
+        ret.Response = true;
+        ret.ErrorType = TraceEventType.Information;
         return ret;
     }
 
@@ -715,6 +723,9 @@ public class ApiServices
         // Registration needs an active user token, since the user token authorises the request.
         if (string.IsNullOrEmpty(URL) || !this.IsActiveUser)
         {
+            ret.ErrorType = TraceEventType.Error;
+            ret.Message = AppResources.DeviceRegMsg3;
+            ret.ErrorNo = 1;
             return ret;
         }       
 
@@ -724,6 +735,9 @@ public class ApiServices
             var dataResponse = await CoreRequest.RegisterDeviceAsync(TokenUser);
             if (dataResponse.IsSuccessStatusCode)
             {
+                // The device credentials are kept as the sign-in keeps them (LocalAuthService.RegisterDevice).
+                await _localAuthService.SetCredentialsToPreferences(DeviceID, dataResponse.Response.DeviceCredentials);
+                _apiConfig.UpdateCredentials(dataResponse.Response.DeviceCredentials);
                 ret.Response = true;
                 ret.ErrorType = TraceEventType.Information;                
                 ret.Message = AppResources.DeviceRegMsg2;
@@ -812,14 +826,14 @@ public class ApiServices
                     // A failed upload is logged and the loop goes on to the next device.
                     if (!configResponse.IsOk())
                     {
-                        App.Log?.LogWarning("Can´t upload device configuration. " + configResponse.Message);
+                        LogTools.Log?.LogWarning("Can´t upload device configuration. " + configResponse.Message);
                     }                    
                 }
             });
         }
         catch (Exception e)
         {
-            App.Log?.LogError("Can´t upload devices configurations", e);
+            LogTools.Log?.LogError("Can´t upload devices configurations", e);
         }
     }
 

@@ -10,7 +10,6 @@ using SQLite;
 using Wrap.Properties;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Wrap.Maui.Services;
 
 namespace Wrap.Services;
 
@@ -470,7 +469,7 @@ internal sealed class BackupDataService : IBackupDataService
 			Directory.CreateDirectory(tempDir);
 
 			// ======================= Fáza 1: Download zálohy z GD =======================
-			progress.ReportStep(1, 2, AppResources.RestoreProgressDownload);
+			progress.ReportStep(1, 4, AppResources.RestoreProgressDownload);
 
 			var (ok, meta) = await _driveService.DownloadFileAsync(fileId, zipPath, ct).ConfigureAwait(false);
 			if (!ok)
@@ -514,7 +513,7 @@ internal sealed class BackupDataService : IBackupDataService
 			ct.ThrowIfCancellationRequested();
 
 			// ======================= Fáza 4: Obnova =======================
-			progress.ReportStep(2, 2, AppResources.RestoreProgressApply);
+			progress.ReportStep(4, 4, AppResources.RestoreProgressApply);
 			await ApplyZipRestoreAsync(zipPath, progress, ct).ConfigureAwait(false);
 		}
 		catch (Exception ex) when (ex is not OperationCanceledException)
@@ -528,26 +527,21 @@ internal sealed class BackupDataService : IBackupDataService
 		}
 	}
 
-	/// <summary>Zmaze stare backupy z priecinka, ponecha zalohy z poslednych `keepDays` dni (podla datumu poslednej zmeny).</summary>
-	private void CleanupOldLocalBackups(string folderPath, int keepDays)
+	/// <summary>Zmaze stare backupy tejto prevadzky a zariadenia z priecinka, ponecha `keepCount` najnovsich (podla datumu poslednej zmeny).</summary>
+	private void CleanupOldLocalBackups(string folderPath, int keepCount)
 	{
 		try
 		{
-			// Files are grouped by the UTC calendar day of their last write, so keepCount counts
-			// days, not files. For example, with keepCount 3 and backups on five distinct days,
-			// every file from the two oldest days is deleted, however many each day holds.
-			var all = Directory.GetFiles(folderPath, "backup.*.zip")
+			var all = Directory.GetFiles(folderPath, string.Format(ZipFileNameFormat, SanitizeFileNamePart(_config.AppIdent ?? "local"), SanitizeFileNamePart(_config.DeviceId), "*"))
 				.Select(f => new FileInfo(f))
 				.OrderByDescending(f => f.LastWriteTimeUtc)
-				.GroupBy(f => f.LastWriteTimeUtc.Date)
-				.OrderByDescending(g => g.Key)
 				.ToList();
 
-			// When there are no more day groups than the limit, nothing is deleted.
-			if (all.Count <= keepDays)
+			// When there are no more files than the limit, nothing is deleted.
+			if (all.Count <= keepCount)
 				return;
 
-			var toDelete = all.Skip(keepDays).SelectMany(g => g).ToList();
+			var toDelete = all.Skip(keepCount).ToList();
 			foreach (var f in toDelete)
 			{
 				// A single file that cannot be deleted is logged and skipped, and the rest are
@@ -1032,7 +1026,7 @@ internal sealed class BackupDataService : IBackupDataService
 						ct: ct)
 					.ConfigureAwait(false))?.Response?.AsReadOnly();
 
-			return list ?? Array.Empty<BackupMetadataDto>();
+			return list ?? (IReadOnlyList<BackupMetadataDto>)Array.Empty<BackupMetadataDto>();
 		}
 		catch (Exception ex)
 		{

@@ -81,6 +81,8 @@ public class LocalAuthService : ILocalAuthService
 			{
 				dataLogin = userLoginOnlineResult.Response;
 				if (dataLogin is not null && dataLogin.User is not null) dataLogin.IsOffline = userLoginOnlineResult.IsOffline;
+				// The local DB keeps the password's hash for the offline login below.
+				if (dataLogin?.User is not null) dataLogin.User.PasswordHash = Wrap.Maui.Data.LocalDbIndex.HashSecret(password);
 			}
 			else if (userLoginOnlineResult.Error?.Code == 404)
 			{
@@ -135,6 +137,7 @@ public class LocalAuthService : ILocalAuthService
 			{
 				dataLogin = userLoginOnlineResult.Response;
 				if (dataLogin is not null && dataLogin.User is not null) dataLogin.IsOffline = userLoginOnlineResult.IsOffline;
+				if (dataLogin?.User is not null) dataLogin.User.PinHash = Wrap.Maui.Data.LocalDbIndex.HashSecret(pin);
 			}
 			else if (userLoginOnlineResult.Error?.Code == 404)
 			{

@@ -1,4 +1,7 @@
+using Artemis.Shared;
+using Artemis.Shared.Api;
 using Artemis.Shared.Data;
+using Wrap.Maui.Data;
 
 namespace Wrap.Services;
 
@@ -57,7 +60,9 @@ public interface ICustomPreferences
 /// <summary>Sign-in against the cloud and the local DB, and the tokens kept for it (LocalAuthService).</summary>
 public interface ILocalAuthService
 {
+    IApiConfigBaseProvider ConfigDeviceAuth { get; }
     bool IsActiveConfigDeviceAuth { get; }
+    Task<ApiResponseBase> IsValidUrlAsync(string appIdent, CancellationToken token = default);
     Task<User> LoadUserFromDB(string guid, bool loadFromServer, CancellationToken token = default);
     Task<LoginUserCredentials> LoginUser(string email, string password, bool loadFromServer, string appIdent, string? deviceId = null, CancellationToken token = default);
     Task<LoginUserCredentials> LoginUserPin(string pin, string accessToken, bool loadFromServer, string appIdent, string? deviceId = null, CancellationToken token = default);
@@ -70,6 +75,42 @@ public interface ILocalAuthService
     Task LogOutUser(IAuthPerson personService);
     Task<CredentialsTokenBase> RefreshAccessToken(string accessToken, string deviceId, string appIdent, CancellationToken token = default);
     Task<CredentialsTokenBase> RefreshAccessToken(string accessToken, string deviceId, string appIdent, string storedUnderGuid, CancellationToken token = default);
+    Task<EnsureCredentialsResult> EnsureDeviceAuthAsync(string appIdent, string deviceId, string subjectId, CancellationToken token = default);
+}
+
+/// <summary>Backup to the cloud, Google Drive or a folder, and restore from them (BackupDataService).</summary>
+public interface IBackupDataService
+{
+    Task<BackupRestorePreview?> GetCloudApiRestorePreviewAsync(string backupId, CancellationToken ct);
+    Task<BackupUploadResponseDto?> BackupToCloudAsync(IProgress<ProgressInfo>? progress, CancellationToken ct);
+    Task BackupToLocalAsync(string destFolderPath, int keepCount, IProgress<ProgressInfo>? progress, CancellationToken ct);
+    Task BackupToGoogleDriveAsync(int keepCount, IProgress<ProgressInfo>? progress, CancellationToken ct);
+    Task<IReadOnlyList<GoogleDriveFileDto>> ListGoogleDriveBackupsAsync(int takeCount, int skipCount = 0, string? filterAppIdent = null, string? filterDeviceId = null, string? filterDeviceName = null, CancellationToken ct = default);
+    Task RestoreFromGoogleDriveAsync(string fileId, IProgress<ProgressInfo>? progress, CancellationToken ct);
+    Task RestoreFromCloudAsync(string backupId, IProgress<ProgressInfo>? progress, CancellationToken ct);
+    Task RestoreFromZipAsync(string zipFilePath, IProgress<ProgressInfo>? progress, CancellationToken ct);
+    Task<IReadOnlyList<BackupMetadataDto>> ListCloudApiBackupsAsync(int take, int skip, string? filterDeviceId = null, string? filterDeviceName = null, CancellationToken ct = default);
+}
+
+/// <summary>What a restore of one backup would meet: its metadata and the issues found in it.</summary>
+public class BackupRestorePreview
+{
+    public BackupUploadMetadataDto Metadata { get; init; } = null!;
+    public List<BackupRestoreIssue> Issues { get; init; } = new();
+}
+
+public class BackupRestoreIssue
+{
+    public BackupRestoreIssueSeverity Severity { get; init; }
+    public string Code { get; init; } = string.Empty;
+    public string Message { get; init; } = string.Empty;
+}
+
+/// <summary>An error blocks the restore; a warning is only shown.</summary>
+public enum BackupRestoreIssueSeverity
+{
+    Error,
+    Warning,
 }
 
 /// <summary>Local DB access for the sign-in (AuthDataProvider).</summary>
