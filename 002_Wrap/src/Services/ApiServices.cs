@@ -631,7 +631,7 @@ public class ApiServices
 
         // The user token comes with the device token; the device token alone. The refresh token is sent when there is one.
         var credentials = deviceToken == null ? _apiConfig?.Credentials : _personService.UserCredentials;
-        var refreshed = await _localAuthService.RefreshAccessToken(string.IsNullOrEmpty(credentials?.RefreshToken) ? token : credentials.RefreshToken, DeviceID, Settings.AppIdent);
+        var refreshed = await _localAuthService.RefreshAccessToken(string.IsNullOrEmpty(credentials?.RefreshToken) ? token : credentials.RefreshToken, DeviceID, credentials?.AppIdent);
         if (refreshed == null)
         {
             ret.ErrorType = TraceEventType.Error;
