@@ -629,7 +629,7 @@ public class ApiServices
             return ret;
         }
 
-        // The user token comes with the device token; the device token alone. The refresh token is sent when there is one.
+        // Called with the user token and the device token, or with the device token alone; the refresh token is sent when there is one.
         var credentials = deviceToken == null ? _apiConfig?.Credentials : _personService.UserCredentials;
         var refreshed = await _localAuthService.RefreshAccessToken(string.IsNullOrEmpty(credentials?.RefreshToken) ? token : credentials.RefreshToken, DeviceID, credentials?.AppIdent);
         if (refreshed == null)
