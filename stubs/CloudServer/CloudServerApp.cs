@@ -18,12 +18,15 @@ public static class CloudServerApp
         var dataDir = Path.GetFullPath(builder.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "CloudServer"));
         Directory.CreateDirectory(dataDir);
         var state = new CloudState(dataDir, int.TryParse(builder.Configuration["token-days"], out var days) ? days : 30);
+        builder.Services.AddSingleton(state);
+        builder.Services.AddSignalR();
 
         var app = builder.Build();
         app.Logger.LogInformation("Cloud stand-in, data folder {Dir}", dataDir);
         AuthRoutes.Map(app, state);
         OldApiRoutes.Map(app, state);
         StorageRoutes.Map(app, state);
+        SarahHub.Map(app);
         return app;
     }
 }

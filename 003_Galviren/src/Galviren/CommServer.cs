@@ -11,6 +11,8 @@ namespace Galviren
     public enum CommServerType
     {
         Fregy,
+        Http,
+        Pom,
     }
 
     /// <summary>

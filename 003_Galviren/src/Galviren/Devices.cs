@@ -38,6 +38,10 @@ namespace Galviren
     /// </summary>
     public interface IEKasaRegisterLocation
     {
+        /// <summary>
+        /// Registers the location in the register; an error is thrown (MessageException).
+        /// </summary>
+        void SetLocation(EKasaLocation location);
     }
 
     /// <summary>
@@ -61,5 +65,13 @@ namespace Galviren
     public interface ICashDrawer
     {
         bool ExtOpenCashDrawer();
+    }
+
+    /// <summary>
+    /// A device that hands whole jobs on (to another Sarah server).
+    /// </summary>
+    public interface IJobForwarder
+    {
+        AnswerCollection JobExecute(JobData jobData);
     }
 }

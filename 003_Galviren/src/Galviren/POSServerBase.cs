@@ -23,6 +23,8 @@ namespace Galviren
             var guid = GlobalSarah.ServerManager.JobQueue.Enqueue();
             try
             {
+                if (device.Driver is IJobForwarder forwarder)
+                    return forwarder.JobExecute(jobData);
                 return Execute(device, jobData);
             }
             finally

@@ -7,7 +7,7 @@ namespace Sarah
     /// <summary>
     /// One device of the config: its type, the codes jobs name it by, and the driver's own config.
     /// </summary>
-    public class ConfigDevice
+    public partial class ConfigDevice
     {
         public DeviceType DeviceType { get; set; }
 
@@ -20,7 +20,7 @@ namespace Sarah
     /// <summary>
     /// A device created from its config, with the driver the plug-in gave it.
     /// </summary>
-    public class OutputDevice : IOutputDevice
+    public partial class OutputDevice : IOutputDevice
     {
         public OutputDevice(ConfigDevice configDevice, Galviren.IOutputDriver driver)
         {

@@ -8,7 +8,7 @@ namespace Sarah
     /// <summary>
     /// Master configuration of the Sarah server (setting.sarah.json): server options and the device list.
     /// </summary>
-    public class ConfigDriver
+    public partial class ConfigDriver
     {
         public static string ConfigFileFullName { get; set; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sarah", "setting.sarah.json");
@@ -26,7 +26,7 @@ namespace Sarah
         /// The file existed but could not be read.
         /// </summary>
         [JsonIgnore]
-        public bool LoadFailed { get; private set; }
+        public bool LoadFailed { get; set; }
 
         private static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings { Formatting = Formatting.Indented };
 

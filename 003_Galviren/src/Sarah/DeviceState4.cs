@@ -21,6 +21,8 @@ namespace Sarah
         public string EventText { get; private set; }
         public TraceEventType EventType { get; private set; }
         public bool DeviceConnected { get; private set; }
+        public System.Collections.Generic.List<string> DeviceCodes { get; set; }
+        public bool DeviceTestMode { get; set; }
 
         protected virtual IOutputDevice Sender => null;
 

@@ -4,6 +4,28 @@ namespace Sarah
     {
         None,
         Aegas,
+        EcrDevice,
+        PC3000,
+        POSClient,
+        FiskalPRO,
+        DisplayPortos,
+        FiskalProPay,
+        P3Pay,
+        MPosPay,
+        OneposPay,
+        EKasaCRPOS,
+        DeviceIdAEYA,
+        EcrECRv2,
+        PayTerm,
+        EcrTBcloud,
+        EcrECRclasic,
+        CashPrinter,
+        CPayMessages,
+        Scanner,
+        CashDrawer,
+        ElcomWeightScale,
+        POSINServer,
+        SarahClient,
     }
 
     /// <summary>
@@ -13,6 +35,10 @@ namespace Sarah
     {
         MessagingClient,
         MSS,
+        HttpServer,
+        PomServer,
+        PosApiClient,
+        FullClient,
     }
 
     /// <summary>
@@ -33,7 +59,7 @@ namespace Sarah
     /// <summary>
     /// Place of an eKasa cash register (GPS, address or description).
     /// </summary>
-    public class EKasaLocation
+    public partial class EKasaLocation
     {
         public EKasaLocationType Type { get; set; }
         public decimal Longitude { get; set; }

@@ -12,7 +12,7 @@ namespace Sarah
     /// Global state of the Sarah device server: config, server manager, events, output devices, logging.
     /// Galviren.GlobalGalviren is the same class under its second name.
     /// </summary>
-    public class GlobalSarah
+    public partial class GlobalSarah
     {
         protected GlobalSarah()
         {

@@ -6,7 +6,7 @@ namespace Sarah
     /// <summary>
     /// Events through which the device and comm plug-ins (Factory.Init) supply configs, drivers and servers.
     /// </summary>
-    public class SarahGlobalEvents
+    public partial class SarahGlobalEvents
     {
         public class InitDeviceArgs : EventArgs
         {

@@ -2,13 +2,14 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 
 namespace Sarah.ProcessingData
 {
     /// <summary>
     /// Runs the comm servers of Sarah; keeps the server log and the queue of running jobs.
     /// </summary>
-    public class ServerManager
+    public partial class ServerManager
     {
         private const int MaxLogLines = 1000;
         private static readonly List<string> logData = new List<string>();
@@ -23,11 +24,14 @@ namespace Sarah.ProcessingData
             var line = DateTime.Now.ToString("HH:mm:ss.fff") + " " + message;
             lock (logData)
             {
-                logData.Add(line);
+                // newest first: the log page shows the first lines
+                logData.Insert(0, line);
                 if (logData.Count > MaxLogLines)
-                    logData.RemoveAt(0);
+                    logData.RemoveAt(logData.Count - 1);
             }
             Trace.WriteLine(line);
+            WriteLogger(message);
+            LogDataChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public static List<string> GetLogData()
@@ -45,6 +49,16 @@ namespace Sarah.ProcessingData
         private readonly ConcurrentDictionary<string, DateTime> jobs = new ConcurrentDictionary<string, DateTime>();
 
         public IEnumerable<string> EnqueuedGuids => jobs.Keys;
+
+        /// <summary>
+        /// The job running longest (null when none runs).
+        /// </summary>
+        public object ActiveItem => jobs.OrderBy(j => j.Value).Select(j => j.Key).FirstOrDefault();
+
+        /// <summary>
+        /// The jobs besides ActiveItem.
+        /// </summary>
+        public int QueueLength => Math.Max(0, jobs.Count - 1);
 
         internal string Enqueue()
         {
