@@ -11,6 +11,7 @@ using Command = Galviren.Command;
 namespace Wrap.Tests;
 
 // L3 (MSS / Fregy messaging) and the Sarah core it runs jobs through (L1).
+[Collection("Sarah core")]
 public class GalvirenMssTests
 {
     [Fact]

@@ -41,7 +41,7 @@ namespace Galviren.Comm.HttpServer
     {
         private string instanceId = "srh";
         private Func<string> appIdent = () => GlobalSarah.Config?.AppIdent;
-        private ushort port = 21210;
+        private ushort? port;
         private bool publishInMdns;
         private string basePath = "/api/v1";
         private Func<byte[]> certificate;
@@ -70,7 +70,10 @@ namespace Galviren.Comm.HttpServer
             certificate = pfx;
         }
 
-        public ushort Port => port;
+        /// <summary>
+        /// The port SetConfig gave, else the config's POSServerPort.
+        /// </summary>
+        public ushort Port => port ?? (ushort)(GlobalSarah.Config?.POSServerPort ?? 21210);
 
         /// <summary>
         /// https on the LAN listener; localhost is always plain http.
@@ -81,7 +84,7 @@ namespace Galviren.Comm.HttpServer
         {
             if (IsRunning)
                 return Task.CompletedTask;
-            var prefix = string.Format("{0}://{1}:{2}{3}/", UseHttps ? "https" : "http", publishInMdns ? "+" : "127.0.0.1", port, basePath == "/" ? "" : basePath);
+            var prefix = string.Format("{0}://{1}:{2}{3}/", UseHttps ? "https" : "http", publishInMdns ? "+" : "127.0.0.1", Port, basePath == "/" ? "" : basePath);
             if (UseHttps)
             {
                 var bytes = certificate?.Invoke() ?? throw new Tools.MessageException("HTTPS: no certificate.");
