@@ -58,8 +58,9 @@ public class SarahCoreTests : IDisposable
         {
             HttpServer = true,
             POSServerPort = port,
-            ConfigDevices = { new ConfigDevice { DeviceType = DeviceType.CashDrawer, Codes = { "DRAWER1" } }, client }
+            ConfigDevices = { new ConfigDevice { DeviceType = DeviceType.CashDrawer, Codes = { "DRAWER1" } }, client, new ConfigDevice { DeviceType = DeviceType.CashPrinter, Codes = { "PRINT1" } } }
         };
+        Galviren.Devices.Printers.Factory.Init();
         var setUp = new List<CommClientType>();
         EventHandler<SarahGlobalEvents.InitServerSetupCommArgs> onSetup = (s, e) => setUp.Add(e.ServerType);
         GlobalSarah.SarahEvents.InitServerSetupComm += onSetup;
@@ -77,6 +78,9 @@ public class SarahCoreTests : IDisposable
         Assert.True(GlobalSarah.ServerManager.IsAnyServerListening);
         Assert.Same(_drawer, GlobalSarah.OutputDevices[0].Driver);
         Assert.IsType<HttpPosClient>(GlobalSarah.OutputDevices[1].Driver);
+        // a device with no config gets its family's; with no driver its state says so
+        Assert.IsType<Galviren.Devices.Printers.CashPrinterConfig>(GlobalSarah.Config.ConfigDevices[2].ConfigDeviceInternal);
+        Assert.False(GlobalSarah.OutputDevices[2].DeviceState.DeviceConnected);
 
         using var http = new HttpClient();
         var state = await http.GetStringAsync($"http://127.0.0.1:{port}/api/v1/state");
