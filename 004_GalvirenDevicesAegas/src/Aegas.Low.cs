@@ -380,5 +380,10 @@ namespace Galviren.Devices.Aegas
         {
             throw new CommunicationException($"Chyba PPEKK {code}.") { ErrorCode = code };
         }
+
+        /// <summary>
+        /// Zápis polohy pokladnice (IEKasaRegisterLocation).
+        /// </summary>
+        public void SetLocation(EKasaLocation location) => LowSetLocation(location);
     }
 }
