@@ -3,7 +3,6 @@ using System.Diagnostics;
 using Wrap.Services;
 using Microsoft.Maui.Networking;
 using Artemis.Shared.Api;
-using Callisto.Api.Data.Models.util;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Extensions.DependencyInjection;
@@ -129,6 +128,12 @@ public abstract partial class BaseViewModel : ObservableObject, INavigationHandl
     }
 
     public event EventHandler<bool>? IsInternetChanged;
+
+    private void Connectivity_ConnectivityChanged(object? sender, ConnectivityChangedEventArgs e)
+    {
+        IsInternet = e.NetworkAccess > NetworkAccess.Local;
+        IsInternetChanged?.Invoke(this, IsInternet);
+    }
 
     /// <summary>
     /// Kam vedie tlacidlo Help tejto obrazovky. Predvolene

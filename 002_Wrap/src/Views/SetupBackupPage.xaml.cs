@@ -5,7 +5,7 @@ namespace Wrap.Views;
 /// <summary>
 /// Page for managing Backup &amp; Restore.
 /// </summary>
-public partial class SetupBackupPage : global::Wrap.Views.BaseContentPage
+public partial class SetupBackupPage : BaseContentPage
 {
     /// <summary>
     /// Wires each control to the view model in code, using typed lambda bindings that resolve
