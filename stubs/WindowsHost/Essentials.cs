@@ -1,5 +1,6 @@
 // Stands in for MAUI's Windows platform layer at start-up: installs the Essentials of this machine
-// (Preferences, SecureStorage, FileSystem, Connectivity, DeviceInfo, DeviceDisplay, AppInfo) and the
+// (Preferences, SecureStorage, FileSystem, Connectivity, DeviceInfo, DeviceDisplay, AppInfo,
+// Launcher and Browser) and the
 // main-thread dispatcher. On net10.0 MAUI's own Essentials throw NotImplementedInReferenceAssembly;
 // MAUI only exposes internal SetDefault/SetCurrent hooks for them, reached here by reflection.
 using System;
@@ -51,6 +52,9 @@ public static class Essentials
             SetHook(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
             SetHook(typeof(DeviceDisplay), "SetCurrent", new HostDeviceDisplay());
             SetHook(typeof(AppInfo), "SetCurrent", new HostAppInfo());
+            var launcher = new HostLauncher();
+            SetHook(typeof(Launcher), "SetDefault", launcher);
+            SetHook(typeof(Browser), "SetDefault", launcher);
 
             var dispatcher = new HostDispatcher();
             MainDispatcher = dispatcher;
