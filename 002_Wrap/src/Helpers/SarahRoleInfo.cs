@@ -1,4 +1,5 @@
 using Sarah;
+using DeviceType = Sarah.DeviceType;
 
 namespace Wrap.Helpers
 {

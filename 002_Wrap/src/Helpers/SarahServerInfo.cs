@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Sarah;
-using Wrap.Extensions;
 using Wrap.Properties;
 
 namespace Wrap.Helpers

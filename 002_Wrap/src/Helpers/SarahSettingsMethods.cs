@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Sarah;
-using Wrap.Extensions;
 using Wrap.Properties;
 using Wrap.Services;
 

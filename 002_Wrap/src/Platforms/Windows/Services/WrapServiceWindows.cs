@@ -10,13 +10,10 @@ using Sarah;
 using Galviren.Comm.HttpServer;
 using Sarah.Core;
 using Galviren.Devices.Drawer;
-using Sarah.Drawer;
-using Sarah.GIB;
 using System.Collections.ObjectModel;
 using System.Net.NetworkInformation;
 using Wrap.Devices.Portos;
 using Wrap.Helpers;
-using Wrap.IconFonts;
 using Wrap.Jobs;
 using Wrap.ModelsMessages;
 using Wrap.Properties;
@@ -47,7 +44,7 @@ internal static class WrapServiceWindows
     {
         switch (action)
         {
-            case ServiceAction.Start: StartService(); break;
+            case ServiceAction.Start: StartService(userStart: true); break;
             case ServiceAction.Stop: StopSarahServer(); break;
             case ServiceAction.Restart: RestartSarahServer(); break;
             case ServiceAction.ReloadConfig: ReloadSarahConfigService(); break;
@@ -57,13 +54,17 @@ internal static class WrapServiceWindows
         IsSarahServerRunning ? ServiceStateEnum.Started : ServiceStateEnum.Stoped;
     public static ServiceStateEnum WrapServiceState() =>
         IsStarted ? ServiceStateEnum.Started : ServiceStateEnum.Stoped;
-    public static void StartService()
+    public static void StartService(bool userStart = false)
     {
         try
         {
             InitializeSarah();
             EnsureHostRunning();
-            StartSarahServer();
+            // At launch the server starts only when the settings allow its automatic start.
+            if (userStart || SarahStartupGate.CanAutoStart())
+                StartSarahServer();
+            else
+                LogTools.LogInfo(TAG, "Sarah auto-start blocked: " + SarahStartupGate.DescribeBlockedReason());
         }
         catch (Exception ex) {
             LogTools.LogError(TAG, $"Windows StartService failed: {ex}");
@@ -156,9 +157,20 @@ internal static class WrapServiceWindows
         Sarah.GlobalSarah.ServerManager.LoadNewConfig(false, false);
         Sarah.GlobalSarah.ServerManager.StartLog();
     }
+    /// <summary>
+    /// Runs the web page's job (a SarahJob as JSON) on the core off the caller's thread and sends
+    /// the answer (or the error) back to the page as SarahJobAnswerMessage (tag, JSON).
+    /// </summary>
     public static void SarahServiceJob(string jobJSON, string tag = "")
     {
-        LogTools.LogInfo(TAG, $"SarahServiceJob (Windows) — not implemented yet, tag={tag}");
+        LogTools.LogInfo(TAG, $"SarahServiceJob (Windows), tag={tag}");
+        Task.Run(() =>
+        {
+            object answer;
+            try { answer = Galviren.SarahJobRunner.Run(Newtonsoft.Json.JsonConvert.DeserializeObject<Galviren.SarahJob>(jobJSON), Galviren.CommServerType.Http); }
+            catch (Exception ex) { answer = new Galviren.SarahException { EventType = System.Diagnostics.TraceEventType.Error, Message = ex.Message }; }
+            WeakReferenceMessenger.Default.Send(new SarahJobAnswerMessage(Tuple.Create(tag, Newtonsoft.Json.JsonConvert.SerializeObject(answer))));
+        });
     }
 
     // ---------- internals ----------
@@ -391,7 +403,7 @@ internal static class WrapServiceWindows
         {
             LogTools.LogError(TAG, $"Server Sarah status changed {e.OldState} -> {e.NewState}");
             SarahServerErrorGuard.VerifyThenStop(
-                isServerRunning: () => IsSarahServerRunning,
+                isServerListening: () => IsSarahServerRunning,
                 stopServer: StopSarahServer,
                 log: msg => LogTools.LogInfo(TAG, msg));
         }
