@@ -129,7 +129,7 @@ public abstract partial class BaseViewModel : ObservableObject, INavigationHandl
 
     public event EventHandler<bool>? IsInternetChanged;
 
-    private void Connectivity_ConnectivityChanged(object? sender, ConnectivityChangedEventArgs e)
+    public virtual void Connectivity_ConnectivityChanged(object? sender, ConnectivityChangedEventArgs e)
     {
         IsInternet = e.NetworkAccess > NetworkAccess.Local;
         IsInternetChanged?.Invoke(this, IsInternet);
@@ -156,7 +156,7 @@ public abstract partial class BaseViewModel : ObservableObject, INavigationHandl
     {
         try
         {
-            if (_isInternet != null) Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+            if (_isInternet != null) { Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged; _isInternet = null; }
         }
         catch { }
     }

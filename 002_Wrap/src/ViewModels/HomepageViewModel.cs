@@ -1,4 +1,3 @@
-using Artemis.Shared.API;
 using AsyncAwaitBestPractices;
 using Callisto.Api.Data.Response;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Sarah;
 using Wrap.Helpers;
-using Wrap.Messages;
+using Wrap.ModelsMessages;
 using Wrap.Properties;
 using Wrap.ViewModels;
 

@@ -1,4 +1,3 @@
-using milavio;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Handlers;
 using Wrap.ViewModels;

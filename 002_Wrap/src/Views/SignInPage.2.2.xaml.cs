@@ -5,15 +5,6 @@ namespace Wrap.Views;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class SignInPage : BaseContentPage
 {
-    public SignInPage(ISignInService service, AccountsViewModel vm)
-    {
-        // BindingContext is assigned before InitializeComponent so XAML bindings resolve against
-        // the view model from the start.
-        Service = service;
-        BindingContext = ViewModel = vm;
-        InitializeComponent();
-    }
-
     private DataTemplate CreateTenantRowTemplate()
     {
         // Runs once per item: each row gets its own tap recognizer, and bindings resolve against

@@ -97,7 +97,7 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
     // Ak core este neexistuje (EnsureCoreWebView2Async nedobehol), URL sa ulozi a naviguje sa
     // po dokonceni init + bridge registracie. Inak priama navigacia.
     public void NavigateWhenReady(string url) {
-        var core = this.PlatformView?.CoreWebView2;
+        var core = (this.PlatformView as WebView2)?.CoreWebView2;
         if (_coreReady && core != null) {
             LogTools.LogInfo(TAG, $"Navigacia (core ready): {url.Split('?')[0] ?? url}");
             core.Navigate(url);
@@ -107,22 +107,24 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
         }
     }
 
-    protected override void ConnectHandler(WebView2 nativeView)
+    protected override object CreatePlatformView() => new WebView2();
+
+    protected override void ConnectHandler(object nativeView)
     {
         base.ConnectHandler(nativeView);
 
         if (nativeView is not null)
         {
-            InitializeWebViewAsync(nativeView);
+            InitializeWebViewAsync((WebView2)nativeView);
         }
     }
 
-    protected override void DisconnectHandler(WebView2 platformView)
+    protected override void DisconnectHandler(object platformView)
     {
         try
         {
             // Odstrani bridge z WebView pri DisconnectHandler (MAUI Handler lifecycle).
-            platformView?.CoreWebView2?.RemoveHostObjectFromScript(BridgeName);
+            (platformView as WebView2)?.CoreWebView2?.RemoveHostObjectFromScript(BridgeName);
         }
         catch (Exception ex)
         {
