@@ -9,7 +9,7 @@ namespace Wrap;
 /// again after the timeout), the control named by KeyFocus (or the key) gets the focus; a message
 /// without a key is shown as an alert.
 /// </summary>
-public class BaseContentPage : ContentPage
+public partial class BaseContentPage : ContentPage
 {
     private BaseViewModel? _viewModel;
 

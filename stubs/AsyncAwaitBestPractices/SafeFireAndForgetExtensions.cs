@@ -18,4 +18,16 @@ public static class SafeFireAndForgetExtensions
             onException(ex);
         }
     }
+
+    public static async void SafeFireAndForget<T>(this ValueTask<T> task, Action<Exception>? onException = null, bool continueOnCapturedContext = false)
+    {
+        try
+        {
+            await task.ConfigureAwait(continueOnCapturedContext);
+        }
+        catch (Exception ex) when (onException != null)
+        {
+            onException(ex);
+        }
+    }
 }

@@ -1,7 +1,7 @@
 namespace Wrap.Helpers;
 
 /// <summary>Addresses of the maker's web (help, licence, sign-up) and opening them in the browser.</summary>
-public static class WebUrl
+public static partial class WebUrl
 {
     /// <summary>The web page of a key, e.g. "posmanazer2.navody" (the site's "?key=" pages).</summary>
     public static string GetURL(string key) => $"https://www.{Settings.WebBasicCoreDomain}/?key={Uri.EscapeDataString(key)}";

@@ -635,7 +635,7 @@ public partial class HomePageViewModel : BaseViewModel
 
             IsUpdateInstalling = true;
             UpdateStatusText = AppResources.UpdateInstalling;
-            var result = await Services!.InstallAppUpdateAsync(_updateDownloadUrl, forceInstall: false);
+            var result = await Services!.InstallAppUpdateAsync(_updateDownloadUrl, gracefulShutdown: false);
 
             // The first attempt is not forced. Forcing happens only after the user explicitly
             // confirms the restart.
@@ -648,7 +648,7 @@ public partial class HomePageViewModel : BaseViewModel
                     return;
                 }
 
-                result = await Services.InstallAppUpdateAsync(_updateDownloadUrl, forceInstall: true);
+                result = await Services.InstallAppUpdateAsync(_updateDownloadUrl, gracefulShutdown: true);
             }
 
             if (result == AppUpdateInstallResult.PendingRestart)

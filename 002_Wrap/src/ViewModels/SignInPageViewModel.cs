@@ -606,7 +606,7 @@ namespace Wrap.ViewModels
             set
             {
                 SetProperty(ref _isNotSigning, !value);
-                IsNotSigning = _isNotSigning;
+                OnPropertyChanged(nameof(IsNotSigning)); OnPropertyChanged(nameof(IsUIEnabled));
             }
         }
 
@@ -1446,7 +1446,7 @@ namespace Wrap.ViewModels
             {
                 url = WebUrl.GetTryURL("try");
             }
-            else if (Settings.CultureInfo.Contains("cz"))
+            else if (Settings.CultureInfo.Contains("cs"))
             {
                 url = WebUrl.GetTryURL("zkusit");
             }
@@ -1575,8 +1575,8 @@ namespace Wrap.ViewModels
 
                 ClearForcedLoginIfRepaired(userCredentials.IsOffline);
 
-                // Clears the backing field directly, so no change notification is raised.
-                _pin = string.Empty;
+                // Clears the entry as well.
+                PIN = string.Empty;
             }
         }
         catch (Exception ex)

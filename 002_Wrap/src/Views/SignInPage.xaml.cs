@@ -30,6 +30,7 @@ public partial class SignInPage : BaseContentPage
 	{
 
 		InitializeComponent();
+		TenantList.ItemTemplate = CreateTenantRowTemplate();
 
 		this.BindingContext = new SignInPageViewModel();
 
