@@ -94,6 +94,7 @@ public partial class HomePageViewModel : BaseViewModel
             App.LoggedInTenantId = tenantContext.ActiveTenantId;
         }
         StoreName = TenantDisplay.ActiveStoreLabel();
+        UserInfoName = string.Format(AppResources.UserLogedIn + ": {0}", PersonService?.User?.Name);
         AppShell? appShell = Shell.Current as AppShell;
         appShell?.UpdateMenuUI();
 

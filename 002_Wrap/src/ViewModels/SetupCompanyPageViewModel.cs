@@ -11,7 +11,7 @@ namespace Wrap.ViewModels;
 
 public partial class SetupCompanyPageViewModel : BaseViewModel
 {
-    public const string LicenseUrl = "https://www.posvendor.example/?key=posmanazer2-licencia";
+    public const string LicenseUrl = LicenseConsentGuard.LicenseUrl;
 
     public override string HelpKeyRef => HelpKeys.ForSlug("setup-company");
 

@@ -125,7 +125,7 @@ public partial class SetupInitDbWizardPageViewModel : BaseViewModel
 	[RelayCommand]
 	private async Task OpenLicense()
 	{
-		if (!await WebUrl.OpenURL("https://www.vendor.example/?key=posmanazer2-licencia"))
+		if (!await WebUrl.OpenURL(LicenseConsentGuard.LicenseUrl))
 		{
 			ToastMessage.MakeText("Licenčné podmienky sa nepodarilo otvoriť. Skontrolujte pripojenie na internet.", isError: true);
 		}

@@ -157,7 +157,7 @@ public partial class HomePage : BaseContentPage
             GetServerStateUI();
 
             // Final state update
-            statusSectionBorder.IsVisible = true;
+            statusSectionBorder.IsVisible = serverStatusPanel.IsVisible || devicesStatusPanel.IsVisible;
         }
         catch (OperationCanceledException)
         {

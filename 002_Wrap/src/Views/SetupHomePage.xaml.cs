@@ -63,9 +63,8 @@ public partial class SetupHomePage : BaseContentPage
         logs.SetBinding(MenuItem.CommandProperty, nameof(SetupHomePageViewModel.LogsPickLogCommand));
         ToolbarItems.Add(logs);
 
-        // The help command receives "SetupHome" as its parameter, so it can tell which screen
-        // called it.
-        var help = new ToolbarItem { Text = "Help", CommandParameter = "SetupHome" };
+        // The help command opens the view model's HelpKeyRef.
+        var help = new ToolbarItem { Text = "Help" };
         help.SetBinding(MenuItem.CommandProperty, nameof(SetupHomePageViewModel.HelpCommand));
         ToolbarItems.Add(help);
 
