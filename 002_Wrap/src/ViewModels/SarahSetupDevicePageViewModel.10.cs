@@ -12,15 +12,6 @@ namespace Wrap.ViewModels;
 
 public partial class SarahSetupDevicePageViewModel : BaseViewModel
 {
-    #region Properties
-
-    public List<PropSetup> PropList { get; set; }
-
-    private ConfigDevice device;
-    public ConfigDevice Device { get => device; set => device = value; }
-
-    #endregion Properties
-
     /// <summary>
     /// Adds one editable row per terminal setting to PropList, taking each label and help text from
     /// the DisplayName and Description attributes on the property. Each ValueChanged writes

@@ -15,11 +15,6 @@ using Wrap.ViewModels.Setup;
 namespace Wrap.ViewModels;
 
 public partial class SarahSetupDevicePageViewModel : BaseViewModel {
-    private ConfigDevice? device;
-    public ConfigDevice Device { get; set; } = default!;
-
-
-    public List<PropSetup> PropList { get; set; }
     #region Portos
 
     /// <summary>

@@ -294,35 +294,5 @@ namespace Wrap.ViewModels
         {
             return pi.GetCustomAttribute<System.ComponentModel.DescriptionAttribute>()?.Description;
         }
-
-        [RelayCommand] private async Task ChooseUSBDevice()
-        {
-            await Task.Yield();
-        }
-
-        [RelayCommand] private async Task ChooseSerialPort()
-        {
-            await Task.Yield();
-        }
-
-        [RelayCommand] private async Task ChooseBTDevice()
-        {
-            await Task.Yield();
-        }
-
-        [RelayCommand] private async Task ChooseBLEDevice()
-        {
-            await Task.Yield();
-        }
-
-        [RelayCommand] private async Task ImportCertificateEkasa()
-        {
-            await Task.Yield();
-        }
-
-        [RelayCommand] private async Task ImportIdentityEkasa()
-        {
-            await Task.Yield();
-        }
     }
 }

@@ -34,39 +34,6 @@ public partial class SarahLogPage : BaseContentPage {
     #endregion
     #region Lifecycle
 
-    /// <summary>
-    /// Builds the whole page in code through InitializeComponent, which is declared in this class
-    /// rather than generated from XAML; all bindings are by property name, so they depend on the
-    /// binding context being a SarahLogPageViewModel with matching members.
-    /// </summary>
-    public SarahLogPage () {
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// The short delay gives the panel's start or stop action time to take effect before the status
-    /// is read again; without it the view model would likely report the state from before the
-    /// click. Nothing happens if the binding context is not a SarahLogPageViewModel.
-    /// </summary>
-    private async void OnServerStartStopClicked (object sender, EventArgs e) {
-        await Task.Delay(500);
-        if (BindingContext is SarahLogPageViewModel vm) {
-            vm.UpdateServerStatus();
-        }
-    }
-
-    /// <summary>
-    /// Uses the same delay and status update as the start/stop handler, so a logs click refreshes
-    /// the server status rather than the log list. The panel's logs button is hidden on this page
-    /// anyway.
-    /// </summary>
-    private async void OnRefreshLogsClicked (object sender, EventArgs e) {
-        await Task.Delay(500);
-        if (BindingContext is SarahLogPageViewModel vm) {
-            vm.UpdateServerStatus();
-        }
-    }
-
     #endregion
     #region Layout
 
@@ -466,16 +433,10 @@ public partial class SarahLogPage : BaseContentPage {
         return Application.Current!.Resources[key];
     }
 
+    private static object CreateLogItemTemplate () => new fm().LoadDataTemplate();
+
     #endregion
     #region Event Handlers
-
-    private void OnTab1Tapped (object? sender, TappedEventArgs e) {
-        SelectTab1();
-    }
-
-    private void OnTab2Tapped (object? sender, TappedEventArgs e) {
-        SelectTab2();
-    }
 
     #endregion
 }

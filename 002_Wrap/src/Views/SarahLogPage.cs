@@ -6,7 +6,6 @@ using Wrap;
 using Wrap.ViewModels;
 using Microsoft.Maui.Controls.Xaml;
 using Sarah;
-using Tools.Exception;
 using Microsoft.Maui.Controls;
 using CommunityToolkit.Mvvm.Input;
 

@@ -8,7 +8,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Sarah.ProcessingData;
-using Settings = Wrap.Properties.Settings;
 using Wrap.Components;
 using Wrap.Helpers;
 using Wrap.Properties;
