@@ -3,23 +3,17 @@ using CommunityToolkit.Maui.Converters;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.Graphics;
 using Sarah;
-using Galviren.Comm.USBPort;
 using Galviren.Comm.Mss;
 using Sarah.License;
-using Sarah.Models.Devices;
 using Sarah.ProcessingData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Tools.Exception;
 using CommunityToolkit.Maui.Markup;
-using Sarah.Models.Devices.Display;
 using System.IO;
-using CommunityToolkit.Maui.Core.Extensions;
 using Callisto.Api.Core;
 using Wrap.Helpers;
 using Wrap.Properties;
-using Wrap.Views.Devices;
 
 namespace Wrap.Components;
 

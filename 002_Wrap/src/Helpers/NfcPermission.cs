@@ -1,5 +1,4 @@
 using Microsoft.Maui.ApplicationModel;
-using Sarah.Models;
 
 namespace Wrap.Helpers;
 

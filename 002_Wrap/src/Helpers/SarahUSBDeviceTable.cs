@@ -2,8 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Plugin.BLE.Abstractions.Contracts;
 using Sarah;
 using Galviren.Comm.Mss;
-using Galviren.Comm.USBPort;
-using Wrap.UsbDevices;
 using Wrap.ViewModels;
 
 namespace Wrap.Helpers

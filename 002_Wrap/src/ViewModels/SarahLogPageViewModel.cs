@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
 using Wrap.Helpers;
-using Wrap.Models.Devices;
-using Wrap.Permissions;
 using Wrap.Properties;
 using Wrap.Services;
 using Wrap.Views;

@@ -6,11 +6,9 @@ using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Plugin.BLE.Abstractions.Contracts;
 using Sarah;
-using Sarah.Extensions;
 using Tools;
 using Tools.ConvertObjects;
 using Wrap.Devices.Portos;
-using Wrap.ViewModels.Setup;
 
 namespace Wrap.ViewModels;
 

@@ -1,5 +1,4 @@
 using Sarah;
-using Galviren.Comm.USBPort;
 using Galviren.Devices.Display;
 using Galviren.Devices.Drawer;
 using Galviren.Devices.FiskalPRO;
@@ -7,13 +6,11 @@ using Galviren.Devices.PayTerm;
 using Galviren.Devices.Printers;
 using Galviren.Devices.Scanner;
 using Galviren.Devices.ScaleWeight;
-using Sarah.Models;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using Tools;
 using Tools.ConvertObjects;
-using Tools.Exception;
 using Wrap.Devices;
 using Wrap.Helpers;
 #if ANDROID
@@ -24,7 +21,6 @@ using Galviren.Devices;
 
 #if WINDOWS
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Media.Animation;
 using Wrap.Views;
 #endif
 

@@ -1,12 +1,10 @@
 #region using
 
 using Sarah;
-using Sarah.Models;
 using System.ComponentModel;
 using Microsoft.Maui.Controls;
 using Tools.ConvertObjects;
 using System;
-using Sarah.Models.Devices;
 using Galviren.Devices.Aegas;
 using Tools;
 

@@ -1,5 +1,4 @@
 using System;
-using Callisto.Controls;
 using System.ComponentModel;
 using Galviren.Devices;
 using Tools;

@@ -9,28 +9,13 @@ using Galviren.Comm.Mss;
 using Tools;
 using Wrap.Helpers;
 using Galviren.Devices.Printers;
-using Galviren.Devices.Printers.ESC;
 using Galviren.Devices.Scanner;
 using Galviren.Devices.PayTerm;
-using Galviren.Devices.PayTerm.ECR;
 using Galviren.Devices.PayOnepos;
-using Galviren.Devices.PayOnepos.PCRECR;
-using Sarah.Models.ECR;
-using Galviren.Devices.NFC;
-using Galviren.Devices.EFiskalizacija;
 using Galviren.Devices.FiskalPRO;
-using Sarah.Models.Efo.OmniJIRA;
 using Galviren.Devices.Efox;
 using Galviren.Devices.Aegas;
-using Galviren.Devices.RFid;
-using static Tools.Sys.BonTest;
-using Galviren.Devices.Passport;
-using Galviren.Devices.PhotoCamera;
 using Galviren.Devices.PC3000;
-using Sarah.Model;
-using Galviren.Devices.Tablet;
-using Tools.Sys;
-using Galviren.Devices.CashAccepter;
 
 namespace Wrap.ViewModels
 {

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using Tools;
 using Tools.ConvertObjects;
 using Wrap.Helpers;
-using Wrap.Views.Settings;
 
 namespace Wrap.ViewModels;
 public partial class SarahSetupDevicePageViewModel : BaseViewModel

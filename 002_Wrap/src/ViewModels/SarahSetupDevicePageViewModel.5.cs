@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Sarah;
-using Galviren.Comm.USBPort;
 using Galviren.Devices.Drawer;
 using Galviren.Devices.Display;
 using Galviren.Devices.Printers;
@@ -14,7 +13,6 @@ using Galviren.Devices.ScaleWeight;
 using Tools;
 using Tools.ConvertObjects;
 using Microsoft.Maui.Graphics;
-using Sarah.Models;
 using Wrap.Helpers;
 using Wrap.Services;
 

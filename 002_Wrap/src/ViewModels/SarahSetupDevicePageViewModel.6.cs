@@ -1,4 +1,3 @@
-using Artemis.Data.Fiscal;
 using Artemis.Shared;
 using Callisto.Api.Core;
 using CommunityToolkit.Maui.Markup;

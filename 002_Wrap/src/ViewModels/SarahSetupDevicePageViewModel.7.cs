@@ -1,34 +1,23 @@
 using System;
 using System.ComponentModel;
 using Sarah;
-using Wrap.Strings;
 using Wrap.Models;
 using Tools;
 using Tools.ConvertObjects;
 using System.Collections.Immutable;
 using System.ComponentModel.DataAnnotations;
 using Plugin.BLE.Abstractions.Contracts;
-using Wrap.Pages;
 using Quartz;
-using Sarah.Models.Devices;
-using SarahSignPad;
 using Galviren.Devices.PayTerm;
 using static Galviren.Devices.PayTerm.ConfigPayTermEcrv2;
 using Galviren.Devices.ScaleWeight;
 using System.Xml.Serialization;
 using Galviren.Devices.Scanner;
-using Tools.Exception;
 using Galviren.Comm.Mss;
-using Sarah.Models;
 using Galviren.Devices;
 using Galviren.Devices.Display;
 using Galviren.Devices.Printers;
-using Galviren.Devices.Printers.ESCPOS;
 using Galviren.Devices.PayOnepos;
-using Galviren.Comm.Mss.Configuration;
-using Galviren.Comm.Mss.Helper;
-using static Galviren.Comm.Mss.Helper.CisHelper;
-using static Galviren.Comm.Mss.Helper.FisHelper;
 
 namespace Wrap.ViewModels;
 

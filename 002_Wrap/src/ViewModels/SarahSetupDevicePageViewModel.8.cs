@@ -1,11 +1,8 @@
 using System;
 using System.ComponentModel;
-using Sarah.Interfaces;
-using Sarah.ViewModels;
 using Tools;
 using Tools.ConvertObjects;
 using SarahDevices = Galviren.Devices;
-using SarahSharedModels = Sarah.Models;
 
 namespace Wrap.ViewModels
 {

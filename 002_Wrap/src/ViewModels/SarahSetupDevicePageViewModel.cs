@@ -5,12 +5,9 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Plugin.BLE.Abstractions.Contracts;
 using Sarah;
-using Galviren.Comm.Net;
 using Galviren.Devices.Display;
 using Galviren.Devices.ServerService;
-using Sarah.Models;
 using Tools;
-using Wrap.Data.Comm;
 using Wrap.Helpers;
 using Wrap.Models;
 using Wrap.Properties;
@@ -20,7 +17,7 @@ namespace Wrap.ViewModels;
 
 public partial class SarahSetupDevicePageViewModel : BaseViewModel
 {
-    public DeviceType DeviceType;
+    public Sarah.DeviceType DeviceType;
     private bool deviceActive;
     private bool deviceDynamic;
     private string codesDevice;

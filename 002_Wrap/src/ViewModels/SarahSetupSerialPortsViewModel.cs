@@ -6,7 +6,7 @@ using Wrap.Services;
 
 namespace Wrap.ViewModels
 {
-	public class SarahSetupSerialPortsViewModel : BaseViewModel
+	public partial class SarahSetupSerialPortsViewModel : BaseViewModel
 	{
 		private SerialPortItem selectedSerialPort;
 		private ObservableCollection<SerialPortItem> _serialPorts;

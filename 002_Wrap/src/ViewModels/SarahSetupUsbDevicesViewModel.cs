@@ -9,7 +9,7 @@ using Wrap.Services;
 
 namespace Wrap.ViewModels
 {
-	public class SarahSetupUsbDevicesViewModel : BaseViewModel
+	public partial class SarahSetupUsbDevicesViewModel : BaseViewModel
 	{
 		private UsbDeviceItem selectedUsbDevice;
 		private ObservableCollection<UsbDeviceItem> _usbDevices;

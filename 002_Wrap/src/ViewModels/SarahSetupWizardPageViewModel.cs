@@ -8,7 +8,6 @@ using Wrap.Services;
 using Wrap.Models;
 using Wrap.Helpers;
 using System.Diagnostics;
-using Wrap.Effects;
 using System.Net.Http;
 
 using Wrap.Properties;
@@ -24,7 +23,6 @@ using Galviren.Devices.Printers;
 using Galviren.Devices.Drawer;
 using Galviren.Devices.Scanner;
 using Galviren.Devices.FiskalPRO;
-using Galviren.Comm.USBPort;
 using Galviren.Devices.Efox;
 using Galviren.Devices.Aegas;
 using Galviren.Devices.PayOnepos;
@@ -33,9 +31,7 @@ using Microsoft.Extensions.Http;
 using Callisto.Api.Core;
 using Artemis.Shared;
 using Tools;
-using Sarah.Core.Services;
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui.Core;
 using Wrap.Views;
 

@@ -8,7 +8,6 @@ using Sarah;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
 using Wrap.Helpers;
-using Tools.Data;
 
 public partial class SarahSetupDeviceLocationViewModel : BaseViewModel
 {    

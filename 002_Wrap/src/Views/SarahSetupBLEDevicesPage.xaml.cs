@@ -6,9 +6,7 @@ using Wrap.ViewModels;
 using Wrap.Views;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Exceptions;
 using Wrap.Components;
-using CommunityToolkit.Maui.Behaviors;
 using CommunityToolkit.Maui.Alerts;
 using System.IO.Compression;
 

@@ -8,7 +8,6 @@ using static Wrap.ViewModels.SarahSetupDevicePageViewModel;
 using Sarah;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Input;
-using Wrap.Exceptions;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Devices;

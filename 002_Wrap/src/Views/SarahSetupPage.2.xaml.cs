@@ -8,6 +8,8 @@ public partial class SarahSetupPage : BaseContentPage
     public SarahSetupPage()
     {
         InitializeComponent();
+        BindingContext = new SarahSetupPageViewModel();
+        ApplyBindings();
         // Both paths are names relative to the page's BindingContext, which must be a
         // SarahSetupPageViewModel.
         DeviceList.SetBinding(ItemsView.ItemsSourceProperty, nameof(SarahSetupPageViewModel.DeviceList));

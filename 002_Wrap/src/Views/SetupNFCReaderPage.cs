@@ -1,5 +1,4 @@
 using Wrap.Helpers;
-using Wrap.Resources.Theme;
 using Wrap.ViewModels;
 using Wrap.Components;
 
