@@ -1,6 +1,7 @@
 using System.Globalization;
 using Microsoft.Maui.Controls.Xaml;
 using Sarah;
+using DeviceType = Sarah.DeviceType;
 using Galviren.Devices.ServerService;
 using Wrap.Services;
 
@@ -24,7 +25,7 @@ public class LanDeviceInfoConverter : IValueConverter, IMarkupExtension
 
         // Only POS_CLIENT devices carry a server address and device name; all other types end up
         // with the device type name.
-        var clientCfg = configDevice.DeviceType == DeviceType.POS_CLIENT
+        var clientCfg = configDevice.DeviceType == DeviceType.POSClient
             ? configDevice.ConfigDeviceInternal as POSClientConfig
             : null;
 

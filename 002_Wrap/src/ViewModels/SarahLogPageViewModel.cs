@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
 using Wrap.Helpers;
@@ -347,17 +348,17 @@ namespace Wrap.ViewModels
         {
             // The service action is started without awaiting it, so state read right after this
             // call may not reflect the change yet.
-            _ = App.Services.SarahServiceAction(ServiceAction.Stop);
+            App.Services.SarahServiceAction(ServiceAction.Stop);
         }
 
         private void StartService()
         {
-            _ = App.Services.SarahServiceAction(ServiceAction.Start);
+            App.Services.SarahServiceAction(ServiceAction.Start);
         }
 
         private void ReloadSarahConfigService()
         {
-            _ = App.Services.SarahServiceAction(ServiceAction.ReloadConfig);
+            App.Services.SarahServiceAction(ServiceAction.ReloadConfig);
         }
 
         private bool _hasMoreLogs = false;

@@ -46,7 +46,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
         // DeviceMode is tested with HasFlag, so it is treated as a bit set. When both the Pos and
         // Ptc bits are set, both sections are built, one after the other. When neither is set,
         // only the mode picker is shown.
-        if (device.DeviceMode.HasFlag(PegasDeviceMode.Pos))
+        if (device.DeviceMode.HasFlag(PegasDeviceMode.eKasa))
         {
             // Rows without a SectionIndex use the default section. The sales-mode rows stay there,
             // and the card-terminal rows below go to section 1.
@@ -69,7 +69,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
 
             // The line-length row is offered only when printing is not done on the terminal
             // itself.
-            if (device.PrinterType != AegasPrinterType.TerminalPrint)
+            if (device.PrinterType != AegasPrinterType.None)
             {
 
                 PropList.Add(new PropSetup
@@ -214,7 +214,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
 
         // Card-terminal rows. Every row in this block sets SectionIndex = 1 so it is grouped apart
         // from the sales-mode rows.
-        if (device.DeviceMode.HasFlag(PegasDeviceMode.Ptc))
+        if (device.DeviceMode.HasFlag(PegasDeviceMode.PayTerminal))
         {
             // Like the other switches, this triggers a rebuild of the whole list after storing the
             // value.

@@ -17,7 +17,6 @@ using Galviren.Comm.Mss;
 using Galviren.Devices;
 using Galviren.Devices.Display;
 using Galviren.Devices.Printers;
-using Galviren.Devices.PayOnepos;
 
 namespace Wrap.ViewModels;
 

@@ -103,7 +103,7 @@ private void FillPayOneposConfig()
 		Name = device.GetPropertyAttributeValue((x) => x.PrintCustomer, (DisplayNameAttribute a) => a.DisplayName),
 		Description = device.GetPropertyAttributeValue((x) => x.PrintCustomer, (DescriptionAttribute a) => a.Description),
 		IsList = true,
-		ListItems = new PropSetup.PickerItems(typeof(SarahDevices.PayTerm.PtcPrintCustomer)),
+		ListItems = new PropSetup.PickerItems(typeof(SarahDevices.PayOnepos.PtcPrintCustomer)),
 		Value = device.PrintCustomer.ToString(),
 		ValueChanged = (v) => { device.PrintCustomer = (SarahDevices.PayOnepos.PtcPrintCustomer)Enum.Parse(typeof(SarahDevices.PayOnepos.PtcPrintCustomer), v); RefreshTable(); },
 		Orientation = PropSetup.OrientationType.Vertical

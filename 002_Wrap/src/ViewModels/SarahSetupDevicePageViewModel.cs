@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Plugin.BLE.Abstractions.Contracts;
 using Sarah;
+using DeviceType = Sarah.DeviceType;
 using Galviren.Devices.Display;
 using Galviren.Devices.ServerService;
 using Tools;
@@ -17,7 +18,7 @@ namespace Wrap.ViewModels;
 
 public partial class SarahSetupDevicePageViewModel : BaseViewModel
 {
-    public Sarah.DeviceType DeviceType;
+    public DeviceType DeviceType;
     private bool deviceActive;
     private bool deviceDynamic;
     private string codesDevice;

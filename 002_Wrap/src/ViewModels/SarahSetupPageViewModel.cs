@@ -396,7 +396,7 @@ namespace Wrap.ViewModels
             // communication with one of the services listed below. Save then stops with a message
             // before any setting is written. Inactive devices are skipped in both checks.
             var pmsDevice = DeviceList?.FirstOrDefault(e =>
-                e.DeviceType == Sarah.DeviceType.batushka_portosnastaveni_pms && e.Active);
+                e.DeviceType == Sarah.DeviceType.DisplayPortos && e.Active);
             if (pmsDevice != null)
             {
                 foreach (var cfg in DeviceList)
@@ -455,8 +455,8 @@ namespace Wrap.ViewModels
             }
             // On failure Save returns before the server flags, home page flags, upload and
             // navigation below. The Settings.Sarah fields assigned above stay as set.
-            if (!Wrap.Helpers.SarahSettingsMethods.SetSetting(GlobalSarah.Config, savePlugins: true,
-                    discardFailedLoad: discardFailedLoad))
+            if (!Wrap.Helpers.SarahSettingsMethods.SetSetting(GlobalSarah.Config, allowEmptyDevices: true,
+                    overrideLoadFailure: discardFailedLoad))
             {
                 OnDisplayMessage(string.Empty, Wrap.Properties.AppResources.SarahConfigLoadFailed,
                     System.Diagnostics.TraceEventType.Error);
@@ -535,7 +535,7 @@ namespace Wrap.ViewModels
                 {
                     hub = new Galviren.Devices.ServerService.MessagingServerHub(
                         Wrap.Helpers.SarahCloudIdentity.InstanceKey + ".reg");
-                    hub.Initialize(cloudRegistrationChannel: true, url: url);
+                    hub.Initialize(isServer: false, destinationGroup: null, reconnectIntervalMiliseconds: null, serverUrl: url, config: null);
                 });
 
                 // This polls every 150 ms for up to 15 s until the hub is connected and has state
@@ -664,7 +664,7 @@ namespace Wrap.ViewModels
             switch (deviceNoInt)
             {
                 case 10: // Epson TM-B30
-                    configDevice.DeviceType = Sarah.DeviceType.epson;
+                    configDevice.DeviceType = Sarah.DeviceType.EcrDevice;
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.Efox.ConfigFPElcom
                     {
@@ -676,7 +676,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 11: // Datecs FPP21-WNUK
-                    configDevice.DeviceType = Sarah.DeviceType.datecs;
+                    configDevice.DeviceType = Sarah.DeviceType.FiskalPRO;
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.FiskalPRO.ConfigFiskalPRO
                     {
@@ -689,12 +689,12 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 14: // Portos
-                    configDevice.DeviceType = Sarah.DeviceType.batushka_portosnastaveni_pms;
+                    configDevice.DeviceType = Sarah.DeviceType.DisplayPortos;
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Wrap.Devices.Portos.ConfigPortos();
                     break;
                 case 15: // Bixolon
-                    configDevice.DeviceType = Sarah.DeviceType.print;
+                    configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                     // This reads the saved Settings.Sarah.CountryCode, not this page's
                     // CountryCode, so an unsaved change on this page does not affect which kitchen
                     // code is used. The value 0 selects the first spelling.
@@ -718,7 +718,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 20: // Komunalna
-                    configDevice.DeviceType = Sarah.DeviceType.kk_terminal;
+                    configDevice.DeviceType = Sarah.DeviceType.EcrECRv2;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermEcrv2
                     {
@@ -730,7 +730,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 21: // Powercard
-                    configDevice.DeviceType = Sarah.DeviceType.pc_terminal;
+                    configDevice.DeviceType = Sarah.DeviceType.EcrECRclasic;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermEcr
                     {
@@ -742,7 +742,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 22: // MiniBanking
-                    configDevice.DeviceType = Sarah.DeviceType.min_terminal;
+                    configDevice.DeviceType = Sarah.DeviceType.EcrTBcloud;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermEcr
                     {
@@ -754,7 +754,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 23: // etBetaKasa
-                    configDevice.DeviceType = Sarah.DeviceType.et_terminal;
+                    configDevice.DeviceType = Sarah.DeviceType.FiskalProPay;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.FiskalPRO.ConfigFiskalPRO
                     {
@@ -766,7 +766,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 24: // etBetaKasa
-                    configDevice.DeviceType = Sarah.DeviceType.et_terminal;
+                    configDevice.DeviceType = Sarah.DeviceType.FiskalProPay;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.FiskalPRO.ConfigFiskalPRO
                     {
@@ -778,7 +778,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 30: // predajnydisplej
-                    configDevice.DeviceType = Sarah.DeviceType.external_display;
+                    configDevice.DeviceType = Sarah.DeviceType.CPayMessages;
                     configDevice.Codes = new List<string> { "displ" + deviceNoStr };
                     var configDisplay = new Galviren.Devices.Display.ConfigDisplay
                     {
@@ -831,7 +831,7 @@ namespace Wrap.ViewModels
                     {
                         scannerCommAndroidService = Galviren.Devices.Scanner.ScannerCommServiceAndroid.NotDefined;
                     }
-                    configDevice.DeviceType = Sarah.DeviceType.scanner;
+                    configDevice.DeviceType = Sarah.DeviceType.Scanner;
                     // Scanner and drawer codes get no numeric suffix, unlike the other presets.
                     configDevice.Codes = new List<string> { "scanner" };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.Scanner.ConfigScanner
@@ -852,7 +852,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 41: // zasuvka
-                    configDevice.DeviceType = Sarah.DeviceType.drawer;
+                    configDevice.DeviceType = Sarah.DeviceType.CashDrawer;
                     configDevice.Codes = new List<string> { "drawer" };
                     var drawerConfig = new Galviren.Devices.Drawer.ConfigCashDrawer
                     {
@@ -884,7 +884,7 @@ namespace Wrap.ViewModels
                     configDevice.ConfigDeviceInternal = drawerConfig;
                     break;
                 case 45: // vaha
-                    configDevice.DeviceType = Sarah.DeviceType.scale_weight;
+                    configDevice.DeviceType = Sarah.DeviceType.ElcomWeightScale;
                     configDevice.Codes = new List<string> { "scale" + deviceNoStr };
                     var scaleConfig = new Galviren.Devices.ScaleWeight.ConfigScaleWeight
                     {
@@ -903,10 +903,10 @@ namespace Wrap.ViewModels
                     configDevice.ConfigDeviceInternal = scaleConfig;
                     break;
                 case 50: // nexo terminal spsk
-                    configDevice.DeviceType = Sarah.DeviceType.nexo_spsk;
+                    configDevice.DeviceType = Sarah.DeviceType.P3Pay;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     // The currency is CZK for the Czech country and EUR otherwise.
-                    configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermNexo(Sarah.DeviceType.nexo)
+                    configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermNexo(Sarah.DeviceType.P3Pay)
                     {
                         CommunicationType = Galviren.Devices.PayTerm.PtcCommType.LAN,
                         IpAddress = "127.0.0.1",
@@ -916,7 +916,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 51: // onepos terminal
-                    configDevice.DeviceType = Sarah.DeviceType.onepos;
+                    configDevice.DeviceType = Sarah.DeviceType.OneposPay;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PayOnepos.ConfigPayOnepos
                     {
@@ -924,9 +924,9 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 53: // UniPos terminal
-                    configDevice.DeviceType = Sarah.DeviceType.unipos;
+                    configDevice.DeviceType = Sarah.DeviceType.MPosPay;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
-                    configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermNexo(Sarah.DeviceType.nexo)
+                    configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermNexo(Sarah.DeviceType.MPosPay)
                     {
                         CommunicationType = Galviren.Devices.PayTerm.PtcCommType.LAN,
                         IpAddress = "127.0.0.1",
@@ -936,7 +936,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 55: // Tablet V2 Green-Cot terminal
-                    configDevice.DeviceType = Sarah.DeviceType.ecrv2;
+                    configDevice.DeviceType = Sarah.DeviceType.EcrECRv2;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermEcrv2
                     {
@@ -950,7 +950,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 60: // Prima EKasa
-                    configDevice.DeviceType = Sarah.DeviceType.pc_portos_terminal;
+                    configDevice.DeviceType = Sarah.DeviceType.PC3000;
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PC3000.ConfigPC3000EKasa
                     {
@@ -960,7 +960,7 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 65: // Platba
-                    configDevice.DeviceType = Sarah.DeviceType.external;
+                    configDevice.DeviceType = Sarah.DeviceType.EKasaCRPOS;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Wrap.Devices.PayKverkom.ConfigPayKverkom
                     {
@@ -973,27 +973,27 @@ namespace Wrap.ViewModels
                     };
                     break;
                 case 70: // Aegas
-                    configDevice.DeviceType = Sarah.DeviceType.aegas;
+                    configDevice.DeviceType = Sarah.DeviceType.Aegas;
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.Aegas.ConfigAegas
                     {
-                        DeviceMode = Galviren.Devices.Aegas.PegasDeviceMode.Pokladna_bez_tiskarny,
+                        DeviceMode = Galviren.Devices.Aegas.PegasDeviceMode.eKasa,
                         ExternalDislay = true,
                         OpenDrawerAfterPrint = false
                     };
                     break;
                 case 71: // Aegas 
-                    configDevice.DeviceType = Sarah.DeviceType.aegas;
+                    configDevice.DeviceType = Sarah.DeviceType.Aegas;
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.Aegas.ConfigAegas
                     {
-                        DeviceMode = Galviren.Devices.Aegas.PegasDeviceMode.Pokladna_bez_tiskarny_zaznam_bez_displeje,
+                        DeviceMode = Galviren.Devices.Aegas.PegasDeviceMode.PayTerminal,
                         ExternalDislay = false,
                         OpenDrawerAfterPrint = false
                     };
                     break;
                 case 80: // Cash printer
-                    configDevice.DeviceType = Sarah.DeviceType.print;
+                    configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr, "print" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.Printers.CashPrinterConfig
                     {
@@ -1021,7 +1021,7 @@ namespace Wrap.ViewModels
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     break;
                 case 99: // WrapServer
-                    configDevice.DeviceType = Sarah.DeviceType.WrapServiceServer;
+                    configDevice.DeviceType = Sarah.DeviceType.POSClient;
                     configDevice.Codes = new List<string> { "srv1" + deviceNoStr };
                     // Every preset server device gets a fresh random client key.
                     var newKey = Guid.NewGuid().ToString();

@@ -153,7 +153,7 @@ namespace Wrap.ViewModels
                 {
                     prop.ValueChanged = null;
                 }                
-                OnBeforeRefreshUI();
+                OnBeforeRefreshUI(this);
                 PropList.Clear();
             }
             // This is set on every exit, whether the user saved or not, so the wizard is not
@@ -299,7 +299,7 @@ namespace Wrap.ViewModels
             {
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.FPEA_eFox;
+                configDevice.DeviceType = Sarah.DeviceType.EcrDevice;
                 // eFox is reached over TCP at a fixed address and port, and the user can adjust
                 // these later in device settings.
                 configDevice.Codes = new List<string>() { "bill" + devicecodeNo };
@@ -318,7 +318,7 @@ namespace Wrap.ViewModels
             {
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.FPEA_Portos;
+                configDevice.DeviceType = Sarah.DeviceType.DisplayPortos;
                 configDevice.Codes = new List<string>() { "bill" + devicecodeNo };
                 ConfigPortos configDevices = new ConfigPortos() {
                     IpAddress = "localhost",
@@ -340,7 +340,7 @@ namespace Wrap.ViewModels
                 //FiskalPro BlueTooh
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.FP;
+                configDevice.DeviceType = Sarah.DeviceType.FiskalPRO;
                 string stringbill = "bill" + devicecodeNo;
                 string stringpay = "pay" + devicecodeNo;
 
@@ -396,7 +396,7 @@ namespace Wrap.ViewModels
                 //PC3000 BlueTooh
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.FPEA_PC3000;
+                configDevice.DeviceType = Sarah.DeviceType.PC3000;
                 configDevice.Codes = new List<string>() { "bill" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new Galviren.Devices.PC3000.ConfigPC3000EKasa()
                 {
@@ -412,7 +412,7 @@ namespace Wrap.ViewModels
                 //Pegas
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.POSAegas;
+                configDevice.DeviceType = Sarah.DeviceType.Aegas;
                 string stringbill = "bill" + devicecodeNo;
                 string stringpay = "pay" + devicecodeNo;
                 if (IsEkasaPegas)
@@ -425,7 +425,7 @@ namespace Wrap.ViewModels
                 }
                 configDevice.ConfigDeviceInternal = new ConfigAegas
                 {
-                    DeviceMode = (IsPayPegas && IsEkasaPegas) ? PegasDeviceMode.PosECR : (IsEkasaPegas ? PegasDeviceMode.ECR : PegasDeviceMode.PosClient),
+                    DeviceMode = (IsPayPegas && IsEkasaPegas) ? PegasDeviceMode.eKasaAndPayTerminal : (IsEkasaPegas ? PegasDeviceMode.eKasa : PegasDeviceMode.PayTerminal),
                     ExternalDislay = true,
                     OpenDrawerAfterPrint = false,
                     ExternDisplayCodes = IsDisplayiMinMatrix ? ("displ" + devicecodeNo) : null
@@ -438,32 +438,13 @@ namespace Wrap.ViewModels
                 //Besteron
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.POSNexoSK;
+                configDevice.DeviceType = Sarah.DeviceType.P3Pay;
                 configDevice.Codes = new List<string>() { "pay" + devicecodeNo };
-                configDevice.ConfigDeviceInternal = new ConfigPayTermNexo(Sarah.DeviceType.POSNexoCZ)
+                configDevice.ConfigDeviceInternal = new ConfigPayTermNexo(Sarah.DeviceType.P3Pay)
                 {
                     CommunicationType = PtcCommType.WiFi,
                     IpAddress = "127.0.0.1",
                     BankCommType = PtcBankCommType.Besteron,
-                    Protocol = PtcCommProtocol.Version1,
-                    CurrencyCode = isCZ ? "CZK" : "EUR",
-                    TerminalID = TerminalTID
-                };
-                GlobalSarah.Config.ConfigDevices.Add(configDevice);
-                ServerManager.LogAction($"Wizard add {configDevice.DeviceType.ToString()}");
-            }
-            if (IsPayMpos)
-            {
-                //Mpos
-                ConfigDevice configDevice = new ConfigDevice();
-                configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.POSserviceSlotNexo;
-                configDevice.Codes = new List<string>() { "pay" + devicecodeNo };
-                configDevice.ConfigDeviceInternal = new ConfigPayTermNexo(Sarah.DeviceType.POSNexoCZ)
-                {
-                    CommunicationType = PtcCommType.WiFi,
-                    IpAddress = "127.0.0.1",
-                    BankCommType = PtcBankCommType.NFCReader,
                     Protocol = PtcCommProtocol.Version1,
                     CurrencyCode = isCZ ? "CZK" : "EUR",
                     TerminalID = TerminalTID
@@ -481,7 +462,7 @@ namespace Wrap.ViewModels
                 {
                     configDevice = new ConfigDevice();
                     configDevice.Active = true;
-                    configDevice.DeviceType = Sarah.DeviceType.Printer;
+                    configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                     configDevice.Codes = new List<string>() { "bill" + devicecodeNo, "print" + devicecodeNo };
                     configDevice.ConfigDeviceInternal = new CashPrinterConfig()
                     {
@@ -490,7 +471,7 @@ namespace Wrap.ViewModels
                         CommType = CashPrinterCommType.AndroidServices,
                         CommService = CashPrinterCommTypeAndroidServices.SarahDevicesAndroidService,
                         ControlPrinterState = false,
-                        PrinterProtocol = PrinterProtocol.ESCpos,
+                        PrinterProtocol = PrinterProtocol.ESC_POS,
                         TextConvertType = TextConvertType.None,
                         CashPrinterType = CashPrinterType.Aeya_Sunmi,
                         FontALineLength = 32,
@@ -508,7 +489,7 @@ namespace Wrap.ViewModels
                 //Sarah send slip
                 configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.POSAeya;
+                configDevice.DeviceType = Sarah.DeviceType.DeviceIdAEYA;
                 configDevice.Codes = new List<string>() { "pay" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new ConfigPayAeya
                 {
@@ -528,7 +509,7 @@ namespace Wrap.ViewModels
                 {
                     configDevice = new ConfigDevice();
                     configDevice.Active = true;
-                    configDevice.DeviceType = Sarah.DeviceType.Printer;
+                    configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                     configDevice.Codes = new List<string>() { "bill" + devicecodeNo, "print" + devicecodeNo };
                     configDevice.ConfigDeviceInternal = new CashPrinterConfig()
                     {
@@ -537,7 +518,7 @@ namespace Wrap.ViewModels
                         CommType = CashPrinterCommType.AndroidServices,
                         CommService = CashPrinterCommTypeAndroidServices.SarahDevicesAndroidService,
                         ControlPrinterState = false,
-                        PrinterProtocol = PrinterProtocol.ESCpos,
+                        PrinterProtocol = PrinterProtocol.ESC_POS,
                         TextConvertType = TextConvertType.None,
                         CashPrinterType = CashPrinterType.Aeya_Sunmi,
                         FontALineLength = 32,
@@ -555,7 +536,7 @@ namespace Wrap.ViewModels
                 //Sarah send slip
                 configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.POSOnePos;
+                configDevice.DeviceType = Sarah.DeviceType.OneposPay;
                 configDevice.Codes = new List<string>() { "pay" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new ConfigPayOnepos
                 {
@@ -576,7 +557,7 @@ namespace Wrap.ViewModels
                 {
                     configDevice = new ConfigDevice();
                     configDevice.Active = true;
-                    configDevice.DeviceType = Sarah.DeviceType.Printer;
+                    configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                     configDevice.Codes = new List<string>() { "bill" + devicecodeNo, "print" + devicecodeNo };
                     configDevice.ConfigDeviceInternal = new CashPrinterConfig()
                     {
@@ -585,7 +566,7 @@ namespace Wrap.ViewModels
                         CommType = CashPrinterCommType.AndroidServices,
                         CommService = CashPrinterCommTypeAndroidServices.SarahDevicesAndroidService,
                         ControlPrinterState = false,
-                        PrinterProtocol = PrinterProtocol.ESCpos,
+                        PrinterProtocol = PrinterProtocol.ESC_POS,
                         TextConvertType = TextConvertType.None,
                         CashPrinterType = CashPrinterType.Aeya_Sunmi,
                         FontALineLength = 32,
@@ -603,7 +584,7 @@ namespace Wrap.ViewModels
                 //Sarah send slip
                 configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.POSGPWeb;
+                configDevice.DeviceType = Sarah.DeviceType.EcrECRv2;
                 configDevice.Codes = new List<string>() { "pay" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new ConfigPayTermEcrv2(){
                     TerminalID = TerminalTID,
@@ -623,9 +604,9 @@ namespace Wrap.ViewModels
                 //Mpos
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.POSserviceSlotNexo;
+                configDevice.DeviceType = Sarah.DeviceType.MPosPay;
                 configDevice.Codes = new List<string>() { "pay" + devicecodeNo };
-                configDevice.ConfigDeviceInternal = new ConfigPayTermNexo(Sarah.DeviceType.POSNexoCZ)
+                configDevice.ConfigDeviceInternal = new ConfigPayTermNexo(Sarah.DeviceType.MPosPay)
                 {
                     CommunicationType = PtcCommType.WiFi,
                     IpAddress = "127.0.0.1",
@@ -645,7 +626,7 @@ namespace Wrap.ViewModels
                 //Printer
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.Printer;
+                configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                 // A country code of 0 gets "kuchyna" as the kitchen code, and every other country
                 // gets "kuchyn". These codes must match the routing names that orders use in that
                 // locale.
@@ -670,7 +651,7 @@ namespace Wrap.ViewModels
                     CommType = CashPrinterCommType.LAN,
                     IpAddress = "",
                     ControlPrinterState = true,
-                    PrinterProtocol = PrinterProtocol.ESCpos,
+                    PrinterProtocol = PrinterProtocol.ESC_POS,
                     TextConvertType = TextConvertType.CZ,
                     CashPrinterType = CashPrinterType.Rongta_RP58,
                     FontALineLength = 48,
@@ -684,7 +665,7 @@ namespace Wrap.ViewModels
             {
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.Printer;
+                configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                 configDevice.Codes = new List<string>() { "bill" + devicecodeNo};
                 configDevice.ConfigDeviceInternal = new CashPrinterConfig()
                 {
@@ -693,7 +674,7 @@ namespace Wrap.ViewModels
                     CommType = CashPrinterCommType.AndroidServices,
                     CommService = CashPrinterCommTypeAndroidServices.SunmiToolService,
                     ControlPrinterState = false,
-                    PrinterProtocol = PrinterProtocol.ESCpos,
+                    PrinterProtocol = PrinterProtocol.ESC_POS,
                     TextConvertType = TextConvertType.CZ,
                     CashPrinterType = CashPrinterType.iMinD1_M0_Matrix,
                     FontALineLength = 32,
@@ -709,7 +690,7 @@ namespace Wrap.ViewModels
             {
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.Printer;
+                configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                 configDevice.Codes = new List<string>() { "bill" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new CashPrinterConfig()
                 {
@@ -718,7 +699,7 @@ namespace Wrap.ViewModels
                     CommType = CashPrinterCommType.AndroidServices,
                     CommService = CashPrinterCommTypeAndroidServices.SunmiToolService,
                     ControlPrinterState = false,
-                    PrinterProtocol = PrinterProtocol.ESCpos,
+                    PrinterProtocol = PrinterProtocol.ESC_POS,
                     TextConvertType = TextConvertType.CZ,
                     CashPrinterType = CashPrinterType.iMinFalcon1,
                     FontALineLength = 48,
@@ -735,7 +716,7 @@ namespace Wrap.ViewModels
                 //Printer
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.Printer;
+                configDevice.DeviceType = Sarah.DeviceType.CashPrinter;
                 configDevice.Codes = new List<string>() { "bill" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new CashPrinterConfig()
                 {
@@ -744,7 +725,7 @@ namespace Wrap.ViewModels
                     CommType = CashPrinterCommType.AndroidServices,
                     CommService = CashPrinterCommTypeAndroidServices.SunmiCashBoxService,
                     ControlPrinterState = true,
-                    PrinterProtocol = PrinterProtocol.ESCpos,
+                    PrinterProtocol = PrinterProtocol.ESC_POS,
                     TextConvertType = TextConvertType.CZ,
                     CashPrinterType = deviceType == DeviceInfoTool.AndroidDevices.SunmiP3MIXSTD ? CashPrinterType.iMinFalcon1 : CashPrinterType.Sunmi_p2,
                     FontALineLength = deviceType == DeviceInfoTool.AndroidDevices.SunmiP3MIXSTD ? 48 : 32,
@@ -759,7 +740,7 @@ namespace Wrap.ViewModels
             {
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.Display;
+                configDevice.DeviceType = Sarah.DeviceType.CPayMessages;
                 configDevice.Codes = new List<string>() { "displ" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new ConfigDisplay()
                 {
@@ -775,7 +756,7 @@ namespace Wrap.ViewModels
             {
                 ConfigDevice configDevice = new ConfigDevice();
                 configDevice.Active = true;
-                configDevice.DeviceType = Sarah.DeviceType.Display;
+                configDevice.DeviceType = Sarah.DeviceType.CPayMessages;
                 configDevice.Codes = new List<string>() { "displ" + devicecodeNo };
                 configDevice.ConfigDeviceInternal = new ConfigDisplay()
                 {
@@ -845,10 +826,10 @@ namespace Wrap.ViewModels
             {
                 item.ValueChanged = null;
             }
-            OnBeforeRefreshUI();
+            OnBeforeRefreshUI(this);
             _propList.Clear();
             FillPropList();
-            OnRefreshUI();
+            OnRefreshUI(this);
         }
 
         public CountryCode CountryCode { get => _countryCode; set => SetProperty(ref _countryCode, value); }
@@ -880,9 +861,9 @@ namespace Wrap.ViewModels
         /// <summary>
         /// eKasa applies only in Slovakia, so isEkasa and isSK are always equal.
         /// </summary>
-        bool isEkasa => CountryCode == CountryCode.Slovensko;
-        bool isSK => CountryCode == CountryCode.Slovensko;
-        bool isCZ => CountryCode == CountryCode.CeskaRepublika;
+        bool isEkasa => CountryCode == CountryCode.Slovakia;
+        bool isSK => CountryCode == CountryCode.Slovakia;
+        bool isCZ => CountryCode == CountryCode.Czech;
         public bool IsSnimacSunmi { get => _isSnimacSunmi; set => SetProperty(ref _isSnimacSunmi, value); }
         public bool IsSnimacFiskalPro { get => _isSnimacFiskalPro; set => SetProperty(ref _isSnimacFiskalPro, value); }
 
@@ -1325,11 +1306,11 @@ namespace Wrap.ViewModels
                     }
                     // Onepos and GP appear only when a license for that device type exists and the
                     // firmware is Pax.
-                    if (CheckLicenseAvailable(Sarah.DeviceType.POSOnePos) && DeviceInfoTool.IsPax())
+                    if (CheckLicenseAvailable(Sarah.DeviceType.OneposPay) && DeviceInfoTool.IsPax())
                     {
                         PropList.Add(propSetupPayOnepos);
                     }
-                    if (CheckLicenseAvailable(Sarah.DeviceType.POSGPWeb) && DeviceInfoTool.IsPax())
+                    if (CheckLicenseAvailable(Sarah.DeviceType.EcrECRv2) && DeviceInfoTool.IsPax())
                     {
                         PropList.Add(propSetupPayGP);
                     }
@@ -1341,7 +1322,7 @@ namespace Wrap.ViewModels
                     {
                         PropList.Add(propSetupPayTeya);
                     }
-                    if (CheckLicenseAvailable(Sarah.DeviceType.POSGPWeb) && DeviceInfoTool.IsPax())
+                    if (CheckLicenseAvailable(Sarah.DeviceType.EcrECRv2) && DeviceInfoTool.IsPax())
                     {
                         PropList.Add(propSetupPayGP);
                     }

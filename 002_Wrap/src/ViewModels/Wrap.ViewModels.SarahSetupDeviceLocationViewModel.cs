@@ -120,7 +120,7 @@ public partial class SarahSetupDeviceLocationViewModel : BaseViewModel
                     var lngValue = DeviceLongitude.ToDecimal();
                     if (lngValue is null || lngValue < minLongitude || lngValue > maxLongitude) throw new MessageException(AppResources.DevLocMsgRangeLongitude);
 
-                    newDeviceLocation.Type = Sarah.EKasaLocationType.GPS;
+                    newDeviceLocation.Type = Sarah.EKasaLocationType.LongLat;
                     // The range check above already rejected null, so these fallbacks to 0 are
                     // never taken here.
                     newDeviceLocation.Latitude = latValue ?? 0;
@@ -132,7 +132,7 @@ public partial class SarahSetupDeviceLocationViewModel : BaseViewModel
                     if (string.IsNullOrEmpty(DeviceStreet)) throw new MessageException(AppResources.DevLocMsgNoStreet);
                     if (string.IsNullOrEmpty(DeviceCity)) throw new MessageException(AppResources.DevLocMsgNoCity);
 
-                    newDeviceLocation.Type = Sarah.EKasaLocationType.AddressPoint;
+                    newDeviceLocation.Type = Sarah.EKasaLocationType.RealEstateListing;
                     newDeviceLocation.StreetName = DeviceStreet?.Trim() ?? "";
                     newDeviceLocation.Municipality = DeviceCity?.Trim() ?? "";
                     newDeviceLocation.PostalCode = DeviceZip?.Trim() ?? "";
@@ -142,7 +142,7 @@ public partial class SarahSetupDeviceLocationViewModel : BaseViewModel
                 case string s when s == AppResources.DeviceListOther:
                     if (string.IsNullOrEmpty(DeviceOther)) throw new MessageException(AppResources.DevLocMsgNoOther);
 
-                    newDeviceLocation.Type = Sarah.EKasaLocationType.Other;
+                    newDeviceLocation.Type = Sarah.EKasaLocationType.Opis;
                     newDeviceLocation.Description = DeviceOther?.Trim() ?? "";
                     break;
                 default:
@@ -319,13 +319,13 @@ public partial class SarahSetupDeviceLocationViewModel : BaseViewModel
         if(deviceLocationEkasa == null) return;
         switch(deviceLocationEkasa.Type)
         {
-            case EKasaLocationType.GPS:
+            case EKasaLocationType.LongLat:
                 DeviceLocationTypeSelected = AppResources.DeviceListGPS;
                 // Uses the default ToString, not "N5", so the full stored precision is shown.
                 DeviceLatitude = deviceLocationEkasa.Latitude.ToString();
                 DeviceLongitude = deviceLocationEkasa.Longitude.ToString();
                 break;
-            case EKasaLocationType.AddressPoint:
+            case EKasaLocationType.RealEstateListing:
                 DeviceLocationTypeSelected = AppResources.DeviceListAddress;
                 DeviceStreet = deviceLocationEkasa.StreetName;
                 DeviceStreetNo = deviceLocationEkasa.BuildingNumber;
@@ -333,7 +333,7 @@ public partial class SarahSetupDeviceLocationViewModel : BaseViewModel
                 DeviceCity = deviceLocationEkasa.Municipality;
                 DeviceZip = deviceLocationEkasa.PostalCode;
                 break;
-            case EKasaLocationType.Other:
+            case EKasaLocationType.Opis:
                 DeviceLocationTypeSelected = AppResources.DeviceListOther;
                 DeviceOther = deviceLocationEkasa.Description;
                 break;

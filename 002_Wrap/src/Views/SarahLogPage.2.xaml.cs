@@ -40,7 +40,7 @@ public partial class SarahLogPage : BaseContentPage {
     private void InitializeComponent () {
         // Bound to the view model's Title, so the page title follows the binding context and
         // changes whenever the context is replaced.
-        SetBinding(TitleProperty, "Title");
+        this.SetBinding(TitleProperty, "Title");
 
         // Toolbar
         TblSetup = new ToolbarItem();

@@ -10,6 +10,7 @@ using Microsoft.Maui.Graphics;
 using Sarah.ProcessingData;
 using Wrap.Components;
 using Wrap.Helpers;
+using Wrap.ModelsMessages;
 using Wrap.Properties;
 using Wrap.ViewModels;
 

@@ -6,6 +6,7 @@ using Wrap.ViewModels;
 using Wrap.Properties;
 using static Wrap.ViewModels.SarahSetupDevicePageViewModel;
 using Sarah;
+using DeviceType = Sarah.DeviceType;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Input;
 using Microsoft.Maui.ApplicationModel;

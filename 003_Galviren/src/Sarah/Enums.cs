@@ -26,6 +26,10 @@ namespace Sarah
         ElcomWeightScale,
         POSINServer,
         SarahClient,
+        /// <summary>
+        /// The Portos app's payment terminal (the setup page's preset 81; it has no config of its own).
+        /// </summary>
+        portos_terminal,
     }
 
     /// <summary>
