@@ -110,7 +110,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                 IsList = true,
                 ListItems = new PropSetup.PickerItems(typeof(FiskalPROMode)),
                 Value = device.AppMode.ToString(),
-                ValueChanged = (v) => device.AppMode = (FiskalPROMode)Enum.Parse(typeof(FiskalPROMode), v)
+                ValueChanged = (v) => { device.AppMode = (FiskalPROMode)Enum.Parse(typeof(FiskalPROMode), v); RefreshTable(); }
             });
             PropList.Add(new PropSetup()
             {

@@ -31,12 +31,10 @@ namespace Wrap.ViewModels
                 IsList = true,
                 ListItems = new PropSetup.PickerItems(typeof(Galviren.Devices.PC3000.PtcCommType)),
                 Value = device.CommunicationType.ToString(),
-                ValueChanged = v => device.CommunicationType = (Galviren.Devices.PC3000.PtcCommType)Enum.Parse(typeof(Galviren.Devices.PC3000.PtcCommType), v)
+                ValueChanged = v => { device.CommunicationType = (Galviren.Devices.PC3000.PtcCommType)Enum.Parse(typeof(Galviren.Devices.PC3000.PtcCommType), v); RefreshTable(); }
             });
 
-            // The protocol, address, port and timeout rows are shown only for TCP. The
-            // communication type row does not rebuild the table when changed, so these rows stay
-            // hidden or visible until the next refresh.
+            // The protocol, address, port and timeout rows are shown only for TCP.
             if (device.CommunicationType == Galviren.Devices.PC3000.PtcCommType.TCP)
             {
                 PropList.Add(new PropSetup
@@ -267,16 +265,16 @@ namespace Wrap.ViewModels
             // class makes this method return silently without changing anything.
             if (commProp == null || portProp == null) return;
 
-            // Only connection-type enums that define a member literally named "RS232" are
+            // Only connection-type enums that define a member named "RS232" (in any case) are
             // switched; for any other device the picked serial port is ignored and nothing is
             // written, so the selection has no effect.
-            var rs232 = Enum.GetNames(commProp.PropertyType).Contains("RS232");
-            if (!rs232) return;
+            var rs232 = Enum.GetNames(commProp.PropertyType).FirstOrDefault(n => n.Equals("RS232", StringComparison.OrdinalIgnoreCase));
+            if (rs232 == null) return;
 
             // The communication type must be set before the port and the table rebuilt afterwards,
             // so that the rebuilt rows show the serial fields for RS232 instead of the previous
             // connection's fields.
-            commProp.SetValue(device, Enum.Parse(commProp.PropertyType, "RS232"));
+            commProp.SetValue(device, Enum.Parse(commProp.PropertyType, rs232));
             portProp.SetValue(device, serialPort.PortNo);
             RefreshTable();
         }

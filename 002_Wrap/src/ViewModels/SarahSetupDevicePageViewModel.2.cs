@@ -133,16 +133,14 @@ namespace Wrap.ViewModels
                         },
                         Orientation = PropSetup.OrientationType.Vertical
                     });
-                    // The id is shown with ToString, which gives decimal text, but the edit is
-                    // read back as hex. For example, a stored 1234 is shown as "1234" and saving
-                    // that text unchanged stores 0x1234, which is 4660.
+                    // The id is shown and read back as hex.
                     PropList.Add(new PropSetup()
                     {
                         Name = device.GetPropertyAttributeValue(
                     (p) => p.UsbVID, (a) => a.DisplayName),
                         Description = device.GetPropertyAttributeValue((p) => p.UsbVID,
                     (a) => a.Description),
-                        Value = device.UsbVID.ToString(),
+                        Value = device.UsbVID.ToString("X"),
                         IsString = true,
                         ValueChanged = (v) =>
                         {
@@ -158,12 +156,12 @@ namespace Wrap.ViewModels
                     (p) => p.UsbPID, (a) => a.DisplayName),
                         Description = device.GetPropertyAttributeValue((p) => p.UsbPID,
                     (a) => a.Description),
-                        Value = device.UsbPID.ToString(),
+                        Value = device.UsbPID.ToString("X"),
                         IsString = true,
                         ValueChanged = (v) =>
                         {
-                            // This works like the VID row: the value is shown in decimal, read
-                            // back as hex, and falls back to 0.
+                            // This works like the VID row: the value is shown and read back as
+                            // hex, and falls back to 0.
                             device.UsbPID = HexDump.ToIntFromHex(v, 0);
                         }
                     });

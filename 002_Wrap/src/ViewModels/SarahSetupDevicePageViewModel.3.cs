@@ -155,14 +155,13 @@ namespace Wrap.ViewModels
                     {
                         Name = device.GetPropertyAttributeValue<DisplayNameAttribute, string, ConfigCashDrawer, int>(p => p.UsbVID, a => a.DisplayName),
                         Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, ConfigCashDrawer, int>(p => p.UsbVID, a => a.Description),
-                        Value = device.UsbVID.ToString(),
+                        Value = device.UsbVID.ToString("X"),
                         IsString = true,
                         ValueChanged = (string v) =>
                         {
                             // The typed text is read as hexadecimal, and anything that does not
-                            // parse becomes 0. For example, "1A" is stored as 26. The field is
-                            // first filled with the plain ToString of the stored number, so a
-                            // stored 26 shows as "26".
+                            // parse becomes 0. For example, "1A" is stored as 26, and a stored 26
+                            // shows as "1A".
                             device.UsbVID = v.ToIntFromHex(0);
                         }
                     });
@@ -170,7 +169,7 @@ namespace Wrap.ViewModels
                     {
                         Name = device.GetPropertyAttributeValue<DisplayNameAttribute, string, ConfigCashDrawer, int>(p => p.UsbPID, a => a.DisplayName),
                         Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, ConfigCashDrawer, int>(p => p.UsbPID, a => a.Description),
-                        Value = device.UsbPID.ToString(),
+                        Value = device.UsbPID.ToString("X"),
                         IsString = true,
                         ValueChanged = (string v) =>
                         {

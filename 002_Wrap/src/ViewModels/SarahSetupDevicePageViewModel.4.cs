@@ -146,7 +146,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
             {
                 Name = device.GetPropertyAttributeValue<DisplayNameAttribute, string, Galviren.Devices.Scanner.ConfigScanner, int>(p => p.UsbVID, a => a.DisplayName),
                 Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, Galviren.Devices.Scanner.ConfigScanner, int>(p => p.UsbVID, a => a.Description),
-                Value = device.UsbVID.ToString(),
+                Value = device.UsbVID.ToString("X"),
                 IsString = true,
                 ValueChanged = v => device.UsbVID = v.ToIntFromHex()
             });
@@ -154,7 +154,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
             {
                 Name = device.GetPropertyAttributeValue<DisplayNameAttribute, string, Galviren.Devices.Scanner.ConfigScanner, int>(p => p.UsbPID, a => a.DisplayName),
                 Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, Galviren.Devices.Scanner.ConfigScanner, int>(p => p.UsbPID, a => a.Description),
-                Value = device.UsbPID.ToString(),
+                Value = device.UsbPID.ToString("X"),
                 IsString = true,
                 ValueChanged = v => device.UsbPID = v.ToIntFromHex()
             });

@@ -107,7 +107,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                     (p => p.UsbVID, a => a.DisplayName),
                 Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, ConfigDisplay, int>
                     (p => p.UsbVID, a => a.Description),
-                Value = device.UsbVID.ToString(),
+                Value = device.UsbVID.ToString("X"),
                 IsString = true,
                 ValueChanged = v => device.UsbVID = v.ToIntFromHex()
             });
@@ -118,7 +118,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                     (p => p.UsbPID, a => a.DisplayName),
                 Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, ConfigDisplay, int>
                     (p => p.UsbPID, a => a.Description),
-                Value = device.UsbPID.ToString(),
+                Value = device.UsbPID.ToString("X"),
                 IsString = true,
                 ValueChanged = v => device.UsbPID = v.ToIntFromHex()
             });

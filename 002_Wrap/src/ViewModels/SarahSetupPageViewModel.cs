@@ -1125,6 +1125,9 @@ namespace Wrap.ViewModels
         /// </summary>
         public override void OnNavigatedTo(Wrap.Services.INavigationParameters parameters)
         {
+            // Leaving for a device page drops the licence message registration (OnNavigatedFrom).
+            if (!WeakReferenceMessenger.Default.IsRegistered<SarahUpdateLicensesNoMessage>(this))
+                WeakReferenceMessenger.Default.Register<SarahUpdateLicensesNoMessage>(this, (r, m) => UpdateLicensesNo(m.Value));
             base.OnNavigatedTo(parameters);
 
             var selectedCommand = parameters.GetNavigationCommand();
@@ -1153,8 +1156,7 @@ namespace Wrap.ViewModels
 
         public override void OnNavigatedFrom(Wrap.Services.INavigationParameters parameters)
         {
-            // This drops the licence message registration made in the constructor, so later
-            // messages no longer update the count.
+            // This drops the licence message registration; OnNavigatedTo makes it again.
             WeakReferenceMessenger.Default.UnregisterAll(this);
             base.OnNavigatedFrom(parameters);
         }
