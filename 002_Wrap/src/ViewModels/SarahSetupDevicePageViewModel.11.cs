@@ -6,20 +6,13 @@ using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Plugin.BLE.Abstractions.Contracts;
 using Sarah;
-using Sarah.Extensions;
 using Tools;
 using Tools.ConvertObjects;
 using Wrap.Devices.Portos;
-using Wrap.ViewModels.Setup;
 
 namespace Wrap.ViewModels;
 
 public partial class SarahSetupDevicePageViewModel : BaseViewModel {
-    private ConfigDevice? device;
-    public ConfigDevice Device { get; set; } = default!;
-
-
-    public List<PropSetup> PropList { get; set; }
     #region Portos
 
     /// <summary>

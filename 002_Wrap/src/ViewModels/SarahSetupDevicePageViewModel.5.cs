@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Sarah;
-using Galviren.Comm.USBPort;
 using Galviren.Devices.Drawer;
 using Galviren.Devices.Display;
 using Galviren.Devices.Printers;
@@ -14,7 +13,6 @@ using Galviren.Devices.ScaleWeight;
 using Tools;
 using Tools.ConvertObjects;
 using Microsoft.Maui.Graphics;
-using Sarah.Models;
 using Wrap.Helpers;
 using Wrap.Services;
 
@@ -109,7 +107,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                     (p => p.UsbVID, a => a.DisplayName),
                 Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, ConfigDisplay, int>
                     (p => p.UsbVID, a => a.Description),
-                Value = device.UsbVID.ToString(),
+                Value = device.UsbVID.ToString("X"),
                 IsString = true,
                 ValueChanged = v => device.UsbVID = v.ToIntFromHex()
             });
@@ -120,7 +118,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                     (p => p.UsbPID, a => a.DisplayName),
                 Description = device.GetPropertyAttributeValue<DescriptionAttribute, string, ConfigDisplay, int>
                     (p => p.UsbPID, a => a.Description),
-                Value = device.UsbPID.ToString(),
+                Value = device.UsbPID.ToString("X"),
                 IsString = true,
                 ValueChanged = v => device.UsbPID = v.ToIntFromHex()
             });
