@@ -3,7 +3,6 @@ using System.Linq;
 using AsyncAwaitBestPractices;
 using CommunityToolkit.Mvvm.Messaging;
 using HelloMaui.Resources.Styles;
-using HelloMaui.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Controls;
@@ -23,12 +22,8 @@ using Galviren.Devices.PC3000;
 using Galviren.Devices.Printers;
 using Galviren.Devices.ScaleWeight;
 using Galviren.Devices.Scanner;
-using Sarah.Models.Devices;
 using Windows.Graphics;
-using Wrap.Devices.Common;
 using Wrap.Platforms.Windows;
-using Wrap.PopUp;
-using Wrap.PopUp.Devices;
 using Wrap.Services;
 using Wrap.Helpers;
 using AppServices = Wrap.Helpers.AppServices;
@@ -65,7 +60,7 @@ public partial class App : Application
 
       // Zeroing the minimum width lets switches fit narrow layouts.
       Microsoft.Maui.Handlers.SwitchHandler.Mapper.AppendToMapping("WinUISwitchMinWidth",  // maže WinUI3 Switch minimum
-        static (handler, view) => { if (handler.PlatformView is { } sw) sw.MinWidth = 0; });
+        static (handler, view) => { if (handler.PlatformView is Microsoft.UI.Xaml.Controls.ToggleSwitch sw) sw.MinWidth = 0; });
 
       // Stored preference: 1 light, 2 dark, anything else follows the system.
       UserAppTheme = Settings.AppThemePreference switch

@@ -127,7 +127,6 @@ public static class MauiProgram
         builder.Services.AddSingleton<IFileSystem>(FileSystem.Current);
         builder.Services.AddSingleton<IPreferences>(Preferences.Default);
         builder.Services.AddSingleton<WelcomePreferences>();
-        builder.Services.AddSingleton<MauiLibrariesApiService>();
         builder.Services.AddTransient<SignInPage>();
 
         // Hooked before Build, so errors during the startup steps below are logged.

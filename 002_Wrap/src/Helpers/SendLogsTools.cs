@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
-using Plugin.BLE.Abstractions.Services;
 using Wrap.Models;
 
 namespace Wrap.Helpers
