@@ -10,33 +10,19 @@ namespace Wrap.Tests;
 
 /// <summary>
 /// Page navigation and page messages on the Windows host stand-in: a small Shell app (routes
-/// hostA, hostB, hostC) started through WindowsHost as the program is, driven on its main thread.
+/// hostA, hostB, hostC) in the program started through WindowsHost, driven on its main thread.
 /// </summary>
+[Collection("Program")]
 public class HostTests
 {
-    private static readonly Lazy<Task> Started = new(() => WindowsHost.Host.StartAsync(_ => new TestWinApp(), Array.Empty<string>()));
-
-    private sealed class TestWinApp : MauiWinUIApplication
+    // The test pages join the running program's Shell (one host start a process): hostA as a Shell item, hostB and hostC as routes.
+    private static readonly Lazy<Task> Added = new(() => ProgramStart.OnMain(() =>
     {
-        protected override MauiApp CreateMauiApp()
-        {
-            var builder = MauiApp.CreateBuilder();
-            builder.UseMauiApp<TestApp>();
-            return builder.Build();
-        }
-    }
-
-    private sealed class TestApp : Application
-    {
-        protected override Window CreateWindow(IActivationState? activationState)
-        {
-            Routing.RegisterRoute("hostB", typeof(PageB));
-            Routing.RegisterRoute("hostC", typeof(PageC));
-            var shell = new Shell();
-            shell.Items.Add(new ShellContent { Route = "hostA", ContentTemplate = new DataTemplate(typeof(PageA)) });
-            return new Window(shell);
-        }
-    }
+        Routing.RegisterRoute("hostB", typeof(PageB));
+        Routing.RegisterRoute("hostC", typeof(PageC));
+        Shell.Current.Items.Add(new ShellContent { Route = "hostA", ContentTemplate = new DataTemplate(typeof(PageA)) });
+        return Task.FromResult(true);
+    }));
 
     private sealed class NavVm : INavigationHandler
     {
@@ -72,8 +58,8 @@ public class HostTests
 
     private static async Task<T> OnMain<T>(Func<Task<T>> action)
     {
-        await Started.Value;
-        return await MainThread.InvokeOnMainThreadAsync(action);
+        await Added.Value;
+        return await ProgramStart.OnMain(action);
     }
 
     [Fact]

@@ -24,53 +24,21 @@ using Command = Galviren.Command;
 
 namespace Wrap.Tests;
 
-// The Sarah core and the Wrap data are both process-wide: these tests run alone.
-[CollectionDefinition("Sarah host", DisableParallelization = true)]
-public sealed class SarahHostCollection : ICollectionFixture<WrapDataFixture>
-{
-}
-
 /// <summary>
-/// Once per test run, as the app starts: the services MauiProgram registers for the host, the
-/// Windows host's Pegas hook, then WrapServiceWindows.StartService with an Aegas device and a POS
-/// client in the store's Sarah config (W14, W15, W21, W11, W12, W13's Sarah job).
+/// Once per test run, in the running program (its services, the Windows host's Pegas hook, the Sarah
+/// host WrapServiceWindows started by App.OnStart): a new local store with an Aegas device and a POS
+/// client in its Sarah config, loaded and started (W14, W15, W21, W11, W12, W13's Sarah job).
 /// </summary>
 public sealed class SarahHostFixture : IDisposable
 {
     public readonly int Port = FreePort();
-    public readonly ServiceProvider Services;
+    public readonly IServiceProvider Services;
 
     public SarahHostFixture()
     {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        var s = new ServiceCollection();
-        s.AddLogging();
-        s.AddSingleton<ILoggerFactory>(_ => LogTools.LoggerFactory);
-        s.AddSingleton<IBuildInfoProps, BuildInfoProps>();
-        s.AddSingleton<TenantRegistry>();
-        s.AddSingleton<ITenantContext>(sp => sp.GetRequiredService<TenantRegistry>());
-        s.AddScoped<LocalTenantInitializer>();
-        s.AddSingleton<IFileSystem>(FileSystem.Current);
-        s.AddSingleton<IApiConfigBaseProvider, DeviceSettings>();
-        s.AddSingleton<IGoogleOAuthTokenProvider, GoogleOAuthTokenProvider>();
-        s.AddArtemisSharedApi(new ConfigurationBuilder().Build(), null, null, null, null);
-        s.AddSingleton<IServiceState, ServiceState>();
-        s.AddQuartz();
-        s.AddSingleton<ProgressSink>();
-        s.AddTransient<CheckUpdateJob>();
-        s.AddTransient<InstallUpdateJob>();
-        s.AddTransient<TickTockJob>();
-        s.AddTransient<BackupCloudDataJob>();
-        s.AddTransient<RestoreCloudDataJob>();
-        s.AddTransient<BackupLocalDataJob>();
-        s.AddTransient<RestoreLocalDataJob>();
-        s.AddTransient<BackupGoogleDriveDataJob>();
-        s.AddTransient<RestoreGoogleDriveDataJob>();
-        s.AddScoped<IBackupDataService, BackupDataService>();
-        Services = s.BuildServiceProvider();
-        AppServices.ServiceProvider = Services;
+        ProgramStart.Wait();
+        Services = ProgramStart.Services;
         var tenants = Services.GetRequiredService<ITenantContext>();
-        tenants.Load();
         using (var scope = Services.CreateScope())
             tenants.SetActive(scope.ServiceProvider.GetRequiredService<LocalTenantInitializer>()
                 .CreateLocalTenantAsync(WrapDataFixture.Store("Sarah" + Guid.NewGuid().ToString("N")[..6])).GetAwaiter().GetResult()!.TenantId);
@@ -92,7 +60,7 @@ public sealed class SarahHostFixture : IDisposable
             }
         });
 
-        WindowsHost.PegasTerminalHost.Install();
+        WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
         WrapServiceWindows.StartService();
         Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.IsStarted && WrapServiceWindows.Jobs.Count >= 9, 20000));
     }
@@ -109,7 +77,7 @@ public sealed class SarahHostFixture : IDisposable
     }
 }
 
-[Collection("Sarah host")]
+[Collection("Program")]
 public class SarahHostTests : IClassFixture<SarahHostFixture>
 {
     private readonly SarahHostFixture _host;

@@ -29,6 +29,8 @@ namespace WindowsHost
         public static Task<Microsoft.UI.Xaml.Application> StartAsync(Microsoft.UI.Xaml.ApplicationInitializationCallback callback, string[]? args = null)
         {
             Essentials.Install();
+            // The terminal's host hands the Pegas device to the Aegas drivers before Sarah starts.
+            PegasTerminalHost.Install();
             var started = new TaskCompletionSource<Microsoft.UI.Xaml.Application>(TaskCreationOptions.RunContinuationsAsynchronously);
             Essentials.MainDispatcher!.Dispatch(() =>
             {
