@@ -1,5 +1,6 @@
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Storage;
 
 namespace Wrap.Tests;
 
@@ -18,6 +19,9 @@ public static class ProgramStart
     private static readonly Lazy<Task> Started = new(() =>
     {
         _ = new WrapDataFixture();
+        // No cloud in these runs: the start's update check goes to a loopback port nothing listens on.
+        if (!Preferences.ContainsKey("artemisApiUrl"))
+            Settings.ArtemisApiUrl = "http://127.0.0.1:9";
         return WindowsHost.Host.StartAsync(_ => new WinUI.App(), new[] { "--allow-multi-instance" });
     });
 
