@@ -19,12 +19,4 @@ public static partial class WebUrl
             return false;
         }
     }
-
-    /// <summary>Query parameters the web app reads when opened from the app ("&amp;"-joined: language and app version).</summary>
-    public static string GetParams()
-        => $"&lang={Uri.EscapeDataString(System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName)}&appVersion={Uri.EscapeDataString(AppVersionHelper.FullVersionString ?? string.Empty)}";
-
-    /// <summary>GetParams plus what support needs to find this installation (store and device).</summary>
-    public static string GetSupportParams()
-        => GetParams() + $"&appIdent={Uri.EscapeDataString(Settings.AppIdent ?? string.Empty)}&deviceId={Uri.EscapeDataString(Settings.DeviceID ?? string.Empty)}";
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Linq;
 
 namespace Tools
 {
@@ -62,25 +61,6 @@ namespace Tools
         public static DateTime? ToDateTime(this string value, string format, DateTime? defaultValue = null)
         {
             return DateTime.TryParseExact(value?.Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result) ? result : defaultValue;
-        }
-
-        /// <summary>
-        /// The text as a bool ("True"/"False" in any case, "1"/"0"), or defaultValue when it is none.
-        /// </summary>
-        public static bool ToBool(this string value, bool defaultValue = false)
-        {
-            var text = value?.Trim();
-            if (bool.TryParse(text, out var result)) return result;
-            return text == "1" ? true : text == "0" ? false : defaultValue;
-        }
-
-        /// <summary>
-        /// The attribute of type T on the enum value's field, or defaultValue when it has none.
-        /// </summary>
-        public static T GetAttribute<T>(this Enum value, T defaultValue) where T : Attribute
-        {
-            var field = value.GetType().GetField(value.ToString());
-            return field?.GetCustomAttributes(typeof(T), false).OfType<T>().FirstOrDefault() ?? defaultValue;
         }
     }
 }
