@@ -117,7 +117,7 @@ public static class StorageRoutes
             var latest = (Directory.Exists(updates) ? Directory.GetFiles(updates) : Array.Empty<string>())
                 .Select(p => (file: Path.GetFileName(p), match: Regex.Match(Path.GetFileName(p), @"\d+\.\d+\.\d+(\.\d+)?")))
                 .Where(x => x.match.Success)
-                .MaxBy(x => Version.Parse(x.match.Value));
+                .OrderByDescending(x => Version.Parse(x.match.Value)).FirstOrDefault();
             return latest.file is null ? Results.NoContent() : Results.Ok(new
             {
                 version = latest.match.Value,
