@@ -17,7 +17,7 @@ public class PegasEKasaDevice : ICommServiceDriverAegas
         Repeat = 0x2a, GetLast = 0x93, GetByTransaction = 170, GetVariable = 0x92, Drawer = 0x53, Header = 0xc1,
         Footer = 0xc2, TransactionId = 220, CardLineCheckSilent = 0x57, CardLineCheck = 0x58, CardPayment = 0x59,
         CardRefund = 0x5a, CardReversal = 0x5b, CardInfo = 0x5c, CardPrintCustomer = 0x62, CardPrintMerchant = 0x63,
-        CardPrintLastCustomer = 100, CardPrintLastMerchant = 0x65, CardReportX = 0x66, CardReportZ = 0x67;
+        CardPrintLastCustomer = 100, CardPrintLastMerchant = 0x65, CardReportX = 0x66, CardReportZ = 0x67, SetLocation = 0xcc;
 
     // Receipt data that only needs an open receipt: original document, e-mail, customer ID, invoice number, seller ID, 0 % VAT reason.
     private static readonly int[] ReceiptData = { 0xcd, 0xa7, 0xcb, 0xc9, 150, 158 };
@@ -41,6 +41,9 @@ public class PegasEKasaDevice : ICommServiceDriverAegas
     public decimal CardLimit { get; set; } = 1000m;
 
     public string TerminalId { get; set; } = "PEG00001";
+
+    /// <summary>The register's location as the last setLocation gave it: "type;field;field;...".</summary>
+    public string Location { get; private set; }
 
     public bool Connected { get; private set; }
 
@@ -143,6 +146,10 @@ public class PegasEKasaDevice : ICommServiceDriverAegas
                 return document == null ? Error(96) : "00/" + document;
             case GetVariable:
                 return Variable(P(0));
+            case SetLocation:
+                if (receipt != null) return Error(52);
+                Location = string.Join(";", p);
+                return Ok;
             case Drawer:
                 if (receipt != null) return Error(52);
                 DrawerOpened++;

@@ -1,6 +1,6 @@
 // Stands in for MAUI's Windows platform layer at start-up: installs the Essentials of this machine
 // (Preferences, SecureStorage, FileSystem, Connectivity, DeviceInfo, DeviceDisplay, AppInfo,
-// Launcher and Browser) and the
+// Launcher and Browser, Geolocation with no fix) and the
 // main-thread dispatcher. On net10.0 MAUI's own Essentials throw NotImplementedInReferenceAssembly;
 // MAUI only exposes internal SetDefault/SetCurrent hooks for them, reached here by reflection.
 using System;
@@ -8,6 +8,7 @@ using System.IO;
 using System.Reflection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
@@ -52,6 +53,7 @@ public static class Essentials
             SetHook(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
             SetHook(typeof(DeviceDisplay), "SetCurrent", new HostDeviceDisplay());
             SetHook(typeof(AppInfo), "SetCurrent", new HostAppInfo());
+            SetHook(typeof(Geolocation), "SetDefault", new HostGeolocation());
             var launcher = new HostLauncher();
             SetHook(typeof(Launcher), "SetDefault", launcher);
             SetHook(typeof(Browser), "SetDefault", launcher);

@@ -599,7 +599,7 @@ namespace Wrap.ViewModels
                 GlobalSarah.Config.ConfigDevices.Add(configDevice);
                 ServerManager.LogAction($"Wizard add {configDevice.DeviceType.ToString()}");
             }
-            if (IsPayMpos)
+            if (IsPayMpos || IsPayMposka)
             {
                 //Mpos
                 ConfigDevice configDevice = new ConfigDevice();
@@ -1065,7 +1065,7 @@ namespace Wrap.ViewModels
             PropSetup propSetupSnimacFiskalPro = new PropSetup() { Name = AppResources.DeviceWizSnimacFiskalPro, Description = AppResources.DeviceWizSnimacFiskalPro, ValueSwitch = IsSnimacFiskalPro, IsSwitch = true, ValueChanged = (v) => { IsSnimacFiskalPro = v.ToBool(false); } };
 
             // The NFC switch is shown only when this flag is set.
-            bool addPropSetupUseLanSarah = false;
+            bool addPropSetupUseLanSarah = true;
             switch (DeviceType)
             {
 

@@ -345,6 +345,8 @@ public partial class SarahSetupDeviceLocationViewModel : BaseViewModel
     {
         try
         {
+            // The registers are Sarah's loaded devices; a stopped Sarah has none to offer.
+            if (!isServiceRunning) throw new InvalidOperationException("Sarah is not running");
             // Registers with no codes are skipped so every listed entry has a code to select.
             DeviceList = new ObservableCollection<string>(Sarah.GlobalSarah.OutputDevices.Where(h => h.ConfigDevice.Active == true && h.ConfigDevice.Codes.Count > 0)
                                                     .Select(h => h.ConfigDevice.Codes.FirstOrDefault() ?? string.Empty)

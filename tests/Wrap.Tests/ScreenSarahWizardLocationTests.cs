@@ -1,0 +1,374 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Galviren.Devices.Aegas;
+using Galviren.Devices.PayTerm;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+using PegasDevice;
+using Sarah;
+using Sarah.Core;
+using Wrap.Helpers;
+using Wrap.Platforms.Windows.Services;
+using Wrap.Properties;
+using Wrap.Services;
+using Wrap.ViewModels;
+using Wrap.Views;
+using DeviceType = Sarah.DeviceType;
+
+namespace Wrap.Tests;
+
+/// <summary>
+/// W18 Sarah setup wizard, W19 eKasa register location, W20 NFC reader and GPS monitor: the admin of a new local
+/// store signed in, then the settings hub, the Sarah console and the pages as a user goes through them.
+/// </summary>
+[Collection("Program")]
+public class ScreenSarahWizardLocationTests
+{
+    [Fact]
+    public async Task WizardFromTheConsoleProposesTheDesktopRowsSavesTheChosenDevicesAndTheConsoleReloadsSarah()
+    {
+        await using var state = await ScreenState.SignedInAsync("Wiz");
+        state.NewSarahProfile(null);
+        Settings.Sarah.CountryCode = (int)CountryCode.Slovakia;
+
+        // the console's toolbar item "WizzardToolbar"
+        var log = await ScreenState.OpenConsoleAsync();
+        await ProgramStart.OnMain(() => { log.WizzardCommand.Execute(null); return Task.FromResult(0); });
+        var page = await ScreenState.CurrentPageAsync<SarahSetupWizardPage>();
+        var vm = (SarahSetupWizardPageViewModel)page.BindingContext;
+
+        // this host: a desktop, no terminal model; the Slovak rows with the NFC switch
+        Assert.Equal(DeviceInfoTool.AndroidDevices.None, vm.DeviceType);
+        Assert.Equal(DeviceInfoTool.GetDeviceName(true), vm.DeviceInfoModel);
+        Assert.Equal(new[] { AppResources.DeviceWizEkasaPortos, AppResources.DeviceWizEKasaOKP, AppResources.DeviceWizEKasaEFox,
+            AppResources.DeviceWizEkasaFiskalPro, AppResources.DeviceWizPayBesteron, AppResources.DeviceWizPayBesteronTID,
+            AppResources.DeviceWizPayFiskalPro, AppResources.NFCReader }, vm.PropList.Select(p => p.Name));
+
+        // the user: Besteron on, terminal id typed, NFC off, Save
+        var config = GlobalSarah.Config;
+        Settings.Sarah.NoWizard = false;
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.PropList.Single(p => p.Name == AppResources.DeviceWizPayBesteron).ValueSwitch = true;
+            vm.PropList.Single(p => p.Name == AppResources.DeviceWizPayBesteronTID).Value = "TID42";
+            vm.PropList.Single(p => p.Name == AppResources.NFCReader).ValueSwitch = false;
+            await vm.NavDoneCommand.ExecuteAsync(null);
+            return 0;
+        });
+
+        await ScreenState.CurrentPageAsync<SarahLogPage>();
+        Assert.True(Settings.Sarah.NoWizard);
+        Assert.False(Settings.UseNFCReader);
+        Assert.True(Settings.Sarah.HttpServer);
+        var saved = Assert.Single(SarahSettingsMethods.GetSetting().ConfigDevices);
+        Assert.Equal(DeviceType.P3Pay, saved.DeviceType);
+        Assert.Equal(new[] { "pay1" }, saved.Codes);
+        Assert.Equal("TID42", ((ConfigPayTermNexo)saved.ConfigDeviceInternal).TerminalID);
+        // the console got "command" New and had the service reload the config from the file
+        Assert.NotSame(config, GlobalSarah.Config);
+        Assert.Equal(DeviceType.P3Pay, Assert.Single(GlobalSarah.Config.ConfigDevices).DeviceType);
+    }
+
+    // The devices the wizard saves for a country and the user's choice (its Save on a desktop, a local store).
+    [Theory]
+    [InlineData(CountryCode.Slovakia, "EkasaPegas,PayPegas", "Aegas:bill1,pay1:eKasaAndPayTerminal")]
+    [InlineData(CountryCode.Slovakia, "EkasaPegas", "Aegas:bill1:eKasa")]
+    [InlineData(CountryCode.Slovakia, "PayFiskalPro,SnimacFiskalPro", "FiskalPRO:pay1;Scanner:scanner1")]
+    [InlineData(CountryCode.Slovakia, "PayMposka", "MPosPay:pay1")]
+    [InlineData(CountryCode.Slovakia, "PayMpos,PayBesteron", "P3Pay:pay1;MPosPay:pay1")]
+    [InlineData(CountryCode.Czech, "PrintEscLAN", "CashPrinter:kuchyn1,bar1,print1,bill1")]
+    [InlineData(CountryCode.Czech, "PrintEscLAN,PrintFiskalPro", "FiskalPRO:bill1;CashPrinter:kuchyn1,bar1,print1")]
+    [InlineData(CountryCode.Slovakia, "PrintEscLAN", "CashPrinter:kuchyna1,bar1,print1")]
+    public async Task WizardSavesTheDevicesOfTheCountryAndChoice(CountryCode country, string choice, string expected)
+    {
+        await using var state = await ScreenState.KeepAsync();
+        // a local store's country is its legislation
+        state.NewLocalStore("WizRule", (int)country);
+        state.NewSarahProfile(null);
+        Settings.Sarah.CountryCode = (int)country;
+        var vm = new SarahSetupWizardPageViewModel { CountryCode = country };
+        foreach (var flag in choice.Split(','))
+            typeof(SarahSetupWizardPageViewModel).GetProperty("Is" + flag)!.SetValue(vm, true);
+
+        Assert.True(vm.SaveDevicesWizard());
+
+        var devices = SarahSettingsMethods.GetSetting().ConfigDevices.Select(d =>
+            $"{d.DeviceType}:{string.Join(",", d.Codes)}" + (d.ConfigDeviceInternal is ConfigAegas a ? ":" + a.DeviceMode : ""));
+        Assert.Equal(expected, string.Join(";", devices));
+    }
+
+    // The country change rebuilds the rows (the country picker's ValueChanged → RefreshTable).
+    [Fact]
+    public async Task CountryChangeRebuildsTheProposedRows()
+    {
+        await using var state = await ScreenState.KeepAsync();
+        var vm = new SarahSetupWizardPageViewModel { CountryCode = CountryCode.Slovakia };
+        var before = 0;
+        vm.BeforeRefreshUI += _ => before++;
+        vm.RefreshTable();
+        Assert.Contains(AppResources.DeviceWizEkasaPortos, vm.PropList.Select(p => p.Name));
+
+        vm.CountryCode = CountryCode.Czech;
+        vm.RefreshTable();
+
+        Assert.Equal(2, before);
+        Assert.Equal(new[] { AppResources.DeviceWizPrintEscLan, AppResources.DeviceWizPayBesteron, AppResources.DeviceWizPayBesteronTID,
+            AppResources.DeviceWizPayFiskalPro, AppResources.NFCReader }, vm.PropList.Select(p => p.Name));
+    }
+
+    [Fact]
+    public async Task LocationPageSetsTheLocationOnTheRunningAegasDeviceAndSaysSarahMustRunWhenStopped()
+    {
+        await using var state = await ScreenState.SignedInAsync("Loc");
+        state.NewSarahProfile(new ConfigDevice
+        {
+            DeviceType = DeviceType.Aegas, Codes = { "bill1" }, ConfigDeviceInternal = new ConfigAegas { DeviceMode = PegasDeviceMode.eKasa }
+        });
+        WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
+        Assert.Equal(ServiceStateEnum.Started, WrapServiceWindows.SarahServiceState());
+        Settings.Sarah.EKasaLocation = new EKasaLocation { Type = EKasaLocationType.Opis, Description = "Stanok pri vchode" };
+
+        // the console's toolbar item "DeviceLocationSetup"
+        var log = await ScreenState.OpenConsoleAsync();
+        await ProgramStart.OnMain(() => { log.DeviceLocationCommand.Execute(null); return Task.FromResult(0); });
+        var page = await ScreenState.CurrentPageAsync<SarahSetupDeviceLocation>();
+        var vm = (SarahSetupDeviceLocationViewModel)page.BindingContext;
+        Assert.Equal(new[] { "bill1" }, vm.DeviceList);
+        Assert.Equal("bill1", vm.DeviceSelected);
+        Assert.Equal(AppResources.DeviceListOther, vm.DeviceLocationTypeSelected);
+        Assert.Equal("Stanok pri vchode", vm.DeviceOther);
+
+        // GPS: the button finds no fix on this host; then the coordinates typed and the location set
+        var gpsMessage = await ProgramStart.OnMain(async () =>
+        {
+            vm.DeviceLocationTypeSelected = AppResources.DeviceListGPS;
+            await vm.GetGPSPositionCommand.ExecuteAsync(null);
+            await Task.Delay(100);
+            return ((Label)page.FindByName("InfoGPSMsg")).Text;
+        });
+        Assert.Equal(AppResources.GetGPSMsgNoLocationNow, gpsMessage);
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.DeviceLatitude = "48";
+            vm.DeviceLongitude = "17";
+            await vm.SetDeviceLocationCommand.ExecuteAsync(null);
+            return 0;
+        });
+
+        await ScreenState.CurrentPageAsync<SarahLogPage>();
+        Assert.Equal(EKasaLocationType.LongLat, Settings.Sarah.EKasaLocation.Type);
+        Assert.Equal(48m, Settings.Sarah.EKasaLocation.Latitude);
+        var driver = (Aegas)GlobalSarah.OutputDevices.Single(d => d.ConfigDevice.Codes.Contains("bill1")).Driver;
+        var pegas = (PegasEKasaDevice)typeof(Aegas).GetField("commService", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(driver);
+        Assert.StartsWith("0;17;48", pegas!.Location);
+
+        // with Sarah stopped the page has no register and says Sarah must run
+        WrapServiceWindows.SarahServiceAction(ServiceAction.Stop);
+        await ProgramStart.OnMain(() => { log.DeviceLocationCommand.Execute(null); return Task.FromResult(0); });
+        var stopped = await ScreenState.CurrentPageAsync<SarahSetupDeviceLocation>();
+        Assert.NotSame(page, stopped);
+        var info = await ScreenState.UntilAsync(() => ((Label)stopped.FindByName("InfoMsg")).Text);
+        Assert.Equal(AppResources.DeviceLocationNeedRunSarah, info);
+        Assert.Empty(((SarahSetupDeviceLocationViewModel)stopped.BindingContext).DeviceList ?? new());
+    }
+
+    // The location's validation per type: each refusal is the message the page shows under the form (key InfoMsg).
+    [Theory]
+    [InlineData("GPS", "", "17", null, null, null, nameof(AppResources.DevLocMsgNoLatitude))]
+    [InlineData("GPS", "48", "", null, null, null, nameof(AppResources.DevLocMsgNoLongitude))]
+    [InlineData("GPS", "95", "17", null, null, null, nameof(AppResources.DevLocMsgRangeLatitude))]
+    [InlineData("GPS", "abc", "17", null, null, null, nameof(AppResources.DevLocMsgRangeLatitude))]
+    [InlineData("GPS", "48", "-181", null, null, null, nameof(AppResources.DevLocMsgRangeLongitude))]
+    [InlineData("Address", null, null, "", "Bratislava", null, nameof(AppResources.DevLocMsgNoStreet))]
+    [InlineData("Address", null, null, "Hlavna", "", null, nameof(AppResources.DevLocMsgNoCity))]
+    [InlineData("Other", null, null, null, null, "", nameof(AppResources.DevLocMsgNoOther))]
+    [InlineData("Address", null, null, "Hlavna", "Bratislava", null, nameof(AppResources.DevLocMsgUnknowDevice))]
+    public async Task LocationIsValidatedPerType(string type, string lat, string lng, string street, string city, string other, string expected)
+    {
+        var vm = new SarahSetupDeviceLocationViewModel
+        {
+            DeviceLocationTypeSelected = type switch { "GPS" => AppResources.DeviceListGPS, "Address" => AppResources.DeviceListAddress, _ => AppResources.DeviceListOther },
+            DeviceLatitude = lat, DeviceLongitude = lng, DeviceStreet = street, DeviceCity = city, DeviceOther = other
+        };
+        var shown = new List<(string Key, string Message)>();
+        vm.DisplayMessage += (s, e) => shown.Add((e.Key, e.Message));
+
+        await vm.SetDeviceLocationCommand.ExecuteAsync(null);
+
+        Assert.Equal(("InfoMsg", AppResources.ResourceManager.GetString(expected, AppResources.Culture)), Assert.Single(shown));
+    }
+
+    [Fact]
+    public async Task NfcAndGpsPagesShowThisHostHasNeitherSaveTheirSettingsAndTheServiceButtonRunsInDebugMode()
+    {
+        await using var state = await ScreenState.SignedInAsync("Nfc");
+        // MAUI's platform permission checks have no implementation on this host (net10.0 throws
+        // NotImplementedInReferenceAssembly, with no hook to stand in for them): the program's own switch skips them
+        Settings.CheckPerrmisions = false;
+        Settings.UseNFCReader = true;
+        Settings.DebugMode = true;
+        var hub = await ScreenState.OpenHubAsync();
+
+        // NFC: no reader here, its switch disabled; Save writes the reader off and goes back to the hub
+        await ProgramStart.OnMain(async () => { await hub.NavNFCReaderCommand.ExecuteAsync(null); return 0; });
+        var nfc = await ScreenState.CurrentPageAsync<SetupNFCReaderPage>();
+        var nfcState = await ProgramStart.OnMain(() => Task.FromResult((
+            ((View)nfc.FindByName("stkSetup")).IsVisible, ((View)nfc.FindByName("lblHWNotAwailable")).IsVisible, ((View)nfc.FindByName("schEnableNFC")).IsEnabled)));
+        Assert.Equal((true, true, false), nfcState);
+        var nfcVm = (SetupNFCReaderPageViewModel)nfc.BindingContext;
+        Assert.False(nfcVm.VisibleNFC);
+        await ProgramStart.OnMain(() => { nfcVm.NFCReader = false; nfcVm.SaveCommand.Execute(null); return Task.FromResult(0); });
+        await ScreenState.CurrentPageAsync<SetupHomePage>();
+        Assert.False(Settings.UseNFCReader);
+
+        // GPS: no GPS here, its controls disabled; the debug-mode service button toggles the Wrap service as Windows does (a stop
+        // is ignored, the host keeps running); Save stores minutes as seconds and at least 25 m
+        await ProgramStart.OnMain(async () => { await hub.NavGPSMonitorCommand.ExecuteAsync(null); return 0; });
+        var gps = await ScreenState.CurrentPageAsync<SetupGPSMonitorPage>();
+        var gpsState = await ProgramStart.OnMain(() => Task.FromResult((
+            ((View)gps.FindByName("lblHWNotAwailable")).IsVisible, ((View)gps.FindByName("schEnableGPS")).IsEnabled, ((View)gps.FindByName("sltServiceGPS")).IsVisible)));
+        Assert.Equal((true, false, true), gpsState);
+        var gpsVm = (SetupGPSMonitorPageViewModel)gps.BindingContext;
+        await ProgramStart.OnMain(() => { gpsVm.WrapServiceCommand.Execute(null); return Task.FromResult(0); });
+        Assert.Equal(ServiceStateEnum.Started, WrapServiceWindows.WrapServiceState());
+        await ProgramStart.OnMain(() =>
+        {
+            gpsVm.IntervalGPS = 5;
+            gpsVm.DistanceGPS = 10;
+            gpsVm.SaveCommand.Execute(null);
+            return Task.FromResult(0);
+        });
+        await ScreenState.CurrentPageAsync<SetupHomePage>();
+        Assert.Equal((false, 300, 25), (Settings.UseGPSBroadcast, Settings.IntervalGPSBroadcast, Settings.MetersGPSBroadcast));
+    }
+}
+
+/// <summary>
+/// What these tests change and others could trip over, put back at the end: Preferences (Settings, Settings.Sarah and
+/// its profile), the active store, the signed-in user, the Sarah config loaded and whether its server runs.
+/// </summary>
+internal sealed class ScreenState : IAsyncDisposable
+{
+    private readonly Dictionary<string, Dictionary<string, string>> _preferences = ReadPreferences();
+    private readonly string _tenant = ProgramStart.Services.GetRequiredService<ITenantContext>().ActiveTenantId;
+    private readonly IAuthPerson _person = ProgramStart.Services.GetRequiredService<IAuthPerson>();
+    private readonly Artemis.Shared.Data.User _user;
+    private readonly Artemis.Shared.Data.CredentialsTokenBase _credentials;
+    private readonly bool _running = WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started;
+
+    private ScreenState()
+    {
+        (_user, _credentials) = (_person.User, _person.UserCredentials);
+    }
+
+    public static Task<ScreenState> KeepAsync()
+    {
+        ProgramStart.Wait();
+        return Task.FromResult(new ScreenState());
+    }
+
+    /// <summary>A new local store, active, its admin signed in on the sign-in page (on //HomePage).</summary>
+    public static async Task<ScreenState> SignedInAsync(string name)
+    {
+        var state = await KeepAsync();
+        var store = state.NewLocalStore(name);
+        await ProgramStart.OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            var vm = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
+            vm.Login = store.AdminLogin;
+            vm.Password = store.AdminPassword;
+            await vm.LoginUserCommand.ExecuteAsync(null);
+            return 0;
+        });
+        await CurrentPageAsync<HomePage>();
+        return state;
+    }
+
+    public LocalTenantCreateOptions NewLocalStore(string name, int legislative = 0)
+    {
+        var store = WrapDataFixture.Store(name + Guid.NewGuid().ToString("N")[..6]);
+        store.Legislative = legislative;
+        using var scope = ProgramStart.Services.CreateScope();
+        var created = scope.ServiceProvider.GetRequiredService<LocalTenantInitializer>().CreateLocalTenantAsync(store).GetAwaiter().GetResult();
+        Assert.True(ProgramStart.Services.GetRequiredService<ITenantContext>().SetActive(created!.TenantId));
+        return store;
+    }
+
+    /// <summary>A Sarah profile of its own (HTTP server on a free loopback port, no cloud channel) loaded by the service.</summary>
+    public void NewSarahProfile(ConfigDevice device)
+    {
+        Settings.Sarah.Profile = "screen" + Guid.NewGuid().ToString("N")[..6];
+        Settings.Sarah.HttpServer = true;
+        Settings.Sarah.SignalRServer = false;
+        Settings.Sarah.DiscoveryServer = false;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var config = new ConfigDriver { POSServerPort = ((IPEndPoint)listener.LocalEndpoint).Port };
+        listener.Stop();
+        if (device != null)
+            config.ConfigDevices.Add(device);
+        SarahSettingsMethods.GetSetting();
+        Assert.True(SarahSettingsMethods.SetSetting(config, allowEmptyDevices: true));
+        WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+    }
+
+    public static async Task<SetupHomePageViewModel> OpenHubAsync()
+    {
+        await ProgramStart.OnMain(async () => { await Shell.Current.GoToAsync("//HomePage/SetupHomePage"); return 0; });
+        return (SetupHomePageViewModel)(await CurrentPageAsync<SetupHomePage>()).BindingContext;
+    }
+
+    /// <summary>The settings hub's "Device log" row: the Sarah console.</summary>
+    public static async Task<SarahLogPageViewModel> OpenConsoleAsync()
+    {
+        Settings.Sarah.NoWizard = true;
+        var hub = await OpenHubAsync();
+        await ProgramStart.OnMain(async () => { await hub.NavLogSarahCommand.ExecuteAsync(null); return 0; });
+        return (SarahLogPageViewModel)(await CurrentPageAsync<SarahLogPage>()).BindingContext;
+    }
+
+    public static async Task<T> CurrentPageAsync<T>() where T : Page
+        => (T)await UntilAsync(() => Shell.Current.CurrentPage as T);
+
+    public static async Task<T> UntilAsync<T>(Func<T> read) where T : class
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            var value = await ProgramStart.OnMain(() => Task.FromResult(read()));
+            if (value is not null && value is not "")
+                return value;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("Nothing came in 5 s: " + typeof(T).Name);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await ProgramStart.OnMain(async () => { await Shell.Current.GoToAsync("//SignInPage"); return 0; });
+        var now = ReadPreferences();
+        foreach (var name in now.Keys.Union(_preferences.Keys).Select(n => n == "default" ? null : n))
+        {
+            Preferences.Clear(name);
+            foreach (var (key, value) in _preferences.GetValueOrDefault(name ?? "default") ?? new())
+                Preferences.Set(key, value, name);
+        }
+        if (_tenant != "")
+            ProgramStart.Services.GetRequiredService<ITenantContext>().SetActive(_tenant);
+        if (_user != null) _person.SetUser(_user, _credentials);
+        else _person.ClearUser();
+        SarahSettingsMethods.GetSetting();
+        WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+        WrapServiceWindows.SarahServiceAction(_running ? ServiceAction.Start : ServiceAction.Stop);
+    }
+
+    // The host keeps each Preferences container as a JSON file of its name.
+    private static Dictionary<string, Dictionary<string, string>> ReadPreferences()
+    {
+        var dir = Path.Combine(FileSystem.AppDataDirectory, "preferences");
+        return !Directory.Exists(dir) ? new() : Directory.GetFiles(dir, "*.json").ToDictionary(
+            Path.GetFileNameWithoutExtension, f => System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(f)));
+    }
+}
