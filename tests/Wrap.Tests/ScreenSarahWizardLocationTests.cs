@@ -71,6 +71,44 @@ public class ScreenSarahWizardLocationTests
         Assert.Equal(DeviceType.P3Pay, Assert.Single(GlobalSarah.Config.ConfigDevices).DeviceType);
     }
 
+    // A config that failed to load is overwritten only when the user confirms it ("No": nothing saved, the wizard stays).
+    [Theory]
+    [InlineData("No", false)]
+    [InlineData("Yes", true)]
+    public async Task WizardSaveOverAConfigThatFailedToLoadAsksFirst(string answer, bool overwritten)
+    {
+        await using var state = await ScreenState.SignedInAsync("WizBroken");
+        state.NewSarahProfile(null);
+        var file = Path.Combine(SarahSettingsMethods.GetConfigDir(), $"setting.sarah.{Settings.Sarah.Profile}.json");
+        File.WriteAllText(file, "{ not json");
+        Assert.Null(SarahSettingsMethods.GetSetting());
+
+        var log = await ScreenState.OpenConsoleAsync();
+        // the console's notice that the config could not be loaded
+        await ScreenState.UntilAsync(() => WindowsHost.HostUi.Shown.LastOrDefault(l => l.Contains(AppResources.SarahConfigLoadFailed)));
+        await ProgramStart.OnMain(() => { log.WizzardCommand.Execute(null); return Task.FromResult(0); });
+        var vm = (SarahSetupWizardPageViewModel)(await ScreenState.CurrentPageAsync<SarahSetupWizardPage>()).BindingContext;
+        WindowsHost.HostUi.Answers.Enqueue(answer);
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.IsPayBesteron = true;
+            await vm.NavDoneCommand.ExecuteAsync(null);
+            return 0;
+        });
+
+        Assert.Contains(WindowsHost.HostUi.Shown, l => l.Contains(AppResources.SarahConfigLoadFailedConfirm) && l.EndsWith("-> " + answer));
+        if (overwritten)
+        {
+            await ScreenState.CurrentPageAsync<SarahLogPage>();
+            Assert.Equal(DeviceType.P3Pay, Assert.Single(SarahSettingsMethods.GetSetting().ConfigDevices).DeviceType);
+        }
+        else
+        {
+            Assert.IsType<SarahSetupWizardPage>(await ProgramStart.OnMain(() => Task.FromResult(Shell.Current.CurrentPage)));
+            Assert.Equal("{ not json", File.ReadAllText(file));
+        }
+    }
+
     // The devices the wizard saves for a country and the user's choice (its Save on a desktop, a local store).
     [Theory]
     [InlineData(CountryCode.Slovakia, "EkasaPegas,PayPegas", "Aegas:bill1,pay1:eKasaAndPayTerminal")]
@@ -242,6 +280,12 @@ public class ScreenSarahWizardLocationTests
         });
         await ScreenState.CurrentPageAsync<SetupHomePage>();
         Assert.Equal((false, 300, 25), (Settings.UseGPSBroadcast, Settings.IntervalGPSBroadcast, Settings.MetersGPSBroadcast));
+
+        // the hub's Save goes back with New: it reconciles the Wrap service with the broadcast setting (broadcast off: a
+        // stop, which Windows ignores; the host keeps running)
+        await ProgramStart.OnMain(async () => { await hub.SaveCommand.ExecuteAsync(null); return 0; });
+        await ScreenState.CurrentPageAsync<HomePage>();
+        Assert.Equal(ServiceStateEnum.Started, WrapServiceWindows.WrapServiceState());
     }
 }
 
