@@ -71,6 +71,76 @@ public class ScreenSarahWizardLocationTests
         Assert.Equal(DeviceType.P3Pay, Assert.Single(GlobalSarah.Config.ConfigDevices).DeviceType);
     }
 
+    [Fact]
+    public async Task WizardOfACloudStoreRebuildsItsRowsOnTheCountryPickerAndUploadsTheSavedDevices()
+    {
+        var data = Directory.CreateTempSubdirectory("wizard-cloud").FullName;
+        var store = "wz" + Guid.NewGuid().ToString("N")[..8];
+        File.WriteAllText(Path.Combine(data, "users.json"), $$"""
+            {"stores":[{"appIdent":"{{store}}","name":"{{store}}","venueName":"Bistro","legislative":"SK",
+              "users":[{"guid":"u-{{store}}","name":"Admin","email":"admin@{{store}}.test","password":"secret","pin":"1234","active":true}]}]}
+            """);
+        await using var cloud = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", data]);
+        await cloud.StartAsync();
+        await using var state = await ScreenState.KeepAsync();
+        var url = cloud.Urls.First();
+        (Settings.WebCoreProtocol, Settings.WebApiUrl, Settings.WebBasicCoreDomain) = ("http://", "127.0.0", "1:" + new Uri(url).Port);
+        (Settings.ArtemisApiUrl, Settings.ServiceURL) = (url, url);
+        Settings.AlwaysOpenSale = false;
+
+        // the cloud store's admin signs in on the sign-in page
+        await ProgramStart.OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            var signIn = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
+            (signIn.Name, signIn.Login, signIn.Password) = (store, $"admin@{store}.test", "secret");
+            await signIn.LoginUserCommand.ExecuteAsync(null);
+            return 0;
+        });
+        await ScreenState.CurrentPageAsync<HomePage>();
+        state.NewSarahProfile(null);
+        Settings.Sarah.CountryCode = (int)CountryCode.Slovakia;
+
+        var log = await ScreenState.OpenConsoleAsync();
+        await ProgramStart.OnMain(() => { log.WizzardCommand.Execute(null); return Task.FromResult(0); });
+        var page = await ScreenState.CurrentPageAsync<SarahSetupWizardPage>();
+        var vm = (SarahSetupWizardPageViewModel)page.BindingContext;
+        Assert.Contains(AppResources.DeviceWizEkasaPortos, vm.PropList.Select(p => p.Name));
+
+        // the user picks Czech legislation in the country picker: the rows are proposed anew
+        await ProgramStart.OnMain(() =>
+        {
+            var picker = ((Layout)page.FindByName("BasicSection")).GetVisualTreeDescendants().OfType<Picker>().Single();
+            picker.SelectedItem = ((IEnumerable<PropSetup.PickerItem>)picker.ItemsSource).Single(i => i.Value == nameof(CountryCode.Czech));
+            return Task.FromResult(0);
+        });
+        Assert.Equal(CountryCode.Czech, vm.CountryCode);
+        Assert.Equal(new[] { AppResources.DeviceWizPrintEscLan, AppResources.DeviceWizPayBesteron, AppResources.DeviceWizPayBesteronTID,
+            AppResources.DeviceWizPayFiskalPro, AppResources.NFCReader }, vm.PropList.Select(p => p.Name));
+        Assert.NotNull(await ScreenState.UntilAsync(() => ((Layout)page.FindByName("PropsSection")).GetVisualTreeDescendants().OfType<Label>()
+            .FirstOrDefault(l => l.Text == AppResources.DeviceWizPrintEscLan)));
+
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.PropList.Single(p => p.Name == AppResources.DeviceWizPayBesteron).ValueSwitch = true;
+            await vm.NavDoneCommand.ExecuteAsync(null);
+            return 0;
+        });
+
+        await ScreenState.CurrentPageAsync<SarahLogPage>();
+        Assert.Equal((int)CountryCode.Czech, Settings.Sarah.CountryCode);
+        Assert.Equal(Settings.AppIdent, Settings.Sarah.Profile);
+        // the saved devices' configs reach the cloud's device entry
+        var uploaded = await ScreenState.UntilAsync(() =>
+        {
+            var devices = File.Exists(Path.Combine(data, "devices.json")) ? File.ReadAllText(Path.Combine(data, "devices.json")) : "";
+            return devices.Contains("\"pay1\"") ? devices : null;
+        });
+        var entry = System.Text.Json.JsonSerializer.Deserialize<List<CloudServer.DeviceEntry>>(uploaded, CloudServer.CloudState.Json)!
+            .Single(d => d.AppIdent == store);
+        Assert.Equal((int)DeviceType.P3Pay, (int)Newtonsoft.Json.Linq.JObject.Parse(entry.Configurations["pay1"])["DeviceType"]);
+    }
+
     // A config that failed to load is overwritten only when the user confirms it ("No": nothing saved, the wizard stays).
     [Theory]
     [InlineData("No", false)]
@@ -291,11 +361,11 @@ public class ScreenSarahWizardLocationTests
 
 /// <summary>
 /// What these tests change and others could trip over, put back at the end: Preferences (Settings, Settings.Sarah and
-/// its profile), the active store, the signed-in user, the Sarah config loaded and whether its server runs.
+/// its profile) and SecureStorage, the active store, the signed-in user, the Sarah config loaded and whether its server runs.
 /// </summary>
 internal sealed class ScreenState : IAsyncDisposable
 {
-    private readonly Dictionary<string, Dictionary<string, string>> _preferences = ReadPreferences();
+    private readonly Dictionary<string, Dictionary<string, string>> _preferences = Read("preferences"), _secure = Read("securestorage");
     private readonly string _tenant = ProgramStart.Services.GetRequiredService<ITenantContext>().ActiveTenantId;
     private readonly IAuthPerson _person = ProgramStart.Services.GetRequiredService<IAuthPerson>();
     private readonly Artemis.Shared.Data.User _user;
@@ -392,13 +462,16 @@ internal sealed class ScreenState : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await ProgramStart.OnMain(async () => { await Shell.Current.GoToAsync("//SignInPage"); return 0; });
-        var now = ReadPreferences();
+        var now = Read("preferences");
         foreach (var name in now.Keys.Union(_preferences.Keys).Select(n => n == "default" ? null : n))
         {
             Preferences.Clear(name);
             foreach (var (key, value) in _preferences.GetValueOrDefault(name ?? "default") ?? new())
                 Preferences.Set(key, value, name);
         }
+        SecureStorage.RemoveAll();
+        foreach (var (key, value) in _secure.GetValueOrDefault("secure") ?? new())
+            await SecureStorage.SetAsync(key, value);
         if (_tenant != "")
             ProgramStart.Services.GetRequiredService<ITenantContext>().SetActive(_tenant);
         if (_user != null) _person.SetUser(_user, _credentials);
@@ -408,10 +481,10 @@ internal sealed class ScreenState : IAsyncDisposable
         WrapServiceWindows.SarahServiceAction(_running ? ServiceAction.Start : ServiceAction.Stop);
     }
 
-    // The host keeps each Preferences container as a JSON file of its name.
-    private static Dictionary<string, Dictionary<string, string>> ReadPreferences()
+    // The host keeps each Preferences (and SecureStorage) container as a JSON file of its name.
+    private static Dictionary<string, Dictionary<string, string>> Read(string folder)
     {
-        var dir = Path.Combine(FileSystem.AppDataDirectory, "preferences");
+        var dir = Path.Combine(FileSystem.AppDataDirectory, folder);
         return !Directory.Exists(dir) ? new() : Directory.GetFiles(dir, "*.json").ToDictionary(
             Path.GetFileNameWithoutExtension, f => System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(f)));
     }
