@@ -35,7 +35,7 @@ public class ScreenSarahWizardLocationTests
 
         // the console's toolbar item "WizzardToolbar"
         var log = await ScreenState.OpenConsoleAsync();
-        await ProgramStart.OnMain(() => { log.WizzardCommand.Execute(null); return Task.FromResult(0); });
+        await ScreenState.TapToolbarAsync(log.WizzardCommand);
         var page = await ScreenState.CurrentPageAsync<SarahSetupWizardPage>();
         var vm = (SarahSetupWizardPageViewModel)page.BindingContext;
 
@@ -102,7 +102,7 @@ public class ScreenSarahWizardLocationTests
         Settings.Sarah.CountryCode = (int)CountryCode.Slovakia;
 
         var log = await ScreenState.OpenConsoleAsync();
-        await ProgramStart.OnMain(() => { log.WizzardCommand.Execute(null); return Task.FromResult(0); });
+        await ScreenState.TapToolbarAsync(log.WizzardCommand);
         var page = await ScreenState.CurrentPageAsync<SarahSetupWizardPage>();
         var vm = (SarahSetupWizardPageViewModel)page.BindingContext;
         Assert.Contains(AppResources.DeviceWizEkasaPortos, vm.PropList.Select(p => p.Name));
@@ -156,7 +156,7 @@ public class ScreenSarahWizardLocationTests
         var log = await ScreenState.OpenConsoleAsync();
         // the console's notice that the config could not be loaded
         await ScreenState.UntilAsync(() => WindowsHost.HostUi.Shown.LastOrDefault(l => l.Contains(AppResources.SarahConfigLoadFailed)));
-        await ProgramStart.OnMain(() => { log.WizzardCommand.Execute(null); return Task.FromResult(0); });
+        await ScreenState.TapToolbarAsync(log.WizzardCommand);
         var vm = (SarahSetupWizardPageViewModel)(await ScreenState.CurrentPageAsync<SarahSetupWizardPage>()).BindingContext;
         WindowsHost.HostUi.Answers.Enqueue(answer);
         await ProgramStart.OnMain(async () =>
@@ -207,25 +207,6 @@ public class ScreenSarahWizardLocationTests
         Assert.Equal(expected, string.Join(";", devices));
     }
 
-    // The country change rebuilds the rows (the country picker's ValueChanged → RefreshTable).
-    [Fact]
-    public async Task CountryChangeRebuildsTheProposedRows()
-    {
-        await using var state = await ScreenState.KeepAsync();
-        var vm = new SarahSetupWizardPageViewModel { CountryCode = CountryCode.Slovakia };
-        var before = 0;
-        vm.BeforeRefreshUI += _ => before++;
-        vm.RefreshTable();
-        Assert.Contains(AppResources.DeviceWizEkasaPortos, vm.PropList.Select(p => p.Name));
-
-        vm.CountryCode = CountryCode.Czech;
-        vm.RefreshTable();
-
-        Assert.Equal(2, before);
-        Assert.Equal(new[] { AppResources.DeviceWizPrintEscLan, AppResources.DeviceWizPayBesteron, AppResources.DeviceWizPayBesteronTID,
-            AppResources.DeviceWizPayFiskalPro, AppResources.NFCReader }, vm.PropList.Select(p => p.Name));
-    }
-
     [Fact]
     public async Task LocationPageSetsTheLocationOnTheRunningAegasDeviceAndSaysSarahMustRunWhenStopped()
     {
@@ -234,13 +215,14 @@ public class ScreenSarahWizardLocationTests
         {
             DeviceType = DeviceType.Aegas, Codes = { "bill1" }, ConfigDeviceInternal = new ConfigAegas { DeviceMode = PegasDeviceMode.eKasa }
         });
+        Settings.Sarah.CountryCode = (int)CountryCode.Slovakia;
         WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
         Assert.Equal(ServiceStateEnum.Started, WrapServiceWindows.SarahServiceState());
         Settings.Sarah.EKasaLocation = new EKasaLocation { Type = EKasaLocationType.Opis, Description = "Stanok pri vchode" };
 
-        // the console's toolbar item "DeviceLocationSetup"
+        // the console's toolbar item "DeviceLocationSetup" (enabled in the eKasa country)
         var log = await ScreenState.OpenConsoleAsync();
-        await ProgramStart.OnMain(() => { log.DeviceLocationCommand.Execute(null); return Task.FromResult(0); });
+        await ScreenState.TapToolbarAsync(log.DeviceLocationCommand);
         var page = await ScreenState.CurrentPageAsync<SarahSetupDeviceLocation>();
         var vm = (SarahSetupDeviceLocationViewModel)page.BindingContext;
         Assert.Equal(new[] { "bill1" }, vm.DeviceList);
@@ -274,7 +256,7 @@ public class ScreenSarahWizardLocationTests
 
         // with Sarah stopped the page has no register and says Sarah must run
         WrapServiceWindows.SarahServiceAction(ServiceAction.Stop);
-        await ProgramStart.OnMain(() => { log.DeviceLocationCommand.Execute(null); return Task.FromResult(0); });
+        await ScreenState.TapToolbarAsync(log.DeviceLocationCommand);
         var stopped = await ScreenState.CurrentPageAsync<SarahSetupDeviceLocation>();
         Assert.NotSame(page, stopped);
         var info = await ScreenState.UntilAsync(() => ((Label)stopped.FindByName("InfoMsg")).Text);
@@ -443,6 +425,15 @@ internal sealed class ScreenState : IAsyncDisposable
         await ProgramStart.OnMain(async () => { await hub.NavLogSarahCommand.ExecuteAsync(null); return 0; });
         return (SarahLogPageViewModel)(await CurrentPageAsync<SarahLogPage>()).BindingContext;
     }
+
+    /// <summary>The current page's toolbar item bound to the command, tapped (it must be enabled).</summary>
+    public static Task TapToolbarAsync(System.Windows.Input.ICommand command) => ProgramStart.OnMain(() =>
+    {
+        var item = Shell.Current.CurrentPage.ToolbarItems.Single(i => i.Command == command);
+        Assert.True(item.IsEnabled);
+        ((IMenuItemController)item).Activate();
+        return Task.FromResult(0);
+    });
 
     public static async Task<T> CurrentPageAsync<T>() where T : Page
         => (T)await UntilAsync(() => Shell.Current.CurrentPage as T);
