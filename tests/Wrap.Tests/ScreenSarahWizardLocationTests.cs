@@ -21,7 +21,8 @@ namespace Wrap.Tests;
 
 /// <summary>
 /// W18 Sarah setup wizard, W19 eKasa register location, W20 NFC reader and GPS monitor: the admin of a new local
-/// store signed in, then the settings hub, the Sarah console and the pages as a user goes through them.
+/// store (or of a cloud store on the cloud stand-in) signed in, then the settings hub, the Sarah console and the pages
+/// as a user goes through them.
 /// </summary>
 [Collection("Program")]
 public class ScreenSarahWizardLocationTests
@@ -231,14 +232,13 @@ public class ScreenSarahWizardLocationTests
         Assert.Equal("Stanok pri vchode", vm.DeviceOther);
 
         // GPS: the button finds no fix on this host; then the coordinates typed and the location set
-        var gpsMessage = await ProgramStart.OnMain(async () =>
+        await ProgramStart.OnMain(async () =>
         {
             vm.DeviceLocationTypeSelected = AppResources.DeviceListGPS;
             await vm.GetGPSPositionCommand.ExecuteAsync(null);
-            await Task.Delay(100);
-            return ((Label)page.FindByName("InfoGPSMsg")).Text;
+            return 0;
         });
-        Assert.Equal(AppResources.GetGPSMsgNoLocationNow, gpsMessage);
+        Assert.Equal(AppResources.GetGPSMsgNoLocationNow, await ScreenState.UntilAsync(() => ((Label)page.FindByName("InfoGPSMsg")).Text));
         await ProgramStart.OnMain(async () =>
         {
             vm.DeviceLatitude = "48";
