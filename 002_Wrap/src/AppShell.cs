@@ -226,7 +226,7 @@ public partial class AppShell : Shell
         FlyoutHeader = BuildMenuUIHeader();
         FlyoutContent = BuildMenuUIWrap();
 
-        var route = $"//{(_personService.IsPersonLogin ? "HomePage" : "SignInPage")}";
+        var route = _personService.IsPersonLogin ? "HomePage" : "SignInPage";
         // Set initial CurrentItem to Home fly item (custom layout does not use Shell.MenuItemTemplate).
         if (CurrentItem == null)
         {
@@ -787,13 +787,11 @@ public partial class AppShell : Shell
 
             if (string.Equals(label, "profile", StringComparison.OrdinalIgnoreCase))
             {
-                NavigateMenu(_defs.FirstOrDefault(d => d.RouteRegister.Equals("profile", StringComparison.OrdinalIgnoreCase)));
+                NavigateMenu(_defs.FirstOrDefault(d => d.RouteRegister.Equals("HomePage", StringComparison.OrdinalIgnoreCase)));
                 return;
             }
         }
 
-        // A profile lookup finds nothing in the definitions shown, and NavigateMenu ignores a null
-        // definition.
         if (sender is BindableObject tapped)
         {
             if (tapped.BindingContext is MenuDef def)
@@ -802,7 +800,7 @@ public partial class AppShell : Shell
             }
             if (tapped.BindingContext is IAuthPerson)
             {
-                NavigateMenu(_defs.FirstOrDefault(d => d.RouteRegister.Equals("profile", StringComparison.OrdinalIgnoreCase)));
+                NavigateMenu(_defs.FirstOrDefault(d => d.RouteRegister.Equals("HomePage", StringComparison.OrdinalIgnoreCase)));
             }
         }
     }

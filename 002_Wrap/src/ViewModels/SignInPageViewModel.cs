@@ -1090,6 +1090,7 @@ namespace Wrap.ViewModels
             LoginUserCredentials? userCredentials = null;
             ILocalAuthService localAuthService = null!;
             ILocalAuthService authService = null!;
+            IServiceScope? localScope2 = null;
             try
             {
                 IsBusy = true;
@@ -1281,7 +1282,7 @@ namespace Wrap.ViewModels
 
                 // A second scope is created only after AppIdent and the active tenant are set. The
                 // services used from here on are resolved after the switch.
-                using var localScope2 = Helpers.AppServices.ServiceProvider?.CreateScope();
+                localScope2 = Helpers.AppServices.ServiceProvider?.CreateScope();
                 authService = localScope2?.ServiceProvider.GetRequiredService<ILocalAuthService>()!;
                 if (authService == null)
                 {
@@ -1335,6 +1336,8 @@ namespace Wrap.ViewModels
                 if (IsBusy)
                     IsBusy = false;
             }
+            // The scope lives until the device registration below has used its auth service.
+            using var deviceScope = localScope2;
             if (authService == null)
             {
                 OnDisplayMessage(this, new DisplayMessageArgs { Message = AppResources.LoginErrorException, Key = "EntEmail" });
