@@ -44,6 +44,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Keep(v => Settings.AllowPINLogin = bool.Parse(v), Settings.AllowPINLogin.ToString());
         Keep(v => Settings.AlwaysLoginUserGuid = v, Settings.AlwaysLoginUserGuid);
         Keep(v => Settings.PendingAddTenant = v, Settings.PendingAddTenant);
+        Keep(v => Settings.Sarah.CountryCode = int.Parse(v), Settings.Sarah.CountryCode.ToString());
         Keep(v => Settings.AppThemePreference = int.Parse(v), Settings.AppThemePreference.ToString());
         (_activeTenant, _bootTenant) = (Tenants.ActiveTenantId, App.BootTenantId);
         // The program started with no store open: a store chosen now needs no restart.
@@ -264,10 +265,32 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Assert.True(await Until(async () => (await Location()).Contains("/SarahLogPage")), await Location());
         await Go("//HomePage");
 
-        // the update notice of CheckUpdateJob offers the install
-        WindowsHost.HostUi.Answers.Enqueue(AppResources.Cancel);
+        // the update notice (CheckUpdateJob's message) shows the update; its button offers the install
         await OnMain(() => WeakReferenceMessenger.Default.Send(new Wrap.ModelsMessages.UpdateAvailableMessage("9.9.9.9", "http://127.0.0.1:9/Wrap_9.9.9.9_x64.msix")));
-        Assert.True(await Until(() => OnMain(() => home.IsUpdate)));
+        Assert.True(await Until(() => OnMain(() => home.IsUpdate && home.UpdateStatusText == AppResources.IsAppUpdateText)));
+        WindowsHost.HostUi.Answers.Enqueue(AppResources.UpdateClose);
+        await home.InstallUpdateCommand.ExecuteAsync(null);
+        Assert.Contains(WindowsHost.HostUi.Shown, l => l.StartsWith("action sheet") && l.Contains(AppResources.UpdateInstallNow) && l.Contains(AppResources.UpdatePostpone));
+
+        // exit while Sarah runs asks; "run in background" hides the window to the tray
+        var window = await OnMain(() => Application.Current!.Windows[0]);
+        Settings.Sarah.HttpServer = true;
+        SarahSettingsMethods.SetSetting(new Sarah.ConfigDriver { POSServerPort = FreePort() });
+        WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+        WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
+        try
+        {
+            Assert.True(await Until(() => Task.FromResult(AppExitGuard.IsSarahRunning)));
+            WindowsHost.HostUi.Answers.Enqueue(AppResources.AppExitBackgroundBtn);
+            await home.CloseAppCommand.ExecuteAsync(null);
+            Assert.True(await Until(() => OnMain(() => !App.GetAppWindow(window).IsVisible)));
+            Assert.Contains(WindowsHost.HostUi.Shown, l => l.Contains(AppResources.AppExitSarahRunningMsg));
+        }
+        finally
+        {
+            await ShowFromTray();
+            WrapServiceWindows.SarahServiceAction(ServiceAction.Stop);
+        }
 
         await home.LogoutCommand.ExecuteAsync(null);
         Assert.True(await At("//SignInPage"), await Location());
@@ -303,6 +326,26 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Assert.Equal(new[] { (AppTheme.Light, 1), (AppTheme.Dark, 2), (AppTheme.Unspecified, 0) }, themes);
     }
 
+    /// <summary>
+    /// The tray's restore: the window is shown; its last step, user32's SetForegroundWindow, cannot run here and the
+    /// code's catch leaves IsHidden set (which would stop the window bounds being saved), so the test puts it back.
+    /// </summary>
+    private static Task ShowFromTray() => OnMain(() =>
+    {
+        TrayIconHost.RestoreFromTray();
+        typeof(TrayIconHost).GetProperty(nameof(TrayIconHost.IsHidden), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, false);
+        return 0;
+    });
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     private static IEnumerable<Element> Descendants(Element root) =>
         new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(Descendants));
 
@@ -323,7 +366,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         await OnMain(() => { TrayIconHost.HideToTray(); return 0; });
         Assert.True(TrayIconHost.IsHidden);
         Assert.False(await OnMain(() => App.GetAppWindow(window).IsVisible));
-        await OnMain(() => { TrayIconHost.RestoreFromTray(); return 0; });
+        await ShowFromTray();
         Assert.True(await OnMain(() => App.GetAppWindow(window).IsVisible));
 
         // the tray's Exit asks first; "No" keeps the program
