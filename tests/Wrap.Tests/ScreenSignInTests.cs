@@ -56,6 +56,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
     {
         Person.ClearUser();
         foreach (var (set, value) in _kept) set(value);
+        ForgetCloudClient();
         Settings.LockOutExpiration = DateTime.MinValue;
         if (!string.IsNullOrEmpty(_activeTenant)) Tenants.SetActive(_activeTenant);
         App.BootTenantId = _bootTenant;
@@ -114,6 +115,14 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         return store;
     }
 
+    /// <summary>
+    /// ApiServices builds its old-API client once, on first use, for the address of that time (a program has one
+    /// cloud address a run); a test's own server on another port stands for a new start, so the client is dropped.
+    /// </summary>
+    private static void ForgetCloudClient() =>
+        typeof(ApiServices).GetField("_coreRequest", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .SetValue(Services.GetRequiredService<ApiServices>(), null);
+
     /// <summary>The cloud stand-in on a free loopback port with one store and its admin; the app's cloud settings point at it.</summary>
     private static async Task<(WebApplication Server, string Store, string Dir)> Cloud()
     {
@@ -130,6 +139,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Settings.WebApiUrl = "127.0.0";
         Settings.WebBasicCoreDomain = "1:" + url.Port;
         Settings.ArtemisApiUrl = $"http://127.0.0.1:{url.Port}";
+        ForgetCloudClient();
         return (server, store, dir);
     }
 
@@ -155,6 +165,10 @@ public sealed class ScreenSignInTests : IAsyncLifetime
             Assert.Equal($"u-{store}", Person.User?.Guid);
             Assert.Equal(store, Tenants.ActiveTenantId);
             Assert.True(Services.GetRequiredService<ApiServices>().IsActiveDevice);
+            // W6 for a cloud store: Home shows the venue of the stand-in and takes its country (CZ: 1)
+            var home = await OnMain(() => (HomePageViewModel)Shell.Current.CurrentPage.BindingContext);
+            Assert.True(await Until(() => OnMain(() => home.StoreName?.Contains($"Bistro {store}") == true)), home.StoreName);
+            Assert.Equal(1, Settings.Sarah.CountryCode);
 
             // W3: PIN with the device token, then the same PIN from the scanner
             Settings.AllowPINLogin = true;
