@@ -244,7 +244,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Assert.Equal(first.DisplayName, Tenants.ActiveTenantId);
         Assert.Equal(first.DisplayName, Settings.AppIdent);
 
-        // after the restart an add of a cloud store goes on at the cloud form
+        // after the restart an add of a cloud store goes on at the cloud form, one of a local store at its wizard
         Settings.PendingAddTenant = "cloud";
         var resumed = await OnMain(() =>
         {
@@ -253,6 +253,10 @@ public sealed class ScreenSignInTests : IAsyncLifetime
             return fresh;
         });
         Assert.True(await Until(() => OnMain(() => resumed.IsName && !resumed.VisibleAddChoice && resumed.VisibleEmailLogin)));
+        Assert.True(string.IsNullOrEmpty(Settings.PendingAddTenant));
+        Settings.PendingAddTenant = "local";
+        await OnMain(() => { new SignInPageViewModel().OnNavigatedTo(new NavigationParameters()); return 0; });
+        Assert.True(await At("//SignInPage/SetupInitDbWizardPage"), await Location());
         Assert.True(string.IsNullOrEmpty(Settings.PendingAddTenant));
     }
 
@@ -338,6 +342,16 @@ public sealed class ScreenSignInTests : IAsyncLifetime
             return Enumerable.Range(0, 3).Select(_ => { cmd.Execute(null); return (Application.Current.UserAppTheme, Settings.AppThemePreference); }).ToList();
         });
         Assert.Equal(new[] { (AppTheme.Light, 1), (AppTheme.Dark, 2), (AppTheme.Unspecified, 0) }, themes);
+
+        // the menu's logout icon
+        await OnMain(() =>
+        {
+            var logout = Descendants((Element)Shell.Current.FlyoutContent).OfType<Label>().Single(l => l.Text == AppShell.Icons.Logout);
+            ((TapGestureRecognizer)logout.GestureRecognizers[0]).Command.Execute(null);
+            return 0;
+        });
+        Assert.True(await At("//SignInPage"), await Location());
+        Assert.False(Person.IsPersonLogin);
     }
 
     /// <summary>
