@@ -24,7 +24,7 @@ namespace Wrap.Tests;
 public sealed class ScreenSignInTests : IAsyncLifetime
 {
     private readonly List<(Action<string> Set, string Value)> _kept = new();
-    private string _activeTenant, _bootTenant;
+    private string _activeTenant, _bootTenant, _loggedInTenant;
 
     private static IServiceProvider Services => ProgramStart.Services;
     private static ITenantContext Tenants => Services.GetRequiredService<ITenantContext>();
@@ -46,9 +46,10 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Keep(v => Settings.PendingAddTenant = v, Settings.PendingAddTenant);
         Keep(v => Settings.Sarah.CountryCode = int.Parse(v), Settings.Sarah.CountryCode.ToString());
         Keep(v => Settings.AppThemePreference = int.Parse(v), Settings.AppThemePreference.ToString());
-        (_activeTenant, _bootTenant) = (Tenants.ActiveTenantId, App.BootTenantId);
-        // The program started with no store open: a store chosen now needs no restart.
-        App.BootTenantId = null;
+        (_activeTenant, _bootTenant, _loggedInTenant) = (Tenants.ActiveTenantId, App.BootTenantId, App.LoggedInTenantId);
+        // As the program starts with no store open and nobody signed in yet: choosing or adding a store needs no
+        // restart (a restart would end the test process).
+        (App.BootTenantId, App.LoggedInTenantId) = (null, null);
         return Task.CompletedTask;
     }
 
@@ -60,7 +61,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Settings.LockOutExpiration = DateTime.MinValue;
         if (!string.IsNullOrEmpty(_activeTenant)) Tenants.SetActive(_activeTenant);
         App.BootTenantId = _bootTenant;
-        App.LoggedInTenantId = null;
+        App.LoggedInTenantId = _loggedInTenant;
         await Go("//SignInPage");
     }
 
