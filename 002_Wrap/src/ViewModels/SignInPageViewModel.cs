@@ -1090,7 +1090,8 @@ namespace Wrap.ViewModels
             LoginUserCredentials? userCredentials = null;
             ILocalAuthService localAuthService = null!;
             ILocalAuthService authService = null!;
-            IServiceScope? localScope2 = null;
+            // The second scope lives until the device registration at the end has used its auth service.
+            using var localScope2 = Helpers.AppServices.ServiceProvider?.CreateScope();
             try
             {
                 IsBusy = true;
@@ -1280,9 +1281,8 @@ namespace Wrap.ViewModels
 
                 RegisterAndActivateCloudTenant(tenantId, subdomain, login, userCredentials.UserCredentials?.Guid);
 
-                // A second scope is created only after AppIdent and the active tenant are set. The
-                // services used from here on are resolved after the switch.
-                localScope2 = Helpers.AppServices.ServiceProvider?.CreateScope();
+                // The second scope's services are resolved only after AppIdent and the active tenant
+                // are set, so the services used from here on follow the switch.
                 authService = localScope2?.ServiceProvider.GetRequiredService<ILocalAuthService>()!;
                 if (authService == null)
                 {
@@ -1336,8 +1336,6 @@ namespace Wrap.ViewModels
                 if (IsBusy)
                     IsBusy = false;
             }
-            // The scope lives until the device registration below has used its auth service.
-            using var deviceScope = localScope2;
             if (authService == null)
             {
                 OnDisplayMessage(this, new DisplayMessageArgs { Message = AppResources.LoginErrorException, Key = "EntEmail" });
