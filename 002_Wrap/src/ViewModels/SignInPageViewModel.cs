@@ -1090,6 +1090,8 @@ namespace Wrap.ViewModels
             LoginUserCredentials? userCredentials = null;
             ILocalAuthService localAuthService = null!;
             ILocalAuthService authService = null!;
+            // The second scope lives until the device registration at the end has used its auth service.
+            using var localScope2 = Helpers.AppServices.ServiceProvider?.CreateScope();
             try
             {
                 IsBusy = true;
@@ -1279,9 +1281,8 @@ namespace Wrap.ViewModels
 
                 RegisterAndActivateCloudTenant(tenantId, subdomain, login, userCredentials.UserCredentials?.Guid);
 
-                // A second scope is created only after AppIdent and the active tenant are set. The
-                // services used from here on are resolved after the switch.
-                using var localScope2 = Helpers.AppServices.ServiceProvider?.CreateScope();
+                // The second scope's services are resolved only after AppIdent and the active tenant
+                // are set, so the services used from here on follow the switch.
                 authService = localScope2?.ServiceProvider.GetRequiredService<ILocalAuthService>()!;
                 if (authService == null)
                 {
