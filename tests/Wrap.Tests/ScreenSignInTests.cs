@@ -24,7 +24,7 @@ namespace Wrap.Tests;
 public sealed class ScreenSignInTests : IAsyncLifetime
 {
     private readonly List<(Action<string> Set, string Value)> _kept = new();
-    private string _activeTenant, _bootTenant, _loggedInTenant;
+    private string _activeTenant, _bootTenant, _loggedInTenant, _culture;
 
     private static IServiceProvider Services => ProgramStart.Services;
     private static ITenantContext Tenants => Services.GetRequiredService<ITenantContext>();
@@ -46,6 +46,9 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Keep(v => Settings.PendingAddTenant = v, Settings.PendingAddTenant);
         Keep(v => Settings.Sarah.CountryCode = int.Parse(v), Settings.Sarah.CountryCode.ToString());
         Keep(v => Settings.AppThemePreference = int.Parse(v), Settings.AppThemePreference.ToString());
+        // a local store's wizard switches the language to its country's (W5 opens it)
+        Keep(v => Settings.CultureInfo = v, Microsoft.Maui.Storage.Preferences.Get("cultureInfo", null));
+        _culture = AppResources.Culture.Name;
         (_activeTenant, _bootTenant, _loggedInTenant) = (Tenants.ActiveTenantId, App.BootTenantId, App.LoggedInTenantId);
         // As the program starts with no store open and nobody signed in yet: choosing or adding a store needs no
         // restart (a restart would end the test process).
@@ -57,6 +60,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
     {
         Person.ClearUser();
         foreach (var (set, value) in _kept) set(value);
+        await OnMain(() => { CultureTool.SetCultureInfo(_culture); (Shell.Current as AppShell)?.UpdateMenuUI(); return 0; });
         ForgetCloudClient();
         Settings.LockOutExpiration = DateTime.MinValue;
         if (!string.IsNullOrEmpty(_activeTenant)) Tenants.SetActive(_activeTenant);
