@@ -124,6 +124,10 @@ public static class MauiProgram
         builder.Services.AddSingleton<IAuthPerson, PersonService>();
         builder.Services.AddScoped<ILocalAuthService, LocalAuthService>();
         builder.Services.AddSingleton<IDeviceIdService, WindowsDeviceIdService>();
+        builder.Services.AddSingleton<IBtAdapter, WindowsBtAdapter>();
+        builder.Services.AddSingleton<WindowsBLEAdapter>();
+        builder.Services.AddSingleton<IBLEAdapter>(sp => sp.GetRequiredService<WindowsBLEAdapter>());
+        builder.Services.AddSingleton<IPluginBleNativeDevice>(sp => sp.GetRequiredService<WindowsBLEAdapter>());
         builder.Services.AddSingleton<IFileSystem>(FileSystem.Current);
         builder.Services.AddSingleton<IPreferences>(Preferences.Default);
         builder.Services.AddSingleton<WelcomePreferences>();

@@ -18,6 +18,11 @@ namespace Plugin.BLE
         private sealed class BluetoothLE : IBluetoothLE
         {
             public IAdapter Adapter { get; } = new Adapter();
+            public BluetoothState State => BluetoothState.On;
+            public bool IsOn => State == BluetoothState.On;
+#pragma warning disable CS0067 // the radio's state never changes here
+            public event EventHandler<BluetoothStateChangedArgs>? StateChanged;
+#pragma warning restore CS0067
         }
 
         private sealed class Adapter : IAdapter
@@ -62,10 +67,17 @@ namespace Plugin.BLE
 
 namespace Plugin.BLE.Abstractions.Contracts
 {
+    using Plugin.BLE.Abstractions.EventArgs;
+
     public interface IBluetoothLE
     {
         IAdapter Adapter { get; }
+        BluetoothState State { get; }
+        bool IsOn { get; }
+        event EventHandler<BluetoothStateChangedArgs> StateChanged;
     }
+
+    public enum BluetoothState { Unknown, Unavailable, Unauthorized, TurningOn, On, TurningOff, Off }
 
     public interface IAdapter
     {
@@ -90,5 +102,11 @@ namespace Plugin.BLE.Abstractions.EventArgs
     public class DeviceEventArgs : System.EventArgs
     {
         public IDevice Device { get; set; } = null!;
+    }
+
+    public class BluetoothStateChangedArgs : System.EventArgs
+    {
+        public Contracts.BluetoothState OldState { get; set; }
+        public Contracts.BluetoothState NewState { get; set; }
     }
 }

@@ -1,0 +1,214 @@
+using System.Reflection;
+using Galviren.Devices.Aegas;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Sarah;
+using Wrap.Components;
+using Wrap.Helpers;
+using Wrap.Platforms.Windows.Services;
+using Wrap.Services;
+using Wrap.ViewModels;
+using Wrap.Views;
+using DeviceType = Sarah.DeviceType;
+
+namespace Wrap.Tests;
+
+/// <summary>
+/// W14-W17 on the started program: a new local store's admin signed in, the Sarah console reached from the
+/// menu, the setup page, the device editor and the pickers driven through their view models and panels.
+/// Each test puts back the Preferences, the stores, the active store and Sarah's config and running state.
+/// </summary>
+[Collection("Program")]
+public class ScreenSarahTests
+{
+    /// <summary>What the tests change that others read: put back on Dispose.</summary>
+    private sealed class SarahState : IDisposable
+    {
+        private readonly WrapDataState _data;
+        private readonly string? _tenant;
+        private readonly bool _running;
+
+        public SarahState()
+        {
+            ProgramStart.Wait();
+            _data = new WrapDataState();
+            _tenant = ProgramStart.Services.GetRequiredService<ITenantContext>().ActiveTenantId;
+            _running = WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started;
+        }
+
+        public void Dispose()
+        {
+            OnMain(() => Shell.Current.GoToAsync("//SignInPage")).GetAwaiter().GetResult();
+            _data.Dispose();
+            if (_tenant != null) ProgramStart.Services.GetRequiredService<ITenantContext>().SetActive(_tenant);
+            WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+            WrapServiceWindows.SarahServiceAction(_running ? ServiceAction.Start : ServiceAction.Stop);
+        }
+    }
+
+    private static Task OnMain(Func<Task> action) => ProgramStart.OnMain(async () => { await action(); return 0; });
+
+    private static Task<T> OnMain<T>(Func<T> action) => ProgramStart.OnMain(() => Task.FromResult(action()));
+
+    /// <summary>The page the Shell shows once it is a T.</summary>
+    private static async Task<T> Shown<T>() where T : Page
+    {
+        for (var i = 0; i < 200; i++)
+        {
+            if (await OnMain(() => Shell.Current.CurrentPage) is T page)
+            {
+                await Task.Delay(50);
+                return page;
+            }
+            await Task.Delay(50);
+        }
+        throw new TimeoutException(typeof(T).Name + " not shown; shown: " + await OnMain(() => Shell.Current.CurrentState.Location.OriginalString));
+    }
+
+    /// <summary>A new local store, active, its admin signed in on the sign-in page; Sarah on a new profile with the config given.</summary>
+    private static async Task SignedInWithSarah(params ConfigDevice[] devices)
+    {
+        var store = WrapDataFixture.Store("Scr" + Guid.NewGuid().ToString("N")[..6]);
+        using (var scope = ProgramStart.Services.CreateScope())
+        {
+            var created = await scope.ServiceProvider.GetRequiredService<LocalTenantInitializer>().CreateLocalTenantAsync(store);
+            Assert.True(ProgramStart.Services.GetRequiredService<ITenantContext>().SetActive(created!.TenantId));
+        }
+        await OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            var vm = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
+            vm.Login = store.AdminLogin;
+            vm.Password = store.AdminPassword;
+            await vm.LoginUserCommand.ExecuteAsync(null);
+        });
+        await Shown<HomePage>();
+
+        Settings.Sarah.Profile = "scr" + Guid.NewGuid().ToString("N")[..6];
+        Settings.Sarah.NoWizard = true;
+        Settings.Sarah.HttpServer = true;
+        Settings.Sarah.SignalRServer = false;
+        var config = new ConfigDriver { POSServerPort = FreePort() };
+        config.ConfigDevices.AddRange(devices);
+        Assert.True(SarahSettingsMethods.SetSetting(config, allowEmptyDevices: true));
+        WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+        WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
+    }
+
+    private static ConfigDevice Aegas(string code) => new()
+    {
+        DeviceType = DeviceType.Aegas, Codes = { code },
+        ConfigDeviceInternal = new ConfigAegas { DeviceMode = PegasDeviceMode.eKasaAndPayTerminal },
+    };
+
+    private static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    private static async Task<SarahLogPage> OpenConsole()
+    {
+        await OnMain(() => ((AppShell)Shell.Current).NavigateToMenuItemAsync("MnuItemSarahLogs"));
+        return await Shown<SarahLogPage>();
+    }
+
+    /// <summary>The user's tap on the first shown control whose tap runs the handler named: fired as MAUI fires it.</summary>
+    private static void Tap(Element root, string handler)
+    {
+        var field = typeof(TapGestureRecognizer).GetField("Tapped", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var view = ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<View>().First(v => v.IsVisible &&
+            v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => (field.GetValue(t) as Delegate)?.Method.Name == handler));
+        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), new object?[] { view, null });
+    }
+
+    private static T Find<T>(Element root) where T : Element =>
+        ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<T>().First();
+
+    private static async Task<SarahSetupDevicePageViewModel> AddPreset(SarahSetupPageViewModel setup, string preset)
+    {
+        await OnMain(() => { setup.AddDeviceCommand.Execute(preset); return 0; });
+        return (SarahSetupDevicePageViewModel)(await Shown<SarahSetupDevicePage>()).BindingContext;
+    }
+
+    [Fact]
+    public async Task W14_ConsoleShowsTheLiveStateStartsAndStopsPagesLogsAndReachesItsPages()
+    {
+        using var state = new SarahState();
+        await SignedInWithSarah(Aegas("bill1"));
+        Settings.Sarah.CountryCode = 0;
+        Settings.Sarah.IsPortos = false;
+
+        var page = await OpenConsole();
+        var vm = (SarahLogPageViewModel)page.BindingContext;
+        var panel = await OnMain(() => Find<ServerStatusPanel>(page));
+        Assert.Equal(Properties.AppResources.SarahStop, await OnMain(() => panel.ButtonText));
+        Assert.Equal(1, await OnMain(() => ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<DeviceStatusCard>().Count(c => ((View)c.Parent).IsVisible)));
+
+        // the panel's start/stop button: stopped, then started again
+        await OnMain(() => { Tap(panel, "OnStartStopTapped"); return 0; });
+        Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Stoped, 5000));
+        await Task.Delay(700);
+        Assert.Equal(Properties.AppResources.SarahStart, await OnMain(() => panel.ButtonText));
+
+        // the log list: 20 rows, 20 more, paused while new lines come, a refresh shows them
+        for (var i = 0; i < 45; i++) GlobalSarah.ServerManager.LogAction("screen test line " + i);
+        await OnMain(() => { vm.RefreshDataCommand.Execute(null); return 0; });
+        await Task.Delay(100);
+        Assert.Equal(20, await OnMain(() => vm.DisplayedLogData!.Count));
+        Assert.True(vm.HasMoreLogs);
+        await OnMain(() => { vm.LoadMoreLogsCommand.Execute(null); return 0; });
+        Assert.Equal(40, vm.DisplayedLogData!.Count);
+        await OnMain(() => { vm.ToggleAutoRefreshCommand.Execute(null); return 0; });
+        Assert.Equal("play_arrow", vm.AutoRefreshIcon);
+        var first = vm.DisplayedLogData[0];
+        GlobalSarah.ServerManager.LogAction("screen test paused line");
+        await Task.Delay(200);
+        Assert.Equal(first, await OnMain(() => vm.DisplayedLogData[0]));
+        await OnMain(() => { vm.RefreshDataCommand.Execute(null); return 0; });
+        await Task.Delay(100);
+        Assert.Contains("screen test paused line", await OnMain(() => vm.DisplayedLogData[0]));
+
+        // the current log by e-mail: the host's mail program gets the message
+        await OnMain(() => { vm.EmailLogsActualCommand.Execute(null); return 0; });
+        Assert.True(SpinWait.SpinUntil(() => WindowsHost.HostUi.Shown.Any(l => l.Contains("mailto:")), 5000));
+
+        // the toolbar: enabled as the settings say; setup stops the running service and it runs again on return
+        Assert.True(page.ToolbarItems.Single(t => t.Command == vm.DeviceLocationCommand).IsEnabled);
+        Assert.False(page.ToolbarItems.Single(t => t.Command == vm.PortosSetupCommand).IsEnabled);
+        WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
+        await OnMain(() => { vm.NavSetupCommand.Execute(null); return 0; });
+        await Shown<SarahSetupPage>();
+        Assert.Equal(ServiceStateEnum.Stoped, WrapServiceWindows.SarahServiceState());
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        await Shown<SarahLogPage>();
+        Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 5000));
+        await OnMain(() => { vm.DeviceLocationCommand.Execute(null); return 0; });
+        await Shown<SarahSetupDeviceLocation>();
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        await Shown<SarahLogPage>();
+
+        // with no saved config (a new profile, as a first start has) and the wizard not dismissed: the wizard
+        await OnMain(() => Shell.Current.GoToAsync("//HomePage"));
+        Settings.Sarah.Profile = "none" + Guid.NewGuid().ToString("N")[..6];
+        Settings.Sarah.NoWizard = false;
+        var isSetting = typeof(SarahSettingsMethods).GetField("isSetting", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var was = isSetting.GetValue(null);
+        try
+        {
+            isSetting.SetValue(null, false);
+            SarahSettingsMethods.GetSetting();
+            await OnMain(() => ((AppShell)Shell.Current).NavigateToMenuItemAsync("MnuItemSarahLogs"));
+            await Shown<SarahSetupWizardPage>();
+        }
+        finally
+        {
+            isSetting.SetValue(null, was);
+        }
+    }
+}
