@@ -211,4 +211,82 @@ public class ScreenSarahTests
             isSetting.SetValue(null, was);
         }
     }
+
+    private static async Task<SarahSetupPageViewModel> OpenSetup()
+    {
+        var log = (SarahLogPageViewModel)(await OpenConsole()).BindingContext;
+        await OnMain(() => { log.NavSetupCommand.Execute(null); return 0; });
+        return (SarahSetupPageViewModel)(await Shown<SarahSetupPage>()).BindingContext;
+    }
+
+    private static List<string> Messages(BaseViewModel vm)
+    {
+        var messages = new List<string>();
+        vm.DisplayMessage += (_, e) => messages.Add(e.Message);
+        return messages;
+    }
+
+    [Fact]
+    public async Task W15_SetupListsEditsAndSavesTheDevicesAndRunsTheLicenceAndChannelRequests()
+    {
+        using var state = new SarahState();
+        await SignedInWithSarah(Aegas("bill1"));
+        var vm = await OpenSetup();
+        var messages = Messages(vm);
+        Assert.Equal("bill1", Assert.Single(vm.DeviceList).Codes.Single());
+        Assert.True(vm.IsLocalDb);
+        // no licences (the feed refuses): the check runs and the count shows "checking"
+        Assert.Equal(-1, await OnMain(() => vm.LicensesCount));
+
+        // the cloud channel request goes on while the user edits: no hub answers
+        vm.FregyServerUrl = $"net.tcp://127.0.0.1:{FreePort()}/";
+        var fregy = OnMain(() => vm.RequestFregyChannelCommand.ExecuteAsync(null));
+
+        // a preset opens the editor with its rows; Done adds it, a selected row opens for editing, Delete removes it
+        var device = await AddPreset(vm, "40");
+        Assert.Equal(DeviceType.Scanner, device.DeviceType);
+        Assert.NotEmpty(device.PropList);
+        await OnMain(() => device.NavDoneCommand.ExecuteAsync(null));
+        await Shown<SarahSetupPage>();
+        Assert.Equal(2, vm.DeviceList.Count);
+        await OnMain(() => vm.SelectedConfigDevice = vm.DeviceList[1]);
+        device = (SarahSetupDevicePageViewModel)(await Shown<SarahSetupDevicePage>()).BindingContext;
+        Assert.Equal(vm.DeviceList[1], device.Device);
+        device.DeviceCodes = "scan9";
+        await OnMain(() => device.NavDoneCommand.ExecuteAsync(null));
+        await Shown<SarahSetupPage>();
+        Assert.Equal("scan9", vm.DeviceList[1].Codes.Single());
+        await OnMain(() => vm.SelectedConfigDevice = vm.DeviceList[1]);
+        device = (SarahSetupDevicePageViewModel)(await Shown<SarahSetupDevicePage>()).BindingContext;
+        await OnMain(() => device.DeleteDeviceCommand.ExecuteAsync(null));
+        await Shown<SarahSetupPage>();
+        Assert.Single(vm.DeviceList);
+
+        // the licence count tapped: the check again, the count the manager holds
+        await OnMain(() => { vm.DoLicensesUpdateCheckCommand.Execute(null); return 0; });
+        Assert.Equal(0, await OnMain(() => vm.LicensesCount));
+        // five taps on the title unlock debug mode
+        for (var i = 0; i < 5; i++) await OnMain(() => { vm.DebugModeClickCommand.Execute(null); return 0; });
+        Assert.True(vm.IsDebugMode);
+
+        await fregy.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Contains(messages, m => m.StartsWith(Properties.AppResources.FregyChannelRequestFailed.Split('{')[0]));
+        Assert.False(vm.HasFregyChannel);
+        vm.FregyDestinationGroup = "grp-7";
+        await OnMain(() => vm.CopyFregyChannelCommand.ExecuteAsync(null));
+        Assert.Equal("grp-7", await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.GetTextAsync());
+
+        // Save on a local store: HTTP on, the cloud servers off whatever the switches say; back on the console
+        vm.IsFregyServer = false;
+        vm.IsConnectToServer = true;
+        vm.IsDiscoveryServer = true;
+        vm.IsHttpServer = false;
+        await OnMain(() => vm.SaveCommand.ExecuteAsync(null));
+        await Shown<SarahLogPage>();
+        Assert.True(Settings.Sarah.HttpServer);
+        Assert.False(Settings.Sarah.SignalRServer);
+        Assert.False(Settings.Sarah.DiscoveryServer);
+        Assert.False(Settings.Sarah.PublishHttpInMDns);
+        Assert.Equal("bill1", Assert.Single(SarahSettingsMethods.GetSetting().ConfigDevices).Codes.Single());
+    }
 }
