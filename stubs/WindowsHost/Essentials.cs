@@ -1,6 +1,6 @@
 // Stands in for MAUI's Windows platform layer at start-up: installs the Essentials of this machine
 // (Preferences, SecureStorage, FileSystem, Connectivity, DeviceInfo, DeviceDisplay, AppInfo,
-// Launcher, Browser and Clipboard) and the
+// Launcher, Browser, Clipboard and FilePicker) and the
 // main-thread dispatcher. On net10.0 MAUI's own Essentials throw NotImplementedInReferenceAssembly;
 // MAUI only exposes internal SetDefault/SetCurrent hooks for them, reached here by reflection.
 using System;
@@ -56,6 +56,7 @@ public static class Essentials
             SetHook(typeof(Launcher), "SetDefault", launcher);
             SetHook(typeof(Browser), "SetDefault", launcher);
             SetHook(typeof(Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard), "SetDefault", new HostClipboard());
+            SetHook(typeof(FilePicker), "SetDefault", new HostFilePicker());
 
             var dispatcher = new HostDispatcher();
             MainDispatcher = dispatcher;

@@ -289,4 +289,116 @@ public class ScreenSarahTests
         Assert.False(Settings.Sarah.PublishHttpInMDns);
         Assert.Equal("bill1", Assert.Single(SarahSettingsMethods.GetSetting().ConfigDevices).Codes.Single());
     }
+
+    private static async Task<T> Picker<T>(Func<Task> open) where T : BaseViewModel
+    {
+        await OnMain(open);
+        var page = await OnMain(() => Shell.Current.CurrentPage);
+        return Assert.IsType<T>(page.BindingContext);
+    }
+
+    [Fact]
+    public async Task W16_EditorRowsEditTheConfigThePickedPortAndTheEkasaFilesFillItDoneAndHelp()
+    {
+        using var state = new SarahState();
+        await SignedInWithSarah();
+        var setup = await OpenSetup();
+
+        // the fiscal printer's rows from its config; the serial port picked sets RS232 and the port
+        var device = await AddPreset(setup, "10");
+        var efox = Assert.IsType<Galviren.Devices.Efox.ConfigFPElcom>(device.Device.ConfigDeviceInternal);
+        var rows = device.PropList.Count;
+        Assert.True(rows > 0);
+        var picker = await Picker<SarahSetupSerialPortsViewModel>(() => device.ChooseSerialPortCommand.ExecuteAsync(null));
+        Assert.Equal(picker.SerialPorts.Count == 0, picker.NoPortsFound);
+        // the user's tap on a row (with no port here, a row as a COM7 would give)
+        await OnMain(() =>
+        {
+            if (picker.NoPortsFound) picker.SerialPorts.Add(new SerialPortItem { Name = "COM7", Description = "COM7", PortNo = 7 });
+            picker.SelectedSerialPort = picker.SerialPorts[0];
+            return 0;
+        });
+        await Shown<SarahSetupDevicePage>();
+        Assert.Equal(Galviren.Devices.Efox.ElfpConnType.Rs232, efox.CommType);
+        Assert.Equal(picker.SelectedSerialPort.PortNo, efox.Port);
+        Assert.NotEmpty(device.PropList);
+
+        // Help opens the device type's page
+        await OnMain(() => { device.HelpCommand.Execute($"{HelpKeys.ForSlug("sarah-device")}.{device.DeviceType}"); return 0; });
+        Assert.True(SpinWait.SpinUntil(() => WindowsHost.HostUi.Shown.Any(l => l.StartsWith("open ") && l.Contains("EcrDevice")), 5000));
+        await OnMain(() => device.NavDoneCommand.ExecuteAsync(null));
+        await Shown<SarahSetupPage>();
+
+        // eKasa (PayKverkom): the certificate and the identity files chosen fill its config
+        device = await AddPreset(setup, "65");
+        var kverkom = Assert.IsType<Wrap.Devices.PayKverkom.ConfigPayKverkom>(device.Device.ConfigDeviceInternal);
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        const string ns = "http://financnasprava.sk/ekasa/udaje/schema/v2";
+        File.WriteAllText(Path.Combine(dir, "auth.xml"), $"<AuthData xmlns=\"{ns}\"><KeyStoreType>PKCS12</KeyStoreType><Data>QUJD</Data><CertificateAlias>88812345678900001</CertificateAlias></AuthData>");
+        File.WriteAllText(Path.Combine(dir, "id.xml"), $"<IdentityData xmlns=\"{ns}\"><Dic>2020123456</Dic><CorporateBodyFullName>Bistro s.r.o.</CorporateBodyFullName>" +
+            "<OrganizationUnit><CashRegisterCode>88812345678900002</CashRegisterCode><CashRegisterType>STANDARD</CashRegisterType></OrganizationUnit>" +
+            "<PhysicalAddress><Municipality>Nitra</Municipality><StreetName>Hlavna</StreetName><BuildingNumber>5</BuildingNumber><PropertyRegistrationNumber>12</PropertyRegistrationNumber>" +
+            "<DeliveryAddress><PostalCode>94901</PostalCode></DeliveryAddress></PhysicalAddress></IdentityData>");
+        WindowsHost.HostUi.Answers.Enqueue(Path.Combine(dir, "auth.xml"));
+        await OnMain(() => device.ImportCertificateEkasaCommand.ExecuteAsync(null));
+        Assert.Equal(("88812345678900001", "QUJD"), (kverkom.DeviceORP, kverkom.ClientCertBase64));
+        WindowsHost.HostUi.Answers.Enqueue(Path.Combine(dir, "id.xml"));
+        await OnMain(() => device.ImportIdentityEkasaCommand.ExecuteAsync(null));
+        Assert.Equal(("88812345678900002", "2020123456", "Bistro s.r.o.", "Hlavna 5/12", "Nitra  94901"),
+            (kverkom.DeviceORP, kverkom.StoreID, kverkom.StoreName, kverkom.StoreAddress, kverkom.StoreCity));
+        Assert.Contains(device.PropList, r => r.Value == "Hlavna 5/12");
+        Assert.Contains("88812345678900002", await Microsoft.Maui.Storage.SecureStorage.Default.GetAsync(kverkom.PrefixKeyIdIdentify));
+        await OnMain(() => device.NavDoneCommand.ExecuteAsync(null));
+        await Shown<SarahSetupPage>();
+
+        // Done on a Portos device points the Portos setup at it; on a POS client it builds the server URL and a key
+        device = await AddPreset(setup, "14");
+        var portos = Assert.IsType<Wrap.Devices.Portos.ConfigPortos>(device.Device.ConfigDeviceInternal);
+        await OnMain(() => device.NavDoneCommand.ExecuteAsync(null));
+        await Shown<SarahSetupPage>();
+        Assert.True(Settings.Sarah.IsPortos);
+        Assert.Equal($"{(portos.IsHttps ? "https" : "http")}://{portos.IpAddress}:{portos.Port}", Settings.Sarah.PortosSetupUrl);
+        device = await AddPreset(setup, "99");
+        var client = Assert.IsType<Galviren.Devices.ServerService.POSClientConfig>(device.Device.ConfigDeviceInternal);
+        client.ServerIP = "127.0.0.1";
+        client.ServerPort = 21209;
+        await OnMain(() => device.NavDoneCommand.ExecuteAsync(null));
+        await Shown<SarahSetupPage>();
+        Assert.Equal(new Uri("https://127.0.0.1:21209/api/v1"), client.ServerUrl);
+        Assert.Equal(CommClientType.PosApiClient, client.ClientType);
+        Assert.True(Guid.TryParse(client.ClientKey, out _));
+        Assert.Equal(4, setup.DeviceList.Count);
+    }
+
+    [Fact]
+    public async Task W17_PickersOpenOnTheirRoutesAndShowWhatTheAdaptersReport()
+    {
+        using var state = new SarahState();
+        await SignedInWithSarah();
+        var setup = await OpenSetup();
+        var device = await AddPreset(setup, "10");
+
+        var serial = await Picker<SarahSetupSerialPortsViewModel>(() => device.ChooseSerialPortCommand.ExecuteAsync(null));
+        Assert.Equal(System.IO.Ports.SerialPort.GetPortNames().Distinct().Count(), serial.SerialPorts.Count);
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        var usb = await Picker<SarahSetupUsbDevicesViewModel>(() => device.ChooseUSBDeviceCommand.ExecuteAsync(null));
+        Assert.Empty(usb.UsbDevices);
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        // paired Bluetooth: the adapter of a PC without Bluetooth is off
+        var bt = await Picker<SarahSetupBTDevicesViewModel>(() => device.ChooseBTDeviceCommand.ExecuteAsync(null));
+        Assert.True(bt.IsBTAvailable);
+        Assert.True(bt.IsBTAdapterNotEnable);
+        Assert.Empty(bt.BTDevices);
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        // Bluetooth LE: the radio is on, the scan runs and finds nothing; a second refresh stops it
+        var ble = await Picker<SarahSetupBLEDevicesViewModel>(() => device.ChooseBLEDeviceCommand.ExecuteAsync(null));
+        Assert.False(ble.IsBTAdapterNotEnable);
+        Assert.True(SpinWait.SpinUntil(() => ble.IsBTScanning, 2000));
+        await OnMain(() => { ble.RefreshDataCommand.Execute(null); return 0; });
+        Assert.True(SpinWait.SpinUntil(() => !ble.IsBTScanning, 2000));
+        Assert.Empty(ble.BTDevices);
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        await Shown<SarahSetupDevicePage>();
+        Assert.NotEmpty(device.PropList);
+    }
 }

@@ -35,9 +35,7 @@ public static class EkasaImportHelper
         var file = await FilePicker.Default.PickAsync(new PickOptions { PickerTitle = title, FileTypes = XmlFiles });
         if (file == null)
             return null;
-        using var stream = await file.OpenReadAsync();
-        using var reader = new StreamReader(stream);
-        return await reader.ReadToEndAsync();
+        return await File.ReadAllTextAsync(file.FullPath);
     }
 
     /// <summary>The document, or null when the text is not one.</summary>

@@ -19,7 +19,17 @@ namespace Wrap.ViewModels
     {
         private void FillPayKverkom()
         { 
-
+            // Riadky z atributov konfiguracie eKasa (aj hodnoty z importu certifikatu a identity).
+            var device = Device.ConfigDeviceInternal as Wrap.Devices.PayKverkom.ConfigPayKverkom;
+            foreach (var pi in device.GetType().GetProperties().Where(p => p.CanWrite && p.IsDefined(typeof(DisplayNameAttribute), false)))
+            {
+                if (pi.PropertyType == typeof(bool))
+                    PropList.Add(new PropSetup { Name = PropDisplayName(pi), Description = PropDescription(pi), IsSwitch = true, ValueSwitch = (bool)pi.GetValue(device), ValueChanged = v => pi.SetValue(device, v.ToBool(false)) });
+                else if (pi.PropertyType.IsEnum)
+                    AddEnumProp(device, pi.Name, pi.PropertyType);
+                else
+                    PropList.Add(new PropSetup { Name = PropDisplayName(pi), Description = PropDescription(pi), Value = pi.GetValue(device)?.ToString(), IsString = true, ValueChanged = v => pi.SetValue(device, v) });
+            }
         }
         private void FillPropPayAeya()
         { 
