@@ -288,6 +288,8 @@ public class ScreenSarahTests
         Assert.False(Settings.Sarah.DiscoveryServer);
         Assert.False(Settings.Sarah.PublishHttpInMDns);
         Assert.Equal("bill1", Assert.Single(SarahSettingsMethods.GetSetting().ConfigDevices).Codes.Single());
+        // the service the setup stopped runs again with the saved config
+        Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 5000));
     }
 
     private static async Task<T> Picker<T>(Func<Task> open) where T : BaseViewModel
@@ -400,5 +402,95 @@ public class ScreenSarahTests
         await OnMain(() => Shell.Current.GoToAsync(".."));
         await Shown<SarahSetupDevicePage>();
         Assert.NotEmpty(device.PropList);
+    }
+
+    /// <summary>Every preset of the setup page opens the editor on a config of its type, with its rows, each once.</summary>
+    [Fact]
+    public async Task EveryPresetOpensTheEditorWithTheRowsOfItsDeviceType()
+    {
+        using var state = new SarahState();
+        await SignedInWithSarah();
+        var setup = await OpenSetup();
+        var faults = new List<string>();
+        foreach (var preset in new[] { "10", "11", "14", "15", "20", "21", "22", "23", "24", "30", "40", "41", "45", "50", "51", "53", "55", "60", "65", "70", "71", "80", "99" })
+        {
+            var device = await AddPreset(setup, preset);
+            if (device.PropList.Count == 0 || device.Device.DeviceType != device.DeviceType)
+                faults.Add($"{preset} {device.DeviceType}: {device.PropList.Count} rows");
+            await OnMain(() => Shell.Current.GoToAsync(".."));
+            await Shown<SarahSetupPage>();
+        }
+        Assert.Empty(faults);
+    }
+
+    private static PropSetup Row<TConfig>(SarahSetupDevicePageViewModel device, string property) =>
+        device.PropList.Single(r => r.Name == typeof(TConfig).GetProperty(property)!.GetCustomAttribute<System.ComponentModel.DisplayNameAttribute>()!.DisplayName);
+
+    /// <summary>A row that decides others rebuilds the table; a setting the rebuilt table holds is shown once.</summary>
+    [Fact]
+    public async Task RowsThatDecideOtherRowsRebuildTheTableWithEachSettingOnce()
+    {
+        using var state = new SarahState();
+        await SignedInWithSarah(new ConfigDevice
+        {
+            DeviceType = DeviceType.FiskalPRO, Codes = { "fp1" },
+            ConfigDeviceInternal = new Galviren.Devices.FiskalPRO.ConfigFiskalPRO { AppMode = Galviren.Devices.FiskalPRO.FiskalPROMode.Communication },
+        });
+        var setup = await OpenSetup();
+        var printer = await AddPreset(setup, "15");
+        await OnMain(() => Row<Galviren.Devices.Printers.CashPrinterConfig>(printer, "CommType").Value = "Expernal");
+        Assert.Single(printer.PropList, r => r.Name == "Control printer state");
+        Assert.Single(printer.PropList, r => r.Name == "Stop bits");
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        await Shown<SarahSetupPage>();
+
+        await OnMain(() => setup.SelectedConfigDevice = setup.DeviceList[0]);
+        var fiskal = (SarahSetupDevicePageViewModel)(await Shown<SarahSetupDevicePage>()).BindingContext;
+        await OnMain(() => Row<Galviren.Devices.FiskalPRO.ConfigFiskalPRO>(fiskal, "CommunicationType").Value = "SerialPort");
+        Assert.Single(fiskal.PropList, r => r.Name == "Read timeout");
+        Assert.DoesNotContain(fiskal.PropList, r => r.Name == "Ip address");
+        await OnMain(() => Row<Galviren.Devices.FiskalPRO.ConfigFiskalPRO>(fiskal, "AppMode").Value = "Demo");
+        Assert.Single(fiskal.PropList, r => r.Name == "Read timeout");
+        Assert.Contains(fiskal.PropList, r => r.Name == "Ip address");
+    }
+
+    /// <summary>USB vendor and product ids are shown in hex and what is typed is read as hex.</summary>
+    [Fact]
+    public async Task UsbIdsAreShownAndReadBackAsHex()
+    {
+        using var state = new SarahState();
+        await SignedInWithSarah();
+        var setup = await OpenSetup();
+        var scale = await AddPreset(setup, "45");
+        var config = (Galviren.Devices.ScaleWeight.ConfigScaleWeight)scale.Device.ConfigDeviceInternal;
+        await OnMain(() => Row<Galviren.Devices.ScaleWeight.ConfigScaleWeight>(scale, "CommType").Value = "CommUsb");
+        Assert.Equal(("403", "6001"), (Row<Galviren.Devices.ScaleWeight.ConfigScaleWeight>(scale, "UsbVID").Value, Row<Galviren.Devices.ScaleWeight.ConfigScaleWeight>(scale, "UsbPID").Value));
+        await OnMain(() => Row<Galviren.Devices.ScaleWeight.ConfigScaleWeight>(scale, "UsbVID").Value = "1A86");
+        await OnMain(() => Row<Galviren.Devices.ScaleWeight.ConfigScaleWeight>(scale, "UsbPID").Value = "7523");
+        Assert.Equal((0x1A86, 0x7523), (config.UsbVID, config.UsbPID));
+    }
+
+    /// <summary>Save refuses an active Portos beside an active printer on a Portos-bound service, and writes nothing.</summary>
+    [Theory]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public async Task SaveRefusesAnActivePortosWithAPrinterOnAPortosService(bool printerActive, bool saved)
+    {
+        using var state = new SarahState();
+        var printer = new Galviren.Devices.Printers.CashPrinterConfig
+        {
+            CommType = Galviren.Devices.Printers.CashPrinterCommType.Service_communication_type,
+            CommService = Galviren.Devices.Printers.CashPrinterCommTypeAndroidServices.P_Portos_Printer,
+        };
+        await SignedInWithSarah(
+            new ConfigDevice { DeviceType = DeviceType.DisplayPortos, Codes = { "pms1" }, Active = true, ConfigDeviceInternal = new Wrap.Devices.Portos.ConfigPortos() },
+            new ConfigDevice { DeviceType = DeviceType.CashPrinter, Codes = { "print1" }, Active = printerActive, ConfigDeviceInternal = printer });
+        var setup = await OpenSetup();
+        var messages = Messages(setup);
+        setup.AutoStart = !Settings.Sarah.AutoStart;
+        await OnMain(() => setup.SaveCommand.ExecuteAsync(null));
+        Assert.Equal(saved, messages.All(m => m != Properties.AppResources.SarahSetupPortosNoPrinterAllowed));
+        Assert.Equal(saved, Settings.Sarah.AutoStart == setup.AutoStart);
+        if (saved) await Shown<SarahLogPage>();
     }
 }

@@ -223,6 +223,8 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                 SectionIndex = 1
             });
 
+            // Pri seriovom porte tento riadok uz pridal FillSerialPortProps.
+            if (device.CommunicationType != CommunicationType.SerialPort)
             PropList.Add(new PropSetup()
             {
                 Name = device.GetPropertyAttributeValue((p) => p.ReadTimeout, (a) => a.DisplayName),
@@ -297,6 +299,8 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                 },
                 SectionIndex = 1
             });
+            // Pri seriovom porte tento riadok uz pridal FillSerialPortProps.
+            if (device.CommunicationType != CommunicationType.SerialPort)
             PropList.Add(new PropSetup()
             {
                 Name = device.GetPropertyAttributeValue((p) => p.ReadTimeout, (a) => a.DisplayName),

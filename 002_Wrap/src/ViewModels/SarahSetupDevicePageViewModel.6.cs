@@ -75,14 +75,6 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
       {
         // Reuses the shared serial-port rows and fills them from this same config object.
         FillSerialPortProps(cashPrinterDevice);
-        PropList.Add(new()
-        {
-          Name = cashPrinterDevice.GetPropertyAttributeValue<DisplayNameAttribute, string, CashPrinterConfig, bool>(p => p.ControlPrinterState, a => a.DisplayName),
-          Description = cashPrinterDevice.GetPropertyAttributeValue<DescriptionAttribute, string, CashPrinterConfig, bool>(p => p.ControlPrinterState, a => a.Description),
-          IsSwitch = true,
-          ValueSwitch = cashPrinterDevice.ControlPrinterState,
-          ValueChanged = v => cashPrinterDevice.ControlPrinterState = v.ToBool(),
-        });
       }
 
       if (cashPrinterDevice.CommType == CashPrinterCommType.Windows)

@@ -761,7 +761,7 @@ namespace Wrap.ViewModels
                         CommunicationType = Galviren.Devices.FiskalPRO.CommunicationType.TCP_Connection,
                         IpAddress = "127.0.0.1",
                         AppProtocol = Galviren.Devices.FiskalPRO.FiskalPROProtocol.ETC100K,
-                        AppMode = Galviren.Devices.FiskalPRO.FiskalPROMode.Connect,
+                        AppMode = Galviren.Devices.FiskalPRO.FiskalPROMode.Tcp,
                         UsePayTerminal = false
                     };
                     break;
@@ -773,7 +773,7 @@ namespace Wrap.ViewModels
                         CommunicationType = Galviren.Devices.FiskalPRO.CommunicationType.TCP_Connection,
                         IpAddress = "192.168.0.24",
                         AppProtocol = Galviren.Devices.FiskalPRO.FiskalPROProtocol.ETC100P,
-                        AppMode = Galviren.Devices.FiskalPRO.FiskalPROMode.Connect,
+                        AppMode = Galviren.Devices.FiskalPRO.FiskalPROMode.Tcp,
                         UsePayTerminal = false
                     };
                     break;
