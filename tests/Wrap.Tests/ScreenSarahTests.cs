@@ -178,6 +178,19 @@ public class ScreenSarahTests
         await OnMain(() => { vm.EmailLogsActualCommand.Execute(null); return 0; });
         Assert.True(SpinWait.SpinUntil(() => WindowsHost.HostUi.Shown.Any(l => l.Contains("mailto:")), 5000));
 
+        // a log file chosen in the log folder goes to the cloud (the stand-in keeps its events)
+        var cloudData = Directory.CreateTempSubdirectory().FullName;
+        await using var cloud = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", cloudData]);
+        await cloud.StartAsync();
+        Settings.ServiceURL = cloud.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
+            .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First();
+        await OnMain(() => { vm.EmailLogsPickLogCommand.Execute(null); return 0; });
+        var chooser = (BasicChooseFileInDirectoryViewModel)(await Shown<BasicChooseFileInDirectoryPage>()).BindingContext;
+        var picked = await OnMain(() => chooser.SelectedFile = chooser.FilesInDir.First());
+        await Shown<SarahLogPage>();
+        var events = Path.Combine(cloudData, "events.log");
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(events) && File.ReadAllText(events).Contains(picked.Name!), 5000));
+
         // the toolbar: enabled as the settings say; setup stops the running service and it runs again on return
         Assert.True(page.ToolbarItems.Single(t => t.Command == vm.DeviceLocationCommand).IsEnabled);
         Assert.False(page.ToolbarItems.Single(t => t.Command == vm.PortosSetupCommand).IsEnabled);
