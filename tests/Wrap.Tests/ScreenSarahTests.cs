@@ -27,7 +27,7 @@ public class ScreenSarahTests
     {
         private readonly WrapDataState _data;
         private readonly string? _tenant;
-        private readonly bool _running;
+        private readonly bool _running, _signedIn;
 
         public SarahState()
         {
@@ -35,6 +35,7 @@ public class ScreenSarahTests
             _data = new WrapDataState();
             _tenant = ProgramStart.Services.GetRequiredService<ITenantContext>().ActiveTenantId;
             _running = WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started;
+            _signedIn = ProgramStart.Services.GetRequiredService<IAuthPerson>().IsPersonLogin;
         }
 
         public void Dispose()
@@ -42,6 +43,7 @@ public class ScreenSarahTests
             OnMain(() => Shell.Current.GoToAsync("//SignInPage")).GetAwaiter().GetResult();
             _data.Dispose();
             if (_tenant != null) ProgramStart.Services.GetRequiredService<ITenantContext>().SetActive(_tenant);
+            if (!_signedIn) ProgramStart.Services.GetRequiredService<IAuthPerson>().ClearUser();
             WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
             WrapServiceWindows.SarahServiceAction(_running ? ServiceAction.Start : ServiceAction.Stop);
         }
@@ -205,6 +207,18 @@ public class ScreenSarahTests
         await Shown<SarahSetupDeviceLocation>();
         await OnMain(() => Shell.Current.GoToAsync(".."));
         await Shown<SarahLogPage>();
+        await OnMain(() => { vm.WizzardCommand.Execute(null); return 0; });
+        await Shown<SarahSetupWizardPage>();
+        // with a Portos device set up, its setup page opens (in the browser when the web view is off)
+        await OnMain(() => Shell.Current.GoToAsync("//HomePage"));
+        Settings.Sarah.IsPortos = true;
+        Settings.Sarah.PortosSetupUrl = "http://127.0.0.1:3010/";
+        Settings.UseWebView = false;
+        page = await OpenConsole();
+        vm = (SarahLogPageViewModel)page.BindingContext;
+        Assert.True(page.ToolbarItems.Single(t => t.Command == vm.PortosSetupCommand).IsEnabled);
+        await OnMain(() => { vm.PortosSetupCommand.Execute(null); return 0; });
+        Assert.True(SpinWait.SpinUntil(() => WindowsHost.HostUi.Shown.Any(l => l == "open http://127.0.0.1:3010/"), 5000));
 
         // with no saved config (a new profile, as a first start has) and the wizard not dismissed: the wizard
         await OnMain(() => Shell.Current.GoToAsync("//HomePage"));
