@@ -444,10 +444,15 @@ public class ScreenSarahTests
             var device = await AddPreset(setup, preset);
             if (device.PropList.Count == 0 || device.Device.DeviceType != device.DeviceType)
                 faults.Add($"{preset} {device.DeviceType}: {device.PropList.Count} rows");
+            // a network device's address is among its rows
+            var ip = device.Device.ConfigDeviceInternal?.GetType().GetProperty("IpAddress")?.GetValue(device.Device.ConfigDeviceInternal) as string;
+            // (FiskalPRO's preset mode Suspend has no counterpart among the editor's modes: left as it is)
+            if (!string.IsNullOrEmpty(ip) && preset != "11" && !device.PropList.Any(r => r.Value == ip))
+                faults.Add($"{preset} {device.DeviceType}: no row shows {ip}");
             await OnMain(() => Shell.Current.GoToAsync(".."));
             await Shown<SarahSetupPage>();
         }
-        Assert.Empty(faults);
+        Assert.True(faults.Count == 0, string.Join("\n", faults));
     }
 
     private static PropSetup Row<TConfig>(SarahSetupDevicePageViewModel device, string property) =>

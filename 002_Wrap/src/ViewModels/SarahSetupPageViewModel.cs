@@ -668,7 +668,7 @@ namespace Wrap.ViewModels
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.Efox.ConfigFPElcom
                     {
-                        CommType = Galviren.Devices.Efox.ElfpConnType.External_Modem,
+                        CommType = Galviren.Devices.Efox.ElfpConnType.LAN,
                         IpAddress = "192.168.0.10",
                         TcpPort = 49999,
                         SaleMode = Sarah.SaleMode.Display_RecName_Price,
@@ -706,7 +706,7 @@ namespace Wrap.ViewModels
                     {
                         SendDiscountItem = true,
                         PrintItemsHeader = true,
-                        CommType = Galviren.Devices.Printers.CashPrinterCommType.Ethernet_communication_type,
+                        CommType = Galviren.Devices.Printers.CashPrinterCommType.Tcp,
                         IpAddress = "192.168.0.15",
                         ControlPrinterState = true,
                         PrinterProtocol = Sarah.PrinterProtocol.ESC_POS,
@@ -908,7 +908,7 @@ namespace Wrap.ViewModels
                     // The currency is CZK for the Czech country and EUR otherwise.
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermNexo(Sarah.DeviceType.P3Pay)
                     {
-                        CommunicationType = Galviren.Devices.PayTerm.PtcCommType.LAN,
+                        CommunicationType = Galviren.Devices.PayTerm.PtcCommType.Ethernet,
                         IpAddress = "127.0.0.1",
                         BankCommType = Galviren.Devices.PayTerm.PtcBankCommType.NexoSk,
                         Protocol = Galviren.Devices.PayTerm.PtcCommProtocol.HTTP,
@@ -928,7 +928,7 @@ namespace Wrap.ViewModels
                     configDevice.Codes = new List<string> { "pay" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PayTerm.ConfigPayTermNexo(Sarah.DeviceType.MPosPay)
                     {
-                        CommunicationType = Galviren.Devices.PayTerm.PtcCommType.LAN,
+                        CommunicationType = Galviren.Devices.PayTerm.PtcCommType.NetworkTcp,
                         IpAddress = "127.0.0.1",
                         BankCommType = Galviren.Devices.PayTerm.PtcBankCommType.NexoCz,
                         Protocol = Galviren.Devices.PayTerm.PtcCommProtocol.HTTP,
@@ -954,7 +954,7 @@ namespace Wrap.ViewModels
                     configDevice.Codes = new List<string> { "bill" + deviceNoStr };
                     configDevice.ConfigDeviceInternal = new Galviren.Devices.PC3000.ConfigPC3000EKasa
                     {
-                        CommunicationType = Galviren.Devices.PC3000.PtcCommType.TCP_Connection,
+                        CommunicationType = Galviren.Devices.PC3000.PtcCommType.TCP,
                         IpAddress = "127.0.0.1",
                         Protocol = Galviren.Devices.PC3000.PtcCommProtocol.Custom
                     };
