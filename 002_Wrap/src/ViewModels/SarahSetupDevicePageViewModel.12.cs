@@ -223,7 +223,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                 SectionIndex = 1
             });
 
-            // Pri seriovom porte tento riadok uz pridal FillSerialPortProps.
+            // On a serial port FillSerialPortProps has already added this row.
             if (device.CommunicationType != CommunicationType.SerialPort)
             PropList.Add(new PropSetup()
             {
@@ -299,7 +299,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
                 },
                 SectionIndex = 1
             });
-            // Pri seriovom porte tento riadok uz pridal FillSerialPortProps.
+            // On a serial port FillSerialPortProps has already added this row.
             if (device.CommunicationType != CommunicationType.SerialPort)
             PropList.Add(new PropSetup()
             {

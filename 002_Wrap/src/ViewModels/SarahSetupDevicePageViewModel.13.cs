@@ -19,7 +19,7 @@ namespace Wrap.ViewModels
     {
         private void FillPayKverkom()
         { 
-            // Riadky z atributov konfiguracie eKasa (aj hodnoty z importu certifikatu a identity).
+            // Rows from the eKasa config's attributes (also the values the certificate and identity imports write).
             var device = Device.ConfigDeviceInternal as Wrap.Devices.PayKverkom.ConfigPayKverkom;
             foreach (var pi in device.GetType().GetProperties().Where(p => p.CanWrite && p.IsDefined(typeof(DisplayNameAttribute), false)))
             {
