@@ -13,6 +13,11 @@ public static class OldApiRoutes
     {
         var api = app.MapGroup("/api");
 
+        // The web app at its open-app address (ApiRequest.GetOpenAppUrlPath): a plain page for a signed-in user's token.
+        app.MapGet("/open", (string? token) => state.Find(token, "access", "user") is { } t && state.Store(t.AppIdent) is { } store
+            ? Results.Content($"<html><head><title>{store.VenueName}</title></head><body>POS</body></html>", "text/html")
+            : Results.Unauthorized());
+
         api.MapGet("/ping", () => Results.Ok());
 
         api.MapGet("/token", (HttpRequest request) => state.Caller(request, "user") is { } t

@@ -13,6 +13,7 @@ namespace Wrap.ViewModels
         public event NavigateBrowserToHandler NavigateBrowserTo;
         public Action RefreshDataModel;
         public Action ClosePopup;
+        public Action<string> OpenPopup;
         Timer timerWebAvailable;
         CancellationTokenSource tokenWebAvailableSource;
 

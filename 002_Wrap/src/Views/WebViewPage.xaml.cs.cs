@@ -41,6 +41,14 @@ namespace Wrap.Views
             {
                 ClosePopup();
             };
+            this.Model.OpenPopup = url => OpenInPopup(url);
+            PopupWebView.Navigating += (s, e) => OnStartLoadingUrlPopup(e.Url);
+            PopupWebView.Navigated += (s, e) =>
+            {
+                if (string.IsNullOrEmpty(e.Url) || e.Url.Equals("about:blank", StringComparison.OrdinalIgnoreCase)) return;
+                if (e.Result == WebNavigationResult.Success) OnFinishedLoadingUrlPopup(e.Url);
+                else if (e.Result != WebNavigationResult.Cancel) OnReceivedErrorPopup(e.Url, e.Result.ToString(), null);
+            };
 
             MainWebView.Loaded += (s, e) => TryNavigatePending("Loaded");
             MainWebView.SizeChanged += (s, e) => TryNavigatePending("SizeChanged");

@@ -64,6 +64,7 @@ namespace WindowsHost
             var mauiApp = createMauiApp();
             built(mauiApp.Services);
             var context = new MauiContext(new HostServices(mauiApp.Services));
+            HostWebView.Install();
             var application = mauiApp.Services.GetRequiredService<IApplication>();
             if (application is Element appElement)
             {

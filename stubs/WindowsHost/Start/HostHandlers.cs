@@ -43,6 +43,8 @@ internal class HostHandler : IViewHandler, IWindowHandler
             && !type.Assembly.GetName().Name!.StartsWith("Microsoft.Maui", StringComparison.Ordinal))
         {
             view.ToHandler(context);
+            if (view is IWebView webView && element.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.WebView2 platformView)
+                HostWebView.Connect(webView, platformView);
             return;
         }
         var handler = element is Window ? new HostHandler(new Microsoft.UI.Xaml.Window()) : new HostHandler();

@@ -170,6 +170,9 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
                 // Povolime kameru LEN pre vlastnu domenu / localhost - nie pre cudze URL.
                 core.PermissionRequested += CorePermissionRequested;
 
+                // window.open / target=_blank sa otvori v popup web view stranky.
+                core.NewWindowRequested += CoreNewWindowRequested;
+
                 await RegisterBridgeAsync(nativeView, core);
 
                 var targetFolder = Path.Combine(global::Windows.Storage.ApplicationData.Current.LocalFolder.Path, "WebContent");
@@ -316,6 +319,12 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
         {
             return false;
         }
+    }
+
+    private void CoreNewWindowRequested(CoreWebView2 sender, CoreWebView2NewWindowRequestedEventArgs args)
+    {
+        args.Handled = true;
+        WebViewModel?.OpenPopup?.Invoke(args.Uri);
     }
 
     private void CoreNavigationStarting(CoreWebView2 sender, CoreWebView2NavigationStartingEventArgs args)
