@@ -119,6 +119,9 @@ namespace WindowsHost
             foreach (var child in page.GetVisualTreeDescendants().OfType<Element>())
                 HostHandler.Attach(child, context);
             page.DescendantAdded += (_, e) => HostHandler.Attach(e.Element, context);
+            // the window lays the page out in its client area (the host window's 1280x800)
+            ((IView)page).Measure(1280, 800);
+            ((IView)page).Arrange(new Microsoft.Maui.Graphics.Rect(0, 0, 1280, 800));
         }
     }
 }

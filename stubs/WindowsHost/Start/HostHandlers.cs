@@ -27,8 +27,10 @@ internal class HostHandler : IViewHandler, IWindowHandler
     IView? IViewHandler.VirtualView => VirtualView as IView;
     IWindow? IWindowHandler.VirtualView => VirtualView as IWindow;
 
-    public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
-    public void PlatformArrange(Rect frame) { }
+    // A layout's platform view measures and arranges its children through the cross-platform layout.
+    public Size GetDesiredSize(double widthConstraint, double heightConstraint)
+        => VirtualView is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint) : Size.Zero;
+    public void PlatformArrange(Rect frame) => (VirtualView as ICrossPlatformLayout)?.CrossPlatformArrange(new Rect(Point.Zero, frame.Size));
     public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
     public void SetVirtualView(IElement view) => VirtualView = view;
     public void UpdateValue(string property) { }
