@@ -68,6 +68,7 @@ public sealed class ScreenWebPosTests : IClassFixture<SarahHostFixture>, IAsyncL
         await ProgramStart.OnMain(async () => { await Shell.Current.GoToAsync("//SignInPage"); return 0; });
         Services.GetRequiredService<IAuthPerson>().ClearUser();
         var tenants = Services.GetRequiredService<ITenantContext>();
+        tenants.Remove(_store);
         tenants.SetActive(_activeTenant);
         foreach (var (key, value) in _saved)
         {
