@@ -27,8 +27,10 @@ internal class HostHandler : IViewHandler, IWindowHandler
     IView? IViewHandler.VirtualView => VirtualView as IView;
     IWindow? IWindowHandler.VirtualView => VirtualView as IWindow;
 
-    public Size GetDesiredSize(double widthConstraint, double heightConstraint) => Size.Zero;
-    public void PlatformArrange(Rect frame) { }
+    // A layout's platform view measures and arranges its children through the cross-platform layout.
+    public Size GetDesiredSize(double widthConstraint, double heightConstraint)
+        => VirtualView is ICrossPlatformLayout layout ? layout.CrossPlatformMeasure(widthConstraint, heightConstraint) : Size.Zero;
+    public void PlatformArrange(Rect frame) => (VirtualView as ICrossPlatformLayout)?.CrossPlatformArrange(new Rect(Point.Zero, frame.Size));
     public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
     public void SetVirtualView(IElement view) => VirtualView = view;
     public void UpdateValue(string property) { }
@@ -43,6 +45,8 @@ internal class HostHandler : IViewHandler, IWindowHandler
             && !type.Assembly.GetName().Name!.StartsWith("Microsoft.Maui", StringComparison.Ordinal))
         {
             view.ToHandler(context);
+            if (view is IWebView webView && element.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.WebView2 platformView)
+                HostWebView.Connect(webView, platformView);
             return;
         }
         var handler = element is Window ? new HostHandler(new Microsoft.UI.Xaml.Window()) : new HostHandler();
