@@ -26,9 +26,17 @@ public static class HostUi
         Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [host] {line}");
     }
 
+    /// <summary>The answer that leaves an alert open: the user has not answered it (yet).</summary>
+    public const string Unanswered = "\u0001unanswered";
+
     internal static Task<bool> Alert(Page page, AlertArguments a)
     {
         var answer = Answers.TryDequeue(out var given) ? given : a.Accept ?? a.Cancel;
+        if (answer == Unanswered)
+        {
+            Log($"alert \"{a.Title}\": {a.Message} [{a.Accept}/{a.Cancel}] -> (left open)");
+            return new TaskCompletionSource<bool>().Task;
+        }
         bool accepted = a.Accept != null && answer != a.Cancel;
         Log($"alert \"{a.Title}\": {a.Message} [{a.Accept}/{a.Cancel}] -> {answer}");
         return Task.FromResult(accepted);

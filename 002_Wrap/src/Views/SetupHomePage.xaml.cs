@@ -152,6 +152,11 @@ public partial class SetupHomePage : BaseContentPage
         // exactly these names, or the binding stays empty and the tap does nothing.
         content.Add(NavRow("Device log", nameof(SetupHomePageViewModel.NavLogSarahCommand)));
         content.Add(NavRow("Backup", nameof(SetupHomePageViewModel.NavBackupCommand)));
+        // The company and download rows of SetupHomePage.2's layout, the only ones for these commands.
+        var companyRow = NavRow("Company setup", nameof(SetupHomePageViewModel.NavCompanyCommand));
+        companyRow.SetBinding(IsVisibleProperty, nameof(SetupHomePageViewModel.IsLocalTenant));
+        content.Add(companyRow);
+        content.Add(NavRow("Download app", nameof(SetupHomePageViewModel.DownloadAppCommand)));
 
         var permissionsRow = new Grid
         {

@@ -1,0 +1,315 @@
+using System.Globalization;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+using Wrap.Helpers;
+using Wrap.Models;
+using Wrap.Properties;
+using Wrap.Services;
+using Wrap.ViewModels;
+using Wrap.Views;
+using WindowsHost;
+
+namespace Wrap.Tests;
+
+/// <summary>
+/// W4 (the local-store wizard), W8 (settings hub), W9 (company data and the consent guard), W10 (permissions), W22 (logs),
+/// driven on the started program as a user drives them: pages reached through their commands, fields set on their view
+/// models, the host stand-in answering the dialogs.
+/// </summary>
+[Collection("Program")]
+public class ScreenSetupTests
+{
+    private static IServiceProvider Services => ProgramStart.Services;
+    private static Page Current => Shell.Current.CurrentPage;
+    private static string Location => Shell.Current.CurrentState.Location.OriginalString;
+
+    private static Task<T> OnMain<T>(Func<Task<T>> action) => ProgramStart.OnMain(action);
+    private static Task OnMain(Func<Task> action) => ProgramStart.OnMain(async () => { await action(); return 0; });
+
+    private static void WaitFor(Func<bool> condition, string what)
+        => Assert.True(SpinWait.SpinUntil(condition, 10000), "waited for " + what);
+
+    private static bool HostShowed(string text) => HostUi.Shown.Any(l => l.Contains(text));
+
+    /// <summary>The culture, the stored language, the active store, the signed-in user and the given Preferences, put back.</summary>
+    private sealed class Keep : IAsyncDisposable
+    {
+        private readonly bool _started = Start();
+        private readonly CultureInfo _culture = CultureInfo.CurrentCulture, _ui = CultureInfo.CurrentUICulture;
+        private readonly CultureInfo _defCulture = CultureInfo.DefaultThreadCurrentCulture, _defUi = CultureInfo.DefaultThreadCurrentUICulture;
+        private readonly CultureInfo _resources = AppResources.Culture;
+        private readonly string _activeTenant = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
+        private readonly string _loggedInTenant = App.LoggedInTenantId;
+        private readonly Dictionary<string, string> _preferences;
+
+        private static bool Start()
+        {
+            ProgramStart.Wait();
+            return true;
+        }
+
+        public Keep(params string[] keys)
+        {
+            HostUi.Answers.Clear();
+            var file = Path.Combine(FileSystem.AppDataDirectory, "preferences", "default.json");
+            var all = File.Exists(file) ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new();
+            _preferences = keys.Append("cultureInfo").ToDictionary(k => k, k => all.GetValueOrDefault(k));
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            HostUi.Answers.Clear();
+            await OnMain(async () =>
+            {
+                CultureInfo.DefaultThreadCurrentCulture = _defCulture;
+                CultureInfo.DefaultThreadCurrentUICulture = _defUi;
+                CultureInfo.CurrentCulture = _culture;
+                CultureInfo.CurrentUICulture = _ui;
+                AppResources.Culture = _resources;
+                Loc.SetCulture(_ui.TwoLetterISOLanguageName);
+                Services.GetRequiredService<IAuthPerson>().ClearUser();
+                if (!string.IsNullOrEmpty(_activeTenant))
+                    Services.GetRequiredService<ITenantContext>().SetActive(_activeTenant);
+                App.LoggedInTenantId = _loggedInTenant;
+                // A store left without the consent would keep the company page (and ask to quit).
+                if (LicenseConsentGuard.IsMissing) LicenseConsentGuard.Accept();
+                await Shell.Current.GoToAsync("//SignInPage");
+            });
+            foreach (var (key, value) in _preferences)
+            {
+                if (value == null) Preferences.Remove(key);
+                else Preferences.Set(key, value);
+            }
+        }
+    }
+
+    /// <summary>A new local store, made active, its admin signed in on the sign-in page: //HomePage.</summary>
+    private static async Task<LocalTenantCreateOptions> SignInNewLocalStoreAsync(string prefix)
+    {
+        var store = WrapDataFixture.Store(prefix + Guid.NewGuid().ToString("N")[..6]);
+        store.IcDph = "SK2020123456";
+        using (var scope = Services.CreateScope())
+        {
+            var created = await scope.ServiceProvider.GetRequiredService<LocalTenantInitializer>().CreateLocalTenantAsync(store);
+            Assert.True(Services.GetRequiredService<ITenantContext>().SetActive(created!.TenantId));
+        }
+        await OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            var vm = (SignInPageViewModel)Current.BindingContext;
+            vm.Login = store.AdminLogin;
+            vm.Password = store.AdminPassword;
+            await vm.LoginUserCommand.ExecuteAsync(null);
+        });
+        Assert.StartsWith("//HomePage", await OnMain(() => Task.FromResult(Location)));
+        return store;
+    }
+
+    /// <summary>The Home tile "settings": the settings hub and its view model.</summary>
+    private static Task<SetupHomePageViewModel> OpenHubAsync() => OnMain(async () =>
+    {
+        await ((HomePageViewModel)Current.BindingContext).NavSetupCommand.ExecuteAsync(null);
+        Assert.IsType<SetupHomePage>(Current);
+        return (SetupHomePageViewModel)Current.BindingContext;
+    });
+
+    // ------------------------------------------------------------------ W4
+
+    [Fact]
+    public async Task WizardFromSignInCreatesTheStoreSignsItsAdminInAndCancelGoesBack()
+    {
+        await using var keep = new Keep();
+        // The add-store flow restarts a program that has signed in to a store (that would end this process); the
+        // program's own start has none, as after that restart.
+        Assert.True(string.IsNullOrEmpty(App.BootTenantId));
+        App.LoggedInTenantId = null;
+        static Task<SetupInitDbWizardPageViewModel> OpenWizard() => OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            await ((SignInPageViewModel)Current.BindingContext).AddLocalTenantCommand.ExecuteAsync(null);
+            Assert.IsType<SetupInitDbWizardPage>(Current);
+            return (SetupInitDbWizardPageViewModel)Current.BindingContext;
+        });
+
+        var wizard = await OpenWizard();
+        await OnMain(() => wizard.CancelCommand.ExecuteAsync(null));
+        Assert.IsType<SignInPage>(await OnMain(() => Task.FromResult(Current)));
+
+        wizard = await OpenWizard();
+        var name = "Wizard" + Guid.NewGuid().ToString("N")[..6];
+        var error = await OnMain(async () =>
+        {
+            // The country sets the language: Czech for cz, Slovak for sk.
+            wizard.SelectedLocalCountry = wizard.LocalCountries.Single(c => c.Key == "cz");
+            Assert.Equal(("cs", "cs"), (Settings.CultureInfo, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName));
+            Assert.False(wizard.ShowIcDph);
+            wizard.SelectedLocalCountry = wizard.LocalCountries.Single(c => c.Key == "sk");
+            Assert.Equal("sk", CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+            Assert.True(wizard.ShowIcDph);
+
+            (wizard.LocalTenantName, wizard.LocalCompanyName, wizard.LocalIco) = (name, name + " s.r.o.", "1234567");
+            (wizard.LocalDic, wizard.LocalIcDph, wizard.LocalAdminPassword, wizard.LocalAdminPin) = ("2020123456", "SK2020123456", "Heslo-1", "1357");
+            wizard.LicenseAccepted = true;
+            await wizard.CreateLocalTenantCommand.ExecuteAsync(null);
+            var refused = wizard.WizardError;
+            wizard.LocalIco = "12345678";
+            await wizard.CreateLocalTenantCommand.ExecuteAsync(null);
+            return refused;
+        });
+        Assert.Equal("IČO musí byť presne 8 číslic.", error);
+
+        WaitFor(() => OnMain(() => Task.FromResult(Location)).Result.StartsWith("//HomePage"), "//HomePage");
+        var tenants = Services.GetRequiredService<ITenantContext>();
+        Assert.Equal(name, tenants.ActiveTenant.DisplayName);
+        Assert.Equal(TenantType.Local, tenants.ActiveTenant.Type);
+        Assert.Equal(("12345678", "SK2020123456", 0), (Settings.LocalIco, Settings.LocalIcDph, Settings.LocalLegislative));
+        var person = Services.GetRequiredService<IAuthPerson>();
+        Assert.True(person.IsPersonLogin);
+        Assert.False(LicenseConsentGuard.IsMissing);
+    }
+
+    // ------------------------------------------------------------------ W9
+
+    [Fact]
+    public async Task CompanyDataOfALocalStoreAreValidatedAndSavedFromTheHub()
+    {
+        await using var keep = new Keep();
+        await SignInNewLocalStoreAsync("Firma");
+        var hub = await OpenHubAsync();
+        var company = await OnMain(async () =>
+        {
+            await hub.NavCompanyCommand.ExecuteAsync(null);
+            Assert.IsType<SetupCompanyPage>(Current);
+            return (SetupCompanyPageViewModel)Current.BindingContext;
+        });
+        Assert.Equal("12345678", company.Ico);
+
+        var saved = await OnMain(async () =>
+        {
+            company.TenantName = "Premenovana";
+            (company.Ico, company.IcDph) = ("8765432", "SK2020123456");
+            await company.SaveCommand.ExecuteAsync(null);
+            Assert.Equal(AppResources.SetupCompanyIcoInvalidMsg, company.ErrorMessage);
+            company.Ico = "87654321";
+            company.SelectedCountry = company.Countries.Single(c => c.Key == "cz");
+            company.IcDph = "ignored";
+            await company.SaveCommand.ExecuteAsync(null);
+            return Current;
+        });
+        Assert.IsType<SetupHomePage>(saved);
+        Assert.Equal(("87654321", "", 1), (Settings.LocalIco, Settings.LocalIcDph, Settings.LocalLegislative));
+        Assert.Equal("Premenovana", Services.GetRequiredService<ITenantContext>().ActiveTenant.DisplayName);
+        Assert.True(HostShowed("toast: " + AppResources.SetupCompanySavedMsg));
+    }
+
+    [Theory]
+    [InlineData("sk", "1234567", "2020123456", "SK2020123456", nameof(AppResources.SetupCompanyIcoInvalidMsg))]
+    [InlineData("sk", "1234567A", "2020123456", "SK2020123456", nameof(AppResources.SetupCompanyIcoInvalidMsg))]
+    [InlineData("sk", "12345678", "2020123456", "", nameof(AppResources.SetupCompanyRequiredMsg))]
+    [InlineData("sk", "12345678", "", "SK2020123456", nameof(AppResources.SetupCompanyRequiredMsg))]
+    [InlineData("cz", "12345678", "CZ12345678", "", null)]
+    [InlineData("sk", " 12345678 ", "2020123456", "SK2020123456", null)]
+    public async Task CompanyIcoDicAndIcDphAreCheckedByCountry(string country, string ico, string dic, string icDph, string message)
+    {
+        await using var keep = new Keep();
+        await SignInNewLocalStoreAsync("Ico");
+        var (page, error) = await OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("SetupCompanyPage");
+            var company = (SetupCompanyPageViewModel)Current.BindingContext;
+            company.SelectedCountry = company.Countries.Single(c => c.Key == country);
+            (company.Ico, company.Dic, company.IcDph) = (ico, dic, icDph);
+            await company.SaveCommand.ExecuteAsync(null);
+            return (Current, company.ErrorMessage);
+        });
+        if (message == null)
+        {
+            Assert.Equal("", error);
+            Assert.IsType<HomePage>(page);
+            Assert.Equal(ico.Trim(), Settings.LocalIco);
+        }
+        else
+        {
+            Assert.Equal(AppResources.ResourceManager.GetString(message, AppResources.Culture), error);
+            Assert.IsType<SetupCompanyPage>(page);
+            Assert.Equal("12345678", Settings.LocalIco);
+        }
+    }
+
+    [Fact]
+    public async Task WithoutTheLicenceAcceptedLeavingTheCompanyPageIsBlockedAndSavingAsksForIt()
+    {
+        await using var keep = new Keep();
+        await SignInNewLocalStoreAsync("Licencia");
+        var company = await OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("SetupCompanyPage");
+            return (SetupCompanyPageViewModel)Current.BindingContext;
+        });
+        LicenseConsentGuard.Revoke();
+        Assert.True(LicenseConsentGuard.IsMissing);
+
+        // Back: the guard keeps the page and asks; the user stays.
+        HostUi.Answers.Enqueue(AppResources.LicenseConsentLeaveStayBtn);
+        await OnMain(() => Shell.Current.GoToAsync(".."));
+        WaitFor(() => HostUi.Answers.IsEmpty && HostShowed(AppResources.LicenseConsentLeaveMsg), "the leave question");
+        Assert.IsType<SetupCompanyPage>(await OnMain(() => Task.FromResult(Current)));
+
+        // Save without the box ticked: the consent is asked for; agreed, the data are saved and the page is left.
+        HostUi.Answers.Enqueue(AppResources.LicenseConsentAgreeBtn);
+        var page = await OnMain(async () =>
+        {
+            company.LicenseAccepted = false;
+            await company.SaveCommand.ExecuteAsync(null);
+            return Current;
+        });
+        Assert.True(HostShowed(AppResources.LicenseConsentSaveMsg));
+        Assert.IsType<HomePage>(page);
+        Assert.False(LicenseConsentGuard.IsMissing);
+        Assert.True(Settings.LocalLicenseAcceptedAt > 0);
+    }
+
+    // ------------------------------------------------------------------ W10
+
+    [Fact]
+    public async Task PermissionsAreListedRequestedAndDoneAsksWhenACriticalOneIsMissing()
+    {
+        await using var keep = new Keep();
+        await SignInNewLocalStoreAsync("Prava");
+        var hub = await OpenHubAsync();
+        var vm = await OnMain(async () =>
+        {
+            await hub.NavPermissionsCommand.ExecuteAsync(null);
+            Assert.IsType<PermissionsCheckPage>(Current);
+            return (PermissionsCheckPageViewModel)Current.BindingContext;
+        });
+        WaitFor(() => vm.Items.Count > 0, "the permission states");
+        var notifications = Assert.Single(vm.Items);
+        Assert.Equal((AppPermissionKind.Notifications, true), (notifications.Kind, notifications.IsGranted));
+        Assert.True(vm.ShowAllOkMessage);
+        await OnMain(() => vm.ActionCommand.ExecuteAsync(notifications));
+        Assert.True(notifications.IsGranted);
+
+        // A critical permission missing (as a platform that has one reports it): Done asks, Cancel stays.
+        var page = await OnMain(async () =>
+        {
+            vm.Items.Add(new PermissionCheckItem(new AppPermissionState(AppPermissionKind.Battery, false, true, false)));
+            HostUi.Answers.Enqueue(AppResources.DialogCancel);
+            await vm.DoneCommand.ExecuteAsync(null);
+            return Current;
+        });
+        Assert.True(HostShowed(AppResources.PermissionsCheckMissingCriticalMsg));
+        Assert.IsType<PermissionsCheckPage>(page);
+
+        page = await OnMain(async () =>
+        {
+            vm.Items.RemoveAt(1);
+            await vm.DoneCommand.ExecuteAsync(null);
+            return Current;
+        });
+        WaitFor(() => OnMain(() => Task.FromResult(Current)).Result is SetupHomePage, "back to the hub");
+        Assert.Equal(AppInfo.Current.VersionString, Preferences.Default.Get("permissions_reviewed_version", ""));
+    }
+}
