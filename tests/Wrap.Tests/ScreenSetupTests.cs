@@ -43,6 +43,7 @@ public class ScreenSetupTests
         private readonly string _activeTenant = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
         private readonly string _loggedInTenant = App.LoggedInTenantId;
         private readonly Dictionary<string, string> _preferences;
+        private readonly bool _sarahStarted = App.Services.SarahServiceState() == ServiceStateEnum.Started;
 
         private static bool Start()
         {
@@ -82,6 +83,8 @@ public class ScreenSetupTests
                 if (value == null) Preferences.Remove(key);
                 else Preferences.Set(key, value);
             }
+            if (_sarahStarted && App.Services.SarahServiceState() != ServiceStateEnum.Started)
+                App.Services.SarahServiceAction(ServiceAction.Start);
         }
     }
 
@@ -311,5 +314,139 @@ public class ScreenSetupTests
         });
         WaitFor(() => OnMain(() => Task.FromResult(Current)).Result is SetupHomePage, "back to the hub");
         Assert.Equal(AppInfo.Current.VersionString, Preferences.Default.Get("permissions_reviewed_version", ""));
+    }
+
+    // ------------------------------------------------------------------ W8
+
+    private static readonly string[] HubKeys =
+    [
+        "allowPINLogin", "alwaysOpenSale", "autoStart", "analyticsMode", "debugMode", "isWebBrowserAvailable",
+        "sendCrashAutomatic", "autoUpdateEnabled", "useWebView", "unattendMode", "deviceName",
+    ];
+
+    private static string ReadLogs()
+    {
+        LogTools.FlushLogs();
+        return string.Concat(Directory.GetFiles(LogTools.LogDir, "log_2*.log").Select(f =>
+        {
+            using var stream = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return new StreamReader(stream).ReadToEnd();
+        }));
+    }
+
+    [Fact]
+    public async Task HubOfALocalStoreLoadsAndSavesSwitchesLanguageAndItsDebugToolsDeleteTheStore()
+    {
+        await using var keep = new Keep(HubKeys);
+        var store = await SignInNewLocalStoreAsync("Hub");
+        var tenantId = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
+        (Settings.AllowPINLogin, Settings.AnalyticsMode, Settings.DebugMode) = (false, 0, false);
+        var hub = await OpenHubAsync();
+        Assert.False(hub.PINLoginAllow || hub.AnalyticsMode || hub.IsDebugMode);
+
+        // Changed and saved: stored, back at Home.
+        var page = await OnMain(async () =>
+        {
+            (hub.PINLoginAllow, hub.AnalyticsMode, hub.DeviceName) = (true, true, "Kasa 1");
+            await hub.SaveCommand.ExecuteAsync(null);
+            return Current;
+        });
+        Assert.IsType<HomePage>(page);
+        Assert.Equal((true, 3, "Kasa 1"), (Settings.AllowPINLogin, Settings.AnalyticsMode, Settings.DeviceName));
+
+        // Language en -> sk -> cs: the texts follow.
+        hub = await OpenHubAsync();
+        var titles = await OnMain(() => Task.FromResult(new[] { "en", "sk", "cs" }.Select(code =>
+        {
+            hub.SelectedLanguage = hub.Languages.Single(l => l.Code == code);
+            return (Settings.CultureInfo, hub.Title, Current.Title);
+        }).ToList()));
+        Assert.Equal(new[] { "en", "sk", "cs" }.Select(code =>
+        {
+            var text = AppResources.ResourceManager.GetString(nameof(AppResources.TitleSetupHome), new CultureInfo(code));
+            return (code, text, text);
+        }), titles);
+        Assert.Equal(3, titles.Select(t => t.Item2).Distinct().Count());
+
+        // Five taps on the header show the debug tools.
+        var shown = await OnMain(() => Task.FromResult(Enumerable.Range(0, 5).Select(_ =>
+        {
+            hub.DebugModeClickCommand.Execute(null);
+            return hub.ShowDeleteTenant;
+        }).ToList()));
+        Assert.Equal(new[] { false, false, false, false, true }, shown);
+        await OnMain(() => { hub.OpenDbFolderCommand.Execute(null); return Task.CompletedTask; });
+        Assert.Contains("OpenDbFolder zlyhalo", ReadLogs());
+
+        // Delete the store's DB: confirmed, the user signed out, the store and its DB gone; the app then says it
+        // restarts. The restart would end this process: the user leaves that last message unanswered.
+        var dbPath = Path.Combine(TenantPaths.GetDbFolder(), TenantPaths.GetDataDbName(tenantId));
+        Assert.True(File.Exists(dbPath));
+        HostUi.Answers.Enqueue(AppResources.SetupDeleteTenantConfirmBtn);
+        HostUi.Answers.Enqueue(HostUi.Unanswered);
+        _ = OnMain(() => hub.DeleteTenantDbCommand.ExecuteAsync(null));
+        WaitFor(() => HostShowed(AppResources.SetupDeleteTenantDoneCloseMsg), "the done message");
+        Assert.False(File.Exists(dbPath));
+        Assert.False(Services.GetRequiredService<IAuthPerson>().IsPersonLogin);
+        // What the next start reads: the store is not in the list.
+        Assert.DoesNotContain(tenantId, File.ReadAllText(TenantPaths.GetTenantsFilePath()));
+        Assert.DoesNotContain(HostUi.Shown, l => l.Contains("AppInstance.Restart"));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task UnattendedModeForcesItsOptionsOnSave(bool unattended)
+    {
+        await using var keep = new Keep(HubKeys);
+        await SignInNewLocalStoreAsync("Unattend");
+        var hub = await OpenHubAsync();
+        await OnMain(async () =>
+        {
+            (hub.UnattendMode, hub.IsWebBrowserAvailable, hub.SendCrashAutomatic) = (unattended, true, false);
+            (hub.AutoStart, hub.UseWebView, hub.AlwaysOpenSale) = (true, true, true);
+            await hub.SaveCommand.ExecuteAsync(null);
+        });
+        Assert.Equal(unattended, Settings.UnattendMode);
+        Assert.Equal(unattended
+                ? (false, true, false, false, false)
+                : (true, false, true, true, true),
+            (Settings.IsWebBrowserAvailable, Settings.SendCrashAutomatic, Settings.AutoStart, Settings.UseWebView, Settings.AlwaysOpenSale));
+    }
+
+    // ------------------------------------------------------------------ W22
+
+    [Fact]
+    public async Task LogFilesAreWrittenAndRolledAndTheDebugSwitchChangesTheLevelAtOnce()
+    {
+        await using var keep = new Keep(HubKeys);
+        await SignInNewLocalStoreAsync("Logy");
+        Settings.DebugMode = false;
+        LogTools.SetLoggingMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning);
+        var mark = Guid.NewGuid().ToString("N");
+        LogTools.LogInfo("Test", "info-before-" + mark);
+        LogTools.LogWarning("Test", "warning-" + mark);
+        var logs = ReadLogs();
+        Assert.Contains("warning-" + mark, logs);
+        Assert.DoesNotContain("info-before-" + mark, logs);
+
+        // Debug mode switched on and saved in the hub: information is written from then on; off again: not.
+        foreach (var debug in new[] { true, false })
+        {
+            var hub = await OpenHubAsync();
+            await OnMain(async () => { hub.DebugMode = debug; await hub.SaveCommand.ExecuteAsync(null); });
+            LogTools.LogInfo("Test", $"info-{debug}-" + mark);
+        }
+        logs = ReadLogs();
+        Assert.Contains("info-True-" + mark, logs);
+        Assert.DoesNotContain("info-False-" + mark, logs);
+
+        // A file past 250 kB rolls over to the next one.
+        var before = Directory.GetFiles(LogTools.LogDir, "log_2*.log").Length;
+        var line = new string('x', 500);
+        for (var i = 0; i < 600; i++)
+            LogTools.LogWarning("Test", line);
+        ReadLogs();
+        Assert.True(Directory.GetFiles(LogTools.LogDir, "log_2*.log").Length > before);
     }
 }
