@@ -449,4 +449,80 @@ public class ScreenSetupTests
         ReadLogs();
         Assert.True(Directory.GetFiles(LogTools.LogDir, "log_2*.log").Length > before);
     }
+
+    [Fact]
+    public async Task HubOfACloudStoreRegistersTheDeviceRenamesItChecksForAnUpdateAndSendsALogFile()
+    {
+        await using var keep = new Keep([.. HubKeys, "artemisApiUrl", "serviceURL", "subDomain", "appIdent", "loginName",
+            "webCoreProtocol", "webApiUrl", "webBasicCoreDomain"]);
+        var store = "hub" + Guid.NewGuid().ToString("N")[..8];
+        var data = Directory.CreateTempSubdirectory("cloud-hub").FullName;
+        File.WriteAllText(Path.Combine(data, "users.json"), $$"""
+            {"stores":[{"appIdent":"{{store}}","name":"{{store}}","venueName":"Bistro","legislative":"SK",
+              "users":[{"guid":"u-{{store}}","name":"Admin","email":"admin@{{store}}.test","password":"secret","pin":"1234","active":true}]}]}
+            """);
+        Directory.CreateDirectory(Path.Combine(data, "updates"));
+        File.WriteAllText(Path.Combine(data, "updates", "Wrap_99.0.0.0_x64.msix"), "package");
+        await using var server = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", data]);
+        await server.StartAsync();
+        var url = server.Urls.First();
+        var port = new Uri(url).Port;
+        (Settings.ArtemisApiUrl, Settings.ServiceURL) = (url, url);
+        (Settings.WebCoreProtocol, Settings.WebApiUrl, Settings.WebBasicCoreDomain) = ("http://", "127.0.0", "1:" + port);
+        (Settings.AutoUpdateEnabled, Settings.AlwaysOpenSale, Settings.DebugMode) = (false, false, false);
+
+        // The store's user signs in on the sign-in page.
+        await OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            var vm = (SignInPageViewModel)Current.BindingContext;
+            (vm.Name, vm.Login, vm.Password) = (store, $"admin@{store}.test", "secret");
+            await vm.LoginUserCommand.ExecuteAsync(null);
+        });
+        WaitFor(() => OnMain(() => Task.FromResult(Location)).Result.StartsWith("//HomePage"), "//HomePage");
+        Assert.Equal(TenantType.Cloud, Services.GetRequiredService<ITenantContext>().ActiveTenant.Type);
+
+        // An unregistered device: the hub offers the registration, which registers it.
+        AppServices.GetService<ILocalAuthService>().ConfigDeviceAuth.ClearCredentials();
+        // Home offers the update the hub's check finds: later (installing now would close the logs, as before an exit).
+        HostUi.Answers.Enqueue(AppResources.UpdateLater);
+        var hub = await OpenHubAsync();
+        Assert.True(hub.ShowDeviceRegister);
+        await OnMain(() => hub.RegisterDeviceCommand.ExecuteAsync(null));
+        Assert.False(hub.ShowDeviceRegister);
+        Assert.True(App.ApiService.IsActiveDevice);
+
+        // The update check at opening finds the newer package; download hands it to the installer.
+        WaitFor(() => hub.IsUpdate, "the update notice");
+        Assert.Equal("99.0.0.0", hub.VerziaAppUpdate);
+
+        // A new device name is pushed to the cloud on save.
+        var name = "Kasa " + store;
+        await OnMain(async () => { hub.DeviceName = name; await hub.SaveCommand.ExecuteAsync(null); });
+        WaitFor(() => File.Exists(Path.Combine(data, "devices.json")) && File.ReadAllText(Path.Combine(data, "devices.json")).Contains(name), "the device name in the cloud");
+
+        // Send a log file: the chooser opens on the log folder, the file picked reaches the cloud.
+        hub = await OpenHubAsync();
+        LogTools.LogWarning("Test", "send-me-" + store);
+        await OnMain(() => { hub.LogsPickLogCommand.Execute(null); return Task.CompletedTask; });
+        WaitFor(() => OnMain(() => Task.FromResult(Current)).Result is BasicChooseFileInDirectoryPage, "the file chooser");
+        var file = await OnMain(() =>
+        {
+            var chooser = (BasicChooseFileInDirectoryViewModel)Current.BindingContext;
+            Assert.Equal(LogTools.LogDir, chooser.Path);
+            // The tap: the list's selection (bound to SelectedFile) runs the choice.
+            chooser.SelectedFile = chooser.FilesInDir.First(f => f.Name.StartsWith("log_2"));
+            return Task.FromResult(chooser.SelectedFile);
+        });
+        WaitFor(() => File.Exists(Path.Combine(data, "events.log")) && File.ReadAllText(Path.Combine(data, "events.log")).Contains("send-me-" + store), "the log file in the cloud");
+        Assert.Contains(file.Name, File.ReadAllText(Path.Combine(data, "events.log")));
+        WaitFor(() => HostShowed("toast: Údaje boli úspeše odoslané do služby."), "the sent toast");
+        Assert.IsType<SetupHomePage>(await OnMain(() => Task.FromResult(Current)));
+
+        // Download: the package goes to the installer, which on this host's Windows version defers to a restart.
+        LogTools.SetLoggingMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Information);
+        await OnMain(() => { hub.DownloadAppCommand.Execute(null); return Task.CompletedTask; });
+        WaitFor(() => ReadLogs().Contains("odlozena registracia vyzaduje Windows 10 2004+"), "the installer's answer");
+        LogTools.SetLoggingMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning);
+    }
 }
