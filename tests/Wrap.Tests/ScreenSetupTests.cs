@@ -33,6 +33,16 @@ public class ScreenSetupTests
 
     private static bool HostShowed(string text) => HostUi.Shown.Any(l => l.Contains(text));
 
+    /// <summary>A tap on the row of the current page that shows the text (its label's tap command).</summary>
+    private static async Task TapRow(string text)
+    {
+        var label = ((IVisualTreeElement)((ContentPage)Current).Content).GetVisualTreeDescendants().OfType<Label>().Single(l => l.Text == text);
+        Assert.True(((VisualElement)label.Parent).IsVisible);
+        var command = label.GestureRecognizers.OfType<TapGestureRecognizer>().Single().Command;
+        if (command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand run) await run.ExecuteAsync(null);
+        else command.Execute(null);
+    }
+
     /// <summary>The culture, the stored language, the active store, the signed-in user and the given Preferences, put back.</summary>
     private sealed class Keep : IAsyncDisposable
     {
@@ -183,7 +193,7 @@ public class ScreenSetupTests
         var hub = await OpenHubAsync();
         var company = await OnMain(async () =>
         {
-            await hub.NavCompanyCommand.ExecuteAsync(null);
+            await TapRow("Company setup");
             Assert.IsType<SetupCompanyPage>(Current);
             return (SetupCompanyPageViewModel)Current.BindingContext;
         });
@@ -521,7 +531,7 @@ public class ScreenSetupTests
 
         // Download: the package goes to the installer, which on this host's Windows version defers to a restart.
         LogTools.SetLoggingMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Information);
-        await OnMain(() => { hub.DownloadAppCommand.Execute(null); return Task.CompletedTask; });
+        await OnMain(() => TapRow("Download app"));
         WaitFor(() => ReadLogs().Contains("odlozena registracia vyzaduje Windows 10 2004+"), "the installer's answer");
         LogTools.SetLoggingMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning);
     }
