@@ -452,12 +452,12 @@ public class ScreenSetupTests
         Assert.DoesNotContain("info-False-" + mark, logs);
 
         // A file past 250 kB rolls over to the next one.
-        var before = Directory.GetFiles(LogTools.LogDir, "log_2*.log").Length;
+        var before = Directory.GetFiles(LogTools.LogDir, "log_2*.log");
         var line = new string('x', 500);
         for (var i = 0; i < 600; i++)
             LogTools.LogWarning("Test", line);
         ReadLogs();
-        Assert.True(Directory.GetFiles(LogTools.LogDir, "log_2*.log").Length > before);
+        Assert.NotEmpty(Directory.GetFiles(LogTools.LogDir, "log_2*.log").Except(before));
     }
 
     [Fact]
