@@ -316,11 +316,10 @@ public class ScreenSetupTests
         Assert.True(HostShowed(AppResources.PermissionsCheckMissingCriticalMsg));
         Assert.IsType<PermissionsCheckPage>(page);
 
-        page = await OnMain(async () =>
+        await OnMain(async () =>
         {
             vm.Items.RemoveAt(1);
             await vm.DoneCommand.ExecuteAsync(null);
-            return Current;
         });
         WaitFor(() => OnMain(() => Task.FromResult(Current)).Result is SetupHomePage, "back to the hub");
         Assert.Equal(AppInfo.Current.VersionString, Preferences.Default.Get("permissions_reviewed_version", ""));
@@ -348,7 +347,7 @@ public class ScreenSetupTests
     public async Task HubOfALocalStoreLoadsAndSavesSwitchesLanguageAndItsDebugToolsDeleteTheStore()
     {
         await using var keep = new Keep(HubKeys);
-        var store = await SignInNewLocalStoreAsync("Hub");
+        await SignInNewLocalStoreAsync("Hub");
         var tenantId = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
         (Settings.AllowPINLogin, Settings.AnalyticsMode, Settings.DebugMode) = (false, 0, false);
         var hub = await OpenHubAsync();
