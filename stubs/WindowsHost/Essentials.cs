@@ -1,6 +1,6 @@
 // Stands in for MAUI's Windows platform layer at start-up: installs the Essentials of this machine
 // (Preferences, SecureStorage, FileSystem, Connectivity, DeviceInfo, DeviceDisplay, AppInfo,
-// Launcher and Browser) and the
+// Launcher, Browser and FilePicker) and the
 // main-thread dispatcher. On net10.0 MAUI's own Essentials throw NotImplementedInReferenceAssembly;
 // MAUI only exposes internal SetDefault/SetCurrent hooks for them, reached here by reflection.
 using System;
@@ -55,6 +55,7 @@ public static class Essentials
             var launcher = new HostLauncher();
             SetHook(typeof(Launcher), "SetDefault", launcher);
             SetHook(typeof(Browser), "SetDefault", launcher);
+            SetHook(typeof(FilePicker), "SetDefault", new HostFilePicker());
 
             var dispatcher = new HostDispatcher();
             MainDispatcher = dispatcher;

@@ -1,7 +1,7 @@
 // Stands in for the user in front of the Windows screen: the host's log (console), and the
-// answers to what the app asks (alerts, action sheets, prompts, folder choosers). Answers given
+// answers to what the app asks (alerts, action sheets, prompts, file and folder choosers). Answers given
 // ahead in Answers are used first; without one an alert is accepted, an action sheet gets its
-// first choice, a prompt keeps its initial text and a folder chooser takes the folder it opens in.
+// first choice, a prompt keeps its initial text, a file chooser is closed and a folder chooser takes the folder it opens in.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -50,6 +50,14 @@ public static class HostUi
 
     /// <summary>A toast notification of the app.</summary>
     public static void ShowToast(string text) => Log("toast: " + text);
+
+    /// <summary>The file chooser: the file the user picks (a queued path), none when he closes it (nothing queued, or "").</summary>
+    public static string? PickFile(string? title)
+    {
+        var answer = Answers.TryDequeue(out var given) ? given : null;
+        Log($"file chooser \"{title}\" -> {answer}");
+        return string.IsNullOrEmpty(answer) ? null : answer;
+    }
 
     /// <summary>The folder chooser: the folder the user picks, null when he cancels (answer "").</summary>
     public static string? PickFolder(string? initialPath)

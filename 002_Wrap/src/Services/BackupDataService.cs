@@ -21,7 +21,7 @@ namespace Wrap.Services;
 ///     {db subor}                   - snapshot SQLite databazy (WAL checkpoint + VACUUM INTO)
 ///     settings.json                - globalne nastavenia appky
 ///     wrap_tenants.json            - register prevadzok
-///     setting.sarah.{appIdent}.json - nastavenia Sarah
+///     setting.sarah.{profile}.json - nastavenia Sarah
 ///     manifest.json                - Name, AppIdent, DeviceId, AppVersion, DbSchemaVersion, CreatedAt, IncludesLogs, LogFilesCount
 ///     logs/                        - volitelne logy
 ///
@@ -42,7 +42,7 @@ internal sealed class BackupDataService : IBackupDataService
 	private const string ManifestFileName = "manifest.json";
 	/// <summary>Konvencia mena zalohoveho archivu: backup.{appIdent}.{deviceId}.{timestamp}.zip.</summary>
 	private const string ZipFileNameFormat = "backup.{0}.{1}.{2}.zip";
-	/// <summary>Format nazvu suboru so stavovymi nastaveniami Sarah (setting.sarah.{appIdent}.json).</summary>
+	/// <summary>Format nazvu suboru so stavovymi nastaveniami Sarah (setting.sarah.{profile}.json).</summary>
 	private const string SettingsSarahFileNameFormat = "setting.sarah.{0}.json"; 
 	/// <summary>Nazov suboru so staticky ulozenymi nastaveniami appky (Settings trieda) v zalohe.</summary>
 	private const string SettingsJsonFileName = "settings.json";
@@ -512,6 +512,9 @@ internal sealed class BackupDataService : IBackupDataService
 			}
 			ct.ThrowIfCancellationRequested();
 
+			// Zastavenie sluzieb Sarah pred obnovou zalohy
+			App.Services.SarahServiceAction(ServiceAction.Stop);
+
 			// ======================= Fáza 4: Obnova =======================
 			progress.ReportStep(4, 4, AppResources.RestoreProgressApply);
 			await ApplyZipRestoreAsync(zipPath, progress, ct).ConfigureAwait(false);
@@ -621,8 +624,8 @@ internal sealed class BackupDataService : IBackupDataService
 		if (File.Exists(registerPath))
 			File.Copy(registerPath, registerPathBackup, overwrite: true);
 
-		// Stavové nastavenia Sarah (setting.sarah.{appIdent}.json)
-		var settingsSarahFileName = string.Format(SettingsSarahFileNameFormat, Settings.AppIdent);
+		// Stavové nastavenia Sarah (setting.sarah.{profile}.json)
+		var settingsSarahFileName = string.Format(SettingsSarahFileNameFormat, Settings.Sarah.Profile);
 		var settingsSarahPathBackup = Path.Combine(tempDir, settingsSarahFileName);
 		var settingsSarahPathApp = Path.Combine(SarahSettingsMethods.GetConfigDir(), settingsSarahFileName);
 		if (File.Exists(settingsSarahPathApp))
@@ -793,6 +796,9 @@ internal sealed class BackupDataService : IBackupDataService
 			}
 			ct.ThrowIfCancellationRequested();
 
+			// Zastavenie sluzieb Sarah pred obnovou zalohy
+			App.Services.SarahServiceAction(ServiceAction.Stop);
+
 			// ======================= Fáza 4: Obnova dát zo ZIPu do app storage =======================
 			progress.ReportStep(4, 4, AppResources.RestoreProgressApply);
 			await ApplyZipRestoreAsync(zipPath, progress, ct).ConfigureAwait(false);
@@ -902,7 +908,7 @@ internal sealed class BackupDataService : IBackupDataService
 		var restoredDbPath   = Path.Combine(extractDir, dbFileName);
 		var restoredSettingsPath = Path.Combine(extractDir, SettingsJsonFileName);
 		var restoredRegisterPath = Path.Combine(extractDir, RegisterFileName);
-		var settingsSarahFileName = string.Format(SettingsSarahFileNameFormat, Settings.AppIdent);
+		var settingsSarahFileName = string.Format(SettingsSarahFileNameFormat, Settings.Sarah.Profile);
 		var settingsSarahPath = Path.Combine(extractDir, settingsSarahFileName);
 		var manifestPath     = Path.Combine(extractDir, ManifestFileName);
 
@@ -1002,7 +1008,7 @@ internal sealed class BackupDataService : IBackupDataService
 		{
 			progress.ReportStep(6, 6, AppResources.RestoreProgressSettingsSarah);
 			var settingsSarahPathApp = Path.Combine(SarahSettingsMethods.GetConfigDir(), settingsSarahFileName);
-			// This overwrites the app's Sarah settings file for the current AppIdent, if the
+			// This overwrites the app's Sarah settings file for the current profile, if the
 			// backup contains one.
 			File.Copy(settingsSarahPath, settingsSarahPathApp, overwrite: true);
 		}
