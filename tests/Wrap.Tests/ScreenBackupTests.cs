@@ -1,0 +1,379 @@
+using System.IO.Compression;
+using Artemis.Shared.Api;
+using Artemis.Shared.Data;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Quartz;
+using SQLite;
+using Wrap.Helpers;
+using Wrap.Jobs;
+using Wrap.Platforms.Windows;
+using Wrap.Platforms.Windows.Services;
+using Wrap.Properties;
+using Wrap.Services;
+using Wrap.ViewModels;
+using Wrap.Views;
+using WindowsHost;
+
+namespace Wrap.Tests;
+
+/// <summary>
+/// W11, W12 and the automatic backup of W21 on the started program: a user signed in to a new store opens
+/// Settings → Backup and works the page (and its chooser and preview pages) against the cloud stand-in (backup
+/// store, Google Drive and its OAuth). A restore ends in App.CloseApp: on the host stand-in Application.Quit only
+/// completes Host.Exited; each test puts back Sarah, the tray's exit flag, the active store and the cloud settings.
+/// </summary>
+[Collection("Program")]
+public sealed class ScreenBackupTests : IAsyncLifetime
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("wrap-backup").FullName;
+    private readonly string _cloudDir = Directory.CreateTempSubdirectory("wrap-backup-cloud").FullName;
+    private readonly string _cloudStore = "bk" + Guid.NewGuid().ToString("N")[..8];
+    private readonly Dictionary<string, string> _urls = new();
+    private WebApplication _cloud;
+    private string _previousTenant;
+    private bool _sarahWasStarted;
+
+    private static IServiceProvider Services => ProgramStart.Services;
+
+    public async Task InitializeAsync()
+    {
+        ProgramStart.Wait();
+        Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.IsStarted && WrapServiceWindows.Jobs.Count(j => j.Group == "backup") == 6, 20000));
+        _previousTenant = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
+        _sarahWasStarted = WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started;
+        foreach (var key in new[] { "artemisApiUrl", "serviceURL", "webCoreProtocol", "webApiUrl", "webBasicCoreDomain" })
+            _urls[key] = Microsoft.Maui.Storage.Preferences.Get(key, null);
+
+        File.WriteAllText(Path.Combine(_cloudDir, "users.json"), $$"""
+            {"stores":[{"appIdent":"{{_cloudStore}}","name":"{{_cloudStore}}","venueName":"Bistro","legislative":"SK",
+              "users":[{"guid":"u-{{_cloudStore}}","name":"Admin","email":"admin@{{_cloudStore}}.test","password":"secret","pin":"1234","active":true}]}]}
+            """);
+        _cloud = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", _cloudDir]);
+        await _cloud.StartAsync();
+        var url = new Uri(_cloud.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First());
+        Settings.ArtemisApiUrl = url.ToString().TrimEnd('/');
+        Settings.WebCoreProtocol = "http://";
+        Settings.WebApiUrl = "127.0.0";
+        Settings.WebBasicCoreDomain = "1:" + url.Port;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await WrapServiceWindows.UnscheduleAllBackupsJobsAsync();
+        Services.GetRequiredService<IGoogleOAuthTokenProvider>().ClearTokens();
+        // What App.CloseApp left: the tray's exit flag set and Sarah stopped.
+        typeof(TrayIconHost).GetProperty(nameof(TrayIconHost.ExitRequested), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, false);
+        if (!string.IsNullOrEmpty(_previousTenant))
+            Services.GetRequiredService<ITenantContext>().SetActive(_previousTenant);
+        if (_sarahWasStarted && WrapServiceWindows.SarahServiceState() != ServiceStateEnum.Started)
+        {
+            WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
+            SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 10000);
+        }
+        foreach (var (key, value) in _urls)
+        {
+            if (value == null) Microsoft.Maui.Storage.Preferences.Remove(key);
+            else Microsoft.Maui.Storage.Preferences.Set(key, value);
+        }
+        await _cloud.DisposeAsync();
+        Directory.Delete(_folder, true);
+        Directory.Delete(_cloudDir, true);
+    }
+
+    // --- the user's steps ---
+
+    /// <summary>The admin of a new local store signs in on the sign-in page (as StartTests) and opens Settings → Backup.</summary>
+    private static async Task<(SetupBackupPage page, SetupBackupPageViewModel vm)> OpenAsLocalAdminAsync()
+    {
+        var store = WrapDataFixture.Store("Bk" + Guid.NewGuid().ToString("N")[..6]);
+        using (var scope = Services.CreateScope())
+        {
+            var created = await scope.ServiceProvider.GetRequiredService<LocalTenantInitializer>().CreateLocalTenantAsync(store);
+            Assert.True(Services.GetRequiredService<ITenantContext>().SetActive(created!.TenantId));
+        }
+        await ProgramStart.OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            var vm = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
+            vm.Login = store.AdminLogin;
+            vm.Password = store.AdminPassword;
+            await vm.LoginUserCommand.ExecuteAsync(null);
+            return 0;
+        });
+        return await OpenBackupPageAsync();
+    }
+
+    /// <summary>The admin of the cloud store signs in with his e-mail on the sign-in page and opens Settings → Backup.</summary>
+    private async Task<(SetupBackupPage page, SetupBackupPageViewModel vm)> OpenAsCloudAdminAsync()
+    {
+        await ProgramStart.OnMain(async () =>
+        {
+            await Shell.Current.GoToAsync("//SignInPage");
+            var vm = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
+            vm.Name = _cloudStore;
+            vm.Login = $"admin@{_cloudStore}.test";
+            vm.Password = "secret";
+            await vm.LoginUserCommand.ExecuteAsync(null);
+            return 0;
+        });
+        Assert.Equal(_cloudStore, Services.GetRequiredService<ITenantContext>().ActiveTenantId);
+        return await OpenBackupPageAsync();
+    }
+
+    private static async Task<(SetupBackupPage page, SetupBackupPageViewModel vm)> OpenBackupPageAsync()
+    {
+        var page = await ProgramStart.OnMain(async () =>
+        {
+            Assert.StartsWith("//HomePage", Shell.Current.CurrentState.Location.OriginalString);
+            await Shell.Current.GoToAsync("//HomePage/SetupHomePage");
+            await ((SetupHomePageViewModel)Shell.Current.CurrentPage.BindingContext).NavBackupCommand.ExecuteAsync(null);
+            return Assert.IsType<SetupBackupPage>(Shell.Current.CurrentPage);
+        });
+        return (page, (SetupBackupPageViewModel)page.BindingContext);
+    }
+
+    private static Task<T> OnMain<T>(Func<T> read) => ProgramStart.OnMain(() => Task.FromResult(read()));
+
+    private static Task<string> Label(Page page, string name) => OnMain(() => page.FindByName<Label>(name) is { IsVisible: true } l ? l.Text : "");
+
+    private static async Task Until(Func<Task<bool>> condition, string what, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "Timed out waiting for " + what);
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>Runs a command of the page as a button does, then waits for the job's result on the page: its final message, or its error.</summary>
+    private static async Task<(string final, string error)> RunJobAsync(SetupBackupPage page, Func<Task> press)
+    {
+        var progress = new List<string>();
+        await ProgramStart.OnMain(async () => { await press(); return 0; });
+        await Until(async () =>
+        {
+            if (await Label(page, "EntProgressMsg") is { Length: > 0 } p && !progress.Contains(p)) progress.Add(p);
+            return await Label(page, "EntFinalMsg") != "" || await Label(page, "EntErrorMsg") != "";
+        }, "the job's result");
+        Assert.NotEmpty(progress);
+        return (await Label(page, "EntFinalMsg"), await Label(page, "EntErrorMsg"));
+    }
+
+    /// <summary>A marker in the host's log; the lines after it are what the user saw since.</summary>
+    private static string Mark()
+    {
+        var mark = "test mark " + Guid.NewGuid().ToString("N");
+        HostUi.Log(mark);
+        return mark;
+    }
+
+    private static IEnumerable<string> ShownSince(string mark) => HostUi.Shown.SkipWhile(l => l != mark);
+
+    /// <summary>A restore that succeeded: its dialog, then the app closed (the host's "exit").</summary>
+    private static Task AppClosedAfterRestore(string mark) => Until(() => Task.FromResult(
+        ShownSince(mark).SkipWhile(l => !l.Contains(AppResources.FrmSetupBackupRestoreSuccessTitle)).Contains("exit")), "the app to close", 40);
+
+    private static string Item(SetupBackupPageViewModel vm, BackupMode mode) => vm.BackupModeItems.Single(i => i.Value == mode).Text;
+
+    // --- W11, W12: local folder ---
+
+    [Fact]
+    public async Task LocalFolderBackupFromThePageAndRestoreFromTheZipTheFileChooserPicks()
+    {
+        var (page, vm) = await OpenAsLocalAdminAsync();
+        // a local store is not offered the server
+        Assert.DoesNotContain(vm.BackupModeItems, i => i.Value == BackupMode.Cloud);
+        Assert.Equal(AppResources.FrmSetupBackupNever, await Label(page, "BackupLastInfoLabel"));
+
+        await OnMain(() => vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Local));
+        Assert.Equal((int)BackupMode.Local, Settings.LastBackupMode);
+        await OnMain(() => vm.BackupIncludeLogs = true);
+        Assert.True(Settings.BackupIncludeLogs);
+        HostUi.Answers.Enqueue(_folder);
+        await ProgramStart.OnMain(async () => { await vm.PickLocalBackupFolderCommand.ExecuteAsync(null); return 0; });
+        Assert.Equal(_folder, Settings.LocalBackupFolder);
+        Assert.Equal(_folder, vm.LocalBackupFolderDisplay);
+
+        Settings.LocalCompanyName = "Pred zalohou";
+        var (final, error) = await RunJobAsync(page, () => vm.RunBackupCommand.ExecuteAsync(null));
+        Assert.Equal("", error);
+        Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedOk, BackupLocalDataJob.Description), final);
+        Assert.NotEqual(AppResources.FrmSetupBackupNever, await Label(page, "BackupLastInfoLabel"));
+        var zip = Assert.Single(Directory.GetFiles(_folder, "backup.*.zip"));
+        using (var archive = ZipFile.OpenRead(zip))
+            Assert.Contains(archive.Entries, e => e.FullName.StartsWith("logs/"));
+
+        // the restore: the file chooser gives the zip; the store's data come back and the app closes
+        Settings.LocalCompanyName = "Po zalohe";
+        var mark = Mark();
+        HostUi.Answers.Enqueue(zip);
+        await ProgramStart.OnMain(async () => { await vm.ChooseRestoreLocalCommand.ExecuteAsync(null); return 0; });
+        await AppClosedAfterRestore(mark);
+        Assert.Equal("Pred zalohou", Settings.LocalCompanyName);
+    }
+
+    // --- W11 and W21: the automatic backup the page schedules ---
+
+    [Fact]
+    public async Task AutomaticBackupIsScheduledFromThePageOnlyWithAFolderOrAConnectedDrive()
+    {
+        var (_, vm) = await OpenAsLocalAdminAsync();
+        var scheduler = WrapServiceWindows.GetScheduler();
+        var local = new TriggerKey("BackupLocalDataJob-auto", "backup");
+        var drive = new TriggerKey("BackupGoogleDriveDataJob-auto", "backup");
+        await WrapServiceWindows.UnscheduleAllBackupsJobsAsync();
+
+        // no folder chosen yet: the settings are kept, the user is told, nothing is scheduled
+        var mark = Mark();
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Local);
+            vm.LocalBackupAutoEnabled = true;
+            vm.LocalBackupIntervalDays = 2;
+            vm.LocalBackupTime = "7:05";
+            vm.LocalBackupKeepCount = 3;
+            await vm.SaveLocalSettingsCommand.ExecuteAsync(null);
+            return 0;
+        });
+        Assert.Equal("07:05", Settings.LocalBackupTime);
+        Assert.Equal(3, Settings.LocalBackupKeepCount);
+        await Until(() => Task.FromResult(ShownSince(mark).Any(l => l.Contains(AppResources.FrmSetupBackupLocalSettingsNoFolder))), "the no-folder message");
+        Assert.Null(await scheduler.GetTrigger(local));
+
+        // the folder chosen: the trigger fires at 07:05 every 2nd day
+        HostUi.Answers.Enqueue(_folder);
+        await ProgramStart.OnMain(async () =>
+        {
+            await vm.PickLocalBackupFolderCommand.ExecuteAsync(null);
+            await vm.SaveLocalSettingsCommand.ExecuteAsync(null);
+            return 0;
+        });
+        var trigger = Assert.IsAssignableFrom<ICronTrigger>(await scheduler.GetTrigger(local));
+        Assert.Equal("0 5 7 1/2 * ?", trigger.CronExpressionString);
+        Assert.Equal(BackupLocalDataJob.JobKey, trigger.JobKey);
+
+        // Google Drive not connected: the user is told, the folder's trigger stays as it was, none for the Drive
+        mark = Mark();
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.GoogleDrive);
+            await vm.SaveLocalSettingsCommand.ExecuteAsync(null);
+            return 0;
+        });
+        await Until(() => Task.FromResult(ShownSince(mark).Any(l => l.Contains(AppResources.FrmSetupBackupGoogleDriveNotConnected))), "the not-connected message");
+        Assert.Null(await scheduler.GetTrigger(drive));
+
+        // switched off: no trigger left
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Local);
+            vm.LocalBackupAutoEnabled = false;
+            await vm.SaveLocalSettingsCommand.ExecuteAsync(null);
+            return 0;
+        });
+        Assert.Null(await scheduler.GetTrigger(local));
+    }
+
+    // The keep count: the newest N archives of this store and device stay, other stores' and devices' are not touched.
+    [Fact]
+    public async Task LocalBackupKeepsTheNewestArchivesOfThisStoreAndDeviceOnly()
+    {
+        var (page, vm) = await OpenAsLocalAdminAsync();
+        var own = $"backup.{Settings.AppIdent}.{Settings.DeviceID}.";
+        var old = new[] { "20240101000000", "20240102000000", "20240103000000" }.Select((t, i) => Path.Combine(_folder, own + t + ".zip")).ToList();
+        var others = new[] { Path.Combine(_folder, "backup.other-store." + Settings.DeviceID + ".20240101000000.zip"), Path.Combine(_folder, $"backup.{Settings.AppIdent}.other-device.20240101000000.zip") };
+        foreach (var (file, i) in old.Concat(others).Select((f, i) => (f, i)))
+        {
+            File.WriteAllText(file, "x");
+            File.SetLastWriteTimeUtc(file, new DateTime(2024, 1, 1).AddDays(i % 3));
+        }
+
+        HostUi.Answers.Enqueue(_folder);
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Local);
+            await vm.PickLocalBackupFolderCommand.ExecuteAsync(null);
+            vm.LocalBackupKeepCount = 2;
+            await vm.SaveLocalSettingsCommand.ExecuteAsync(null);
+            return 0;
+        });
+        Assert.Equal("", (await RunJobAsync(page, () => vm.RunBackupLocalCommand.ExecuteAsync(null))).error);
+
+        var left = Directory.GetFiles(_folder).Select(Path.GetFileName).ToList();
+        Assert.Equal(2, left.Count(f => f.StartsWith(own)));
+        Assert.Contains(Path.GetFileName(old[2]), left);
+        Assert.All(others, o => Assert.Contains(Path.GetFileName(o), left));
+    }
+
+    // Restore checks on the archive the file chooser gives: each is refused with its message, the store's data stay and the app stays open.
+    [Theory]
+    [InlineData("schema-newer")]
+    [InlineData("foreign")]
+    [InlineData("other-store")]
+    [InlineData("not-a-zip")]
+    public async Task RestoreRefusesABadArchiveWithItsMessage(string fault)
+    {
+        var (page, vm) = await OpenAsLocalAdminAsync();
+        HostUi.Answers.Enqueue(_folder);
+        await ProgramStart.OnMain(async () =>
+        {
+            vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Local);
+            await vm.PickLocalBackupFolderCommand.ExecuteAsync(null);
+            return 0;
+        });
+        Assert.Equal("", (await RunJobAsync(page, () => vm.RunBackupLocalCommand.ExecuteAsync(null))).error);
+        var zip = Assert.Single(Directory.GetFiles(_folder, "backup.*.zip"));
+        var version = Services.GetRequiredService<IBuildInfoProps>().DatabaseVersion;
+        var expected = Spoil(zip, fault, version);
+
+        Settings.LocalCompanyName = "Zostava";
+        var mark = Mark();
+        HostUi.Answers.Enqueue(zip);
+        var (final, error) = await RunJobAsync(page, () => vm.ChooseRestoreLocalCommand.ExecuteAsync(null));
+        Assert.Equal("", final);
+        Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedError, RestoreLocalDataJob.Description, expected), error);
+        Assert.Equal("Zostava", Settings.LocalCompanyName);
+        Assert.DoesNotContain("exit", ShownSince(mark));
+    }
+
+    /// <summary>Spoils the archive as the fault says; returns the message the restore gives for it.</summary>
+    private static string Spoil(string zip, string fault, int version)
+    {
+        if (fault == "not-a-zip")
+        {
+            File.WriteAllBytes(zip, new byte[4096]);
+            try { ZipFile.OpenRead(zip).Dispose(); } catch (InvalidDataException e) { return e.GetBaseException().Message; }
+            return null;
+        }
+        using var archive = ZipFile.Open(zip, ZipArchiveMode.Update);
+        var db = archive.Entries.Single(e => e.FullName.EndsWith(".db3"));
+        switch (fault)
+        {
+            case "schema-newer":
+                var manifest = archive.GetEntry("manifest.json")!;
+                string json;
+                using (var r = new StreamReader(manifest.Open())) json = r.ReadToEnd();
+                manifest.Delete();
+                using (var w = new StreamWriter(archive.CreateEntry("manifest.json").Open()))
+                    w.Write(System.Text.RegularExpressions.Regex.Replace(json, "\"DbSchemaVersion\":\\d+", $"\"DbSchemaVersion\":{version + 1}"));
+                return string.Format(AppResources.RestoreErrorSchemaIncompatible, version + 1, version);
+            case "foreign":
+                var tmp = Path.GetTempFileName();
+                using (var s = db.Open()) using (var f = File.Create(tmp)) s.CopyTo(f);
+                using (var conn = new SQLiteConnection(tmp)) conn.Execute("PRAGMA application_id = 42");
+                db.Delete();
+                archive.CreateEntryFromFile(tmp, db.FullName);
+                File.Delete(tmp);
+                return AppResources.RestoreErrorSchemaIncompatibleForeign;
+            default: // another store's archive: its DB has another name
+                using (var s = db.Open()) using (var t = archive.CreateEntry("wrap_other_data.db3").Open()) s.CopyTo(t);
+                db.Delete();
+                return AppResources.RestoreErrorZipContent;
+        }
+    }
+}
