@@ -279,6 +279,158 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         Assert.Null(await scheduler.GetTrigger(local));
     }
 
+    // --- W11, W12: the cloud store's server ---
+
+    [Fact]
+    public async Task CloudBackupFromThePageAndRestoreFromTheServerListThroughItsPreview()
+    {
+        var (page, vm) = await OpenAsCloudAdminAsync();
+        await OnMain(() => vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Cloud));
+        Settings.LocalCompanyName = "Pred zalohou";
+        var (final, error) = await RunJobAsync(page, () => vm.RunBackupCommand.ExecuteAsync(null));
+        Assert.Equal("", error);
+        Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedOk, BackupCloudDataJob.Description), final);
+        Assert.Single(Directory.GetFiles(Path.Combine(_cloudDir, "backups", _cloudStore), "*.zip"));
+
+        Settings.LocalCompanyName = "Po zalohe";
+        var list = await OpenServerListAsync(vm, 1);
+        var preview = await OpenPreviewAsync(list, list.Backups[0]);
+        Assert.True(preview.CanRestore);
+        Assert.DoesNotContain(preview.Issues, i => i.Severity == BackupRestoreIssueSeverity.Error);
+        Assert.Equal(Settings.DeviceID, preview.BackupDeviceId);
+
+        var mark = Mark();
+        await ProgramStart.OnMain(async () => { await preview.ConfirmRestoreCommand.ExecuteAsync(null); return 0; });
+        await AppClosedAfterRestore(mark);
+        Assert.Equal("Pred zalohou", Settings.LocalCompanyName);
+    }
+
+    // The restore checks of a server backup: another device's is a warning, a newer schema an error that blocks it in the
+    // preview, and an archive that is not what the server measured is refused by the restore job.
+    [Fact]
+    public async Task ServerBackupPreviewShowsItsIssuesAndTheRestoreChecksTheChecksum()
+    {
+        var (page, vm) = await OpenAsCloudAdminAsync();
+        await OnMain(() => vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Cloud));
+        Assert.Equal("", (await RunJobAsync(page, () => vm.RunBackupApiCommand.ExecuteAsync(null))).error);
+        var stored = Assert.Single(Directory.GetFiles(Path.Combine(_cloudDir, "backups", _cloudStore), "*.zip"));
+        var version = Services.GetRequiredService<IBuildInfoProps>().DatabaseVersion;
+        var appVersion = Microsoft.Maui.ApplicationModel.AppInfo.VersionString + "." + Microsoft.Maui.ApplicationModel.AppInfo.BuildString;
+        string otherDevice, newer;
+        using (var scope = Services.CreateScope())
+        {
+            var api = scope.ServiceProvider.GetRequiredService<IApiBackupService>();
+            async Task<string> Upload(string deviceId, int schema)
+            {
+                await using var zip = File.OpenRead(stored);
+                return (await api.UploadBackupAsync(new BackupUploadMetadataDto { Name = Settings.DeviceName, DeviceId = deviceId, AppIdent = _cloudStore,
+                    AppVersion = appVersion, DbSchemaVersion = schema }, zip, "backup.zip")).Response.Id;
+            }
+            otherDevice = await Upload("other-till", version);
+            newer = await Upload(Settings.DeviceID, version + 1);
+        }
+        // the page's own archive spoilt on the server after it measured it
+        File.AppendAllText(stored, "x");
+
+        var list = await OpenServerListAsync(vm, 3);
+        var preview = await OpenPreviewAsync(list, list.Backups.Single(b => b.Id == otherDevice));
+        var warning = Assert.Single(preview.Issues);
+        Assert.Equal(("DeviceIdMismatch", BackupRestoreIssueSeverity.Warning), (warning.Code, warning.Severity));
+        Assert.True(preview.CanRestore);
+        await ProgramStart.OnMain(async () => { await preview.GoBackToListCommand.ExecuteAsync(null); return 0; });
+
+        preview = await OpenPreviewAsync(list, list.Backups.Single(b => b.Id == newer));
+        var blocking = Assert.Single(preview.Issues);
+        Assert.Equal(("SchemaTooNew", BackupRestoreIssueSeverity.Error), (blocking.Code, blocking.Severity));
+        Assert.False(preview.CanRestore);
+        await ProgramStart.OnMain(async () => { await preview.ConfirmRestoreCommand.ExecuteAsync(null); return 0; });
+        Assert.IsType<BackupRestorePreviewPage>(await OnMain(() => Shell.Current.CurrentPage));
+        await ProgramStart.OnMain(async () => { await preview.GoBackToListCommand.ExecuteAsync(null); return 0; });
+
+        Settings.LocalCompanyName = "Zostava";
+        preview = await OpenPreviewAsync(list, list.Backups.Single(b => b.Id != otherDevice && b.Id != newer));
+        Assert.True(preview.CanRestore);
+        var mark = Mark();
+        var (final, error) = await RunJobAsync(page, () => preview.ConfirmRestoreCommand.ExecuteAsync(null));
+        Assert.Equal("", final);
+        Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedError, RestoreCloudDataJob.Description, AppResources.RestoreErrorChecksum), error);
+        Assert.Equal("Zostava", Settings.LocalCompanyName);
+        Assert.DoesNotContain("exit", ShownSince(mark));
+    }
+
+    private static async Task<BackupChooseFromServerViewModel> OpenServerListAsync(SetupBackupPageViewModel vm, int count)
+    {
+        var list = await ProgramStart.OnMain(async () =>
+        {
+            await vm.ChooseRestoreBackupApiCommand.ExecuteAsync(null);
+            return (BackupChooseFromServerViewModel)Assert.IsType<BackupChooseFromServerPage>(Shell.Current.CurrentPage).BindingContext;
+        });
+        await Until(() => OnMain(() => !list.IsBusy && list.Backups.Count == count), "the server's list");
+        return list;
+    }
+
+    private static async Task<BackupRestorePreviewViewModel> OpenPreviewAsync(BackupChooseFromServerViewModel list, BackupMetadataDto backup)
+    {
+        var preview = await ProgramStart.OnMain(async () =>
+        {
+            list.SelectedBackup = backup;
+            await list.ChooseBackupCommand.ExecuteAsync(null);
+            return (BackupRestorePreviewViewModel)Assert.IsType<BackupRestorePreviewPage>(Shell.Current.CurrentPage).BindingContext;
+        });
+        await Until(() => OnMain(() => preview.IsLoaded || preview.LoadFailed), "the preview");
+        Assert.True(preview.IsLoaded);
+        return preview;
+    }
+
+    // --- W11, W12: Google Drive ---
+
+    [Fact]
+    public async Task GoogleDriveConnectBackupRestoreFromItsListAndDisconnect()
+    {
+        var (page, vm) = await OpenAsLocalAdminAsync();
+        await OnMain(() => vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.GoogleDrive));
+        Assert.False(vm.IsGoogleDriveConnected);
+
+        // the OAuth sign-in: the page opens the browser on the authorize address; the user's browser follows it back
+        var mark = Mark();
+        var connect = await OnMain(() => vm.ConnectGoogleDriveCommand.ExecuteAsync(null));
+        string authorize = null;
+        await Until(() => Task.FromResult((authorize = ShownSince(mark).FirstOrDefault(l => l.StartsWith("open ") && l.Contains("/oauth/authorize"))) != null), "the browser");
+        using (var browser = new HttpClient())
+            Assert.Contains("Signed in", await browser.GetStringAsync(authorize["open ".Length..]));
+        await connect;
+        Assert.True(vm.IsGoogleDriveConnected);
+        Assert.Equal(AppResources.FrmSetupBackupGoogleDriveStatusConnected, await Label(page, "GoogleDriveStatusLabel"));
+        Assert.True(Settings.LocalGoogleDriveConnected);
+
+        Settings.LocalCompanyName = "Pred zalohou";
+        var (final, error) = await RunJobAsync(page, () => vm.RunBackupCommand.ExecuteAsync(null));
+        Assert.Equal("", error);
+        Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedOk, BackupGoogleDriveDataJob.Description), final);
+
+        Settings.LocalCompanyName = "Po zalohe";
+        var list = await ProgramStart.OnMain(async () =>
+        {
+            await vm.ChooseRestoreGoogleDriveCommand.ExecuteAsync(null);
+            return (BackupChooseFromGoogleDriveViewModel)Assert.IsType<BackupChooseFromGoogleDrivePage>(Shell.Current.CurrentPage).BindingContext;
+        });
+        await Until(() => OnMain(() => !list.IsBusy && list.Backups.Count == 1), "the Drive's list");
+        mark = Mark();
+        await ProgramStart.OnMain(async () =>
+        {
+            list.SelectedBackup = list.Backups[0];
+            await list.ChooseBackupCommand.ExecuteAsync(null);
+            return 0;
+        });
+        await AppClosedAfterRestore(mark);
+        Assert.Equal("Pred zalohou", Settings.LocalCompanyName);
+
+        await ProgramStart.OnMain(async () => { await vm.DisconnectGoogleDriveCommand.ExecuteAsync(null); return 0; });
+        Assert.False(vm.IsGoogleDriveConnected);
+        Assert.False(Settings.LocalGoogleDriveConnected);
+        Assert.False(Services.GetRequiredService<IGoogleOAuthTokenProvider>().IsConnected);
+    }
+
     // The keep count: the newest N archives of this store and device stay, other stores' and devices' are not touched.
     [Fact]
     public async Task LocalBackupKeepsTheNewestArchivesOfThisStoreAndDeviceOnly()
