@@ -24,7 +24,8 @@ namespace Wrap.Tests;
 /// W11, W12 and the automatic backup of W21 on the started program: a user signed in to a new store opens
 /// Settings → Backup and works the page (and its chooser and preview pages) against the cloud stand-in (backup
 /// store, Google Drive and its OAuth). A restore ends in App.CloseApp: on the host stand-in Application.Quit only
-/// completes Host.Exited; each test puts back Sarah, the tray's exit flag, the active store and the cloud settings.
+/// completes Host.Exited; each test puts back Sarah (its profile and running state), the tray's exit flag, the active store
+/// and the cloud settings. (App.CloseAppAsync also closes the Serilog file logger: LogTools.FlushLogsForShutdown.)
 /// </summary>
 [Collection("Program")]
 public sealed class ScreenBackupTests : IAsyncLifetime
@@ -34,7 +35,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
     private readonly string _cloudStore = "bk" + Guid.NewGuid().ToString("N")[..8];
     private readonly Dictionary<string, string> _urls = new();
     private WebApplication _cloud;
-    private string _previousTenant;
+    private string _previousTenant, _sarahProfile;
     private bool _sarahWasStarted;
 
     private static IServiceProvider Services => ProgramStart.Services;
@@ -45,7 +46,8 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.IsStarted && WrapServiceWindows.Jobs.Count(j => j.Group == "backup") == 6, 20000));
         _previousTenant = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
         _sarahWasStarted = WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started;
-        foreach (var key in new[] { "artemisApiUrl", "serviceURL", "webCoreProtocol", "webApiUrl", "webBasicCoreDomain" })
+        _sarahProfile = Settings.Sarah.Profile;
+        foreach (var key in new[] { "artemisApiUrl", "serviceURL", "webCoreProtocol", "webApiUrl", "webBasicCoreDomain", "appIdent", "subDomain" })
             _urls[key] = Microsoft.Maui.Storage.Preferences.Get(key, null);
 
         File.WriteAllText(Path.Combine(_cloudDir, "users.json"), $$"""
@@ -69,15 +71,17 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         typeof(TrayIconHost).GetProperty(nameof(TrayIconHost.ExitRequested), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, false);
         if (!string.IsNullOrEmpty(_previousTenant))
             Services.GetRequiredService<ITenantContext>().SetActive(_previousTenant);
-        if (_sarahWasStarted && WrapServiceWindows.SarahServiceState() != ServiceStateEnum.Started)
-        {
-            WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
-            SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 10000);
-        }
         foreach (var (key, value) in _urls)
         {
             if (value == null) Microsoft.Maui.Storage.Preferences.Remove(key);
             else Microsoft.Maui.Storage.Preferences.Set(key, value);
+        }
+        Settings.Sarah.Profile = _sarahProfile;
+        if (_sarahWasStarted && WrapServiceWindows.SarahServiceState() != ServiceStateEnum.Started)
+        {
+            WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+            WrapServiceWindows.SarahServiceAction(ServiceAction.Start);
+            SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 10000);
         }
         await _cloud.DisposeAsync();
         Directory.Delete(_folder, true);
@@ -177,8 +181,6 @@ public sealed class ScreenBackupTests : IAsyncLifetime
     /// <summary>A restore that succeeded: its dialog, then the app closed (the host's "exit").</summary>
     private static Task AppClosedAfterRestore(string mark) => Until(() => Task.FromResult(
         ShownSince(mark).SkipWhile(l => !l.Contains(AppResources.FrmSetupBackupRestoreSuccessTitle)).Contains("exit")), "the app to close", 40);
-
-    private static string Item(SetupBackupPageViewModel vm, BackupMode mode) => vm.BackupModeItems.Single(i => i.Value == mode).Text;
 
     // --- W11, W12: local folder ---
 
