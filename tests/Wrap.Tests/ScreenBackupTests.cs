@@ -224,7 +224,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
     [Fact]
     public async Task AutomaticBackupIsScheduledFromThePageOnlyWithAFolderOrAConnectedDrive()
     {
-        var (_, vm) = await OpenAsLocalAdminAsync();
+        var (page, vm) = await OpenAsLocalAdminAsync();
         var scheduler = WrapServiceWindows.GetScheduler();
         var local = new TriggerKey("BackupLocalDataJob-auto", "backup");
         var drive = new TriggerKey("BackupGoogleDriveDataJob-auto", "backup");
@@ -258,6 +258,11 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         var trigger = Assert.IsAssignableFrom<ICronTrigger>(await scheduler.GetTrigger(local));
         Assert.Equal("0 5 7 1/2 * ?", trigger.CronExpressionString);
         Assert.Equal(BackupLocalDataJob.JobKey, trigger.JobKey);
+        // its run, as the trigger fires the job (no job data): the backup goes to the chosen folder
+        await scheduler.TriggerJob(BackupLocalDataJob.JobKey);
+        await Until(async () => await Label(page, "EntFinalMsg") != "", "the automatic backup");
+        Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedOk, BackupLocalDataJob.Description), await Label(page, "EntFinalMsg"));
+        Assert.Single(Directory.GetFiles(_folder, "backup.*.zip"));
 
         // Google Drive not connected: the user is told, the folder's trigger stays as it was, none for the Drive
         mark = Mark();

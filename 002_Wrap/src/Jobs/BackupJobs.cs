@@ -34,7 +34,8 @@ public abstract class BackupJobBase : IJob
     public async Task Execute(IJobExecutionContext context)
     {
         var map = context.MergedJobDataMap;
-        var progress = _services.GetService<ProgressSink>()?.Get(map.GetString("progress_id"));
+        // A trigger's run (the automatic backup) carries no "progress_id".
+        var progress = _services.GetService<ProgressSink>()?.Get(map.TryGetString("progress_id", out var id) ? id : null);
         try
         {
             using var scope = _services.CreateScope();
@@ -74,7 +75,7 @@ public class BackupLocalDataJob(IServiceProvider services) : BackupJobBase(servi
 
     // The automatic trigger carries no folder: the one of the settings.
     protected override Task Run(IBackupDataService backup, JobDataMap map, IProgress<ProgressInfo>? progress, CancellationToken ct)
-        => backup.BackupToLocalAsync(map.GetString("DestFolderPath") ?? Settings.LocalBackupFolder, Settings.LocalBackupKeepCount, progress, ct);
+        => backup.BackupToLocalAsync(map.TryGetString("DestFolderPath", out var folder) ? folder! : Settings.LocalBackupFolder, Settings.LocalBackupKeepCount, progress, ct);
 }
 
 public class RestoreLocalDataJob(IServiceProvider services) : BackupJobBase(services), IJobSyncBaseProperty
