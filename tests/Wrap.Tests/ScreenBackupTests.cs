@@ -452,7 +452,9 @@ public sealed class ScreenBackupTests : IAsyncLifetime
             File.SetLastWriteTimeUtc(file, new DateTime(2024, 1, 1).AddDays(i % 3));
         }
 
-        HostUi.Answers.Enqueue(_folder);
+        // the folder chooser fails (a path it can't take): the page's fallback, the sheet's own path typed in its prompt
+        foreach (var answer in new[] { "\0", AppResources.FrmSetupBackupFolderCustom, _folder })
+            HostUi.Answers.Enqueue(answer);
         await ProgramStart.OnMain(async () =>
         {
             vm.SelectedBackupModeItem = vm.BackupModeItems.Single(i => i.Value == BackupMode.Local);
@@ -461,6 +463,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
             await vm.SaveLocalSettingsCommand.ExecuteAsync(null);
             return 0;
         });
+        Assert.Equal(_folder, Settings.LocalBackupFolder);
         Assert.Equal("", (await RunJobAsync(page, () => vm.RunBackupLocalCommand.ExecuteAsync(null))).error);
 
         var left = Directory.GetFiles(_folder).Select(Path.GetFileName).ToList();
