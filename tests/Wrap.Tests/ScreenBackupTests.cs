@@ -47,7 +47,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         _previousTenant = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
         _sarahWasStarted = WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started;
         _sarahProfile = Settings.Sarah.Profile;
-        foreach (var key in new[] { "artemisApiUrl", "serviceURL", "webCoreProtocol", "webApiUrl", "webBasicCoreDomain", "appIdent", "subDomain" })
+        foreach (var key in new[] { "artemisApiUrl", "serviceURL", "webCoreProtocol", "webApiUrl", "webBasicCoreDomain", "appIdent", "subDomain", "supportEmail" })
             _urls[key] = Microsoft.Maui.Storage.Preferences.Get(key, null);
 
         File.WriteAllText(Path.Combine(_cloudDir, "users.json"), $$"""
@@ -202,6 +202,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         Assert.Equal(_folder, vm.LocalBackupFolderDisplay);
 
         Settings.LocalCompanyName = "Pred zalohou";
+        Settings.SupportEmail = "pred@zaloha.test";
         var (final, error) = await RunJobAsync(page, () => vm.RunBackupCommand.ExecuteAsync(null));
         Assert.Equal("", error);
         Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedOk, BackupLocalDataJob.Description), final);
@@ -210,13 +211,15 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         using (var archive = ZipFile.OpenRead(zip))
             Assert.Contains(archive.Entries, e => e.FullName.StartsWith("logs/"));
 
-        // the restore: the file chooser gives the zip; the store's data come back and the app closes
+        // the restore: the file chooser gives the zip; the store's data and the app's settings come back and the app closes
         Settings.LocalCompanyName = "Po zalohe";
+        Settings.SupportEmail = "po@zaloha.test";
         var mark = Mark();
         HostUi.Answers.Enqueue(zip);
         await ProgramStart.OnMain(async () => { await vm.ChooseRestoreLocalCommand.ExecuteAsync(null); return 0; });
         await AppClosedAfterRestore(mark);
         Assert.Equal("Pred zalohou", Settings.LocalCompanyName);
+        Assert.Equal("pred@zaloha.test", Settings.SupportEmail);
     }
 
     // --- W11 and W21: the automatic backup the page schedules ---
@@ -312,7 +315,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         Assert.Equal("Pred zalohou", Settings.LocalCompanyName);
     }
 
-    // The restore checks of a server backup: another device's is a warning, a newer schema an error that blocks it in the
+    // The restore checks of a server backup: another device's or app version's is a warning, a newer schema an error that blocks it in the
     // preview, and an archive that is not what the server measured is refused by the restore job.
     [Fact]
     public async Task ServerBackupPreviewShowsItsIssuesAndTheRestoreChecksTheChecksum()
@@ -327,22 +330,22 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         using (var scope = Services.CreateScope())
         {
             var api = scope.ServiceProvider.GetRequiredService<IApiBackupService>();
-            async Task<string> Upload(string deviceId, int schema)
+            async Task<string> Upload(string deviceId, string fromVersion, int schema)
             {
                 await using var zip = File.OpenRead(stored);
                 return (await api.UploadBackupAsync(new BackupUploadMetadataDto { Name = Settings.DeviceName, DeviceId = deviceId, AppIdent = _cloudStore,
-                    AppVersion = appVersion, DbSchemaVersion = schema }, zip, "backup.zip")).Response.Id;
+                    AppVersion = fromVersion, DbSchemaVersion = schema }, zip, "backup.zip")).Response.Id;
             }
-            otherDevice = await Upload("other-till", version);
-            newer = await Upload(Settings.DeviceID, version + 1);
+            otherDevice = await Upload("other-till", "0.0.1.1", version);
+            newer = await Upload(Settings.DeviceID, appVersion, version + 1);
         }
         // the page's own archive spoilt on the server after it measured it
         File.AppendAllText(stored, "x");
 
         var list = await OpenServerListAsync(vm, 3);
         var preview = await OpenPreviewAsync(list, list.Backups.Single(b => b.Id == otherDevice));
-        var warning = Assert.Single(preview.Issues);
-        Assert.Equal(("DeviceIdMismatch", BackupRestoreIssueSeverity.Warning), (warning.Code, warning.Severity));
+        Assert.Equal(new[] { "DeviceIdMismatch", "AppVersionMismatch" }, preview.Issues.Select(i => i.Code));
+        Assert.All(preview.Issues, i => Assert.Equal(BackupRestoreIssueSeverity.Warning, i.Severity));
         Assert.True(preview.CanRestore);
         await ProgramStart.OnMain(async () => { await preview.GoBackToListCommand.ExecuteAsync(null); return 0; });
 
