@@ -101,8 +101,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         }
         await ProgramStart.OnMain(async () =>
         {
-            await Shell.Current.GoToAsync("//SignInPage");
-            var vm = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
+            var vm = await ScreenState.SignInPageAsync();
             vm.Login = store.AdminLogin;
             vm.Password = store.AdminPassword;
             await vm.LoginUserCommand.ExecuteAsync(null);
@@ -116,8 +115,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
     {
         await ProgramStart.OnMain(async () =>
         {
-            await Shell.Current.GoToAsync("//SignInPage");
-            var vm = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
+            var vm = await ScreenState.SignInPageAsync();
             vm.Name = _cloudStore;
             vm.Login = $"admin@{_cloudStore}.test";
             vm.Password = "secret";

@@ -110,8 +110,7 @@ public class ScreenSetupTests
         }
         await OnMain(async () =>
         {
-            await Shell.Current.GoToAsync("//SignInPage");
-            var vm = (SignInPageViewModel)Current.BindingContext;
+            var vm = await ScreenState.SignInPageAsync();
             vm.Login = store.AdminLogin;
             vm.Password = store.AdminPassword;
             await vm.LoginUserCommand.ExecuteAsync(null);
@@ -483,8 +482,7 @@ public class ScreenSetupTests
         // The store's user signs in on the sign-in page.
         await OnMain(async () =>
         {
-            await Shell.Current.GoToAsync("//SignInPage");
-            var vm = (SignInPageViewModel)Current.BindingContext;
+            var vm = await ScreenState.SignInPageAsync();
             (vm.Name, vm.Login, vm.Password) = (store, $"admin@{store}.test", "secret");
             await vm.LoginUserCommand.ExecuteAsync(null);
         });

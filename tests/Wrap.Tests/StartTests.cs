@@ -35,9 +35,8 @@ public class StartTests
         // the user on the sign-in page: login and password typed, the sign-in button pressed
         var signIn = await ProgramStart.OnMain(async () =>
         {
-            await Shell.Current.GoToAsync("//SignInPage");
+            var vm = await ScreenState.SignInPageAsync();
             var page = Shell.Current.CurrentPage;
-            var vm = (SignInPageViewModel)page.BindingContext;
             vm.Login = store.AdminLogin;
             vm.Password = store.AdminPassword;
             await vm.LoginUserCommand.ExecuteAsync(null);
