@@ -48,6 +48,7 @@ public class ApiServices
     private static ILocalAuthService _localAuthService => _localAuthServiceProvider ?? AppServices.ServiceProvider?.GetService<ILocalAuthService>();
     
     private ApiRequest _coreRequest;
+    private (string Url, string AppIdent) _coreRequestFor;
     private Callisto.Api.Data.Response.ApiGetVenueIdentResponse venueInformationIdent;
     private Callisto.Api.Data.Response.ApiGetVenueInformationResponse venueInformation;
 
@@ -73,10 +74,12 @@ public class ApiServices
     {
         get
         {
-            if (_coreRequest == null)
+            // Rebuilt when the service address or the store changed (a sign-in to another store).
+            if (_coreRequest == null || _coreRequestFor != (URL, this.AppIdent))
             {
                 // The user agent is set right after creation, because SetUserAgent with no
                 // argument only targets _coreRequest and does nothing while it is null.
+                _coreRequestFor = (URL, this.AppIdent);
                 _coreRequest = new(URL, this.AppIdent,this.DeviceID);
                 SetUserAgent();
             }
@@ -85,6 +88,7 @@ public class ApiServices
         }
         set
         {
+            _coreRequestFor = (URL, this.AppIdent);
             _coreRequest = value;
         }
     }
