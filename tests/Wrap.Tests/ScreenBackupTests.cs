@@ -25,7 +25,7 @@ namespace Wrap.Tests;
 /// Settings → Backup and works the page (and its chooser and preview pages) against the cloud stand-in (backup
 /// store, Google Drive and its OAuth). A restore ends in App.CloseApp: on the host stand-in Application.Quit only
 /// completes Host.Exited; each test puts back Sarah (its profile and running state), the tray's exit flag, the active store
-/// and the cloud settings. (App.CloseAppAsync also closes the Serilog file logger: LogTools.FlushLogsForShutdown.)
+/// and the cloud settings; App.CloseAppAsync's LogTools.FlushLogsForShutdown closes only a forwarder put before the file logger.
 /// </summary>
 [Collection("Program")]
 public sealed class ScreenBackupTests : IAsyncLifetime
@@ -37,12 +37,17 @@ public sealed class ScreenBackupTests : IAsyncLifetime
     private WebApplication _cloud;
     private string _previousTenant, _sarahProfile;
     private bool _sarahWasStarted;
+    private Serilog.ILogger _fileLogger;
 
     private static IServiceProvider Services => ProgramStart.Services;
 
     public async Task InitializeAsync()
     {
         ProgramStart.Wait();
+        // A restore's App.CloseApp closes Serilog's Log.Logger (the process would end): the program's file logger is
+        // kept behind a forwarder there, which the close disposes without it, so later tests still log to the file.
+        _fileLogger = Serilog.Log.Logger;
+        Serilog.Log.Logger = new Serilog.LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Logger(_fileLogger).CreateLogger();
         Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.IsStarted && WrapServiceWindows.Jobs.Count(j => j.Group == "backup") == 6, 20000));
         _previousTenant = Services.GetRequiredService<ITenantContext>().ActiveTenantId;
         _sarahWasStarted = WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started;
@@ -67,7 +72,8 @@ public sealed class ScreenBackupTests : IAsyncLifetime
     {
         await WrapServiceWindows.UnscheduleAllBackupsJobsAsync();
         Services.GetRequiredService<IGoogleOAuthTokenProvider>().ClearTokens();
-        // What App.CloseApp left: the tray's exit flag set and Sarah stopped.
+        // What App.CloseApp left: the tray's exit flag set, Sarah stopped and Log.Logger closed.
+        Serilog.Log.Logger = _fileLogger;
         typeof(TrayIconHost).GetProperty(nameof(TrayIconHost.ExitRequested), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, false);
         if (!string.IsNullOrEmpty(_previousTenant))
             Services.GetRequiredService<ITenantContext>().SetActive(_previousTenant);
