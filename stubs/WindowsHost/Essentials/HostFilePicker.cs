@@ -1,6 +1,7 @@
-// Stands in for MAUI's Windows FilePicker: the file the user picks is the path answered in
-// HostUi.Answers; with no answer (or "") the user cancels.
+// Stands in for MAUI's Windows FilePicker: the host's file chooser (HostUi.PickFile) gives the file
+// the user picks, or none when he closes it.
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Maui.Storage;
 
@@ -9,15 +10,8 @@ namespace WindowsHost;
 internal sealed class HostFilePicker : IFilePicker
 {
     public Task<FileResult?> PickAsync(PickOptions? options = null)
-    {
-        var answer = HostUi.Answers.TryDequeue(out var given) ? given : null;
-        HostUi.Log($"file chooser \"{options?.PickerTitle}\" -> {answer}");
-        return Task.FromResult(string.IsNullOrEmpty(answer) ? null : new FileResult(answer));
-    }
+        => Task.FromResult(HostUi.PickFile(options?.PickerTitle) is { } path ? new FileResult(path) : null);
 
     public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null)
-    {
-        var file = await PickAsync(options);
-        return file == null ? new FileResult?[0] : new[] { file };
-    }
+        => await PickAsync(options) is { } file ? new[] { file } : Enumerable.Empty<FileResult?>();
 }
