@@ -187,9 +187,6 @@ public class ScreenSarahTests
         await cloud.StartAsync();
         Settings.ServiceURL = cloud.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
             .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First();
-        // ApiServices builds its old-API client once for the address of that time: this server stands for a new start
-        typeof(ApiServices).GetField("_coreRequest", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .SetValue(ProgramStart.Services.GetRequiredService<ApiServices>(), null);
         await OnMain(() => { vm.EmailLogsPickLogCommand.Execute(null); return 0; });
         var chooser = (BasicChooseFileInDirectoryViewModel)(await Shown<BasicChooseFileInDirectoryPage>()).BindingContext;
         var picked = await OnMain(() => chooser.SelectedFile = chooser.FilesInDir.First());
