@@ -79,9 +79,7 @@ public class ScreenSarahTests
         }
         await OnMain(async () =>
         {
-            await Shell.Current.GoToAsync("//SignInPage");
-            var vm = (SignInPageViewModel)Shell.Current.CurrentPage.BindingContext;
-            vm.Name = string.Empty; // a local store: no cloud store name left on the page by an earlier test
+            var vm = await ScreenState.SignInPageAsync();
             vm.Login = store.AdminLogin;
             vm.Password = store.AdminPassword;
             await vm.LoginUserCommand.ExecuteAsync(null);

@@ -61,7 +61,6 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Person.ClearUser();
         foreach (var (set, value) in _kept) set(value);
         await OnMain(() => { CultureTool.SetCultureInfo(_culture); (Shell.Current as AppShell)?.UpdateMenuUI(); return 0; });
-        ForgetCloudClient();
         Settings.LockOutExpiration = DateTime.MinValue;
         if (!string.IsNullOrEmpty(_activeTenant)) Tenants.SetActive(_activeTenant);
         App.BootTenantId = _bootTenant;
@@ -120,14 +119,6 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         return store;
     }
 
-    /// <summary>
-    /// ApiServices builds its old-API client once, on first use, for the address of that time (a program has one
-    /// cloud address a run); a test's own server on another port stands for a new start, so the client is dropped.
-    /// </summary>
-    private static void ForgetCloudClient() =>
-        typeof(ApiServices).GetField("_coreRequest", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .SetValue(Services.GetRequiredService<ApiServices>(), null);
-
     /// <summary>The cloud stand-in on a free loopback port with one store and its admin; the app's cloud settings point at it.</summary>
     private static async Task<(WebApplication Server, string Store, string Dir)> Cloud()
     {
@@ -144,7 +135,6 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Settings.WebApiUrl = "127.0.0";
         Settings.WebBasicCoreDomain = "1:" + url.Port;
         Settings.ArtemisApiUrl = $"http://127.0.0.1:{url.Port}";
-        ForgetCloudClient();
         return (server, store, dir);
     }
 
