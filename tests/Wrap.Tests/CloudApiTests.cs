@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -100,11 +101,7 @@ public sealed class CloudApiTests : IAsyncLifetime
     [Fact]
     public async Task ServerDownGivesOffline()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        _config.ApiBaseUrl = $"http://127.0.0.1:{port}";
+        _config.ApiBaseUrl = $"http://127.0.0.1:{FreePort()}";
 
         var login = await Auth.LoginUserAsync("admin@demo.test", "secret", ApiLoginGrantTypes.Password, "demo", _config.DeviceId);
         Assert.True(login.IsOffline);

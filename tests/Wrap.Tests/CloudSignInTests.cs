@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Wrap.Services;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -97,10 +98,7 @@ public sealed class CloudSignInTests : IAsyncLifetime
         // An online refusal (not a 404) does not fall back to the local DB.
         Assert.Null(await Auth.LoginUser(Email, "wrong", true, _store, Settings.DeviceID));
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Settings.ArtemisApiUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Settings.ArtemisApiUrl = $"http://127.0.0.1:{FreePort()}";
 
         var offline = await Auth.LoginUser(Email, "secret", true, _store, Settings.DeviceID);
         Assert.True(offline.IsOffline);

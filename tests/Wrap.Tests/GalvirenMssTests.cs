@@ -7,6 +7,7 @@ using Galviren.Devices.ServerService;
 using Sarah;
 using DeviceType = Sarah.DeviceType;
 using Command = Galviren.Command;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -127,14 +128,7 @@ public class GalvirenMssTests
         GlobalSarah.Config = new ConfigDriver();
     }
 
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int ClosedPort() => FreePort();
 
     // The hub with its real MSSClient (against a closed port); what the hub sends is recorded instead of going to the wire.
     private static (MessagingServerHub hub, MSSClient client, BlockingQueue sent) StartHub(string clientKey)

@@ -12,6 +12,7 @@ using Sarah.License;
 using DeviceType = Sarah.DeviceType;
 using Command = Galviren.Command;
 using State = Sarah.SarahGlobalEvents.StateChange.State;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -174,15 +175,6 @@ public class SarahCoreTests : IDisposable
         Assert.Equal(1, _drawer.Opened);
         GlobalSarah.ServerManager.StopServer(true);
         await cloud.StopAsync();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private sealed class TestDrawer : IOutputDriver, ICashDrawer

@@ -21,6 +21,7 @@ using Wrap.Platforms.Windows.Services;
 using Wrap.Services;
 using DeviceType = Sarah.DeviceType;
 using Command = Galviren.Command;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -66,15 +67,6 @@ public sealed class SarahHostFixture : IDisposable
     }
 
     public void Dispose() => GlobalSarah.ServerManager.StopServer(true);
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }
 
 [Collection("Program")]

@@ -11,6 +11,7 @@ using Wrap.Services;
 using Wrap.ViewModels;
 using Wrap.Views;
 using DeviceType = Sarah.DeviceType;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -102,15 +103,6 @@ public class ScreenSarahTests
         DeviceType = DeviceType.Aegas, Codes = { code },
         ConfigDeviceInternal = new ConfigAegas { DeviceMode = PegasDeviceMode.eKasaAndPayTerminal },
     };
-
-    private static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private static async Task<SarahLogPage> OpenConsole()
     {

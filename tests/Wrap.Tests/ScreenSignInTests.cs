@@ -12,6 +12,7 @@ using Wrap.Properties;
 using Wrap.Services;
 using Wrap.ViewModels;
 using Wrap.Views;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -359,15 +360,6 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         typeof(TrayIconHost).GetProperty(nameof(TrayIconHost.IsHidden), System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.SetValue(null, false);
         return 0;
     });
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private static IEnumerable<Element> Descendants(Element root) =>
         new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(Descendants));

@@ -9,6 +9,7 @@ using Wrap.Platforms.Windows.Services;
 using Wrap.Services;
 using Wrap.ViewModels;
 using Wrap.Views;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -86,10 +87,7 @@ internal sealed class ScreenState : IAsyncDisposable
         Settings.Sarah.HttpServer = true;
         Settings.Sarah.SignalRServer = false;
         Settings.Sarah.DiscoveryServer = false;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var config = new ConfigDriver { POSServerPort = ((IPEndPoint)listener.LocalEndpoint).Port };
-        listener.Stop();
+        var config = new ConfigDriver { POSServerPort = FreePort() };
         if (device != null)
             config.ConfigDevices.Add(device);
         SarahSettingsMethods.GetSetting();

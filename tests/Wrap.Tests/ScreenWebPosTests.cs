@@ -12,6 +12,7 @@ using Wrap.Services;
 using Wrap.ViewModels;
 using Wrap.Views;
 using Command = Galviren.Command;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -82,15 +83,6 @@ public sealed class ScreenWebPosTests : IClassFixture<SarahHostFixture>, IAsyncL
     {
         _server = CloudServer.CloudServerApp.Build(["--urls", $"http://127.0.0.1:{_port}", "--data", _dataDir]);
         await _server.StartAsync();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static Task<T> OnMain<T>(Func<T> f) => ProgramStart.OnMain(() => Task.FromResult(f()));
