@@ -100,7 +100,8 @@ public static partial class Settings
     public static bool SendCrashAutomatic { get => Preferences.Get("sendCrashAutomatic", false); set => Preferences.Set("sendCrashAutomatic", value); }
     /// <summary>0 off, 3 on.</summary>
     public static int AnalyticsMode { get => Preferences.Get("analyticsMode", 0); set => Preferences.Set("analyticsMode", value); }
-    public static bool CheckPerrmisions { get => Preferences.Get("checkPerrmisions", true); set => Preferences.Set("checkPerrmisions", value); }
+    /// <summary>Off by default: on Windows ServiceState reports every permission granted, and the NFC and GPS pages do the same with this off.</summary>
+    public static bool CheckPerrmisions { get => Preferences.Get("checkPerrmisions", false); set => Preferences.Set("checkPerrmisions", value); }
     public static bool HomePageDisplaySarahStatus { get => Preferences.Get("homePageDisplaySarahStatus", true); set => Preferences.Set("homePageDisplaySarahStatus", value); }
     public static bool HomePageDisplayDevicesStatus { get => Preferences.Get("homePageDisplayDevicesStatus", false); set => Preferences.Set("homePageDisplayDevicesStatus", value); }
 

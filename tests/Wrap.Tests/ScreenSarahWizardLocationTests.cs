@@ -293,9 +293,6 @@ public class ScreenSarahWizardLocationTests
     public async Task NfcAndGpsPagesShowThisHostHasNeitherSaveTheirSettingsAndTheServiceButtonRunsInDebugMode()
     {
         await using var state = await ScreenState.SignedInAsync("Nfc");
-        // MAUI's platform permission checks have no implementation on this host (net10.0 throws
-        // NotImplementedInReferenceAssembly, with no hook to stand in for them): the program's own switch skips them
-        Settings.CheckPerrmisions = false;
         Settings.UseNFCReader = true;
         Settings.DebugMode = true;
         var hub = await ScreenState.OpenHubAsync();
