@@ -251,6 +251,9 @@ public class ScreenSarahTests
         await SignedInWithSarah(Aegas("bill1"));
         var vm = await OpenSetup();
         var messages = Messages(vm);
+        // the menu shows the preset's text, not its key
+        var efox = (await Shown<SarahSetupPage>()).ToolbarItems.Single(t => "10".Equals(t.CommandParameter)).Text;
+        Assert.True(efox == Properties.AppResources.AddDeviceEfox && efox != nameof(Properties.AppResources.AddDeviceEfox), efox);
         Assert.Equal("bill1", Assert.Single(vm.DeviceList).Codes.Single());
         Assert.True(vm.IsLocalDb);
         // no licences (the feed refuses): the check runs and the count shows "checking"
