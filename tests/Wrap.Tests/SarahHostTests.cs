@@ -1,9 +1,12 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Artemis.Shared.Api;
 using CommunityToolkit.Mvvm.Messaging;
 using Galviren;
+using Galviren.Comm.mDNS;
 using Galviren.Devices.Aegas;
 using Galviren.Devices.ServerService;
 using Microsoft.Extensions.Configuration;
@@ -106,6 +109,45 @@ public class SarahHostTests : IClassFixture<SarahHostFixture>
         WrapServiceWindows.SarahServiceAction(ServiceAction.Restart);
         Assert.Equal(ServiceStateEnum.Started, WrapServiceWindows.SarahServiceState());
         Assert.Contains("bill1", await http.GetStringAsync("state"));
+    }
+
+    [Fact]
+    public async Task PublishedServerServesHttpsWithTheShippedCertificateOnTheLanAndPublishesHttpsInMdns()
+    {
+        var shipped = X509CertificateLoader.LoadPkcs12(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "sarah_local.pfxdata")), null);
+        var address = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback;
+        using var https = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, cert, c, e) => cert.Thumbprint == shipped.Thumbprint })
+            { BaseAddress = new Uri($"https://{address}:{_host.Port}/api/v1/") };
+        var found = new TaskCompletionSource<LanServerFoundEventArgs>();
+        using var browser = new mDNSService("browser" + Guid.NewGuid().ToString("N")[..6], () => Settings.AppIdent, () => null);
+        browser.ServerFound += (s, e) => { if (e.Port == _host.Port) found.TrySetResult(e); };
+        // as the setup page saves it: the HTTP server published on the LAN, with https
+        Settings.Sarah.PublishHttpInMDns = true;
+        Settings.Sarah.UseHttps = true;
+        try
+        {
+            WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+            WrapServiceWindows.SarahServiceAction(ServiceAction.Restart);
+            Assert.Equal(ServiceStateEnum.Started, WrapServiceWindows.SarahServiceState());
+
+            Assert.Contains("bill1", await https.GetStringAsync("state"));
+            var posted = JsonConvert.DeserializeObject<SarahJob>(await (await https.PostAsync("job", new StringContent(Job("bill1")))).Content.ReadAsStringAsync());
+            Assert.False(Assert.Single(posted.ServerAnswer).IsError);
+            await Assert.ThrowsAsync<HttpRequestException>(() => new HttpClient().GetStringAsync($"http://{address}:{_host.Port}/api/v1/state"));
+
+            browser.Browse();
+            Assert.True((await found.Task.WaitAsync(TimeSpan.FromSeconds(10))).UseHttps);
+        }
+        finally
+        {
+            Settings.Sarah.PublishHttpInMDns = false;
+            Settings.Sarah.UseHttps = false;
+            WrapServiceWindows.SarahServiceAction(ServiceAction.ReloadConfig);
+            WrapServiceWindows.SarahServiceAction(ServiceAction.Restart);
+        }
     }
 
     private static async Task<string> ServiceJob(string json, string tag)

@@ -7,6 +7,9 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Sarah;
 
@@ -33,8 +36,8 @@ namespace Galviren.Comm.HttpServer
     }
 
     /// <summary>
-    /// The local job server: listens on the Sarah port under the base path (on 127.0.0.1, or on every
-    /// interface when published on the LAN, with https when the config asks for it).
+    /// The local job server (Kestrel): listens on the Sarah port under the base path (on 127.0.0.1, or on every
+    /// interface when published on the LAN, with https and the handed certificate when the config asks for it).
     /// GET {base}/state answers the server's state; POST {base}/job runs a SarahJob (JSON) and answers it.
     /// </summary>
     public class HttpServer : ICommServer
@@ -45,7 +48,7 @@ namespace Galviren.Comm.HttpServer
         private bool publishInMdns;
         private string basePath = "/api/v1";
         private Func<byte[]> certificate;
-        private HttpListener listener;
+        private WebApplication listener;
         private CommServerState serverState;
 
         public HttpServer()
@@ -85,19 +88,23 @@ namespace Galviren.Comm.HttpServer
             if (IsRunning)
                 return Task.CompletedTask;
             var prefix = string.Format("{0}://{1}:{2}{3}/", UseHttps ? "https" : "http", publishInMdns ? "+" : "127.0.0.1", Port, basePath == "/" ? "" : basePath);
+            X509Certificate2 cert = null;
             if (UseHttps)
             {
                 var bytes = certificate?.Invoke() ?? throw new Tools.MessageException("HTTPS: no certificate.");
-                using var cert = X509CertificateLoader.LoadPkcs12(bytes, null);
-                // HttpListener takes the certificate bound to the port by the system (http.sys); .NET's
-                // HttpListener outside Windows has no HTTPS.
-                if (!OperatingSystem.IsWindows())
-                    throw new PlatformNotSupportedException("HTTPS of the Sarah HTTP server needs Windows (http.sys); certificate " + cert.Subject);
+                cert = X509CertificateLoader.LoadPkcs12(bytes, null);
             }
-            listener = new HttpListener();
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            _ = Task.Run(() => Listen(listener));
+            var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
+            builder.WebHost.UseKestrelCore().ConfigureKestrel(o => o.Listen(publishInMdns ? IPAddress.Any : IPAddress.Loopback, Port, l =>
+            {
+                if (cert != null)
+                    l.UseHttps(cert);
+            }));
+            var app = builder.Build();
+            app.Run(Answer);
+            // off the caller's context (the UI thread): ASP.NET Core resumes on the context it was awaited on
+            Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
+            listener = app;
             ServerState.SetStateStart();
             GlobalSarah.HandleMessage(TraceEventType.Information, "HTTP server listens on " + prefix);
             return Task.CompletedTask;
@@ -109,12 +116,13 @@ namespace Galviren.Comm.HttpServer
             listener = null;
             if (l != null)
             {
-                try { l.Close(); } catch (ObjectDisposedException) { }
+                Task.Run(() => l.StopAsync()).GetAwaiter().GetResult();
+                ((IDisposable)l).Dispose();
             }
             ServerState.SetStateStop();
         }
 
-        public bool IsRunning => listener?.IsListening == true;
+        public bool IsRunning => listener != null;
 
         public bool IsActive => GlobalSarah.Config?.HttpServer == true;
 
@@ -140,44 +148,22 @@ namespace Galviren.Comm.HttpServer
                 StopServer();
         }
 
-        private async Task Listen(HttpListener l)
-        {
-            while (l.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await l.GetContextAsync().ConfigureAwait(false);
-                }
-                catch (Exception) when (!l.IsListening)
-                {
-                    return;
-                }
-                catch (HttpListenerException ex)
-                {
-                    GlobalSarah.HandleException(ex, false, "HTTP server: " + ex.Message);
-                    continue;
-                }
-                _ = Task.Run(() => Answer(context));
-            }
-        }
-
-        private void Answer(HttpListenerContext context)
+        private async Task Answer(HttpContext context)
         {
             var response = context.Response;
             int status = 200;
             object body;
             try
             {
-                var path = context.Request.Url.AbsolutePath.TrimEnd('/');
-                var route = path.Length > basePath.TrimEnd('/').Length ? path.Substring(basePath.TrimEnd('/').Length).Trim('/') : "";
-                var method = context.Request.HttpMethod;
+                var path = context.Request.Path.Value.TrimEnd('/');
+                var route = path.StartsWith(basePath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase) ? path.Substring(basePath.TrimEnd('/').Length).Trim('/') : null;
+                var method = context.Request.Method;
                 if (method == "GET" && (route == "" || route == "state"))
                     body = GetInfo();
                 else if (method == "POST" && route == "job")
                 {
-                    using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-                    var job = JsonConvert.DeserializeObject<SarahJob>(reader.ReadToEnd());
+                    using var reader = new StreamReader(context.Request.Body, Encoding.UTF8);
+                    var job = JsonConvert.DeserializeObject<SarahJob>(await reader.ReadToEndAsync());
                     body = SarahJobRunner.Run(job, CommServerType.Http);
                 }
                 else
@@ -197,9 +183,8 @@ namespace Galviren.Comm.HttpServer
                 var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
                 response.StatusCode = status;
                 response.ContentType = "application/json; charset=utf-8";
-                response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
-                response.Close();
+                response.ContentLength = bytes.Length;
+                await response.Body.WriteAsync(bytes, 0, bytes.Length);
             }
             catch (Exception ex)
             {
