@@ -134,6 +134,8 @@ public sealed class ScreenWebPosTests : IClassFixture<SarahHostFixture>, IAsyncL
         Until(() => WindowsHost.HostUi.Shown.SkipWhile(l => !l.Contains("-- menu sale")).Any(l => l.Contains("WebView2: navigate " + Url + "/open?token=")), "navigated in place");
         Assert.Same(page, Page);
         Assert.Equal(depth, await OnMain(() => Shell.Current.Navigation.NavigationStack.Count));
+        // once loaded, the main view's page is told so: its function is called
+        Until(() => WindowsHost.HostUi.Shown.SkipWhile(l => !l.Contains("-- menu sale")).Any(l => l.StartsWith("WebView2: script") && l.Contains("extFinishedLoadingUrl();")), "the page told the load finished");
     }
 
     [Fact]

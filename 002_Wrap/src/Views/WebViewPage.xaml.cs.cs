@@ -190,7 +190,7 @@ namespace Wrap.Views
             // Queued scripts run before the extFinishedLoadingUrl call, so the page has them in
             // place when it handles that notification.
             ExtJsExecuteAfterLoad(1);
-            ExtJsExecuteEval("extFinishedLoadingUrl", 1);
+            ExtJsExecute("extFinishedLoadingUrl", webViewExecute: 1);
         }
 
         private void OnStartLoadingUrlPopup(string obj)
@@ -221,7 +221,7 @@ namespace Wrap.Views
                 // Runs after the title update, inside the same main-thread callback; view 2 is the
                 // popup.
                 ExtJsExecuteAfterLoad(2);
-                ExtJsExecuteEval("extFinishedLoadingUrl",2);
+                ExtJsExecute("extFinishedLoadingUrl", webViewExecute: 2);
 
             }, "OnFinishedLoadingUrlPopup");
 
