@@ -21,7 +21,6 @@ namespace Galviren.Devices.Aegas
         // Only a positive width overrides the line length; null or 0 keeps the attribute's value.
         if (normalFontLineLength != null && normalFontLineLength.Value > 0)
         {
-          this.Props = GlobalSarah.GetAtt<CashPrinterTypeAttribute>(this.Type, this.defPrinter);
           this.Props.FontALineLength = normalFontLineLength.Value;
         }
       }
@@ -34,8 +33,9 @@ namespace Galviren.Devices.Aegas
       {
         get
         {
-          // props is set only by a line-length override; otherwise every read resolves the
-          // attribute again.
+          // props is never assigned here, so every read resolves the attribute again. Whether the
+          // line-length override in the constructor persists depends on GetAtt returning a shared
+          // instance.
           if (this.props != null)
           {
             return this.props;

@@ -12,7 +12,6 @@ Factory.Init();
 var config = (ConfigAegas)GlobalSarah.SarahEvents.OnInitializeDeviceConfig(DeviceType.Aegas);
 config.DeviceMode = PegasDeviceMode.eKasaAndPayTerminal;
 config.PrinterType = AegasPrinterType.Pegassino;
-config.NormalLineLength = 0;
 var configDevice = new ConfigDevice { DeviceType = DeviceType.Aegas, Codes = { "bill1" }, ConfigDeviceInternal = config };
 var driver = (Aegas)GlobalSarah.SarahEvents.OnInitDevice(configDevice);
 var pegas = new PegasEKasaDevice();

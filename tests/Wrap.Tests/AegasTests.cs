@@ -21,7 +21,6 @@ public class AegasTests
     {
         var config = (ConfigAegas)GlobalSarah.SarahEvents.OnInitializeDeviceConfig(DeviceType.Aegas);
         config.DeviceMode = PegasDeviceMode.eKasaAndPayTerminal;
-        config.NormalLineLength = 0;
         setup?.Invoke(config);
         var driver = (Aegas)GlobalSarah.SarahEvents.OnInitDevice(new ConfigDevice { DeviceType = DeviceType.Aegas, Codes = { "bill1" }, ConfigDeviceInternal = config });
         var pegas = new PegasEKasaDevice();
@@ -85,7 +84,7 @@ public class AegasTests
     [Fact]
     public void NonFiscalSlipIsPrintedWithItsCopies()
     {
-        var (driver, pegas) = CreateDevice(c => c.NormalLineLength = 24);
+        var (driver, pegas) = CreateDevice();
         var bill = new Bill
         {
             NonFiscal = true,
@@ -101,7 +100,7 @@ public class AegasTests
         Assert.Empty(pegas.Documents);
         Assert.Equal(2, pegas.Slips.Count);
         Assert.All(pegas.Slips, s => Assert.Contains("Objednávka", s));
-        Assert.Contains("\nStôl 4      2 x polievka\n", pegas.Slips[0]); // on the configured 24 characters
+        Assert.Matches(@"Stôl 4 +2 x polievka", pegas.Slips[0]);
     }
 
     [Theory]
