@@ -189,7 +189,7 @@ public class PegasEKasaDevice : ICommServiceDriverAegas
                 var approved = transactions.Values.Where(t => t.Approved).ToList();
                 var z = code == CardReportZ;
                 Print(new[] { z ? $"Z REPORT {dayNo}" : "X REPORT", $"TID: {TerminalId}", $"Transakcie: {approved.Count}",
-                    $"Spolu: {approved.Sum(t => t.Operation == "SALE" ? t.Amount : -t.Amount):0.00} EUR" });
+                    $"Spolu: {approved.Sum(t => t.Operation == "SALE" ? t.Amount : t.Operation == "REFUND" ? -t.Amount : 0):0.00} EUR" });
                 if (z)
                 {
                     transactions.Clear();
