@@ -396,7 +396,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         return preview;
     }
 
-    // --- W11, W12: Google Drive ---
+    // --- W11, W12, W21: Google Drive ---
 
     [Fact]
     public async Task GoogleDriveConnectBackupRestoreFromItsListAndDisconnect()
@@ -421,6 +421,24 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         var (final, error) = await RunJobAsync(page, () => vm.RunBackupCommand.ExecuteAsync(null));
         Assert.Equal("", error);
         Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedOk, BackupGoogleDriveDataJob.Description), final);
+
+        // W21: the automatic backup set with the page's own controls, shown in Drive mode: 07:05 every 2nd day, keep 1
+        await ProgramStart.OnMain(async () =>
+        {
+            var views = page.GetVisualTreeDescendants().OfType<View>().ToList();
+            var (toggle, steppers, time, save) = (views.OfType<Switch>().Single(), views.OfType<Stepper>().ToList(), views.OfType<Entry>().Single(), views.OfType<Button>().Single(b => b.Text == AppResources.FrmSetupBackupBtnSave));
+            static bool Shown(Element e) => e is Page || e is not VisualElement { IsVisible: false } && Shown(e.Parent);
+            Assert.All(new View[] { toggle, steppers[0], time, steppers[1], save }, v => Assert.True(Shown(v)));
+            (toggle.IsToggled, steppers[0].Value, time.Text, steppers[1].Value) = (true, 2, "7:05", 1);
+            await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)save.Command).ExecuteAsync(null);
+            return 0;
+        });
+        var trigger = Assert.IsAssignableFrom<ICronTrigger>(await WrapServiceWindows.GetScheduler().GetTrigger(new TriggerKey("BackupGoogleDriveDataJob-auto", "backup")));
+        Assert.Equal(("0 5 7 1/2 * ?", BackupGoogleDriveDataJob.JobKey), (trigger.CronExpressionString, trigger.JobKey));
+        // its run, as the trigger fires the job: a Drive backup; the one before it goes, beyond the kept 1
+        mark = Mark();
+        await WrapServiceWindows.GetScheduler().TriggerJob(trigger.JobKey);
+        await Until(() => Task.FromResult(ShownSince(mark).Any(l => l.Contains(final))), "the automatic Drive backup");
 
         Settings.LocalCompanyName = "Po zalohe";
         var list = await ProgramStart.OnMain(async () =>
