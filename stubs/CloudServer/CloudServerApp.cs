@@ -7,7 +7,8 @@ public static class CloudServerApp
 {
     /// <summary>
     /// Builds the server. Settings (command line or environment): --urls, --data (data folder, default
-    /// {temp}/CloudServer), --token-days (access token lifetime, default 30).
+    /// {temp}/CloudServer), --token-days (access token lifetime, default 30), --mss-port (the messaging hub's port,
+    /// default 5081).
     /// </summary>
     public static WebApplication Build(string[] args)
     {
@@ -20,6 +21,9 @@ public static class CloudServerApp
         var state = new CloudState(dataDir, int.TryParse(builder.Configuration["token-days"], out var days) ? days : 30);
         builder.Services.AddSingleton(state);
         builder.Services.AddSignalR();
+        var hub = new MessagingHub(state, int.TryParse(builder.Configuration["mss-port"], out var port) ? port : 5081);
+        builder.Services.AddSingleton(hub);
+        builder.Services.AddHostedService(_ => hub);
 
         var app = builder.Build();
         app.Logger.LogInformation("Cloud stand-in, data folder {Dir}", dataDir);
@@ -27,6 +31,7 @@ public static class CloudServerApp
         OldApiRoutes.Map(app, state);
         StorageRoutes.Map(app, state);
         SarahHub.Map(app);
+        MessagingHub.Map(app);
         return app;
     }
 }

@@ -313,6 +313,58 @@ public class ScreenSarahTests
         Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 5000));
     }
 
+    [Fact]
+    public async Task W15_CloudChannelRequestedOnTheSetupPageRunsTheHubsJobsOnTheDevices()
+    {
+        using var state = new SarahState();
+        var cloudData = Directory.CreateTempSubdirectory().FullName;
+        var mssPort = FreePort();
+        await using var cloud = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", cloudData, "--mss-port", mssPort.ToString()]);
+        await cloud.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(cloud.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
+            .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First()) };
+        await SignedInWithSarah(Aegas("bill1"));
+        var vm = await OpenSetup();
+        var messages = Messages(vm);
+
+        // the channel request: the hub hands out a group, kept in the settings
+        vm.FregyServerUrl = $"http://127.0.0.1:{mssPort}/";
+        await OnMain(() => vm.RequestFregyChannelCommand.ExecuteAsync(null));
+        var group = Settings.Sarah.FregyDestinationGroup;
+        Assert.Contains(string.Format(Properties.AppResources.FregyChannelAssigned, group), messages);
+        Assert.Equal(group, vm.FregyDestinationGroup);
+        var events = Path.Combine(cloudData, "events.log");
+        Assert.Contains($"gets the group {group}", File.ReadAllText(events));
+
+        // saved with the channel on: Sarah's messaging server connects and registers with the group
+        vm.IsFregyServer = true;
+        await OnMain(() => vm.SaveCommand.ExecuteAsync(null));
+        await Shown<SarahLogPage>();
+        Assert.True(SpinWait.SpinUntil(() => GlobalSarah.ServerManager.Servers.OfType<Galviren.Devices.ServerService.MessagingServer>()
+            .Any(s => s.IsRunning && s.ServerState.DeviceConnected), 20000));
+        Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(events).Contains($"groups [{group}]"), 5000));
+
+        // jobs sent through the hub: a bill on the Pegas device, an unknown device's error, a group nobody holds
+        async Task<string> Job(string target, string device) => await (await http.PostAsync("/mss/jobs/" + target, new StringContent(
+            Newtonsoft.Json.JsonConvert.SerializeObject(new Galviren.SarahJob { TaskGuid = "t-" + device, CommandName = "SendXml", JobData = new Galviren.JobData
+            {
+                Command = Galviren.Command.PrintBill, DeviceCode = device, Bill = new Galviren.Bill
+                {
+                    Guid = Guid.NewGuid().ToString(), EKasaData = Galviren.EKasaData.Empty, RoundingTotal = new Galviren.BillPayment(),
+                    BillItems = { new Galviren.BillItem { ItemType = Galviren.ItemType.Item, Name = "Káva", Quantity = 1, UnitPrice = 1.80m, Price = 1.80m, UnitText = "ks", Dph = new Galviren.VatRate { Value = 23 } } },
+                    Payments = { new Galviren.BillPayment { MediumOfPayment = Galviren.MediumOfPayment.Cash, PaymentValue = 1.80m } },
+                },
+            } })))).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+        var answer = Newtonsoft.Json.JsonConvert.DeserializeObject<Galviren.SarahJob>(await Job(group, "bill1"))!;
+        Assert.Equal("t-bill1", answer.TaskGuid);
+        Assert.True(Assert.Single(answer.ServerAnswer).BillNo > 0);
+        var error = Newtonsoft.Json.JsonConvert.DeserializeObject<Galviren.SarahException>(await Job(group, "NOPE"))!;
+        Assert.Equal("t-NOPE", error.TaskGuid);
+        Assert.Contains("NOPE", error.Message);
+        var nobody = await Assert.ThrowsAsync<HttpRequestException>(() => Job("nobody", "bill1"));
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, nobody.StatusCode);
+    }
+
     private static async Task<T> Picker<T>(Func<Task> open) where T : BaseViewModel
     {
         await OnMain(open);
