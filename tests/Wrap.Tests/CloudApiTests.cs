@@ -6,8 +6,6 @@ using Artemis.Shared.Api;
 using Artemis.Shared.Data;
 using Callisto.Api.Core;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using static Wrap.Tests.Loopback;
@@ -36,7 +34,7 @@ public sealed class CloudApiTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(_dataDir, "users.json"), Users);
         _server = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", _dataDir]);
         await _server.StartAsync();
-        _url = _server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        _url = Address(_server);
         _config.ApiBaseUrl = _url;
         _services = new ServiceCollection()
             .AddSingleton<IApiConfigBaseProvider>(_config)

@@ -4,8 +4,6 @@ using Artemis.Shared;
 using Artemis.Shared.Api;
 using Artemis.Shared.Data;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Wrap.Services;
 using static Wrap.Tests.Loopback;
@@ -34,7 +32,7 @@ public sealed class CloudSignInTests : IAsyncLifetime
             """);
         _server = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", _dataDir]);
         await _server.StartAsync();
-        var url = _server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var url = Address(_server);
         Settings.ArtemisApiUrl = url;
         Settings.ServiceURL = url;
         Settings.Subdomain = _store;

@@ -1,5 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Wrap.Tests;
 
@@ -15,4 +19,8 @@ internal static class Loopback
         listener.Stop();
         return port;
     }
+
+    /// <summary>The address a started server listens on (the port it took for port 0).</summary>
+    public static string Address(WebApplication server) =>
+        server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 }

@@ -2,8 +2,6 @@ using System.IO.Compression;
 using Artemis.Shared.Api;
 using Artemis.Shared.Data;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Quartz;
@@ -17,6 +15,7 @@ using Wrap.Services;
 using Wrap.ViewModels;
 using Wrap.Views;
 using WindowsHost;
+using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
@@ -61,7 +60,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
             """);
         _cloud = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", _cloudDir]);
         await _cloud.StartAsync();
-        var url = new Uri(_cloud.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First());
+        var url = new Uri(Address(_cloud));
         Settings.ArtemisApiUrl = url.ToString().TrimEnd('/');
         Settings.WebCoreProtocol = "http://";
         Settings.WebApiUrl = "127.0.0";

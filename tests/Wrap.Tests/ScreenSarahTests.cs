@@ -175,8 +175,7 @@ public class ScreenSarahTests
         var cloudData = Directory.CreateTempSubdirectory().FullName;
         await using var cloud = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", cloudData]);
         await cloud.StartAsync();
-        Settings.ServiceURL = cloud.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
-            .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First();
+        Settings.ServiceURL = Address(cloud);
         await OnMain(() => { vm.EmailLogsPickLogCommand.Execute(null); return 0; });
         var chooser = (BasicChooseFileInDirectoryViewModel)(await Shown<BasicChooseFileInDirectoryPage>()).BindingContext;
         var picked = await OnMain(() => chooser.SelectedFile = chooser.FilesInDir.First());
@@ -321,8 +320,7 @@ public class ScreenSarahTests
         var mssPort = FreePort();
         await using var cloud = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", cloudData, "--mss-port", mssPort.ToString()]);
         await cloud.StartAsync();
-        using var http = new HttpClient { BaseAddress = new Uri(cloud.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>()
-            .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First()) };
+        using var http = new HttpClient { BaseAddress = new Uri(Address(cloud)) };
         await SignedInWithSarah(Aegas("bill1"));
         var vm = await OpenSetup();
         var messages = Messages(vm);

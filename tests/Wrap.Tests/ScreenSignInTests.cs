@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -131,7 +129,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
             """);
         var server = CloudServer.CloudServerApp.Build(["--urls", "http://127.0.0.1:0", "--data", dir]);
         await server.StartAsync();
-        var url = new Uri(server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First());
+        var url = new Uri(Address(server));
         Settings.WebCoreProtocol = "http://";
         Settings.WebApiUrl = "127.0.0";
         Settings.WebBasicCoreDomain = "1:" + url.Port;
