@@ -16,9 +16,9 @@ public partial class ServerStatusPanel : ContentView
 
     void OnLogsTapped(object? sender, EventArgs e)
     {
-        // Shell navigation is started on a thread-pool task and not awaited; the tap handler
+        // Shell navigation is dispatched to the UI thread and not awaited; the tap handler
         // returns before it completes.
-        Task.Run(async () =>
+        Dispatcher.Dispatch(async () =>
         {
             await Shell.Current.GoToAsync("Logs");
         });
@@ -26,7 +26,7 @@ public partial class ServerStatusPanel : ContentView
 
     void OnStartStopTapped(object? sender, EventArgs e)
     {
-        Task.Run(async () =>
+        Dispatcher.Dispatch(async () =>
         {
             await Shell.Current.GoToAsync("PermissionCheck");
         });
