@@ -50,7 +50,7 @@ class DetailsPage : BaseContentPage<DetailsViewModel>
 
 				new Button()
 					.Text("Back")
-					.Bind(Button.CommandProperty, static (DetailsViewModel vm) => vm.BackButtonTappedCommand, BindingMode.OneTime)
+					.Bind(Button.CommandProperty, static (DetailsViewModel vm) => vm.BackButtonTappedCommand, mode: BindingMode.OneTime)
 			}
 		}.Center()
 			.Padding(12);
