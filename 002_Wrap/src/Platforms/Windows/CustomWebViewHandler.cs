@@ -244,7 +244,7 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
         try
         {
             var bridge = _bridge;
-            if (bridge is null) {
+            if (bridge is null || !IsTrustedOrigin(args.Source)) {
                 return;
             }
             var root = JObject.Parse(args.WebMessageAsJson);
