@@ -296,12 +296,16 @@ internal static class AppAutoUpdateService
                 LogToSarah(msg);
                 // Sarah is stopped before the graceful install, because that call can close the
                 // app, and after that this code may not run again.
+                bool sarahWasStarted = services.SarahServiceState() == ServiceStateEnum.Started;
                 await SarahShutdownHelper.StopGracefullyAsync().ConfigureAwait(false);
                 await MainThread.InvokeOnMainThreadAsync(App.SaveWindowStateNow).ConfigureAwait(false);
-                await services.InstallAppUpdateAsync(url, gracefulShutdown: true).ConfigureAwait(false);
-                // This reports Restarting even though no new process is started; the result of the
-                // second install call is not checked.
-                return AutoUpdateAttemptOutcome.Restarting;
+                // The deployment closes the app when it succeeds; a failure goes on to the retry below,
+                // with Sarah started again if it ran.
+                result = await services.InstallAppUpdateAsync(url, gracefulShutdown: true).ConfigureAwait(false);
+                if (result == AppUpdateInstallResult.PendingRestart)
+                    return AutoUpdateAttemptOutcome.Restarting;
+                if (sarahWasStarted)
+                    services.SarahServiceAction(ServiceAction.Start);
             }
 
             // Zlyhanie nasadenia — znova v okne nasledujuceho dna
