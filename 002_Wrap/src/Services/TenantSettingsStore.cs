@@ -33,6 +33,7 @@ public static class TenantSettingsStore
     private static string? _loadedDbPath;   //path of the loaded DB
     private static bool _hasSnapshot;       //false = never loaded yet
     private static bool _loaded;            //false = the load did not succeed - nothing is written until a load succeeds
+    private static bool _loadedFromFile;    //false = the DB file did not exist when the snapshot was loaded
 
     /// <summary>Current active business unit id without the ".pos" suffix.</summary>
     private static string GetActiveTenantId()
@@ -180,7 +181,7 @@ public static class TenantSettingsStore
         var already = _hasSnapshot && string.Equals(_loadedTenantId, tenantId, StringComparison.Ordinal);
 
         // If the snapshot is current, the only remaining job is to retry earlier failed writes.
-        if (already && _loaded)
+        if (already && _loaded && (_loadedFromFile || string.IsNullOrEmpty(_loadedDbPath) || !File.Exists(_loadedDbPath)))
         {
             if (_pending.Count > 0) SaveLocked();
             return;
@@ -197,6 +198,7 @@ public static class TenantSettingsStore
         _loadedDbPath = GetDbPath(tenantId);
         _loadedTenantId = tenantId;
         _hasSnapshot = true;
+        _loadedFromFile = !string.IsNullOrEmpty(_loadedDbPath) && File.Exists(_loadedDbPath);
 
         var dbRead = LoadFromDb(_loadedDbPath);
         _values = dbRead ?? new Dictionary<string, string>(StringComparer.Ordinal);
@@ -254,7 +256,7 @@ public static class TenantSettingsStore
         if (string.IsNullOrEmpty(dbPath)) return;
         // The store never creates the tenant DB or the settings table; some other component must
         // have done that.
-        if (!File.Exists(dbPath)) return; // the DB does not exist yet
+        if (!_loadedFromFile || !File.Exists(dbPath)) return; // the DB does not exist yet or was not read
 
         try
         {
