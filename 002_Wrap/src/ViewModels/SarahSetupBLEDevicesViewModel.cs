@@ -212,9 +212,11 @@ public partial class SarahSetupBLEDevicesViewModel : BaseViewModel
 
                 IAdapter adapter = this.GetDefaultAdapter();
 
-                // Handlers are added on each start and never removed, while the adapter is shared,
-                // so after N starts each discovery runs N times; the Guid check below keeps the
+                // Handlers are removed before being added on each start, since the adapter is shared,
+                // so each discovery runs once; the Guid check below keeps the
                 // list from gaining duplicates.
+                adapter.DeviceDiscovered -= this.Adapter_DeviceDiscovered;
+                adapter.ScanTimeoutElapsed -= this.Adapter_ScanTimeoutElapsed;
                 adapter.DeviceDiscovered += this.Adapter_DeviceDiscovered;
                 adapter.ScanTimeoutElapsed += this.Adapter_ScanTimeoutElapsed;
                 // In milliseconds: a scan ends by itself after 15 seconds and raises
