@@ -81,8 +81,8 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
             {
                 Name = device.GetPropertyAttributeValue((p) => p.UsePayTerminal, (a) => a.DisplayName),
                 Description = device.GetPropertyAttributeValue((p) => p.UsePayTerminal, (a) => a.Description),
-                IsList = true,
-                Value = device.UsePayTerminal.ToString(),
+                IsSwitch = true,
+                ValueSwitch = device.UsePayTerminal,
                 ValueChanged = (v) => device.UsePayTerminal = v.ToBool(true)
             });
             PropList.Add(new PropSetup()
