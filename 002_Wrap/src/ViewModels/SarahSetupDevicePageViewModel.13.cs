@@ -197,8 +197,8 @@ namespace Wrap.ViewModels
                 {
                     Name = device.GetPropertyAttributeValue<DisplayNameAttribute, string, Galviren.Devices.Efox.ConfigFPElcom, bool>(p => p.AutoExportJournlaToSDMemory, a => a.DisplayName),
                     Description = device.GetPropertyAttributeValue< DescriptionAttribute, string, Galviren.Devices.Efox.ConfigFPElcom, bool>(p => p.AutoExportJournlaToSDMemory, a => a.Description),
-                    IsList = true,
-                    Value = device.AutoExportJournlaToSDMemory.ToString(),
+                    IsSwitch = true,
+                    ValueSwitch = device.AutoExportJournlaToSDMemory,
                     ValueChanged = v =>
                     {
                         // Unlike the USB switch, an input that cannot be read falls back to true
