@@ -301,8 +301,10 @@ public class ScreenSarahTests
         vm.IsConnectToServer = true;
         vm.IsDiscoveryServer = true;
         vm.IsHttpServer = false;
+        vm.ClientKey = "pos 1";
         await OnMain(() => vm.SaveCommand.ExecuteAsync(null));
         await Shown<SarahLogPage>();
+        Assert.Equal("pos%201", Settings.Sarah.ClientKey);
         Assert.True(Settings.Sarah.HttpServer);
         Assert.False(Settings.Sarah.SignalRServer);
         Assert.False(Settings.Sarah.DiscoveryServer);
@@ -310,6 +312,13 @@ public class ScreenSarahTests
         Assert.Equal("bill1", Assert.Single(SarahSettingsMethods.GetSetting().ConfigDevices).Codes.Single());
         // the service the setup stopped runs again with the saved config
         Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 5000));
+
+        // opened again, the page shows the client key as typed, and saving it again keeps it
+        vm = await OpenSetup();
+        Assert.Equal("pos 1", vm.ClientKey);
+        await OnMain(() => vm.SaveCommand.ExecuteAsync(null));
+        await Shown<SarahLogPage>();
+        Assert.Equal("pos%201", Settings.Sarah.ClientKey);
     }
 
     [Fact]

@@ -256,7 +256,7 @@ namespace Wrap.ViewModels
             }
 
             AutoStart = Settings.Sarah.AutoStart;
-            ClientKey = Settings.Sarah.ClientKey;
+            ClientKey = Uri.UnescapeDataString(Settings.Sarah.ClientKey ?? string.Empty);
             ServiceURL = Settings.Sarah.ServiceURL;
             CountryCode = Settings.Sarah.CountryCode;
             // This is the enum member name of the numeric code. A number with no matching member
