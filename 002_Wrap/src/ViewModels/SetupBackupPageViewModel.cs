@@ -586,7 +586,11 @@ public partial class SetupBackupPageViewModel: BaseViewModel
             OnDisplayMessage(nameof(EntProgressMsg), AppResources.FrmSyncSyncPrgStart);
 
             var scheduler = Platforms.Windows.Services.WrapServiceWindows.GetScheduler();
-            if (scheduler is null) return;
+            if (scheduler is null)
+            {
+                IsBusyJobs = false;
+                return;
+            }
 
             // The same progress object is watched here and registered with the sink under
             // destUuid. The job finds it through the "progress_id" value.
