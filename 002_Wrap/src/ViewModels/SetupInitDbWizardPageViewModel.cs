@@ -264,9 +264,9 @@ public partial class SetupInitDbWizardPageViewModel : BaseViewModel
 				VenueKind = TenantVenueKind.Store,
 			};
 
-			// Later code may continue off the UI thread, which is why the alert below goes through
+			// Later code continues on the captured context; the alert below still goes through
 			// MainThread.
-			var created = await initializer.CreateLocalTenantAsync(options).ConfigureAwait(false);
+			var created = await initializer.CreateLocalTenantAsync(options).ConfigureAwait(true);
 			if (created == null)
 			{
 				WizardError = "Vytvorenie profilu zlyhalo.";
@@ -308,7 +308,7 @@ public partial class SetupInitDbWizardPageViewModel : BaseViewModel
 						options.AdminLogin,
 						options.AdminPassword,
 						loginProfile)
-					.ConfigureAwait(false))
+					.ConfigureAwait(true))
 			{
 				WizardError = "Profil bol vytvorený, ale prihlásenie zlyhalo. Skúste sa prihlásiť manuálne.";
 				return;
