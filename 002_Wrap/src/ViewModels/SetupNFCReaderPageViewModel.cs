@@ -80,11 +80,20 @@ public partial class SetupNFCReaderPageViewModel : BaseViewModel
 	public override void OnNavigatedTo(INavigationParameters parameters)
 	{
 		base.OnNavigatedTo(parameters);
-		// The service is stopped while this page is open; Save starts it again only if the reader
-		// is enabled.
+		// The service is stopped while this page is open; leaving the page starts it again only if
+		// the reader is enabled.
 		if (App.Services.StatusNFCService() is ServiceStateEnum.Started) App.Services.NFCServiceAction(ServiceAction.Stop);
 
 		IsDeviceNotRegistered = !App.ApiService.IsActiveDevice;
+	}
+
+	public override void OnNavigatedFrom(INavigationParameters parameters)
+	{
+		base.OnNavigatedFrom(parameters);
+		if (Settings.UseNFCReader && App.Services.StatusNFCService() is not ServiceStateEnum.Started)
+		{
+			App.Services.NFCServiceAction(ServiceAction.Start);
+		}
 	}
 
 
