@@ -26,8 +26,12 @@ public partial class SarahSetupPage : BaseContentPage
     protected override bool OnBackButtonPressed()
     {
         // Returning true tells MAUI the press is handled, so navigation back happens only when
-        // CancelCommand cannot execute.
-        if (BindingContext is SarahSetupModel vm) return vm.CancelCommand.CanExecute(null);
+        // CancelCommand cannot execute; otherwise CancelCommand runs instead.
+        if (BindingContext is SarahSetupModel vm && vm.CancelCommand.CanExecute(null))
+        {
+            vm.CancelCommand.Execute(null);
+            return true;
+        }
 
         // Without a view model the default back navigation proceeds.
         return false;
