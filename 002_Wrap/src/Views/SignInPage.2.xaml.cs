@@ -41,6 +41,7 @@ public SignInPage() : this(new SignInPageViewModel())
 
     public SignInPage(SignInPageViewModel context)
     {
+        InitializeComponent();
         BindingContext = context;
         
 
