@@ -73,6 +73,7 @@ public partial class SignInPage : BaseContentPage
     /// </summary>
     public SignInPage(SignInViewModel viewModel) : base(viewModel)
     {
+        InitializeComponent();
     }
 
 
