@@ -473,6 +473,7 @@ namespace Galviren.Devices.ServerService
 
       // Pred poslaním zablokujeme jeho odosielanie kvôli reštartu
       AutoResetEvent ars = new AutoResetEvent(false);
+      bool sendFailed = false;
       try
       {
         if (GlobalGalviren.IsDebugParams("RawMSSLog"))
@@ -492,6 +493,7 @@ namespace Galviren.Devices.ServerService
             if (GlobalGalviren.IsDebugMSS)
               GlobalGalviren.HandleException(t.Exception != null ? t.Exception.GetBaseException() : t.Exception, false, String.Format("Odpoveď hubu zlyhala: {0}", t.Exception?.GetBaseException()?.Message), TraceEventType.Warning, null, null, DeviceCode);
 
+            sendFailed = true;
             controlConnectionArs.Set();
 
           }
@@ -523,6 +525,9 @@ namespace Galviren.Devices.ServerService
       }
 
       ars.WaitOne(receiveTimeout);
+
+      if (sendFailed)
+        throw new PacketNotSentException();
 
 
     }
