@@ -38,7 +38,7 @@ namespace Galviren.Devices.Aegas
             {
               mediumType = MediumOfPayment.NotDefined;
             }
-            else if (ret.Contains("karta") || ret.Contains("kredit") || ret.Contains("debet") || ret.Contains("bank") || ret.Contains("term"))
+            else if (ret.Contains("karta") || (ret.Contains("kredit") && !ret.Contains("vlkredit")) || ret.Contains("debet") || ret.Contains("bank") || ret.Contains("term"))
             {
               mediumType = MediumOfPayment.Card;
             }
