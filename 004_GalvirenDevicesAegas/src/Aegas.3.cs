@@ -505,7 +505,7 @@ namespace Galviren.Devices.Aegas
 
                         // Payments start from minus the rounding, so rounding counts against the
                         // tender.
-                        paiments -= needCashComplete ? -bill.RoundingTotal.PaymentValue : bill.RoundingTotal.PaymentValue;
+                        paiments -= needCashComplete ? -(bill.RoundingTotal?.PaymentValue ?? 0) : (bill.RoundingTotal?.PaymentValue ?? 0);
                         amountTotal = needCashComplete ? -amountTotal : amountTotal;
                         foreach (var payment in bill.Payments
                             .Where(x => x.MediumOfPayment != MediumOfPayment.Overpaid && x.PaymentValue != 0 && x.MediumOfPayment != MediumOfPayment.Return)

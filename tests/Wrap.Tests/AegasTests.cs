@@ -64,6 +64,12 @@ public class AegasTests
         Assert.Contains("Káva  2 x 1.8", slip);
         Assert.Contains("Hotovosť  1.00", slip);
         Assert.Contains("SPOLU  4.00 EUR", slip);
+
+        // a bill without a rounding total is printed as one with none
+        var unrounded = FiscalBill();
+        unrounded.RoundingTotal = null;
+        Assert.True(driver.SendBill(unrounded));
+        Assert.Equal(2, unrounded.NewBillNo);
     }
 
     [Fact]
