@@ -30,11 +30,11 @@ namespace Galviren.Devices.Aegas
       {
         get
         {
-          // A remaining value of 0 counts as 100% free, which also avoids dividing by zero.
+          // A total value of 0 counts as 100% free, which also avoids dividing by zero.
           // Example: 30 of 120 MB free gives 25.
-          int C = this.RestCapacityCDrive == decimal.Zero ? 100 : (int)((this.RestCapacityCDrive / this.CapacityCDrive) * (decimal)100);
-          int D = this.RestCapacityDDrive == decimal.Zero ? 100 : (int)((this.RestCapacityDDrive / this.CapacityDDrive) * (decimal)100);
-          int E = this.RestCapacityEDrive == decimal.Zero ? 100 : (int)((this.RestCapacityEDrive / this.CapacityEDrive) * (decimal)100);
+          int C = this.CapacityCDrive == decimal.Zero ? 100 : (int)((this.RestCapacityCDrive / this.CapacityCDrive) * (decimal)100);
+          int D = this.CapacityDDrive == decimal.Zero ? 100 : (int)((this.RestCapacityDDrive / this.CapacityDDrive) * (decimal)100);
+          int E = this.CapacityEDrive == decimal.Zero ? 100 : (int)((this.RestCapacityEDrive / this.CapacityEDrive) * (decimal)100);
 
           // Reports the fullest drive, because the result is the minimum of the three percentages.
           // It is capped at 100 when remaining exceeds total.
