@@ -171,10 +171,9 @@ namespace Galviren.Devices.Aegas
                 }
                 if (payData.taskid.IsNullOrEmpty())
                 {
-                    // The generated id has one-second resolution and uses "hh", a 12-hour clock.
-                    // Two calls within the same second, or twelve hours apart at the same minute
-                    // and second, give the same id.
-                    payData.taskid = DateTime.Now.ToString("yyMMddhhmmss");
+                    // The generated id has one-second resolution and uses "HH", a 24-hour clock.
+                    // Two calls within the same second give the same id.
+                    payData.taskid = DateTime.Now.ToString("yyMMddHHmmss");
                 }
                 this.ShowProgressMethod(10);
                 try
