@@ -44,7 +44,7 @@ namespace Galviren.Devices.Aegas
     }
 
     /// <summary>
-    /// Not an override, so only code reading this class directly sees the localized text.
+    /// Localized category text; the base class reads it through GetLocalizedString.
     /// </summary>
     public string Category
     {
@@ -61,6 +61,11 @@ namespace Galviren.Devices.Aegas
           return LocalResourceManager.GetStringOrEmpty(_resourceName, _prefix, _resourceType);
         }
       }
+    }
+
+    protected override string GetLocalizedString(string value)
+    {
+      return Category;
     }
   }
 }
