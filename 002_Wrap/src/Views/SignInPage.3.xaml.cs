@@ -4,6 +4,7 @@ public partial class SignInPage : BaseContentPage
 {
     public SignInPage() : base(LogKeeper.LogKeeper_Module_Enum.UserModule)
     {
+        InitializeComponent();
         WeakReferenceMessenger.Default.Register<ShowBusyIndicatorMessage>(this, (r, m) =>
         {
         	var loadingOverlay = r.WrapFindByName<Grid>("loadingOverlay");
