@@ -433,7 +433,7 @@ public partial class SarahLogPage : BaseContentPage {
         return Application.Current!.Resources[key];
     }
 
-    private static object CreateLogItemTemplate () => new fm().LoadDataTemplate();
+    private static object CreateLogItemTemplate () => new LogItemTemplate().LoadDataTemplate();
 
     #endregion
     #region Event Handlers

@@ -7,7 +7,7 @@ namespace Wrap.Views;
 
 public partial class SarahLogPage : BaseContentPage
 {
-    private sealed partial class fm
+    private sealed partial class LogItemTemplate
     {
         /// <summary>
         /// Builds a new tree on every call, so rows never share views.
