@@ -8,7 +8,7 @@ using DeviceType = Sarah.DeviceType;
 
 namespace Wrap.Tests;
 
-// L6: the Aegas (Pegas) driver, created by the core through the plug-in events, on the PegasDevice stand-in.
+// The Aegas (Pegas) driver, created by the core through the plug-in events, on the PegasDevice stand-in.
 public class AegasTests
 {
     static AegasTests()

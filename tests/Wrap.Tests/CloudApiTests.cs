@@ -12,7 +12,7 @@ using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
-// W2, W3, W6, W11, W12 (cloud parts): the Artemis and Callisto clients against the cloud stand-in on a free port.
+// Cloud sign-in, PIN sign-in, Home, backup and restore (cloud parts): the Artemis and Callisto clients against the cloud stand-in on a free port.
 public sealed class CloudApiTests : IAsyncLifetime
 {
     private const string Users = """

@@ -10,7 +10,7 @@ using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
-// W2, W3 (cloud and local store), the cloud part of W6: sign-in through LocalAuthService and ApiServices as the sign-in
+// Cloud and PIN sign-in (cloud and local store), the cloud part of Home: sign-in through LocalAuthService and ApiServices as the sign-in
 // and home pages call them, against the cloud stand-in on a free port.
 [Collection("WrapData")]
 public sealed class CloudSignInTests : IAsyncLifetime
@@ -160,7 +160,7 @@ public sealed class CloudSignInTests : IAsyncLifetime
         Assert.Equal(1, Settings.Sarah.CountryCode);
     }
 
-    // W8 "register device" (SetupHomePageViewModel): the old API registers the device for the signed-in user only, and the
+    // The settings hub's "register device" (SetupHomePageViewModel): the old API registers the device for the signed-in user only, and the
     // device is then active with its credentials kept as the sign-in keeps them.
     [Fact]
     public async Task OldApiDeviceRegistrationNeedsASignedInUserAndMakesTheDeviceActive()
@@ -183,7 +183,7 @@ public sealed class CloudSignInTests : IAsyncLifetime
         Assert.Equal(stored.AccessToken, ApiServices.TokenDevice);
     }
 
-    // W4: a local store created as the wizard creates it, then its admin signs in as the sign-in page does for a local store.
+    // A local store created as the wizard creates it, then its admin signs in as the sign-in page does for a local store.
     [Fact]
     public async Task LocalStoreIsCreatedAndItsAdminSignsInWithPasswordAndPin()
     {

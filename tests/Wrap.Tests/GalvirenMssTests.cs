@@ -11,7 +11,7 @@ using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
-// L3 (MSS / Fregy messaging) and the Sarah core it runs jobs through (L1).
+// MSS / Fregy messaging and the Sarah core it runs jobs through.
 [Collection("Sarah core")]
 public class GalvirenMssTests
 {

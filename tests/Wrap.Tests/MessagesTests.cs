@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.Messaging;
 
 namespace Wrap.Tests;
 
-// L7: the messenger payloads of Galviren.Comm.Messages.
+// The messenger payloads of Galviren.Comm.Messages.
 public class MessagesTests
 {
     [Fact]

@@ -16,7 +16,7 @@ using static Wrap.Tests.Loopback;
 
 namespace Wrap.Tests;
 
-// L1 (Sarah core: config, servers, devices, licences), L2 (HTTP job server and the POS client), L4 (Pom channel).
+// The Sarah core (config, servers, devices, licences), the HTTP job server and the POS client, the Pom channel.
 // The core is global: the tests that use it run one at a time.
 [CollectionDefinition("Sarah core", DisableParallelization = true)]
 public sealed class SarahCoreCollection

@@ -31,7 +31,7 @@ namespace Wrap.Tests;
 /// <summary>
 /// Once per test run, in the running program (its services, the Windows host's Pegas hook, the Sarah
 /// host WrapServiceWindows started by App.OnStart): a new local store with an Aegas device and a POS
-/// client in its Sarah config, loaded and started (W14, W15, W21, W11, W12, W13's Sarah job).
+/// client in its Sarah config, loaded and started (the Sarah console and setup, background jobs, backup and restore, the web POS's Sarah job).
 /// </summary>
 public sealed class SarahHostFixture : IDisposable
 {

@@ -20,7 +20,7 @@ using static Wrap.Tests.Loopback;
 namespace Wrap.Tests;
 
 /// <summary>
-/// W11, W12 and the automatic backup of W21 on the started program: a user signed in to a new store opens
+/// Backup, restore and the automatic backup of the background jobs on the started program: a user signed in to a new store opens
 /// Settings → Backup and works the page (and its chooser and preview pages) against the cloud stand-in (backup
 /// store, Google Drive and its OAuth). A restore ends in App.CloseApp: on the host stand-in Application.Quit only
 /// completes Host.Exited; each test puts back Sarah (its profile and running state), the tray's exit flag, the active store
@@ -185,7 +185,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
     private static Task AppClosedAfterRestore(string mark) => Until(() => Task.FromResult(
         ShownSince(mark).SkipWhile(l => !l.Contains(AppResources.FrmSetupBackupRestoreSuccessTitle)).Contains("exit")), "the app to close", 40);
 
-    // --- W11, W12: local folder ---
+    // --- backup and restore: local folder ---
 
     [Fact]
     public async Task LocalFolderBackupFromThePageAndRestoreFromTheZipTheFileChooserPicks()
@@ -225,7 +225,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         Assert.Equal("pred@zaloha.test", Settings.SupportEmail);
     }
 
-    // --- W11 and W21: the automatic backup the page schedules ---
+    // --- backup: the automatic backup the page schedules ---
 
     [Fact]
     public async Task AutomaticBackupIsScheduledFromThePageOnlyWithAFolderOrAConnectedDrive()
@@ -292,7 +292,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         Assert.Null(await scheduler.GetTrigger(local));
     }
 
-    // --- W11, W12: the cloud store's server ---
+    // --- backup and restore: the cloud store's server ---
 
     [Fact]
     public async Task CloudBackupFromThePageAndRestoreFromTheServerListThroughItsPreview()
@@ -395,7 +395,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         return preview;
     }
 
-    // --- W11, W12, W21: Google Drive ---
+    // --- backup, restore and the automatic backup: Google Drive ---
 
     [Fact]
     public async Task GoogleDriveConnectBackupRestoreFromItsListAndDisconnect()
@@ -421,7 +421,7 @@ public sealed class ScreenBackupTests : IAsyncLifetime
         Assert.Equal("", error);
         Assert.Equal(string.Format(AppResources.FrmSyncJobFinishedOk, BackupGoogleDriveDataJob.Description), final);
 
-        // W21: the automatic backup set with the page's own controls, shown in Drive mode: 07:05 every 2nd day, keep 1
+        // the automatic backup set with the page's own controls, shown in Drive mode: 07:05 every 2nd day, keep 1
         await ProgramStart.OnMain(async () =>
         {
             var views = page.GetVisualTreeDescendants().OfType<View>().ToList();

@@ -16,7 +16,7 @@ using static Wrap.Tests.Loopback;
 namespace Wrap.Tests;
 
 /// <summary>
-/// W14-W17 on the started program: a new local store's admin signed in, the Sarah console reached from the
+/// The Sarah console, setup, device editor and device pickers on the started program: a new local store's admin signed in, the Sarah console reached from the
 /// menu, the setup page, the device editor and the pickers driven through their view models and panels.
 /// Each test puts back the Preferences, the stores, the active store and Sarah's config and running state.
 /// </summary>
@@ -130,7 +130,7 @@ public class ScreenSarahTests
     }
 
     [Fact]
-    public async Task W14_ConsoleShowsTheLiveStateStartsAndStopsPagesLogsAndReachesItsPages()
+    public async Task ConsoleShowsTheLiveStateStartsAndStopsPagesLogsAndReachesItsPages()
     {
         using var state = new SarahState();
         await SignedInWithSarah(Aegas("bill1"));
@@ -244,7 +244,7 @@ public class ScreenSarahTests
     }
 
     [Fact]
-    public async Task W15_SetupListsEditsAndSavesTheDevicesAndRunsTheLicenceAndChannelRequests()
+    public async Task SetupListsEditsAndSavesTheDevicesAndRunsTheLicenceAndChannelRequests()
     {
         using var state = new SarahState();
         await SignedInWithSarah(Aegas("bill1"));
@@ -322,7 +322,7 @@ public class ScreenSarahTests
     }
 
     [Fact]
-    public async Task W15_CloudChannelRequestedOnTheSetupPageRunsTheHubsJobsOnTheDevices()
+    public async Task CloudChannelRequestedOnTheSetupPageRunsTheHubsJobsOnTheDevices()
     {
         using var state = new SarahState();
         var cloudData = Directory.CreateTempSubdirectory().FullName;
@@ -380,7 +380,7 @@ public class ScreenSarahTests
     }
 
     [Fact]
-    public async Task W16_EditorRowsEditTheConfigThePickedPortAndTheEkasaFilesFillItDoneAndHelp()
+    public async Task EditorRowsEditTheConfigThePickedPortAndTheEkasaFilesFillItDoneAndHelp()
     {
         using var state = new SarahState();
         await SignedInWithSarah();
@@ -453,7 +453,7 @@ public class ScreenSarahTests
     }
 
     [Fact]
-    public async Task W17_PickersOpenOnTheirRoutesAndShowWhatTheAdaptersReport()
+    public async Task PickersOpenOnTheirRoutesAndShowWhatTheAdaptersReport()
     {
         using var state = new SarahState();
         await SignedInWithSarah();
@@ -576,6 +576,11 @@ public class ScreenSarahTests
         await OnMain(() => setup.SaveCommand.ExecuteAsync(null));
         Assert.Equal(saved, messages.All(m => m != Properties.AppResources.SarahSetupPortosNoPrinterAllowed));
         Assert.Equal(saved, Settings.Sarah.AutoStart == setup.AutoStart);
-        if (saved) await Shown<SarahLogPage>();
+        if (saved)
+        {
+            await Shown<SarahLogPage>();
+            // the service the setup stopped runs again with the saved config
+            Assert.True(SpinWait.SpinUntil(() => WrapServiceWindows.SarahServiceState() == ServiceStateEnum.Started, 5000));
+        }
     }
 }

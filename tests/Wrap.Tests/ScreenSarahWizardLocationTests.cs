@@ -20,7 +20,7 @@ using DeviceType = Sarah.DeviceType;
 namespace Wrap.Tests;
 
 /// <summary>
-/// W18 Sarah setup wizard, W19 eKasa register location, W20 NFC reader and GPS monitor: the admin of a new local
+/// Sarah setup wizard, eKasa register location, NFC reader and GPS monitor: the admin of a new local
 /// store (or of a cloud store on the cloud stand-in) signed in, then the settings hub, the Sarah console and the pages
 /// as a user goes through them.
 /// </summary>

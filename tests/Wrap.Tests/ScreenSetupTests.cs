@@ -14,7 +14,7 @@ using WindowsHost;
 namespace Wrap.Tests;
 
 /// <summary>
-/// W4 (the local-store wizard), W8 (settings hub), W9 (company data and the consent guard), W10 (permissions), W22 (logs),
+/// The local-store wizard, the settings hub, company data and the consent guard, permissions, logs,
 /// driven on the started program as a user drives them: pages reached through their commands, fields set on their view
 /// models, the host stand-in answering the dialogs.
 /// </summary>
@@ -127,7 +127,7 @@ public class ScreenSetupTests
         return (SetupHomePageViewModel)Current.BindingContext;
     });
 
-    // ------------------------------------------------------------------ W4
+    // ------------------------------------------------------------------ local-store wizard
 
     [Fact]
     public async Task WizardFromSignInCreatesTheStoreSignsItsAdminInAndCancelGoesBack()
@@ -182,7 +182,7 @@ public class ScreenSetupTests
         Assert.False(LicenseConsentGuard.IsMissing);
     }
 
-    // ------------------------------------------------------------------ W9
+    // ------------------------------------------------------------------ company data
 
     [Fact]
     public async Task CompanyDataOfALocalStoreAreValidatedAndSavedFromTheHub()
@@ -283,7 +283,7 @@ public class ScreenSetupTests
         Assert.True(Settings.LocalLicenseAcceptedAt > 0);
     }
 
-    // ------------------------------------------------------------------ W10
+    // ------------------------------------------------------------------ permissions
 
     [Fact]
     public async Task PermissionsAreListedRequestedAndDoneAsksWhenACriticalOneIsMissing()
@@ -324,7 +324,7 @@ public class ScreenSetupTests
         Assert.Equal(AppInfo.Current.VersionString, Preferences.Default.Get("permissions_reviewed_version", ""));
     }
 
-    // ------------------------------------------------------------------ W8
+    // ------------------------------------------------------------------ settings hub
 
     private static readonly string[] HubKeys =
     [
@@ -422,7 +422,7 @@ public class ScreenSetupTests
             (Settings.IsWebBrowserAvailable, Settings.SendCrashAutomatic, Settings.AutoStart, Settings.UseWebView, Settings.AlwaysOpenSale));
     }
 
-    // ------------------------------------------------------------------ W22
+    // ------------------------------------------------------------------ logs
 
     [Fact]
     public async Task LogFilesAreWrittenAndRolledAndTheDebugSwitchChangesTheLevelAtOnce()

@@ -15,8 +15,8 @@ using static Wrap.Tests.Loopback;
 namespace Wrap.Tests;
 
 /// <summary>
-/// W2-W7 and W23 from the program's start: the user on the sign-in page, the store list, Home, the Shell
-/// menu and the Windows shell on the host stand-in. Each test starts from the state it sets and puts back
+/// From the program's start: the user on the sign-in page, the store list, Home, the Shell menu and the Windows shell
+/// on the host stand-in. Each test starts from the state it sets and puts back
 /// the active store, the signed-in user and the settings it changed.
 /// </summary>
 [Collection("Program")]
@@ -45,7 +45,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         Keep(v => Settings.PendingAddTenant = v, Settings.PendingAddTenant);
         Keep(v => Settings.Sarah.CountryCode = int.Parse(v), Settings.Sarah.CountryCode.ToString());
         Keep(v => Settings.AppThemePreference = int.Parse(v), Settings.AppThemePreference.ToString());
-        // a local store's wizard switches the language to its country's (W5 opens it)
+        // a local store's wizard switches the language to its country's (the store list opens it)
         Keep(v => Settings.CultureInfo = v, Microsoft.Maui.Storage.Preferences.Get("cultureInfo", null));
         _culture = AppResources.Culture.Name;
         (_activeTenant, _bootTenant, _loggedInTenant) = (Tenants.ActiveTenantId, App.BootTenantId, App.LoggedInTenantId);
@@ -138,7 +138,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task W2_W3_CloudSignInByPasswordThenByPinAndScannerAndOfflineWhenTheServerIsDown()
+    public async Task CloudSignInByPasswordThenByPinAndScannerAndOfflineWhenTheServerIsDown()
     {
         var (server, store, dir) = await Cloud();
         try
@@ -159,12 +159,12 @@ public sealed class ScreenSignInTests : IAsyncLifetime
             Assert.Equal($"u-{store}", Person.User?.Guid);
             Assert.Equal(store, Tenants.ActiveTenantId);
             Assert.True(Services.GetRequiredService<ApiServices>().IsActiveDevice);
-            // W6 for a cloud store: Home shows the venue of the stand-in and takes its country (CZ: 1)
+            // Home for a cloud store shows the venue of the stand-in and takes its country (CZ: 1)
             var home = await OnMain(() => (HomePageViewModel)Shell.Current.CurrentPage.BindingContext);
             Assert.True(await Until(() => OnMain(() => home.StoreName?.Contains($"Bistro {store}") == true)), home.StoreName);
             Assert.Equal(1, Settings.Sarah.CountryCode);
 
-            // W3: PIN with the device token, then the same PIN from the scanner
+            // PIN with the device token, then the same PIN from the scanner
             Settings.AllowPINLogin = true;
             foreach (var scanned in new[] { false, true })
             {
@@ -198,7 +198,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task W3_W4_LocalStorePinSignInAndAutoLoginOfItsAdminAfterARestart()
+    public async Task LocalStorePinSignInAndAutoLoginOfItsAdminAfterARestart()
     {
         var store = await LocalStore();
         var (page, vm) = await SignInPage();
@@ -221,7 +221,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task W5_StoreListSwitchesTheStoreAndAnAddChosenBeforeTheRestartResumes()
+    public async Task StoreListSwitchesTheStoreAndAnAddChosenBeforeTheRestartResumes()
     {
         var first = await LocalStore();
         var second = await LocalStore();
@@ -255,7 +255,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task W6_HomeStartupFlowTilesUpdateNoticeLogoutAndExitToTheTray()
+    public async Task HomeStartupFlowTilesUpdateNoticeLogoutAndExitToTheTray()
     {
         // a local store without the licence consent goes to the company page first
         var store = await LocalStore(licenceAccepted: false);
@@ -310,7 +310,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task W7_MenuItemsFollowTheStoreGuardsSendASignedOutUserToSignInAndTheThemeCycles()
+    public async Task MenuItemsFollowTheStoreGuardsSendASignedOutUserToSignInAndTheThemeCycles()
     {
         var store = await LocalStore();
         var (page, vm) = await SignInPage();
@@ -363,7 +363,7 @@ public sealed class ScreenSignInTests : IAsyncLifetime
         new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(Descendants));
 
     [Fact]
-    public async Task W23_TrayHideAndRestoreWindowBoundsDeviceIdAndOneInstance()
+    public async Task TrayHideAndRestoreWindowBoundsDeviceIdAndOneInstance()
     {
         var window = await OnMain(() => Application.Current!.Windows[0]);
         // window bounds saved and restored through the settings

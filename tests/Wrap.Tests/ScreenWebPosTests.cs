@@ -17,7 +17,7 @@ using static Wrap.Tests.Loopback;
 namespace Wrap.Tests;
 
 /// <summary>
-/// W13 in the running program: a cloud store on the cloud stand-in (its own port and data folder), its user signed in
+/// The web POS in the running program: a cloud store on the cloud stand-in (its own port and data folder), its user signed in
 /// as the sign-in page does it; the web app is then opened from Home's sale tile or the menu's "Sale" and driven
 /// as the page's script would (web messages {type:'AppBridge', method, args}, window.open).
 /// </summary>

@@ -8,7 +8,7 @@ using Wrap.Views;
 namespace Wrap.Tests;
 
 /// <summary>
-/// W1: the program as Program.Main starts it (Wrap.WinUI.App on the host stand-in, temp $WRAP_DATA):
+/// The program as Program.Main starts it (Wrap.WinUI.App on the host stand-in, temp $WRAP_DATA):
 /// the Shell window opens on //SignInPage with the job host running; the admin of a new local store
 /// signs in on the sign-in page and reaches //HomePage.
 /// </summary>
