@@ -294,11 +294,11 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
             bool trusted = IsTrustedOrigin(args.Uri);
             args.State = trusted ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
             args.Handled = true; // potlaci natívny WebView2 dialog
-            var tag = TAG; LogTools.LogInfo(tag, $"WebView2 kamera pre {args.Uri?.Split('?')[0]}: {args.State}");
+            LogTools.LogInfo(TAG, $"WebView2 kamera pre {args.Uri?.Split('?')[0]}: {args.State}");
         }
         catch (Exception ex)
         {
-            var tag = TAG; LogTools.LogWarning(tag, $"WebView2 PermissionRequested zlyhal: {ex}");
+            LogTools.LogWarning(TAG, $"WebView2 PermissionRequested zlyhal: {ex}");
         }
     }
 
@@ -345,7 +345,7 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
         {
             if (!args.IsSuccess)
             {
-                var tag2 = TAG; LogTools.LogWarning(tag2, $"WebView2 navigacia ZLYHALA: {args.WebErrorStatus}, HTTP {args.HttpStatusCode}, url={sender?.Source}");
+                LogTools.LogWarning(TAG, $"WebView2 navigacia ZLYHALA: {args.WebErrorStatus}, HTTP {args.HttpStatusCode}, url={sender?.Source}");
             }
         }
         catch (Exception ex)
@@ -358,7 +358,7 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
     {
         try
         {
-            var tag3 = TAG; LogTools.LogWarning(tag3, $"WebView2 proces zlyhal: {args.ProcessFailedKind}, reason={args.Reason}, exitCode={args.ExitCode}, url={sender?.Source}");
+            LogTools.LogWarning(TAG, $"WebView2 proces zlyhal: {args.ProcessFailedKind}, reason={args.Reason}, exitCode={args.ExitCode}, url={sender?.Source}");
         }
         catch (Exception ex)
         {
