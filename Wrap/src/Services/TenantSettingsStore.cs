@@ -181,7 +181,7 @@ public static class TenantSettingsStore
         var already = _hasSnapshot && string.Equals(_loadedTenantId, tenantId, StringComparison.Ordinal);
 
         // If the snapshot is current, the only remaining job is to retry earlier failed writes.
-        if (already && _loaded && (_loadedFromFile || string.IsNullOrEmpty(_loadedDbPath) || !File.Exists(_loadedDbPath)))
+        if (already && _loaded && (_loadedFromFile || !File.Exists(_loadedDbPath)))
         {
             if (_pending.Count > 0) SaveLocked();
             return;
@@ -198,7 +198,7 @@ public static class TenantSettingsStore
         _loadedDbPath = GetDbPath(tenantId);
         _loadedTenantId = tenantId;
         _hasSnapshot = true;
-        _loadedFromFile = !string.IsNullOrEmpty(_loadedDbPath) && File.Exists(_loadedDbPath);
+        _loadedFromFile = File.Exists(_loadedDbPath);
 
         var dbRead = LoadFromDb(_loadedDbPath);
         _values = dbRead ?? new Dictionary<string, string>(StringComparer.Ordinal);
