@@ -693,7 +693,7 @@ namespace Galviren.Devices.Aegas
                 Connect(); // IT-4671
                 try
                 {
-                    this.LowSendPacketBool(CommandCode.printIntervalFPC);
+                    this.LowSendPacketBool(CommandCode.openCashBox);
                     return true;
                 }
                 finally

@@ -54,8 +54,7 @@ public class GalvirenMssTests
             SarahException received = null;
             using var got = new ManualResetEventSlim();
             pos.ReceiveAnswerEvent += (p, job, ex) => { received = ex; got.Set(); };
-            errorPacket.ServerState = new ServerStateData { ServerName = "hub" };
-            errorPacket.ClientsState = new Dictionary<string, ClientStateData> { ["pos-1"] = new ClientStateData() };
+            // the first packet the sender's hub gets, with no hub state in it
             posClient.OnReceivePacketAsync(errorPacket.Serialize());
             Assert.True(got.Wait(5000));
             Assert.Equal("t2", received.TaskGuid);

@@ -458,7 +458,10 @@ public class ScreenSarahTests
         using var state = new SarahState();
         await SignedInWithSarah();
         var setup = await OpenSetup();
-        var device = await AddPreset(setup, "10");
+        var device = await AddPreset(setup, "15");
+        // a cash printer's editor offers the serial, paired-BT and BLE pickers on its toolbar
+        var toolbar = await OnMain(() => Shell.Current.CurrentPage.ToolbarItems.Select(t => t.Command).ToList());
+        Assert.Subset(toolbar.ToHashSet(), new HashSet<System.Windows.Input.ICommand> { device.ChooseSerialPortCommand, device.ChooseBTDeviceCommand, device.ChooseBLEDeviceCommand });
 
         var serial = await Picker<SarahSetupSerialPortsViewModel>(() => device.ChooseSerialPortCommand.ExecuteAsync(null));
         Assert.Equal(System.IO.Ports.SerialPort.GetPortNames().Distinct().Count(), serial.SerialPorts.Count);

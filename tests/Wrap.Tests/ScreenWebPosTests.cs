@@ -238,6 +238,16 @@ public sealed class ScreenWebPosTests : IClassFixture<SarahHostFixture>, IAsyncL
     }
 
     [Fact]
+    public async Task HostObjectCallsFromTheSameNameUnderAnotherTopLevelDomainAreRefused()
+    {
+        var page = await OpenSaleAsync();
+        var bridge = (Wrap.Platforms.Windows.JSBridge)Core(page).HostObjects["AppBridge"];
+        await OnMain(() => { Core(page).Navigate("https://pos.lorvito.invalid/open"); bridge.DisableRefresh(); return 0; });
+        Assert.True(await OnMain(() => Vm(page).IsEnabledRefresh));
+        await OnMain(() => { page.CloseView(); return 0; });
+    }
+
+    [Fact]
     public async Task WindowOpenShowsThePopupAndClosePopupHidesIt()
     {
         var page = await OpenSaleAsync();
@@ -258,6 +268,8 @@ public sealed class ScreenWebPosTests : IClassFixture<SarahHostFixture>, IAsyncL
     [InlineData("https://pos.lorvito.com/cam", CoreWebView2PermissionState.Allow)]
     [InlineData("http://localhost:5000/cam", CoreWebView2PermissionState.Allow)]
     [InlineData("https://lorvito.evil.com/cam", CoreWebView2PermissionState.Deny)]
+    [InlineData("https://pos.lorvito.net/cam", CoreWebView2PermissionState.Deny)]
+    [InlineData("http://pos.lorvito.com/cam", CoreWebView2PermissionState.Deny)]
     [InlineData("http://127.0.0.1:5000/cam", CoreWebView2PermissionState.Deny)]
     public async Task TheCameraIsAllowedOnlyToTrustedOrigins(string uri, CoreWebView2PermissionState expected)
     {

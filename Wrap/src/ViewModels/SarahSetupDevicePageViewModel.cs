@@ -158,7 +158,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// Only usb affects the result: true gives Serial and false gives None.
+    /// usb false gives None; true gives Serial, with Bt and Ble added when bt and ble are set.
     /// </summary>
     private static ToolbarItemsMenu DiscoverableInterfaces(bool usb = false, bool bt = false, bool ble = false)
     {
@@ -166,7 +166,7 @@ public partial class SarahSetupDevicePageViewModel : BaseViewModel
         {
             return ToolbarItemsMenu.None;
         }
-        return ToolbarItemsMenu.Serial;
+        return ToolbarItemsMenu.Serial | (bt ? ToolbarItemsMenu.Bt : 0) | (ble ? ToolbarItemsMenu.Ble : 0);
     }
 
     public ToolbarItemsMenu AvailableToolbarItems { get; set; } = ToolbarItemsMenu.None;

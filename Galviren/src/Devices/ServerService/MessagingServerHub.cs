@@ -231,7 +231,11 @@ namespace Galviren.Devices.ServerService
                     }
                 }
 
-                if (GlobalSarah.Embedded)
+                if (ClientState == null || MMSServerStateData == null)
+                {
+                    // no state from the hub yet: nothing to report, the command below still runs
+                }
+                else if (GlobalSarah.Embedded)
                 {
                     if (lastState != POSServerState)
                     {

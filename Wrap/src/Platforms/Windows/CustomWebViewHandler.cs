@@ -310,10 +310,11 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
         }
         try
         {
-            var host = new Uri(uri).Host;
+            var parsed = new Uri(uri);
+            var host = parsed.Host;
             var parts = host.Split('.');
-            var baseDomain = parts.Length > 1 ? parts[^2] : host; // domena druhej urovne
-            return baseDomain == "lorvito" || host == "localhost";
+            var baseDomain = parts.Length > 1 ? parts[^2] + "." + parts[^1] : host; // domena druhej urovne
+            return parsed.Scheme == Uri.UriSchemeHttps && baseDomain == "lorvito.com" || host == "localhost";
         }
         catch (Exception)
         {

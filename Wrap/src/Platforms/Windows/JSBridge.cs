@@ -340,9 +340,9 @@ namespace Wrap.Platforms.Windows
 
                     var uri = new Uri(source);
                     var parts = uri.Host.Split('.');
-                    var domain = parts.Length > 1 ? parts[parts.Length - 2] : uri.Host;
+                    var domain = parts.Length > 1 ? parts[parts.Length - 2] + "." + parts[parts.Length - 1] : uri.Host;
 
-                    if (domain == "lorvito" || uri.Host == "localhost")
+                    if (uri.Scheme == Uri.UriSchemeHttps && domain == "lorvito.com" || uri.Host == "localhost")
                     {
                         return true;
                     }
