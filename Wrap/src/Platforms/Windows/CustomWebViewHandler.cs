@@ -302,8 +302,8 @@ public class CustomWebViewHandler : Microsoft.Maui.Handlers.WebViewHandler
         }
     }
 
-    // Povolenie iba pre vlastnu domenu / localhost. Nie pre cudze host-y.
-    private static bool IsTrustedOrigin(string? uri)
+    // Povolenie iba pre vlastnu domenu / localhost. Nie pre cudze host-y. JSBridge kontroluje volania tym istym pravidlom.
+    internal static bool IsTrustedOrigin(string? uri)
     {
         if (string.IsNullOrEmpty(uri)) {
             return false;

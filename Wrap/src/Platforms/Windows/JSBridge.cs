@@ -336,16 +336,7 @@ namespace Wrap.Platforms.Windows
                         source = wb.Source?.ToString();
                     }
 
-                    if (string.IsNullOrEmpty(source)) return false;
-
-                    var uri = new Uri(source);
-                    var parts = uri.Host.Split('.');
-                    var domain = parts.Length > 1 ? parts[parts.Length - 2] + "." + parts[parts.Length - 1] : uri.Host;
-
-                    if (uri.Scheme == Uri.UriSchemeHttps && domain == "lorvito.com" || uri.Host == "localhost")
-                    {
-                        return true;
-                    }
+                    return CustomWebViewHandler.IsTrustedOrigin(source);
                 }
                 catch (Exception)
                 {
